@@ -1,0 +1,4 @@
+namespace ZensaVik.Contracts;
+
+/// <summary>The challenge issued by GET /api/practice/{id}/mailbox/challenge.</summary>
+public sealed record MailboxChallenge(string Challenge);

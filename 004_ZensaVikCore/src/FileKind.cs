@@ -1,0 +1,12 @@
+/*
+ * Four file categories; Pdf is the zero default, Other the last.
+ */
+namespace ZensaVik.Core;
+
+public enum FileKind
+{
+    Pdf,
+    Office,
+    Image,
+    Other,
+}

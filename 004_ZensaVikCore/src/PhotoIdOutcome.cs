@@ -1,0 +1,14 @@
+/*
+ * Six photo-ID check outcomes; Match is the zero default.
+ */
+namespace ZensaVik.Core;
+
+public enum PhotoIdOutcome
+{
+    Match,
+    CheckByPhone,
+    WrongPerson,
+    BothDiffer,
+    NeedRecord,
+    NotRead,
+}

@@ -1,0 +1,14 @@
+/*
+ * Six outcomes of an update check; Skipped is the zero default.
+ */
+namespace ZensaVik.Core.Updates;
+
+public enum CheckOutcome
+{
+    Skipped,
+    Failed,
+    UpToDate,
+    Available,
+    Ready,
+    DownloadFailed,
+}
