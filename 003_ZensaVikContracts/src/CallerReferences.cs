@@ -37,7 +37,7 @@ public static class CallerReferences
             // GetInt32(31) returns a uniform index in 0..30, so every symbol is equally likely.
             value[i] = Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)];
         }
-        return new string(value);
+        return value.ToString();
     }
 
     /// <summary>How to show one. The stored value is the whole lookup — grouping it changes nothing and means nothing.</summary>

@@ -99,8 +99,7 @@ public static partial class ProviderNumbers
     /// Accepts one to six digits, then a digit or letter, then a letter: three to eight characters
     /// in all.
     /// </summary>
-    [GeneratedRegex(@"^[0-9]{1,6}[0-9A-Z][A-Z]$")]
-    private static partial Regex Shape();
+    private static Regex Shape() => new(@"^[0-9]{1,6}[0-9A-Z][A-Z]$");
 
     /// <summary>The canonical form — whitespace stripped, upper-cased, serial zero-padded —
     /// or null for a number that is not well-formed or whose check does not hold.</summary>

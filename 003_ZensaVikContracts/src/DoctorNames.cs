@@ -26,8 +26,7 @@ public static partial class DoctorNames
     public const string Nurse = "";
 
     /// <summary>Titles typed at the start of a name.</summary>
-    [GeneratedRegex(@"^\s*(?:(?:dr|doctor|a/prof|assoc(?:iate)?\.?\s*prof(?:essor)?|prof(?:essor)?)\b\.?\s*)+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex LeadingTitles();
+    private static Regex LeadingTitles() => new(@"^\s*(?:(?:dr|doctor|a/prof|assoc(?:iate)?\.?\s*prof(?:essor)?|prof(?:essor)?)\b\.?\s*)+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>The plain name: a title typed at the start stripped, and runs of spaces collapsed.</summary>
     public static string Clean(string name) =>

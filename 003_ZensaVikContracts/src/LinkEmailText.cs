@@ -178,21 +178,18 @@ public static partial class LinkEmailText
     /// First character alphanumeric, then up to 39 more of letters, digits, space, '/', '-', '.',
     /// '_' or '#', for 40 at most.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9 /\-._#]{0,39}$")]
-    private static partial Regex ReferenceRule();
+    private static Regex ReferenceRule() => new(@"^[A-Za-z0-9][A-Za-z0-9 /\-._#]{0,39}$");
 
     /// <summary>
     /// Each domain label is 1 to 63 characters and cannot start or end with a hyphen, and the last
     /// label is 2 to 24 letters.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9.!#$%&'*+/=?^_`{|}~-]+@(?:[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?\.)+[A-Za-z]{2,24}$")]
-    private static partial Regex Address();
+    private static Regex Address() => new(@"^[A-Za-z0-9.!#$%&'*+/=?^_`{|}~-]+@(?:[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?\.)+[A-Za-z]{2,24}$");
 
     /// <summary>
     /// The count of 6 to 24 excludes the leading '+'.
     /// </summary>
-    [GeneratedRegex(@"^\+?[0-9 ()\-]{6,24}$")]
-    private static partial Regex PhoneRule();
+    private static Regex PhoneRule() => new(@"^\+?[0-9 ()\-]{6,24}$");
 
     /// <summary>
     /// Invariant culture keeps English day and month names; "h" is the 12-hour hour, and am or pm

@@ -37,7 +37,7 @@ public static class PersonName
         return parts.Length == 1 ? (parts[0], "", "") : (parts[0], string.Join(" ", parts.Skip(1).Take(parts.Length - 2)), parts[^1]);
     }
 
-    static string[] Words(string s) => s.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    static string[] Words(string s) => s.Split(' ').Select(w => w.Trim()).Where(w => w.Length > 0).ToArray();
 
     /// <summary>
     /// A null separator array splits on all whitespace, including tabs and newlines.

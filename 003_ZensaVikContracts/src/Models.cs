@@ -59,8 +59,7 @@ public static partial class ContactPhone
 {
     // Landlines and mobiles are ten digits starting 02, 03, 04, 07 or 08; 1300 and 1800 numbers are ten
     // digits; 13 numbers are six. Anything else, such as a number short a digit, is rejected.
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(0[2378]\d{8}|04\d{8}|1[38]00\d{6}|13\d{4})$")]
-    private static partial System.Text.RegularExpressions.Regex Australian();
+    private static System.Text.RegularExpressions.Regex Australian() => new(@"^(0[2378]\d{8}|04\d{8}|1[38]00\d{6}|13\d{4})$");
 
     // Digits or null. Spaces, dashes, brackets and dots are dropped and an international 61 prefix becomes
     // a leading 0; nothing else is corrected.

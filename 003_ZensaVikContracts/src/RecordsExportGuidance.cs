@@ -10,9 +10,9 @@ namespace ZensaVik.Contracts;
 
 /// <summary>A link worth offering: one we have confirmed is live. Guessing a URL and getting it
 /// wrong reads as disrespect, so we only print the ones we have seen.</summary>
-/// <param name="Title">How to show it. The vendors call the same thing by several names.</param>
+/// <param name="Label">How to show it. The vendors call the same thing by several names.</param>
 /// <param name="Url">A confirmed, live address. Nothing is invented.</param>
-public sealed record HelpLink(string Title, string Url);
+public sealed record HelpLink(string Label, string Url);
 
 /// <summary>
 /// What to tell the person making a records request about getting the patient's record out of

@@ -187,6 +187,5 @@ public static partial class TheirReference
     /// The first character must be a letter or digit, followed by up to 39 letters, digits, spaces
     /// or / - . _ #. For example, "#123" fails because it starts with #, while "AB-12/3" passes.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[A-Za-z0-9][A-Za-z0-9 /\-._#]{0,39}$")]
-    private static partial System.Text.RegularExpressions.Regex Allowed();
+    private static System.Text.RegularExpressions.Regex Allowed() => new(@"^[A-Za-z0-9][A-Za-z0-9 /\-._#]{0,39}$");
 }

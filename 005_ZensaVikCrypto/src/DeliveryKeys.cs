@@ -111,7 +111,7 @@ public static class DeliveryKeys
             { throw new Srf1Exception("The delivery isn't for this staff key, request or requester."); }
             // Range slicing of an array makes new arrays, so the returned keys survive the finally
             // block zeroing the buffer.
-            return (secret[..KeySize], secret[KeySize..]);
+            return (secret.AsSpan()[..KeySize].ToArray(), secret.AsSpan()[KeySize..].ToArray());
         }
         finally
         {

@@ -61,9 +61,9 @@ public static class PracticeKeys
         using var stream = typeof(PracticeKeys).Assembly.GetManifestResourceStream("ZensaVik.Crypto.PassphraseWords.txt")
                            ?? throw new InvalidOperationException("The passphrase word list is missing.");
         using var reader = new StreamReader(stream, Encoding.UTF8);
-        // TrimEntries strips a trailing '\r' from CRLF lines and RemoveEmptyEntries drops blank
+        // Trim strips a trailing '\r' from CRLF lines and the length check drops blank
         // lines, so each entry is exactly one word.
-        var words = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var words = reader.ReadToEnd().Split('\n').Select(w => w.Trim()).Where(w => w.Length > 0).ToArray();
         return (words, new HashSet<string>(words, StringComparer.Ordinal));
     });
 
