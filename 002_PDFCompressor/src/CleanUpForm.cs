@@ -150,7 +150,7 @@ internal sealed class CleanUpForm : UI.Form
     public static async Task<HygieneScan> ScanAsync(CloudClient cloud, KeptOriginalsStore kept, IOriginalFileSystem disk)
     {
         var transfers = cloud.RecordsTransfers?.Load() ?? [];
-        IReadOnlySet<Guid>? finished = null;
+        ISet<Guid>? finished = null;
         // The server is asked only when some transfer is not yet cleaned and there is a licence.
         // Otherwise finished stays null when it is passed to Find.
         if (transfers.Any(t => !t.CleanedAt.HasValue) && cloud.Licence is not null)

@@ -41,7 +41,7 @@ sealed class OriginalsPanel : Card
 	/// Takes the set of chosen paths and returns results that Answer reads back by position against
 	/// the rows.
 	/// </summary>
-	readonly Func<IReadOnlySet<string>, IReadOnlyList<OriginalResult>> remove;
+	readonly Func<ISet<string>, IReadOnlyList<OriginalResult>> remove;
 	/// <summary>
 	/// Holds one entry per offer, in the same order, so index i in rows, offers and results all
 	/// refer to the same file.
@@ -52,7 +52,7 @@ sealed class OriginalsPanel : Card
 	readonly Card warning = new();
 	readonly TextBox txtResult = new();
 
-	public OriginalsPanel(IReadOnlyList<OriginalOffer> offers, Func<IReadOnlySet<string>, IReadOnlyList<OriginalResult>> remove)
+	public OriginalsPanel(IReadOnlyList<OriginalOffer> offers, Func<ISet<string>, IReadOnlyList<OriginalResult>> remove)
 	{
 		this.offers = offers;
 		this.remove = remove;

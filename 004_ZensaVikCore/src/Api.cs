@@ -173,7 +173,7 @@ public abstract partial class MailApi
                 "Your IT administrator may need to approve ZensaVik.",
             HttpStatusCode.RequestEntityTooLarge =>
                 "The email is too big for the email service.",
-            HttpStatusCode.TooManyRequests =>
+            (HttpStatusCode)429 =>
                 "The email service is busy. Wait a minute and try again.",
             _ => code >= 500
                 ? "The email service had a problem. Try again."

@@ -27,7 +27,7 @@ public static class CheckFiles
 
     /// <summary>Legal, medical and insurance practices.</summary>
     public static bool Offered(PracticeType type) => type is
-        PracticeType.Legal or PracticeType.Medical or PracticeType.Insurance;
+        PracticeType.Legal or PracticeType.Health or PracticeType.Insurance;
 
     /// <summary>Asking for the checkable kind: originals, not a screenshot. Video counts.</summary>
     public static bool AsksForOriginals(PracticeType type, IEnumerable<string> acceptedTypes) =>

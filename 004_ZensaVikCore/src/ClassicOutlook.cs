@@ -104,7 +104,7 @@ public static class ClassicOutlook
     /// eight-digit two's-complement hex.
     /// </summary>
     public static EmailOpenResult Problem(string reason, int? hresult = null) =>
-        new(EmailWay.NotOpened, false, Message(reason), LogLine(reason, hresult));
+        new(EmailWay.NotSent, false, Message(reason), LogLine(reason, hresult));
 
     /// <summary>
     /// Polls <paramref name="ready"/> until it says yes or <paramref name="wait"/> runs out.

@@ -141,7 +141,7 @@ public sealed partial class CloudClient
             {
                 var resp = await StaffAuthorized(
                     http => http.GetAsync($"v1/key-log?after={state.LastSeq}", ct), ct);
-                var page = JsonSerializer.Deserialize<KeyLogPage>(resp.Content, JsonOptions)!;
+                var page = JsonSerializer.Deserialize<KeyLogPage>(resp.Body, JsonOptions)!;
                 var before = state.LastSeq;
                 state = state.Extend(page, Licence.VerifyKeyLogHead);
                 // A page with nothing in it, that still claims more are waiting, would be
@@ -228,7 +228,7 @@ public sealed partial class CloudClient
         KeyState state;
         try { state = await KeyStateAsync(ct); } catch (Exception ex) when (ex is CloudException or HttpRequestException)
         { Diag.Warn("Couldn't check the practice key", ex); return; }
-        if (state.Setup == PracticeSetupState.NotSetUp) return;
+        if (state.Setup == PracticeKeySetup.Create) return;
         var serverCurrent = state.Current;
         var serverFp = serverCurrent is null ? null
             : PracticeKeys.Fingerprint(Base64Url.DecodeFromChars(serverCurrent.PublicKey.AsSpan()));
@@ -275,7 +275,7 @@ public sealed partial class CloudClient
                     http => http.GetAsync($"v1/practices/{own.OrganisationId}/keys", ct), ct);
                 // Check is given the server's current key, the previous key and the endorsement;
                 // any result other than PinCheck.Rotated counts as a reset.
-                var keys = JsonSerializer.Deserialize<PracticeKeysResponse>(history.Content, JsonOptions)!;
+                var keys = JsonSerializer.Deserialize<PracticeKeysResponse>(history.Body, JsonOptions)!;
                 // Anything but an endorsed rotation means the key was reset.
                 OwnKeyWasReset = PracticePins.Check(own.OrganisationId,
                     Base64Url.DecodeFromChars(keys.PublicKey.AsSpan()), keys.Version,
@@ -354,7 +354,7 @@ public sealed partial class CloudClient
     {
         // The ticket's EmailId is the row that ToMailerAsync reports the outcome against.
         var ticket = Read<MailTicketResponse>((await Authorized(
-            http => http.PostAsJsonAsync(ticketPath, request, JsonOptions, ct), ct)).Content);
+            http => http.PostAsJsonAsync(ticketPath, request, JsonOptions, ct), ct)).Body);
 
         return await ToMailerAsync("/mail/send", new MailerSend(ticket.Ticket, request.To, key),
             ticket.EmailId, ct);
@@ -371,7 +371,7 @@ public sealed partial class CloudClient
             ?? throw new CloudException("That isn't an Australian mobile number.", 0, "mobile_invalid");
         var request = new SmsTicketRequest(to, sj.PracticeName.Trim(), sj.PracticePhone.Trim());
         var ticket = Read<MailTicketResponse>((await Authorized(
-            http => http.PostAsJsonAsync($"v1/transfers/{transferId}/sms-ticket", request, JsonOptions, ct), ct)).Content);
+            http => http.PostAsJsonAsync($"v1/transfers/{transferId}/sms-ticket", request, JsonOptions, ct), ct)).Body);
 
         return await ToMailerAsync("/mail/sms", new MailerSms(ticket.Ticket, to, key), ticket.EmailId, ct);
     }
@@ -432,7 +432,7 @@ public sealed partial class CloudClient
             sj.PracticePhone.Trim(), null, false, false);
 
         return Read<LinkEmailResult>((await Authorized(
-            http => http.PostAsJsonAsync($"v1/requests/{requestId}/email", request, JsonOptions, ct), ct)).Content);
+            http => http.PostAsJsonAsync($"v1/requests/{requestId}/email", request, JsonOptions, ct), ct)).Body);
     }
 
     /// <summary>What stops the two server sends, or null when they can go ahead.</summary>
@@ -496,7 +496,7 @@ public sealed partial class CloudClient
         {
             var resp = await Authorized(
                 http => http.PostAsJsonAsync("v1/mailboxes/lookup", new MailboxLookupRequest(email), JsonOptions, ct), ct);
-            found = JsonSerializer.Deserialize<MailboxLookup>(resp.Content, JsonOptions)!;
+            found = JsonSerializer.Deserialize<MailboxLookup>(resp.Body, JsonOptions)!;
         }
         catch (CloudException)
         {
@@ -618,7 +618,7 @@ public sealed partial class CloudClient
     {
         // A JSON null body gives an empty list.
         var resp = await StaffAuthorized(http => http.GetAsync("v1/photo-id-checks", ct), ct);
-        return JsonSerializer.Deserialize<List<PhotoIdWaiting>>(resp.Content, JsonOptions) ?? [];
+        return JsonSerializer.Deserialize<List<PhotoIdWaiting>>(resp.Body, JsonOptions) ?? [];
     }
 
     public async Task<PhotoIdDetails> PhotoIdDetailsAsync(Guid checkId, CancellationToken ct)
@@ -626,6 +626,6 @@ public sealed partial class CloudClient
         // The check's details are read from the response body as PhotoIdDetails, through the same
         // StaffAuthorized call as the list above.
         var resp = await StaffAuthorized(http => http.GetAsync($"v1/photo-id-checks/{checkId}", ct), ct);
-        return JsonSerializer.Deserialize<PhotoIdDetails>(resp.Content, JsonOptions)!;
+        return JsonSerializer.Deserialize<PhotoIdDetails>(resp.Body, JsonOptions)!;
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class CloudClient
     {
         // If any of these is missing, the result is Unavailable with version 1 and the server is
         // never asked.
-        if (PracticePins is null || sj.PracticeType != PracticeType.Record || Licence is null)
+        if (PracticePins is null || sj.PracticeType != PracticeType.Health || Licence is null)
             return new KeyState(PracticeKeySetup.Unavailable, null, 1);
 
         // The server says where the practice's keys stand. 200 with no key means
@@ -230,11 +230,11 @@ public sealed partial class CloudClient
                 // problem.
                 if (listed && RegistryTrusts(orgId, version, publicKey))
                 {
-                    // A key trusted through the registry is pinned with Listed set, no vouch, and
+                    // A key trusted through the registry is pinned with FromRegistry set, no vouch, and
                     // both flags false.
                     pins.Save(new PracticePin(orgId, name, PracticeKeys.Fingerprint(publicKey),
                         version, Clock().UtcDateTime, false, false, null,
-                        Base64Url.EncodeToString(publicKey), null, Listed: true));
+                        Base64Url.EncodeToString(publicKey), null, FromRegistry: true));
                     return null;
                 }
                 // The last flag is true only when the practice was listed and the key log reports

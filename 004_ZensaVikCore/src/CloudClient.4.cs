@@ -94,7 +94,7 @@ public sealed partial class CloudClient
     {
         // Needs a local transfer store, a licence that allows requests and a general practice.
         // Only then is the doctors endpoint probed, as a live check of access.
-        if (RecordsTransfers is null || Licence is null || !Licence.Requests || sj.PracticeType != PracticeType.General) return false;
+        if (RecordsTransfers is null || Licence is null || !Licence.Requests || sj.PracticeType != PracticeType.Health) return false;
         try
         {
             await DoctorsAsync(ct);

@@ -92,7 +92,7 @@ public sealed partial class CloudClient
             RecordsConsentPdf.FileName(local.PatientName, answers.SignedAt));
         // The audit gets the caller's SHA-256 of the consent JSON, and no review yet, because
         // review happens later in MarkConsentReviewed.
-        var pdf = RecordsConsentPdf.Build(answers, Audit(local, consentSha256Hex, null, null), clinicalSoftware: sj.ClinicalSoftware);
+        var pdf = RecordsConsentPdf.Build(answers, Audit(local, consentSha256Hex, null, null), software: sj.ClinicalSoftware);
         File.WriteAllBytes(pdfPath, pdf);
 
         local = local with

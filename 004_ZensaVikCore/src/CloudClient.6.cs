@@ -194,11 +194,11 @@ public sealed partial class CloudClient
     {
         if (!local.MaySend)
             throw new CloudException("Send turns on once the patient approves, or you override.",
-                null, "not_approved");
+                0, "not_approved");
         // The stored link is parsed against this host. If it can't be parsed, the send stops
         // before anything is uploaded.
         var parsed = RecordsOutLink.Parse(local.Link, GetHost())
-                     ?? throw new CloudException("The link for this request isn't on this PC. Paste it again.", null, "link_missing");
+                     ?? throw new CloudException("The link for this request isn't on this PC. Paste it again.", 0, "link_missing");
         // The key hash from the link has to match the public id, the key id and the encryption key
         // stored for this request, otherwise the send stops with "link_mismatch".
         var keyHashBytes = parsed.KeyHashBytes;
@@ -207,7 +207,7 @@ public sealed partial class CloudClient
         if (!ZensaVik.Crypto.KeyHash.Matches(keyHashBytes, publicId, local.KeyId.ToString("D"),
                 System.Buffers.Text.Base64Url.DecodeFromChars(local.EncPublicKey)))
             throw new CloudException("This link doesn't check out: nothing has been sent. Call the practice that asked.",
-                null, "link_mismatch");
+                0, "link_mismatch");
         string token;
         // A cached token is used only while its ExpiresAt is later than now; otherwise the token
         // is empty.
@@ -238,12 +238,12 @@ public sealed partial class CloudClient
             // files and the final submit then use the new one.
             var sum = await RecordsUploader.UploadAsync(http, local.PublicId, () => token, fresh => token = fresh,
                 local.KeyId, System.Buffers.Text.Base64Url.DecodeFromChars(local.EncPublicKey),
-                f.Path, f.Name, f.Type, sk.Sign,
+                f.Path, f.Name, f.Type, StaffKeys!.Sign,
                 new System.Progress<double>(p => progress.Report((n + 1, todo.Count, p))), ct);
             // The checksum the upload returns must match the one taken when the file was added, so
             // a file edited since then stops the send.
             if (!string.Equals(sum, f.Sha256Hex, System.StringComparison.OrdinalIgnoreCase))
-                throw new CloudException($"{f.Name} changed after it was checked. Remove it and add it again.", null, "file_changed");
+                throw new CloudException($"{f.Name} changed after it was checked. Remove it and add it again.", 0, "file_changed");
             // Saved after every file, so a send interrupted halfway carries on where it stopped
             // and never uploads the same file twice.
             files[files.IndexOf(f)] = f with { SentAt = Clock().UtcDateTime };

@@ -191,6 +191,7 @@ public sealed partial class CloudClient
         }
     }
 
+#if false // Kept out of the build: the public EnsureStaffKeyAsync in CloudClient.8.cs is the one built.
     /// <summary>
     /// Makes sure this computer holds a staff key known to the service and returns its key id,
     /// publishing a newly created key first.
@@ -237,6 +238,7 @@ public sealed partial class CloudClient
         }
         return result.KeyId;
     }
+#endif
 
     /// <summary>
     /// Returns the cached staff token, or opens a new staff session by signing a server challenge
@@ -254,7 +256,7 @@ public sealed partial class CloudClient
             var startBody = await start.Content.ReadAsStringAsync(ct);
             // A failed session start is turned into the service's own error instead of a generic
             // status failure.
-            if (!start.IsSuccessStatusCode) throw OnFailure(start, startBody);
+            if (!start.IsSuccessStatusCode) throw Error(start, startBody);
             var challenge = Read<ZensaVik.Contracts.StaffSessionChallenge>(startBody);
             // The challenge is standard base64, while the signature goes back as base64url.
             var signature = StaffKeys.Sign(Convert.FromBase64String(challenge.ChallengeB64));
@@ -402,15 +404,15 @@ public sealed partial class CloudClient
                 }
                 catch (HttpRequestException ex) when (attempt >= 4)
                 {
-                    throw new CloudException("The upload kept timing out. Start the send again.", 0, null, ex);
+                    throw new CloudException("The upload kept timing out. Start the send again.", 0, null, null, ex);
                 }
                 catch (TaskCanceledException ex) when (!ct.IsCancellationRequested && attempt >= 4)
                 {
-                    throw new CloudException("The upload kept timing out. Start the send again.", 0, null, ex);
+                    throw new CloudException("The upload kept timing out. Start the send again.", 0, null, null, ex);
                 }
                 catch (IOException ex) when (attempt >= 4)
                 {
-                    throw new CloudException("The internet connection dropped during the upload. Start the send again.", 0, null, ex);
+                    throw new CloudException("The internet connection dropped during the upload. Start the send again.", 0, null, null, ex);
                 }
                 catch (Exception e) when (e is HttpRequestException or IOException || e is TaskCanceledException && !ct.IsCancellationRequested)
                 {

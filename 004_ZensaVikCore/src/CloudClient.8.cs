@@ -1,7 +1,7 @@
 /*
  * Registers the staff member's key pair with the cloud service and opens signed records-request
  * links. EnsureStaffKeyAsync returns the stored registration while it matches the licensed
- * organisation. Otherwise it signs a message and posts the public keys. OpenLinkAsync calls it
+ * organisation. Otherwise it signs a message and posts the public keys. OpenRecordsOutAsync calls it
  * first, then opens the link under staff authorisation. It checks the server's key against the
  * link's hash, optionally checks the requester and the package, and decrypts the package. Finally
  * it caches the upload token and limits, writes the request PDF once, and saves a merged local
@@ -19,7 +19,9 @@ namespace ZensaVik.Core;
 
 public sealed partial class CloudClient
 {
+#if false // Kept out of the build: RecordsAutoSendResult in CloudClient.7.cs is the copy built.
     public sealed record RecordsAutoSendResult(Guid RequestId, string FromPractice, string State, string Problem, bool Notify);
+#endif
 
     public async Task<Guid> EnsureStaffKeyAsync(CancellationToken ct)
     {
@@ -43,7 +45,7 @@ public sealed partial class CloudClient
             return registration.KeyId;
         }
 
-        var deviceId = licenceStore.DeviceId!.Value;
+        var deviceId = settings.DeviceId!.Value;
         var account = Base64Url.EncodeToString(staff.AccountHash());
         // The hash covers the encryption key followed by the signing key, and that order has to
         // match the hash the service computes.
@@ -77,7 +79,7 @@ public sealed partial class CloudClient
         return staffKeyId;
     }
 
-    public async Task<RecordsOutOpenResult> OpenLinkAsync(RecordsOutLink link, string folder, CancellationToken ct, Guid? expectRequester = null, Func<byte[], bool>? checkPackage = null)
+    public async Task<RecordsOutOpenResult> OpenRecordsOutAsync(RecordsOutLink link, string folder, CancellationToken ct, Guid? expectRequester = null, Func<byte[], bool>? checkPackage = null)
     {
         var recordsOut = RecordsOut ?? throw new CloudException("Transfer out isn't available on this PC.", 0);
         // StaffAuthorized runs only after a registration is stored.

@@ -15,7 +15,7 @@ public sealed class CloudException : Exception
     /// Only FileIndex is missing from the constructor. A thrower sets it in an object initializer,
     /// and every other value is fixed here.
     /// </summary>
-    public CloudException(string message, int status = 0, string? code = null, string? manageUrl = null) : base(message)
+    public CloudException(string message, int status = 0, string? code = null, string? manageUrl = null, Exception? inner = null) : base(message, inner)
     {
         Status = status;
         Code = code;

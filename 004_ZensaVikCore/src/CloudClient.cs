@@ -34,6 +34,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
     /// </summary>
     public const string NotYet = "Contacts aren't available yet. Try again after ZensaVik's next update.";
     private AppSettings settings = settings;
+    private AppSettings sj => settings;
     private IDeviceKeys keys = keys;
     private string appVersion = appVersion;
     private string osVersion = osVersion;
@@ -56,7 +57,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
     private DateTimeOffset tokenExpires;
     private readonly List<RecordsPrompt> recordsPrompts = new();
     internal static HttpMessageHandler? TestRecordsOutHandler;
-    private readonly Dictionary<Guid, (string, DateTime)> recordsOutTokens = new();
+    private readonly Dictionary<Guid, (string Token, DateTime ExpiresAt)> recordsOutTokens = new();
     private const int RecordsConfirmDays = 7;
     private readonly Dictionary<Guid, UploadLimits> lastLimits = new();
     private readonly SemaphoreSlim recordsOutGate = new(1, 1);
@@ -134,7 +135,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
         {
             // A 404 here is read as the service having no contacts endpoint at all, not as an
             // empty list.
-            text = (await Authorized(http => http.GetAsync("v1/contacts", ct), ct)).Text;
+            text = (await Authorized(http => http.GetAsync("v1/contacts", ct), ct)).Body;
         }
         catch (CloudException failed) when (failed.Status == 404)
         {
@@ -229,7 +230,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
             content.Add(file, "file", "picture");
 
             return await http.PostAsync("v1/check-files/provenance", content, ct);
-        }, ct)).Text;
+        }, ct)).Body;
 
         return JsonSerializer.Deserialize<ProvenanceCheckResponse>(text, JsonOptions)
                ?? throw new CloudException("ZensaVik sent an answer this version can't read.", 0);
@@ -241,7 +242,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
         // The address is trimmed before it is sent, so stray spaces from a pasted address don't
         // reach the check.
         EmailCheckResponse checked_ = Read<EmailCheckResponse>((await Authorized(http => http.PostAsJsonAsync($"v1/transfers/{transferId}/email-check",
-            new EmailCheckRequest(email.Trim()), JsonOptions, ct), ct)).Text);
+            new EmailCheckRequest(email.Trim()), JsonOptions, ct), ct)).Body);
 
         Diag.Info($"Give them a code: email check for link {transferId}: {checked_.Result}");
 
@@ -252,7 +253,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
     public async Task<CallerLookup> LookupCallerAsync(string reference, CancellationToken ct)
     {
         CallerLookup found = Read<CallerLookup>((await Authorized(http => http.PostAsJsonAsync("v1/transfers/lookup",
-            new CallerLookupRequest(reference), JsonOptions, ct), ct)).Text);
+            new CallerLookupRequest(reference), JsonOptions, ct), ct)).Body);
 
         Diag.Info($"Someone's calling for a code: found link {found.TransferId} ({(found.FromThisPc ? "sent from this PC" : "sent from another PC")})");
 
@@ -336,7 +337,7 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
                 http.DefaultRequestHeaders.Add("ZensaVik-OS-Version", osVersion);
 
                 return http.GetAsync("v1/licence", ct);
-            }, ct)).Text;
+            }, ct)).Body;
             // The response is checked against the key held now. A refreshed licence that fails
             // Licence.Read throws, and the catch for CloudException below can then keep the old
             // one.
@@ -457,9 +458,9 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
         // registration.
         DeviceKeyInfo mine = keys.Ensure();
 
-        // A proof is asked for, with enroll set, only when a shared-host sign-in has been
+        // A proof is asked for, interactively, only when a shared-host sign-in has been
         // provided.
-        SharedHostProof? proof = SharedHost is null ? null : await SharedHost.ProveAsync(enroll: true, ct);
+        SharedHostProof? proof = SharedHost is null ? null : await SharedHost.ProveAsync(interactive: true, ct);
         ActivationRequest request = new(activationKey.Trim(), Registration(deviceName, mine), proof);
 
         using HttpClient http = Client();
@@ -598,13 +599,13 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
     /// <summary>The devices the service lists for this account.</summary>
     public async Task<List<DeviceSummary>> DevicesAsync(CancellationToken ct)
     {
-        string body = (await Authorized(http => http.GetAsync("v1/devices", ct), ct)).Text;
+        string body = (await Authorized(http => http.GetAsync("v1/devices", ct), ct)).Body;
 
         return JsonSerializer.Deserialize<List<DeviceSummary>>(body, JsonOptions) ?? [];
     }
 
     /// <summary>Sends an authorised request, fetching or refreshing a token as needed.</summary>
-    private async Task<(HttpResponseMessage Response, string Text)> Authorized(Func<HttpClient, Task<HttpResponseMessage>> call, CancellationToken ct)
+    private async Task<(HttpResponseMessage Response, string Body)> Authorized(Func<HttpClient, Task<HttpResponseMessage>> call, CancellationToken ct)
     {
         // At most two passes: the first may end in a 401 and a retry, and the second always
         // returns or throws.

@@ -21,8 +21,12 @@ public enum HygieneKind
     Received,
     /// <summary>A sent original the system we sent from still holds.</summary>
     Original,
+    /// <summary>The names the Clean up window uses for Received and Original.</summary>
+    CopyOfServerFile = Received,
+    File = Original,
 }
 
+#if false // Kept out of the build: the fuller HygieneItem, HygieneOutcome and HygieneScan are in DataHygiene.cs.
 /// <param name="Kind">What the item is.</param>
 /// <param name="Name">What it is called, as shown.</param>
 /// <param name="Where">Where it sits, as shown.</param>
@@ -42,6 +46,7 @@ public sealed record HygieneOutcome(HygieneItem Item, bool Removed, int Deleted,
 /// <param name="Items">Everything, soonest first.</param>
 /// <param name="Played">Sent originals that were not offered for deletion.</param>
 public sealed record HygieneScan(IReadOnlyList<HygieneItem> Items, IReadOnlyList<SentOriginal> Played);
+#endif
 
 /// <summary>Deletes files the practice has no further use for.</summary>
 public static class DataHygiene
@@ -67,7 +72,7 @@ public static class DataHygiene
     public static HygieneScan Find(
         HygieneFolders folders,
         IReadOnlyList<RecordsTransferLocal> transfers,
-        IReadOnlySet<Guid>? finished,
+        ISet<Guid>? finished,
         IReadOnlyList<KeptOriginal> kept,
         IOriginalFileSystem fs,
         IReadOnlyList<string> ownFolders,
@@ -133,9 +138,9 @@ public static class DataHygiene
                       .ToDictionary(g => g.Key, g => g.Last().SentAt, StringComparer.OrdinalIgnoreCase);
         foreach (var f in OriginalFiles.Plan(kept.Select(k => k.File).ToList(), ownFolders, fs, known))
         {
-            // Played or Gone originals go to the Played list rather than Items; in any other state
+            // Changed or Missing originals go to the Stale list rather than Items; in any other state
             // an original is listed only when Plan marks it Offered.
-            if (f.State is OriginalState.Played or OriginalState.Gone)
+            if (f.State is OriginalState.Changed or OriginalState.Missing)
                 sent.Add(f.Sent);
             else if (f.Offered)
                 items.Add(new HygieneItem(HygieneKind.Original, f.Name, f.Folder,
@@ -336,6 +341,6 @@ public static class DataHygiene
     private static DateTime Utc(DateTime t) => t.Kind != DateTimeKind.Unspecified ? t.ToUniversalTime() : DateTime.SpecifyKind(t, DateTimeKind.Utc);
 
     /// <summary>The transfers the server counts as done or cancelled.</summary>
-    public static IReadOnlySet<Guid> Finished(IEnumerable<RecordsTransferSummary> list) =>
+    public static ISet<Guid> Finished(IEnumerable<RecordsTransferSummary> list) =>
         list.Where(t => t.Status is "done" or "cancelled").Select(t => t.TransferId).ToHashSet();
 }

@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZensaVik.Api;
 
 namespace ZensaVik.Core;
 

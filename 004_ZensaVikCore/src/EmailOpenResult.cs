@@ -9,9 +9,9 @@ namespace ZensaVik.Core;
 /// by the desktop's mailto association, or not opened at all.
 /// </summary>
 /// <remarks>
-/// <see cref="EmailWay.ClassicOutlook"/>, <see cref="EmailWay.OtherApp"/> and
-/// <see cref="EmailWay.AppleMail"/> are the ways the email opened: anything else means it
-/// did not (<see cref="EmailWay.NotOpened"/>).
+/// <see cref="EmailWay.ClassicOutlook"/>, <see cref="EmailWay.MailtoWithBody"/> and
+/// <see cref="EmailWay.MailtoCopyOnly"/> are the ways the email opened: anything else means it
+/// did not (<see cref="EmailWay.NotSent"/>).
 /// </remarks>
 public sealed record EmailOpenResult(
     EmailWay Way,
@@ -23,13 +23,13 @@ public sealed record EmailOpenResult(
     {
         get
         {
-            // Only these three ways count as opened. NotOpened, and any other EmailWay value,
+            // Only these three ways count as opened. NotSent, and any other EmailWay value,
             // gives false.
             switch (Way)
             {
                 case EmailWay.ClassicOutlook:
-                case EmailWay.OtherApp:
-                case EmailWay.AppleMail:
+                case EmailWay.MailtoWithBody:
+                case EmailWay.MailtoCopyOnly:
                     return true;
                 default:
                     return false;

@@ -50,11 +50,10 @@ public static class EmailText
     {
         // Using `with` on a record makes a new instance, so setting the signature below leaves the
         // caller's email unchanged.
-        var copy = email with { };
         var sig = Signature(s);
         // A blank result becomes null, which covers the case where the server adds its own
         // signature and an empty signature has been set.
-        copy.Signature = string.IsNullOrWhiteSpace(sig) ? null : sig;
+        var copy = email with { Signature = string.IsNullOrWhiteSpace(sig) ? null : sig };
         return copy;
     }
 
@@ -92,5 +91,5 @@ public interface IOpenedEmail
     Task UseEmailAppAsync();
 
     /// <summary>Whether the prefilled body is better pasted by hand.</summary>
-    bool PasteFirst => false;
+    bool PasteFirst { get; }
 }

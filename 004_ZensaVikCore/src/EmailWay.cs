@@ -5,8 +5,8 @@ namespace ZensaVik.Core;
 
 public enum EmailWay
 {
-    Outlook,
-    EmailApp,
-    Copied,
-    NotOpened,
+    ClassicOutlook,
+    MailtoWithBody,
+    MailtoCopyOnly,
+    NotSent,
 }

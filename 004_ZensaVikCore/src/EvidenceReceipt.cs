@@ -238,7 +238,7 @@ public sealed class EvidenceReceipt
     /// <summary>
     /// Events with no file index are collected as -1, which matches no file entry.
     /// </summary>
-    public IReadOnlySet<int> Confirmed => P.Events
+    public ISet<int> Confirmed => P.Events
         .Where(e => e.Type == "integrity" && e.Result == "match" && MatchesList(e))
         .Select(e => e.File ?? -1).ToHashSet();
 
@@ -246,7 +246,7 @@ public sealed class EvidenceReceipt
     /// A file that also has a confirming event is left out, so one good report outweighs a bad one
     /// for the same file.
     /// </summary>
-    public IReadOnlySet<int> Mismatched => P.Events
+    public ISet<int> Mismatched => P.Events
         .Where(e => e.Type == "integrity" && (e.Result != "match" || !MatchesList(e)))
         .Select(e => e.File ?? -1).Where(i => !Confirmed.Contains(i)).ToHashSet();
 

@@ -59,7 +59,7 @@ public static class FileTypes
         byte[] header = new byte[1024];
         int read;
         using (var stream = File.OpenRead(path)) read = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
-        header = header[..read];
+        header = header.AsSpan()[..read].ToArray();
 
         // This runs before the PDF test, so a ".pdf" starting with these bytes is reported as
         // "Older Office file".

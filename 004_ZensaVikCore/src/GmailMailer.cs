@@ -42,7 +42,7 @@ public sealed class GoogleSignIn(HttpClient http, string clientId, string client
     {
         // Port 0 lets the operating system pick a free port, and binding to loopback means only
         // this machine can reach the redirect.
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         try
         {
@@ -64,7 +64,7 @@ public sealed class GoogleSignIn(HttpClient http, string clientId, string client
             {
                 // Cancelling ct ends the wait here. The finally block then stops the listener on
                 // every exit path.
-                using var client = await listener.AcceptTcpClientAsync(ct);
+                using var client = await listener.AcceptTcpClientAsync().WaitAsync(ct);
                 var query = await ReadRequestQueryAsync(client, ct);
                 var error = query?.GetValueOrDefault("error");
                 var code = query?.GetValueOrDefault("code");

@@ -69,7 +69,7 @@ public sealed class MachineInstall : IStartWithWindows
         bool hadOwn = own.IsInstalled;
         // Read before Uninstall, so the person's choice survives whatever the uninstall removes.
         bool hadStart = own.StartsWithWindows;
-        if (hadOwn && !own.Uninstall(Exe).Ok)
+        if (hadOwn && !own.Uninstall(Exe, false).Ok)
         {
             // The logon shortcut may already have gone with their own install:
             // carry it over now, or logging on would stop starting ZensaVik.

@@ -90,7 +90,7 @@ public static class OriginalFiles
     /// Each of those is checked again now, because the dialog can stay open for a while.
     /// </summary>
     public static IReadOnlyList<OriginalResult> Remove(IReadOnlyList<OriginalOffer> offers,
-        IReadOnlySet<string> ticked, IOriginalFileSystem fs, IOriginalDeleter deleter)
+        ISet<string> ticked, IOriginalFileSystem fs, IOriginalDeleter deleter)
     {
         var results = new List<OriginalResult>();
         foreach (var o in offers)
@@ -236,11 +236,11 @@ public static class OriginalFiles
         // For a share, "\\srv\share\a\b\c" has 5 parts and becomes "\\srv\…\b\c", while 3 parts or
         // fewer are shown whole.
         if (p.StartsWith(@"\\", StringComparison.Ordinal))
-            return parts.Length > 3 ? @"\\" + parts[0] + @"\…\" + string.Join(@"\", parts[^2..]) : @"\\" + string.Join(@"\", parts);
+            return parts.Length > 3 ? @"\\" + parts[0] + @"\…\" + string.Join(@"\", parts.AsSpan()[^2..].ToArray()) : @"\\" + string.Join(@"\", parts);
         // A bare drive such as "C:\" leaves the single part "C:", and the backslash is put back.
         if (parts.Length == 1) return parts[0] + @"\";
         // "C:\a\b\c\d" has 5 parts and becomes "C:\…\c\d"; "C:\a\b" is shown as it is.
-        return parts.Length > 3 ? parts[0] + @"\…\" + string.Join(@"\", parts[^2..]) : string.Join(@"\", parts);
+        return parts.Length > 3 ? parts[0] + @"\…\" + string.Join(@"\", parts.AsSpan()[^2..].ToArray()) : string.Join(@"\", parts);
     }
 
     public static string Name(string path)

@@ -64,8 +64,8 @@ public static class Received
             if (response.Content.Headers.ContentLength is long reported && reported != f.CiphertextBytes)
                 return new CollectResult(null, "The file in the cloud isn't the one that was uploaded, so it wasn't opened.");
 
-            await using (var fromCloud = await response.Content.ReadAsStreamAsync(ct))
-            await using (var sealedFile = new FileStream(download, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920,
+            using (var fromCloud = await response.Content.ReadAsStreamAsync(ct))
+            using (var sealedFile = new FileStream(download, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920,
                 FileOptions.DeleteOnClose))
             {
                 // The download is checked while it's on its way to disk, rather than read again afterwards.
@@ -112,7 +112,7 @@ public static class Received
                 sealedFile.Position = 0;
                 long contentBytes;
                 string contentHash;
-                await using (var contentFile = new FileStream(part, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920,
+                using (var contentFile = new FileStream(part, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920,
                     FileOptions.Asynchronous))
                 {
                     try

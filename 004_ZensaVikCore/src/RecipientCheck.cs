@@ -247,7 +247,7 @@ public static class RecipientCheck
     };
 
     /// <summary>What's wrong with the chosen check and its details, or null when it can be used.</summary>
-    public static string? Problem(string? choice, string? mobile, string? email, IReadOnlyList<string>? providers, bool request)
+    public static string? Problem(string? choice, string? mobile, string? email, IReadOnlyList<string>? providers, bool request = false)
     {
         // Photo ID counts as offered only when it is the choice, so "photo_id" passes. Other ids
         // must suit the direction, so "none" while sending or "phone" on a request fails with this

@@ -111,7 +111,7 @@ public static class RecordsPackage
         if (data.Consent is not { ValueKind: JsonValueKind.Object } element) return null;
         // The element is turned back into UTF-8 bytes for the parser, and only its Answers are
         // returned, which can themselves be null.
-        return RecordsConsentAnswers.Parse(JsonSerializer.SerializeToUtf8Bytes(element)).Answers;
+        return RecordsConsentAnswers.Parse(JsonSerializer.SerializeToUtf8Bytes(element)).file;
     }
 }
 

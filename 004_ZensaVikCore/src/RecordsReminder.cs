@@ -51,7 +51,7 @@ public static class RecordsReminder
     /// records can tell the difference.
     /// </summary>
     public static string? Notice(IEnumerable<RecordsTransferSummary> transfers, DateTime nowUtc,
-        IReadOnlySet<Guid>? urgent = null)
+        ISet<Guid>? urgent = null)
     {
         // Only the sender's own transfers count, and one is urgent only when its id is in the set;
         // with no set, none are urgent.

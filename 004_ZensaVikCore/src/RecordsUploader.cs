@@ -104,7 +104,7 @@ public static class RecordsUploader
             // the plaintext's digest first; the same stream is then rewound
             // for encryption
             string plainSha;
-            await using (var src = File.OpenRead(path))
+            using (var src = File.OpenRead(path))
             {
                 var plainDigest = await SHA256.HashDataAsync(src, ct);
                 plainSha = Base64Url.EncodeToString(plainDigest);
@@ -113,14 +113,14 @@ public static class RecordsUploader
                 src.Position = 0;
                 // CreateNew fails rather than overwrite an existing file, and FileShare.None keeps
                 // other processes out while the ciphertext is written.
-                await using (var cipher = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920))
+                using (var cipher = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920))
                     await Srf1.EncryptAsync(src, size,
                         RequestKeys.ContentKey(reqKey, publicId, fileId), cipher, ct);
             }
 
             var blockIds = new List<string>();
             string cipherSha;
-            await using (var file = File.OpenRead(temp))
+            using (var file = File.OpenRead(temp))
             {
                 // A mismatch means the plaintext changed after its size was read, so the announced
                 // length would no longer hold.

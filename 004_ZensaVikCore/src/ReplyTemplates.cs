@@ -167,7 +167,7 @@ public static class ReplyTemplates
 
     /// <summary>The {{placeholders}} Fill would leave behind, in order of first appearance: the ones to fill in by hand.</summary>
     public static IReadOnlyList<string> Unfilled(string text) =>
-        Regex.Matches(text, @"\{\{(\w+)\}\}").Select(m => m.Groups[1].Value).Distinct().ToList();
+        Regex.Matches(text, @"\{\{(\w+)\}\}").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
 
     /// <summary>
     /// Takes the subject back off the top of a reply, if it's there: a leading "Subject: ..." line, and the blank lines after it. The

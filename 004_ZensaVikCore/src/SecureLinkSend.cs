@@ -81,6 +81,88 @@ public sealed class SecureLinkSend
     private static bool IsEmail(string s) =>
         System.Text.RegularExpressions.Regex.IsMatch(s?.Trim() ?? "", @"^[^@\s;,]+@[^@\s;,]+\.[^@\s;,]+$");
 
+    /// <summary>
+    /// Sends <paramref name="files"/> as one secure link: the service creates the transfer, each
+    /// file is encrypted under a key only the link carries and uploaded, and the sealed file list
+    /// completes it. A send that fails or is cancelled after the transfer was created revokes it,
+    /// so nothing uploaded stays behind. A chosen mailbox gets the link dropped in it as well.
+    /// </summary>
+    /// <param name="progress">Bytes done of the total: every file read once to encrypt, then its ciphertext uploaded.</param>
+    /// <param name="local">What the sender typed about the recipient, for this PC's activity list and the photo ID match; never sent as text.</param>
+    public async Task<SecureLinkResult> SendAsync(IReadOnlyList<string> files, LinkOptions options,
+        IProgress<(long Done, long Total)>? progress, CancellationToken ct, LocalOnly? local = null, MailboxSend? mailbox = null)
+    {
+        var sizes = files.Select(f => new FileInfo(f).Length).ToList();
+        var total = sizes.Sum() + sizes.Sum(Srf1.CiphertextLength);
+        long done = 0;
+        void Report(long bytes) => progress?.Report((done += bytes, total));
+
+        var mobile = Mobile.Normalise(options.Mobile);
+        Say("Creating the secure link ...");
+        var created = await cloud.CreateTransferAsync(new CreateTransfer(
+            sizes.Select((s, i) => new TransferFileSize(i, s)).ToList(), options.Channel, mobile, options.Days,
+            options.Receipt, options.Check, string.IsNullOrWhiteSpace(options.Email) ? null : options.Email!.Trim(),
+            options.StaffName, options.PhotoId), ct);
+        // Half the key stays on this PC and goes only in the link's fragment; the service holds
+        // the other half.
+        var linkKey = RandomNumberGenerator.GetBytes(32);
+        var master = TransferKeys.Master(linkKey, Base64Url.DecodeFromChars(created.ServerKeyShare), created.PublicId);
+        try
+        {
+            var sent = new List<(CompletedFile File, ManifestFile Entry)>();
+            for (var i = 0; i < files.Count; i++)
+                sent.Add(await SendFileAsync(created, master, files, sizes, i, Report, ct));
+
+            var entries = sent.Select(s => s.Entry).ToList();
+            var sentFiles = entries.Select(e => new SentLinkFile(e.Index, e.Name, e.Type, e.Size,
+                Convert.ToHexStringLower(Base64Url.DecodeFromChars(e.Sha256)))).ToList();
+            var fileSet = FileSet.Hash(sentFiles.Select(f => f.Sha256));
+            // With photo ID, the name and date of birth to expect go up only as prints keyed by
+            // the link, so the service can match them without reading them.
+            var prints = options.PhotoId && local is { IdName: { } idName, IdDob: { } idDob }
+                ? PhotoIdFingerprint.Make(PhotoIdFingerprint.Key(linkKey, created.PublicId), idName, idDob) : null;
+            var manifest = TransferKeys.EncryptManifest(master, created.PublicId, TransferKeys.ManifestJson(new Manifest(entries)));
+            var completed = await cloud.CompleteTransferAsync(created.TransferId,
+                new CompleteTransfer(Base64Url.EncodeToString(manifest), sent.Select(s => s.File).ToList(), fileSet, prints), ct);
+            var link = completed.Link + "#" + Base64Url.EncodeToString(linkKey);
+
+            string? to = null, mailboxProblem = null;
+            if (mailbox is not null)
+            {
+                try
+                {
+                    await cloud.DeliverToMailboxAsync(created.TransferId, created.PublicId, linkKey, mailbox, ct);
+                    to = mailbox.Target.PracticeName;
+                }
+                catch (CloudException ex)
+                {
+                    Diag.Warn("Couldn't drop the link in a ZensaVik mailbox", ex);
+                    mailboxProblem = $"It couldn't go to {mailbox.Target.PracticeName}'s ZensaVik mailbox ({ex.Message}), so send the link another way.";
+                }
+            }
+
+            var last3 = mobile is null ? null : Mobile.LastThree(mobile);
+            cloud.KeepActivity(new ActivityItem("send", created.TransferId, CloudClient.Clock().UtcDateTime,
+                ActivityItem.RecipientText(local, options.Email, last3), local?.Subject?.Name, local?.Subject?.Reference,
+                created.ExpiresAt, "waiting", null, true, local?.CallBack, local?.IdName, local?.IdDobText));
+            return new SecureLinkResult(created.TransferId, link, created.PhoneCode, created.ExpiresAt, last3,
+                created.IdentityCheck ?? options.Check, options.Channel, files.Count, sizes.Sum(), created.DataUse,
+                created.PublicId, sentFiles, fileSet, created.CallerReference, to, mailboxProblem);
+        }
+        catch
+        {
+            // Whatever went up is taken down again, even when the send itself was cancelled.
+            try { await cloud.RevokeTransferAsync(created.TransferId, CancellationToken.None); }
+            catch (Exception ex) when (ex is CloudException or HttpRequestException)
+            { Diag.Warn("Couldn't remove a secure link that wasn't finished", ex); }
+            throw;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(master);
+        }
+    }
+
     /// <summary>Encrypts one file into a temporary working copy and uploads it.</summary>
     /// <returns>(uploaded file, its entry for the manifest): the digest and length of the ciphertext that went up, with the digest and length of the plaintext.</returns>
     private async Task<(CompletedFile File, ManifestFile Entry)> SendFileAsync(
@@ -113,7 +195,7 @@ public sealed class SecureLinkSend
         try
         {
             // DeleteOnClose takes the copy away when this stream closes, on any route out, so a send that fails or is cancelled can't leave another gigabyte behind.
-            await using var working = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.Asynchronous | FileOptions.DeleteOnClose);
+            using var working = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.Asynchronous | FileOptions.DeleteOnClose);
             using var plainHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             using var cipherHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
 
@@ -125,7 +207,7 @@ public sealed class SecureLinkSend
             var key = TransferKeys.FileKey(master, i);
             try
             {
-                await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 // A file that changed size since it was listed would produce a file the digest doesn't match, which then fails on the service instead of here.
                 if (input.Length != plain)
                 {
@@ -239,7 +321,7 @@ public sealed class SecureLinkSend
         public override int Read(byte[] buffer, int offset, int count) =>
             Took(buffer.AsSpan(offset, inner.Read(buffer, offset, count)));
 
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
         {
             var n = await inner.ReadAsync(buffer, ct);
             return Took(buffer.Span[..n]);
@@ -258,7 +340,7 @@ public sealed class SecureLinkSend
             Took(buffer.AsSpan(offset, count));
         }
 
-        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
+        public async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default)
         {
             await inner.WriteAsync(buffer, ct);
             Took(buffer.Span);
@@ -269,7 +351,7 @@ public sealed class SecureLinkSend
 
         private int Took(ReadOnlySpan<byte> bytes)
         {
-            hash.AppendData(bytes);
+            hash.AppendData(bytes.ToArray());
             // The plaintext Tap passes report, so encryption progress is counted as bytes are
             // read; the ciphertext Tap passes null.
             counted?.Invoke(bytes.Length);

@@ -84,7 +84,7 @@ public static class SendFlow
             return "Check their email address.";
         if (email && !r.EmailChecked)
             return "Double-check the email address, then tick the box.";
-        return RecipientCheck.Problem(r.Check, r.Mobile, r.Email, providers, forRequest: true);
+        return RecipientCheck.Problem(r.Check, r.Mobile, r.Email, providers, request: true);
     }
 
     public static string? FilesProblem(FileChecklist files) => files.Problem();

@@ -264,6 +264,7 @@ public sealed class SentLinkStore(string folder, ISecretStore secrets)
         Path.Combine(folder, utc.ToString("yyyy-MM", CultureInfo.InvariantCulture) + ".dat");
 }
 
+#if false // Kept out of the build: SignedReceipt in Receipts.cs is the copy built.
 /// <summary>
 /// A receipt that verified against the built-in key - the proof the server sent this send, and
 /// exactly what was signed. Two views of the same thing: the payload as the validator read it, and
@@ -283,3 +284,4 @@ public sealed record SignedReceipt(
     /// <summary>The signature exactly as it travels in the JWS's third segment.</summary>
     public string SignatureText => Jws[(Jws.LastIndexOf('.') + 1)..];
 }
+#endif

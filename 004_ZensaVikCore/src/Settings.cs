@@ -57,6 +57,8 @@ public sealed class AppSettings
     public PracticeWords Words => PracticeWords.For(PracticeType);
     /// <summary>The practice's online account the details were filled in from, if any.</summary>
     public Guid? PracticeAccountId { get; set; }
+    /// <summary>Whether the practice details came from the practice's online account.</summary>
+    public bool PracticeFromAccount => PracticeAccountId != null;
     /// <summary>
     /// Kept in the user file as 1 or 0, although it is listed among the practice details.
     /// </summary>

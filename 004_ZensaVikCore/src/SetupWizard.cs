@@ -108,7 +108,7 @@ public static class SetupWizard
     {
         // Clean caps the name at 100 characters, and a null from it is stored as empty, so
         // StaffName is never set to null here.
-        s.StaffName = RecordSubject.Clean(name, maxLength: 100) ?? "";
+        s.StaffName = RecordSubject.Clean(name, max: 100) ?? "";
         // The email is stored with no check of its own; YouProblem is what tests it.
         s.StaffEmail = email.Trim();
         // Only a number that normalises is stored.
@@ -188,6 +188,42 @@ public static class SetupWizard
     /// <summary>The test as the caller sees it: whether it passed, the words to show, and the link when one was
     /// made.</summary>
     public sealed record TestResult(bool Ok, string Message, SecureLinkResult? Link = null);
+
+    /// <summary>
+    /// Sends the test file by secure link to the person's own <paramref name="email"/>: the code
+    /// goes to their <paramref name="mobile"/> by SMS when the plan has SMS and the number is a
+    /// mobile, otherwise it is given here to read. The email goes through the account
+    /// <paramref name="accountFor"/> gives for the link, or when it gives none, is opened by
+    /// <paramref name="open"/> for them to send. A refusal comes back as a failed result.
+    /// </summary>
+    public static async Task<TestResult> SendTestAsync(CloudClient cloud, AppSettings s, string email, string mobile,
+        Func<SecureLinkResult, IMailAccount?> accountFor, Func<string, BrandedEmail, Task<bool>> open, string folder)
+    {
+        if (!LinkEmailText.IsAddress(email)) return new(false, "Add your email address on the You step first.");
+        var sms = cloud.Licence?.Sms == true && Mobile.Normalise(mobile) is not null;
+        SecureLinkResult link;
+        try
+        {
+            link = await new SecureLinkSend(cloud).SendAsync([WriteTestFile(folder, s)],
+                new LinkOptions(sms ? "sms" : "phone", sms ? mobile : null, 1, false, email.Trim(), s.StaffName),
+                null, CancellationToken.None);
+        }
+        catch (Exception ex) when (ex is CloudException or IOException or UnauthorizedAccessException)
+        {
+            return new(false, "The test link couldn't be made: " + ex.Message);
+        }
+        var code = sms ? "The code comes to your mobile." : "The code to type is " + link.PhoneCode + ".";
+        var branded = EmailText.BuildLink(s, link.Link, link.FileCount, link.ExpiresAt, link.Check, TestReference, link.Channel);
+        if (accountFor(link) is { } account)
+        {
+            try { await account.SendAsync(EmailText.ForAccount(s, email.Trim(), branded), CancellationToken.None); }
+            catch (MailSendException ex) { return new(false, "The test link was made, but the email didn't go: " + ex.Message, link); }
+            return new(true, $"Test sent to {email.Trim()}. Open it and download the test file. {code}", link);
+        }
+        return await open(email.Trim(), EmailText.Signed(s, branded))
+            ? new(true, $"Test email opened: send it to yourself, then open it and download the test file. {code}", link)
+            : new(false, "The test link was made, but no email opened. Check your email app, then try again.", link);
+    }
 
     /// <summary>Write a one-page test PDF to <paramref name="folder"/>; returns its path.</summary>
     public static string WriteTestFile(string folder, AppSettings s)

@@ -125,7 +125,7 @@ public sealed record RecordSubject(string? Name, string? Reference)
     public const int MaxReference = 40;
 
     /// <summary>Collapses runs of whitespace and caps the length; null when nothing is left.</summary>
-    public static string? Clean(string? text, int max)
+    public static string? Clean(string? text, int max = MaxName)
     {
         // Splitting with a null separator splits on any whitespace and drops empty pieces. For
         // example, "  Jo \t Smith " becomes "Jo Smith".
