@@ -199,7 +199,7 @@ public static class SetupWizard
         var p = new PdfWriter();
         p.Title(TestReference);
         p.Paragraph("This is a test from " + LinkEmailText.Practice(s.PracticeName) + ". If you can read it, secure links work. You can delete it.",
-            size: 10, after: 4);
+            size: 10, space: 4);
         // The file is dated with local time, and WriteAllBytes replaces any earlier file at the
         // path in one call.
         File.WriteAllBytes(path, p.Save(TestReference, DateTime.Now, static (_, _) => ""));
