@@ -200,8 +200,9 @@ public sealed class PdfWriter
             for (var i = 0; i < lines.Count && draw; i++) Text(at, t - size - i * size * Lead, lines[i], font, size, colour);
         }
 
-        Put(Wrap(box.Title, PdfFont.Bold, 9.5, inner), left, PdfFont.Bold, 9.5, Navy);
-        t -= Wrap(box.Title, PdfFont.Bold, 9.5, inner).Count * 9.5 * Lead + 3;
+        var title = Wrap(box.Title, PdfFont.Bold, 9.5, inner);
+        Put(title, left, PdfFont.Bold, 9.5, Navy);
+        t -= title.Count * 9.5 * Lead + 3;
         foreach (var part in box.Parts)
         {
             switch (part)
@@ -244,6 +245,7 @@ public sealed class PdfWriter
                         foreach (var stroke in s.Strokes.Where(p => p.Count > 0))
                         {
                             page.Ops.Append($"{N(left + stroke[0].X * scale)} {N(t - stroke[0].Y * scale)} m");
+                            // A stroke of one point is a line to itself: a dot with the round cap.
                             foreach (var p in stroke.Count > 1 ? stroke.Skip(1) : stroke)
                                 page.Ops.Append($" {N(left + p.X * scale)} {N(t - p.Y * scale)} l");
                             page.Ops.Append(" S\n");
@@ -254,9 +256,8 @@ public sealed class PdfWriter
                     break;
             }
         }
-        var used = top - t + Pad;
         if (draw) page.Ops.Append($"{Rule} RG 0.8 w {N(x)} {N(top - height!.Value)} {N(width)} {N(height.Value)} re S\n");
-        return used;
+        return top - t + Pad;
     }
 
     /// <summary>The finished file: each page gets the footer <paramref name="footer"/> gives for
