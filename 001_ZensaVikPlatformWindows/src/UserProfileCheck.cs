@@ -118,8 +118,8 @@ public static class UserProfileCheck
         // none.
         var cloud = joinInfo != null && joinInfo.SubKeyCount > 0;
         var domain = IPGlobalProperties.GetIPGlobalProperties().DomainName.Length > 0;
-        // Both checks true gives Both; otherwise cloud wins over domain, then None.
-        return cloud && domain ? JoinType.Both : cloud ? JoinType.Entra : domain ? JoinType.Domain : JoinType.None;
+        // Both checks true gives Hybrid; otherwise cloud wins over domain, then None.
+        return cloud && domain ? JoinType.Hybrid : cloud ? JoinType.Entra : domain ? JoinType.Domain : JoinType.None;
     }
 
     static string FsLogix(string sid)

@@ -63,7 +63,7 @@ public static class WindowsMailAccounts
         // are set.
         if (!s.HasMailAccount) return null;
         // Microsoft 365 and personal both ride Entra.
-        if ((s.MailAccountProvider is MailProvider.Microsoft or MailProvider.PersonalMicrosoft) && MicrosoftReady(s))
+        if ((s.MailAccountProvider is MailProvider.Microsoft365 or MailProvider.OutlookCom) && MicrosoftReady(s))
             return new GraphMailAccount(Http, s.MailAccountAddress,
                 token: (refresh, ct) => MicrosoftTokenAsync(s, refresh, ct), s.MailAccountProvider);
         // Google needs a client ID, a secret and a stored refresh token. If any one is missing, or
@@ -111,7 +111,7 @@ public static class WindowsMailAccounts
                 await ForgetAsync(s);
                 // The broker path always records Microsoft, never PersonalMicrosoft.
                 // MicrosoftTokenAsync sends only this value to the broker.
-                s.MailAccountProvider = MailProvider.Microsoft;
+                s.MailAccountProvider = MailProvider.Microsoft365;
                 // If Graph returns an empty address, the broker's account name is stored instead.
                 s.MailAccountAddress = found.Length > 0 ? found : token.Account;
                 // DisconnectAsync resets SendBy only while it still holds "account".
@@ -149,7 +149,7 @@ public static class WindowsMailAccounts
         const string personal = "9188040d-6c67-4c5b-b112-36a304b66dad";
         // The tenant ID on the result picks the provider, and any tenant other than this one is
         // recorded as Microsoft.
-        s.MailAccountProvider = result.TenantId == personal ? MailProvider.PersonalMicrosoft : MailProvider.Microsoft;
+        s.MailAccountProvider = result.TenantId == personal ? MailProvider.OutlookCom : MailProvider.Microsoft365;
         s.MailAccountAddress = address.Length > 0 ? address : result.Account.Username;
         s.SendBy = "account";
         s.Save();
@@ -162,7 +162,7 @@ public static class WindowsMailAccounts
     {
         // Only a Microsoft address serves as a login hint. With no hint, the MSAL cache lookup
         // below matches no account, so the silent MSAL step is skipped.
-        var hint = s.MailAccountProvider == MailProvider.Microsoft ? s.MailAccountAddress : null;
+        var hint = s.MailAccountProvider == MailProvider.Microsoft365 ? s.MailAccountAddress : null;
         // Windows sign-in first, where it runs.
         if (WindowsPlatform.UseWindowsSignIn)
         {
@@ -331,7 +331,7 @@ public static class WindowsMailAccounts
         // The same forget step that the connect methods use runs first, so both Google and
         // Microsoft sign-ins are let go.
         await ForgetAsync(s);
-        s.MailAccountProvider = MailProvider.None;
+        s.MailAccountProvider = MailProvider.Unknown;
         s.MailAccountAddress = "";
         // SendBy is replaced only when it is "account", and then with the default for the detected
         // email app. Any other choice stays.
@@ -372,7 +372,7 @@ public static class WindowsMailAccounts
     private static async Task<string> MicrosoftTokenAsync(AppSettings s, bool refresh, CancellationToken ct)
     {
         // Where Windows sign-in runs, the token comes from Windows.
-        if (WindowsPlatform.UseWindowsSignIn && s.MailAccountProvider == MailProvider.Microsoft)
+        if (WindowsPlatform.UseWindowsSignIn && s.MailAccountProvider == MailProvider.Microsoft365)
         {
             // The broker is used only for Microsoft accounts, not personal ones. The silent call
             // comes first and the interactive one only on BrokerUiRequiredException. Other broker

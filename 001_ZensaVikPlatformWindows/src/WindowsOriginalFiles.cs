@@ -29,7 +29,7 @@ public sealed class WindowsOriginalFiles : IOriginalFileSystem
         {
             return new DriveInfo(root) switch
             {
-                { DriveType: DriveType.Fixed } => DriveKind.Fixed,
+                { DriveType: DriveType.Fixed } => DriveKind.Local,
                 { DriveType: DriveType.Network } => DriveKind.Network,
                 { DriveType: DriveType.Removable } => DriveKind.Removable,
                 _ => DriveKind.Unknown,
@@ -54,7 +54,7 @@ public sealed class WindowsOriginalFiles : IOriginalFileSystem
         catch (FileNotFoundException) { return FileLock.Free; }
         catch (DirectoryNotFoundException) { return FileLock.Free; }
         catch (IOException) { return FileLock.InUse; }
-        catch (UnauthorizedAccessException) { return FileLock.AccessDenied; }
+        catch (UnauthorizedAccessException) { return FileLock.NoAccess; }
     }
 
     /// <summary>The drive root, with a \\?\ prefix taken off first.</summary>

@@ -121,7 +121,7 @@ public static class WindowsUpdates
             new WindowsAuthenticode(),
             DownloadFolder,
             current,
-            wasInstalled: RunningInstalled,
+            installed: RunningInstalled,
             policy: Policy);
 
     /// <summary>

@@ -26,7 +26,7 @@ internal sealed class ActivityList : ListBox
 {
     /// <summary>The vocabulary of the selected kind of practice, supplied by the parent.</summary>
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public PracticeWords Words { get; set; } = PracticeWords.For(PracticeType.Partnership);
+    public PracticeWords Words { get; set; } = PracticeWords.For(PracticeType.Health);
 
     public ActivityList()
     {

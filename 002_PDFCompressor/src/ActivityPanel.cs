@@ -316,7 +316,7 @@ internal sealed class ActivityPanel : Panel
     {
         // Used until ShowItems supplies words, which is also the source of the subject column's
         // heading.
-        var words = lastWords ?? PracticeWords.For(PracticeType.MedicalSpecialty);
+        var words = lastWords ?? PracticeWords.For(PracticeType.Health);
         header.Names = [words.Terms.SubjectLabel, "To / from", "Status", "Action"];
         var now = DateTime.UtcNow;
         // Local times are converted to UTC before the test; UTC and Unspecified times are passed

@@ -303,7 +303,7 @@ internal sealed class AppSettingsForm : Form
             OffLine = policy.Managed || WindowsInstall.RunningMachineInstalled ? "Managed by your IT." : "Install ZensaVik first.",
             Glyph = "\uE895",
             Bounds = new System.Drawing.Rectangle(14, 444, 492, 50),
-            Checked = policy.Mode == AutoUpdateMode.CheckAndInstall,
+            Checked = policy.Mode == AutoUpdateMode.On,
             Enabled = installedForUpdates && !policy.Managed,
         };
         var lblUpdate = new Label { Visible = false };

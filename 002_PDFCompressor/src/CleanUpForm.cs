@@ -157,7 +157,7 @@ internal sealed class CleanUpForm : UI.Form
         {
             try
             {
-                var summaries = await Task.Run(() => cloud.RecordsTransferListAsync());
+                var summaries = await Task.Run(() => cloud.RecordsTransferListAsync(CancellationToken.None));
                 finished = DataHygiene.Finished(summaries);
             }
             catch (Exception e) when (e is CloudException or HttpRequestException or System.Security.Cryptography.CryptographicException)
@@ -219,8 +219,8 @@ internal sealed class CleanUpForm : UI.Form
                 Tag = h,
                 Muted = ticked,
                 Status = ticked ? "Keep" : h.KindText,
-                Tone = h.Kind == HygieneKind.CopyOfServerFile ? Tone.Warn
-                     : h.Kind == HygieneKind.File ? Tone.Neutral
+                Tone = h.Kind == HygieneKind.Received ? Tone.Warn
+                     : h.Kind == HygieneKind.Original ? Tone.Neutral
                      : Tone.Info,
                 Action = ticked ? "Clean &up" : "&Keep",
             });
@@ -300,7 +300,7 @@ internal sealed class CleanUpForm : UI.Form
 
         // Only File items that were actually removed have their original path dropped from the
         // kept store.
-        kept.Remove(gone.Where(o => o.Removed && o.Item.Kind == HygieneKind.File).Select(o => o.Item.Original!.Path));
+        kept.Remove(gone.Where(o => o.Removed && o.Item.Kind == HygieneKind.Original).Select(o => o.Item.Original!.Path));
         Diag.Info(DataHygiene.LogLine(gone));
         Result = DataHygiene.Summary(gone);
         var stayed = gone.Where(o => !o.Removed).Select(o => o.Item).ToHashSet();

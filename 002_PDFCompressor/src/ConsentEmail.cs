@@ -28,12 +28,12 @@ internal static class ConsentEmail
         Guid requestId, string to, string link, DateTime expires, Action<string> progress)
     {
         var email = EmailText.BuildConsent(settings, link, expires);
-        if (settings.SendBy == "server" && cloud.ServerEmailProblem(includeHealthOrg: true) == null)
+        if (settings.SendBy == "server" && cloud.ServerEmailProblem(request: true) == null)
         {
             progress("ZensaVik is emailing the consent link...");
             try
             {
-                await cloud.EmailConsentAsync(requestId, to, link);
+                await cloud.EmailConsentAsync(requestId, to, link, CancellationToken.None);
                 return $"Consent link emailed to {to} (server-sent).";
             }
             catch (CloudException ex) when (ex.Code == "server_email_off")
@@ -53,7 +53,7 @@ internal static class ConsentEmail
             progress($"Emailing the consent link from {account.Address}...");
             try
             {
-                await account.SendAsync(EmailText.ForAccount(settings, to, email));
+                await account.SendAsync(EmailText.ForAccount(settings, to, email), CancellationToken.None);
                 return $"Consent link emailed to {to}.";
             }
             catch (Exception ex) when (ex is MailSendException or HttpRequestException or TaskCanceledException)

@@ -334,7 +334,7 @@ internal sealed class ContactsForm : Form
     {
         try
         {
-            contacts = await cloud.ContactsAsync();
+            contacts = await cloud.ContactsAsync(CancellationToken.None);
             ShowList();
             // With an empty book outside pick mode, the editor opens straight away for a first
             // entry.
@@ -427,7 +427,7 @@ internal sealed class ContactsForm : Form
                 chkChecked.Checked);
             // A null editing value creates a contact. Otherwise the contact with that id is
             // updated.
-            var saved = await cloud.SaveContactAsync(editing, change);
+            var saved = await cloud.SaveContactAsync(editing, change, CancellationToken.None);
             // For example, "Added Northside Clinic. Next: Confirm mailbox." when the saved record
             // has no confirmed mailbox.
             Status($"{(editing is null ? "Added " : "Saved ")}{saved.Display}." +
@@ -447,7 +447,7 @@ internal sealed class ContactsForm : Form
         try
         {
             // The server sends the email. The reload then picks up the contact's new status.
-            await cloud.ConfirmContactMailboxAsync(contact.Id);
+            await cloud.ConfirmContactMailboxAsync(contact.Id, CancellationToken.None);
             Status($"Sent to {contact.Email}. They click the link in the email to confirm.", false);
             await LoadAsync();
         }
@@ -463,7 +463,7 @@ internal sealed class ContactsForm : Form
         try
         {
             // Sends the contact's current fields with verified set to true.
-            await cloud.SaveContactAsync(contact.Id, ChangeFor(contact, verified: true));
+            await cloud.SaveContactAsync(contact.Id, ChangeFor(contact, verified: true), CancellationToken.None);
             Status("Marked as checked.", false);
             await LoadAsync();
         }

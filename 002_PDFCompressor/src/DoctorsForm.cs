@@ -177,7 +177,7 @@ namespace PDFCompressor
             try
             {
                 // This local shadows the list field, hence the explicit this.list below.
-                var list = await cloud.DoctorsAsync();
+                var list = await cloud.DoctorsAsync(CancellationToken.None);
                 doctors = [.. list];
                 this.list.BeginUpdate();
                 this.list.Items.Clear();
@@ -219,7 +219,7 @@ namespace PDFCompressor
                 // Maps the combo back to the role strings used in LoadAsync: index 1 (Nurse) is
                 // sent as an empty role, everything else as "Dr".
                 var role = cboRole.SelectedIndex == 1 ? "" : "Dr";
-                var saved = await cloud.SaveDoctorAsync(editing, new DoctorChange(role, txtName.Text, txtNumber.Text, txtLocation.Text));
+                var saved = await cloud.SaveDoctorAsync(editing, new DoctorChange(role, txtName.Text, txtNumber.Text, txtLocation.Text), CancellationToken.None);
                 // Reads editing before CloseEditor clears it, so the message says Added or Saved
                 // correctly.
                 Status((editing == null ? "Added " : "Saved ") + saved.Name + ".", false);
@@ -239,7 +239,7 @@ namespace PDFCompressor
                 Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                await cloud.RemoveDoctorAsync(id);
+                await cloud.RemoveDoctorAsync(id, CancellationToken.None);
                 Status("Removed.", false);
                 // The editor is closed before reloading, because the removed record no longer
                 // exists.

@@ -293,13 +293,13 @@ namespace PDFCompressor
         public void SetFile(AddedFile f)
         {
             File = f;
-            // Video and Document use the same glyph in different colours, and any other kind falls
+            // Pdf and Office use the same glyph in different colours, and any other kind falls
             // back to the slate and soft colours.
             var (glyph, ink, tint) = f.Check.Kind switch
             {
-                FileKind.Video => ("\uE8A5", System.Drawing.Color.FromArgb(180, 35, 24), System.Drawing.Color.FromArgb(253, 236, 236)),
+                FileKind.Pdf => ("\uE8A5", System.Drawing.Color.FromArgb(180, 35, 24), System.Drawing.Color.FromArgb(253, 236, 236)),
                 FileKind.Image => ("\uE8B9", Look.Accent, Look.AccentTint),
-                FileKind.Document => ("\uE8A5", System.Drawing.Color.FromArgb(43, 79, 168), System.Drawing.Color.FromArgb(232, 238, 251)),
+                FileKind.Office => ("\uE8A5", System.Drawing.Color.FromArgb(43, 79, 168), System.Drawing.Color.FromArgb(232, 238, 251)),
                 _ => ("\uE7B8", Look.Slate, Look.Soft),
             };
             icon.Text = glyph;

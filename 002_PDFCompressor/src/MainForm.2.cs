@@ -995,14 +995,14 @@ internal sealed partial class MainForm : Form
             {
                 // For the Google provider, the notice shows when the stored sign-in can't be read.
                 // For any other provider the check below is used.
-                ShowNotice(new ZensaVik.Core.Updates.Notice("Windows couldn't open your saved email sign-in. Connect it again in Menu > Email account.", ZensaVik.Core.Updates.NoticeKind.Problem, null), null);
+                ShowNotice(new ZensaVik.Core.Updates.Notice("Windows couldn't open your saved email sign-in. Connect it again in Menu > Email account.", ZensaVik.Core.Updates.NoticeKind.Warning, null), null);
             }
             else if (settings.HasMailAccount && settings.MailAccountProvider != MailProvider.Google)
             {
                 bool? signedIn = UserProfileCheck.MicrosoftSignInReadable();
                 // MicrosoftSignInReadable returns a bool?, and only false shows the notice. Null,
                 // when it couldn't tell, shows nothing.
-                if (signedIn is false) ShowNotice(new ZensaVik.Core.Updates.Notice("Windows couldn't open your saved email sign-in. You'll be asked to sign in again when you send.", ZensaVik.Core.Updates.NoticeKind.Problem, null), null);
+                if (signedIn is false) ShowNotice(new ZensaVik.Core.Updates.Notice("Windows couldn't open your saved email sign-in. You'll be asked to sign in again when you send.", ZensaVik.Core.Updates.NoticeKind.Warning, null), null);
             }
             if (SetupWizard.AskWhoAtStart(settings, migratedNow)) AskWho();
             if (!migratedNow) OfferEmailSignIn();   // the wizard does this on an upgrade

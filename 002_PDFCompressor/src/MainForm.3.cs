@@ -114,7 +114,7 @@ internal sealed partial class MainForm : Form
             // Text messages running out are told first, then storage.
             if ((UsageText.Warning("SMS", usage.Sms, n => n.ToString("N0"))
                     ?? UsageText.Warning("Storage", usage.Storage, UsageText.Bytes)) is { } warning)
-                ShowNotice(new Updates.Notice(warning, Updates.NoticeKind.Attention, "Usage"), () =>
+                ShowNotice(new Updates.Notice(warning, Updates.NoticeKind.Warning, "Usage"), () =>
                 {
                     // The dialog is created only when the notice is acted on and is disposed as
                     // soon as it closes.
@@ -256,7 +256,7 @@ internal sealed partial class MainForm : Form
                 ShowNotice(new Updates.Notice(
                     problems.Count == 1
                         ? $"Records for {problems[0].FromPractice} not sent: {problems[0].Problem}"
-                        : $"{problems.Count} records transfers weren't sent.", Updates.NoticeKind.Attention, "Open"),
+                        : $"{problems.Count} records transfers weren't sent.", Updates.NoticeKind.Warning, "Open"),
                     async () => await OpenRecordsOutAsync());
             else if (sent.Count > 0)
                 ShowNotice(new Updates.Notice(
@@ -344,7 +344,7 @@ internal sealed partial class MainForm : Form
         var warning = cloud.RegistryWarning;
         // A registry warning wins over the reminder; only one of the two notices is shown.
         if (warning is not null)
-            ShowNotice(new Updates.Notice(warning, Updates.NoticeKind.Attention, "Details"),
+            ShowNotice(new Updates.Notice(warning, Updates.NoticeKind.Warning, "Details"),
                 () => PracticeKeyForm.ShowPracticeKey(this, cloud));
         else if (notice is not null)
             ShowNotice(new Updates.Notice(notice, Updates.NoticeKind.Info, "Open"), async () => await OpenRecordsOutAsync());
@@ -446,7 +446,7 @@ internal sealed partial class MainForm : Form
             // transfer ID.
             var notice = RecordsReminder.Notice(transfers, DateTime.UtcNow, urgent);
             if (notice is not null)
-                ShowNotice(new Updates.Notice(notice, Updates.NoticeKind.Attention, "Open"),
+                ShowNotice(new Updates.Notice(notice, Updates.NoticeKind.Warning, "Open"),
                     () => recordsTile.PerformClick());
         }
         catch (Exception ex) when (ex is CloudException or HttpRequestException or System.Security.Cryptography.CryptographicException)

@@ -510,7 +510,7 @@ sealed partial class MainForm : Form
         try
         {
             bool was = cloud.Licence is not null;
-            Licence? licence = await cloud.RefreshAsync();
+            Licence? licence = await cloud.RefreshAsync(CancellationToken.None);
             // A message is logged only when a licence held before the refresh is gone after it.
             // The message differs for a retired PC and a lapsed activation.
             if (licence is null && was)

@@ -369,7 +369,7 @@ sealed partial class MainForm : Form
     async Task RefreshContactsAsync()
     {
         // Gets fresh contacts if the cloud answers, otherwise the ones fetched last time.
-        var fresh = await cloud.ContactsOrLastAsync();
+        var fresh = await cloud.ContactsOrLastAsync(CancellationToken.None);
         // The form may have closed while awaiting, so its controls are left alone.
         if (IsDisposed) { return; }
         // Only an explicit false removes the picker; a null ContactsOn leaves it in place.
@@ -393,7 +393,7 @@ sealed partial class MainForm : Form
         try
         {
             var saved = await cloud.SaveContactAsync(null,
-                new ContactChange(panel.Kind!.Code, panel.Company, null, email, null, mobile, false));
+                new ContactChange(panel.Kind!.Code, panel.Company, null, email, null, mobile, false), CancellationToken.None);
             // The saved contact's display name comes back from the cloud and goes into the log
             // message.
             log("Saved " + saved.Display + " to your contacts. Confirm its mailbox from Menu > Contacts.");

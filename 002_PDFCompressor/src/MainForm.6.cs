@@ -351,7 +351,7 @@ internal sealed partial class MainForm : Form
             {
                 // A file that throws while it is checked becomes a refusal with the exception's
                 // message, so one unreadable file doesn't stop the others from being added.
-                check = new FileCheck(FileKind.Unknown, "", "it can't be read (" + ex.Message + ")");
+                check = new FileCheck(FileKind.Other, "", "it can't be read (" + ex.Message + ")");
             }
 
             if (check.Problem != null)

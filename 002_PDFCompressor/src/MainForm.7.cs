@@ -73,7 +73,7 @@ internal sealed partial class MainForm : Form
         if (!recordsAvailable || cloud.Licence == null) return;
         // On failure the previous recordsIn is kept and still shown, so the cards don't empty on a
         // network hiccup.
-        try { recordsIn = await Task.Run(() => cloud.RecordsTransferListAsync()); }
+        try { recordsIn = await Task.Run(() => cloud.RecordsTransferListAsync(CancellationToken.None)); }
         catch (Exception ex) when (ex is CloudException or HttpRequestException) { Diag.Warn("Couldn't check records in for Status", ex); }
         ShowStatusTransfers();
     }
@@ -124,13 +124,13 @@ internal sealed partial class MainForm : Form
         var problems = new List<string>();
         if (recordsAvailable && cloud.Licence != null)
         {
-            try { recordsIn = await Task.Run(() => cloud.RecordsTransferListAsync()); }
+            try { recordsIn = await Task.Run(() => cloud.RecordsTransferListAsync(CancellationToken.None)); }
             catch (Exception ex) when (ex is CloudException or HttpRequestException) { problems.Add("Couldn't check records in (" + ex.Message + ")."); }
         }
         // A retired PC doesn't fetch records out, so the last list stays on screen.
         if (cloud.RecordsOutAvailable && !cloud.Retired)
         {
-            try { recordsOut = await Task.Run(() => cloud.RecordsOutListAsync()); }
+            try { recordsOut = await Task.Run(() => cloud.RecordsOutListAsync(CancellationToken.None)); }
             catch (Exception ex) when (ex is CloudException or HttpRequestException) { problems.Add("Couldn't check records out (" + ex.Message + ")."); }
         }
         ShowStatusTransfers();
@@ -203,12 +203,12 @@ internal sealed partial class MainForm : Form
                     // transfer list, everything else the request list.
                     if (visible.Any(i => i.IsSend))
                     {
-                        try { transfers = await Task.Run(() => cloud.TransferListAsync(since: since)); }
+                        try { transfers = await Task.Run(() => cloud.TransfersAsync(since, CancellationToken.None)); }
                         catch (Exception ex) when (ex is CloudException or CryptographicException) { failed = true; }
                     }
                     if (visible.Any(i => i.IsSend == false))
                     {
-                        try { requests = await Task.Run(() => cloud.DocumentRequestListAsync(since: since)); }
+                        try { requests = await Task.Run(() => cloud.RequestsAsync(false, CancellationToken.None, since)); }
                         catch (Exception ex) when (ex is CloudException or CryptographicException) { failed = true; }
                     }
                     // Either failure sets the note, but a list that did arrive is still merged.
@@ -287,7 +287,7 @@ internal sealed partial class MainForm : Form
         {
             try
             {
-                var fetched = (await Task.Run(() => cloud.PhotoIdChecksAsync())).ToList();
+                var fetched = (await Task.Run(() => cloud.PhotoIdChecksAsync(CancellationToken.None))).ToList();
                 // Not rung while this window is in front.
                 var foreground = Visible && WindowState != FormWindowState.Minimized && Form.ActiveForm != null;
                 var now = fetched.Count(ToDecide);
@@ -371,7 +371,7 @@ internal sealed partial class MainForm : Form
 
         // If the server refuses or can't be reached, the message is shown and nothing is changed
         // locally.
-        try { await Task.Run(() => cloud.RevokeTransferAsync(item.Id)); }
+        try { await Task.Run(() => cloud.RevokeTransferAsync(item.Id, CancellationToken.None)); }
         catch (Exception ex) when (ex is CloudException or CryptographicException)
         {
             MessageBox.Show(this, ex.Message, AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);

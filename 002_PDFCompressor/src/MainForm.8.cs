@@ -276,7 +276,7 @@ internal sealed partial class MainForm : Form
         };
         // Each licenceTimer tick runs a periodic check. Failures are caught and logged inside
         // CheckForUpdatesAsync, so the async lambda does not throw.
-        licenceTimer.Tick += async (_, _) => await CheckForUpdatesAsync(UpdateTrigger.Periodic);
+        licenceTimer.Tick += async (_, _) => await CheckForUpdatesAsync(UpdateTrigger.Daily);
         // receivedTimer keeps retrying a waiting install until the screen and policy allow it.
         receivedTimer.Tick += (_, _) => InstallWhenSafe();
 
@@ -331,7 +331,7 @@ internal sealed partial class MainForm : Form
         {
             // A newly required update triggers a check at once instead of waiting for the next
             // timer tick.
-            _ = CheckForUpdatesAsync(UpdateTrigger.Periodic);
+            _ = CheckForUpdatesAsync(UpdateTrigger.Daily);
         }
     }
 
@@ -365,14 +365,14 @@ internal sealed partial class MainForm : Form
         {
             return;
         }
-        // Only a Help-menu check counts as fromMenu. Automatic checks show nothing for Current,
+        // Only a Help-menu check counts as fromMenu. Automatic checks show nothing for UpToDate,
         // Failed or a plain failed download.
-        HandleUpdateResult(r, fromMenu: trigger == UpdateTrigger.UserRequested);
+        HandleUpdateResult(r, fromMenu: trigger == UpdateTrigger.Menu);
     }
 
     /// <summary>Updates on this machine are IT's to manage.</summary>
     private bool ManagedByIT => (ItInstalled && !WindowsMachineUpdate.UpdatesItself)
-        || (updates != null && updates.Policy.Managed && updates.Policy.Mode != AutoUpdateMode.Automatic);
+        || (updates != null && updates.Policy.Managed && updates.Policy.Mode != AutoUpdateMode.On);
 
     /// <summary>
     /// True when the running copy was installed for the whole machine.
@@ -381,28 +381,28 @@ internal sealed partial class MainForm : Form
 
     private void HandleUpdateResult(UpdateCheckResult r, bool fromMenu)
     {
-        // Staged means already downloaded, Found means newer but not downloaded, and InstallFailed
-        // means found but not ready.
+        // Ready means already downloaded, Available means newer but not downloaded, and
+        // DownloadFailed means found but not ready.
         switch (r.Outcome)
         {
-        case CheckOutcome.Staged:
+        case CheckOutcome.Ready:
             // Already downloaded: install it if it's safe now, otherwise offer it.
             if (!InstallWhenSafe())
             {
-                // The urgent wording applies only when the plan marks the install Urgent.
+                // The urgent wording applies only when the plan marks the install WhenSafe.
                 // Otherwise the notice names the version, for example "2.1.0".
-                Notice box = r.Plan?.When == InstallWhen.Urgent
+                Notice box = r.Plan?.When == InstallWhen.WhenSafe
                     ? ZensaVik.Core.Updates.UpdateNotices.RequiredReady
                     : ZensaVik.Core.Updates.UpdateNotices.Ready(r.Manifest!.Version.ToString());
                 // userAsked is true so that a busy refusal is always explained to the user.
                 ShowNotice(box, () => RestartIntoUpdate(userAsked: true));
             }
             break;
-        case CheckOutcome.Found:
+        case CheckOutcome.Available:
             // A null Plan counts as not required.
             OfferInstall(r.Manifest!, r.Plan?.Required == true);
             break;
-        case CheckOutcome.InstallFailed:
+        case CheckOutcome.DownloadFailed:
             Diag.Info("Update not ready: " + r.Problem);
             if (updates!.Required)
             {
@@ -414,7 +414,7 @@ internal sealed partial class MainForm : Form
                 ShowNotice(ZensaVik.Core.Updates.UpdateNotices.DownloadFailed(r.Manifest?.Version.ToString(), true), null);
             }
             break;
-        case CheckOutcome.Current:
+        case CheckOutcome.UpToDate:
             if (fromMenu)
             {
                 ShowNotice(ZensaVik.Core.Updates.UpdateNotices.UpToDate(updates!.Current!.ToString(), ManagedByIT), null);
@@ -450,7 +450,7 @@ internal sealed partial class MainForm : Form
         UseWaitCursor = true;
         try
         {
-            await CheckForUpdatesAsync(UpdateTrigger.UserRequested);
+            await CheckForUpdatesAsync(UpdateTrigger.Menu);
         }
         finally
         {
@@ -490,7 +490,7 @@ internal sealed partial class MainForm : Form
             // A downloaded copy is already waiting, so the button restarts into it.
             ShowNotice(ZensaVik.Core.Updates.UpdateNotices.RequiredReady, () => RestartIntoUpdate(userAsked: true));
         }
-        else if (updates.Installed && updates.Policy.Mode == AutoUpdateMode.Automatic)
+        else if (updates.Installed && updates.Policy.Mode == AutoUpdateMode.On)
         {
             // Downloads and restarts on its own: nothing for the user to install.
             ShowNotice(ZensaVik.Core.Updates.UpdateNotices.RequiredDownloading, null);
@@ -630,8 +630,8 @@ internal sealed partial class MainForm : Form
             if (m == null)
             {
                 // With no manifest given, a fresh user-requested check decides what to install.
-                UpdateCheckResult fresh = await Task.Run(() => updates!.CheckAsync(UpdateTrigger.UserRequested, CancellationToken.None));
-                if (fresh.Outcome == CheckOutcome.Staged)
+                UpdateCheckResult fresh = await Task.Run(() => updates!.CheckAsync(UpdateTrigger.Menu, CancellationToken.None));
+                if (fresh.Outcome == CheckOutcome.Ready)
                 {
                     // Cleared before the restart; the finally clears it again on every path.
                     updateWorking = false;
@@ -640,7 +640,7 @@ internal sealed partial class MainForm : Form
                 }
                 // No manifest, Current or Failed all mean there is nothing to download. Failed
                 // gets its own wording.
-                if (fresh.Manifest == null || fresh.Outcome is CheckOutcome.Current or CheckOutcome.Failed)
+                if (fresh.Manifest == null || fresh.Outcome is CheckOutcome.UpToDate or CheckOutcome.Failed)
                 {
                     ShowNotice(fresh.Outcome == CheckOutcome.Failed ? ZensaVik.Core.Updates.UpdateNotices.CheckFailed : ZensaVik.Core.Updates.UpdateNotices.NothingNewer, null);
                     return;
@@ -653,7 +653,7 @@ internal sealed partial class MainForm : Form
             {
                 return;
             }
-            if (r.Outcome != CheckOutcome.Staged || r.Pending == null)
+            if (r.Outcome != CheckOutcome.Ready || r.Pending == null)
             {
                 ShowNotice(ZensaVik.Core.Updates.UpdateNotices.DownloadFailed(m.Version.ToString(),
                     r.Problem != null && r.Problem.Contains("tomorrow")), null);
@@ -716,13 +716,13 @@ internal sealed partial class MainForm : Form
         {
             return false;
         }
-        // Example: a required update with an unmanaged policy is Urgent. A required update under
-        // an IT Manual policy is Ask, or AsSoonAsPossible once the user approved.
-        InstallWhen when = p.Required && (!updates.Policy.Managed || updates.Policy.Mode == AutoUpdateMode.Automatic)
-            ? InstallWhen.Urgent
-            : (updates.Policy.Mode == AutoUpdateMode.Automatic || p.UserApproved)
-                ? InstallWhen.AsSoonAsPossible
-                : InstallWhen.Ask;
+        // Example: a required update with an unmanaged policy is WhenSafe. A required update under
+        // an IT Manual policy is OnClick, or Offer once the user approved.
+        InstallWhen when = p.Required && (!updates.Policy.Managed || updates.Policy.Mode == AutoUpdateMode.On)
+            ? InstallWhen.WhenSafe
+            : (updates.Policy.Mode == AutoUpdateMode.On || p.UserApproved)
+                ? InstallWhen.Offer
+                : InstallWhen.OnClick;
         // CanInstallNow weighs busy state, hidden window, idle screen and urgency.
         if (!UpdatePlanner.CanInstallNow(BusyForClose, !Visible, IdleScreen, when, false))
         {

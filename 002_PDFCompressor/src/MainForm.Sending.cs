@@ -122,7 +122,7 @@ internal sealed partial class MainForm
         DeletePrintedCopies();
 
         // After a send, and nowhere else.
-        ShowOriginalsOffer(SendOutcome.Success);
+        ShowOriginalsOffer(SendOutcome.Sent);
 
         // Layout comes after the done text is set, because the label height is measured from that
         // text. Page 7 is then shown and Copy record gets focus.
@@ -256,7 +256,7 @@ internal sealed partial class MainForm
         // clean page falls back to the note.
         RemoveOriginalsPanel();
 
-        if (!settings.AskRemoveOriginals || outcome != SendOutcome.Success) return;
+        if (!settings.AskRemoveOriginals || outcome != SendOutcome.Sent) return;
 
         var install = WindowsInstall.Folders;
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

@@ -56,8 +56,8 @@ internal sealed partial class MainForm : Form
     private int replyReturn;
     private const string CheckFilesPlans = "In the Business and Premium plans";
     private IOpenedEmail lastEmail;
-    private ReleaseAuthority suggestedReason = ReleaseAuthority.Unknown;
-    private PracticeType reasonsFor = PracticeType.GeneralMedicalPractice;
+    private ReleaseAuthority suggestedReason = null;
+    private PracticeType reasonsFor = PracticeType.Health;
     private DirectSend lastSend;
     private bool fillingSendBy;
     private UserControl sendView;
@@ -161,7 +161,7 @@ internal sealed partial class MainForm : Form
             // more than once.
             var item = activityStore.Load().FirstOrDefault(i => i.Kind == "send" && i.Id == id);
             // Gives null when no local send has this id.
-            return item is null ? null : new CallerLocal(item.Subject, item.Reference);
+            return item is null ? null : new CallerLocal(item.SubjectText, item.Reference);
         }, settings.Words.Terms.SubjectLabel, MyName(), SentLinks))
         {
             // The using block disposes the form once the modal dialog returns.

@@ -40,7 +40,7 @@ internal sealed class PhotoIdForm : Form
     /// </summary>
     private PhotoIdDetails? verified;
     // Set by Compare each time the record or the inputs change, so it never lags behind what's shown here.
-    private PhotoIdOutcome outcome = PhotoIdOutcome.Loading;
+    private PhotoIdOutcome outcome = PhotoIdOutcome.NotRead;
 
     /// <summary>
     /// Record-side inputs, shown only when the expected details were not known. Otherwise
@@ -259,7 +259,7 @@ internal sealed class PhotoIdForm : Form
     {
         try
         {
-            verified = await Task.Run(() => cloud.PhotoIdDetailsAsync(check.CheckId));
+            verified = await Task.Run(() => cloud.PhotoIdDetailsAsync(check.CheckId, CancellationToken.None));
             // Null parts join as empty and Trim removes the stray space: "Ann" with no last name
             // gives "Ann", and nothing at all gives "Not read".
             var name = string.Join(" ", verified.FirstName, verified.LastName).Trim();
@@ -317,13 +317,13 @@ internal sealed class PhotoIdForm : Form
         var (text, line) = PhotoIdMatch.Text(outcome, label);
         lblOutcome.Text = text;
         lblOutcomeLine.Text = line;
-        // Loading and any outcome not listed here show grey.
+        // NotRead and any outcome not listed here show grey.
         var (fill, ink) = Tones.Of(outcome switch
         {
-            PhotoIdOutcome.Approve => Tone.Green,
-            PhotoIdOutcome.ApprovePhone => Tone.Amber,
-            PhotoIdOutcome.Mismatch or PhotoIdOutcome.Hold => Tone.Red,
-            PhotoIdOutcome.Required => Tone.Blue,
+            PhotoIdOutcome.Match => Tone.Green,
+            PhotoIdOutcome.CheckByPhone => Tone.Amber,
+            PhotoIdOutcome.WrongPerson or PhotoIdOutcome.BothDiffer => Tone.Red,
+            PhotoIdOutcome.NeedRecord => Tone.Blue,
             _ => Tone.Grey
         });
         outcomeCard.Fill = outcomeCard.Border = fill;
@@ -334,7 +334,7 @@ internal sealed class PhotoIdForm : Form
 
         // Hiding the panel keeps the chosen reason and the tick, but UpdateButtons ignores them
         // unless the outcome is ApprovePhone.
-        phonePanel.Visible = outcome == PhotoIdOutcome.ApprovePhone;
+        phonePanel.Visible = outcome == PhotoIdOutcome.CheckByPhone;
         UpdateButtons();
     }
 
@@ -357,8 +357,8 @@ internal sealed class PhotoIdForm : Form
         // Approve needs loaded details and either a clean match, or a phone outcome with both a
         // chosen reason and the call ticked.
         btnApprove.Enabled = verified != null &&
-            (outcome == PhotoIdOutcome.Approve ||
-             (outcome == PhotoIdOutcome.ApprovePhone && Reason != null && chkCalled.Checked));
+            (outcome == PhotoIdOutcome.Match ||
+             (outcome == PhotoIdOutcome.CheckByPhone && Reason != null && chkCalled.Checked));
         // Enter approves only when Approve is enabled.
         AcceptButton = btnApprove.Enabled ? btnApprove : null;
     }
@@ -376,25 +376,25 @@ internal sealed class PhotoIdForm : Form
         var dobMatched = verified != null &&
             PhotoIdMatch.DobMatches(RecordDob, verified.DobDay, verified.DobMonth, verified.DobYear) == true;
         // How the record was matched: by a call, automatically from the details given, or from what staff typed.
-        var phone = approve && outcome == PhotoIdOutcome.ApprovePhone;
+        var phone = approve && outcome == PhotoIdOutcome.CheckByPhone;
         // Examples: approving an ApprovePhone outcome gives "phone". A Required or Loading outcome
         // gives null. Known details with nothing typed give "auto". Anything else gives "entered".
         // A reject of an ApprovePhone outcome falls through to "auto" or "entered".
         var matched = phone ? "phone"
-            : outcome is PhotoIdOutcome.Required or PhotoIdOutcome.Loading ? null
+            : outcome is PhotoIdOutcome.NeedRecord or PhotoIdOutcome.NotRead ? null
             : expected.Known && !typed ? "auto"
             : "entered";
         try
         {
             await Task.Run(() => cloud.DecidePhotoIdAsync(check.CheckId,
                 new PhotoIdDecision(approve, approve && nameMatched, approve && dobMatched, staffName, matched,
-                    phone ? Reason : null)));
+                    phone ? Reason : null), CancellationToken.None));
             // The line about updating the record is added only to a phone approval whose reason
             // code is "record-wrong".
             var message = approve
                 ? "Approved. Their page carries on by itself within a few seconds." +
                   (Reason == "record-wrong" && phone ? "\n\nUpdate their record in your practice software." : "")
-                : outcome is PhotoIdOutcome.Mismatch or PhotoIdOutcome.Hold
+                : outcome is PhotoIdOutcome.WrongPerson or PhotoIdOutcome.BothDiffer
                     ? "Rejected. Nothing was released. Check the mobile or email you used, then send a new link."
                     : "Rejected. The link stays shut.";
             MessageBox.Show(this, message, Text);

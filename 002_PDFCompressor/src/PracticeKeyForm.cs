@@ -47,7 +47,7 @@ internal static class PracticeKeyForm
         PracticeKeySetup state;
         // Only cloud and HTTP failures are caught here; any other exception propagates to the
         // caller.
-        try { state = await cloud.PracticeKeySetupAsync(); }
+        try { state = await cloud.PracticeKeySetupAsync(CancellationToken.None); }
         catch (Exception ex) when (ex is CloudException or HttpRequestException)
         {
             Diag.Warn("Couldn't check the practice passphrase", ex);
@@ -59,7 +59,7 @@ internal static class PracticeKeyForm
             case PracticeKeySetup.Ready:
                 return true;
 
-            case PracticeKeySetup.NeedsCreation:
+            case PracticeKeySetup.Create:
             {
                 // Declining returns false before anything is created in the cloud.
                 if (!Ask.Show(owner, "\uE72E", "Set up records transfers",
@@ -70,7 +70,7 @@ internal static class PracticeKeyForm
                 {
                     // The new words are shown straight away; made: true adds the note that an
                     // Owner must approve the passphrase on the portal.
-                    var words = await cloud.CreatePracticeKeyAsync();
+                    var words = await cloud.CreatePracticeKeyAsync(CancellationToken.None);
                     ShowPassphrase(owner, words, cloud.OwnPracticeCode, made: true);
                     return true;
                 }
@@ -81,7 +81,7 @@ internal static class PracticeKeyForm
                 }
             }
 
-            case PracticeKeySetup.NeedsEntry:
+            case PracticeKeySetup.Enter:
                 return await EnterAsync(owner, cloud);
 
             default:
@@ -142,7 +142,7 @@ internal static class PracticeKeyForm
             problem.Text = "Checking...";
             try
             {
-                await cloud.EnterPassphraseAsync(box.Text);
+                await cloud.EnterPassphraseAsync(box.Text, CancellationToken.None);
                 done = true;
                 f.DialogResult = DialogResult.OK;
             }
@@ -240,7 +240,7 @@ internal static class PracticeKeyForm
         {
             // The current passphrase goes up as typed, lowercased by TextPrompt, without the local
             // format check EnterAsync does.
-            var words = await cloud.ChangePassphraseAsync(current);
+            var words = await cloud.ChangePassphraseAsync(current, CancellationToken.None);
             ShowPassphrase(owner, words, cloud.OwnPracticeCode, made: false);
         }
         catch (Exception ex) when (ex is PracticeKeyException or CloudException or HttpRequestException)

@@ -56,7 +56,7 @@ internal static class AppStart
         {
             MachineFirstStart firstStart = WindowsInstall.Machine.FirstStart(machineInstaller, WindowsPlatform.SharedHost);
             // Logged only when the first start actually did something.
-            if (firstStart != MachineFirstStart.Nothing) Diag.Info($"IT's machine-wide install, first start for this person: {firstStart}.");
+            if (firstStart != MachineFirstStart.AlreadyDone) Diag.Info($"IT's machine-wide install, first start for this person: {firstStart}.");
         }
         else if (WindowsInstall.Machine.Exists)
         {
@@ -69,7 +69,7 @@ internal static class AppStart
             Diag.Info($"Started outside IT's machine-wide install ({machine?.ToString(3) ?? "version unknown"}): {choice}.");
             // Hands over only when no other copy holds the instance. If the machine copy fails to
             // start, StartMachine returns false and this copy carries on.
-            if (choice == MachineChoice.Decline && !SingleInstance.IsRunning())
+            if (choice == MachineChoice.OpenMachine && !SingleInstance.IsRunning())
                 return !StartMachine(args);
         }
         else if (WindowsInstall.RunningInstalled)
@@ -84,9 +84,9 @@ internal static class AppStart
             StartChoice choice = InstallDecision.For(machineInstaller.Folders, WindowsInstall.RunningExe,
                 RunningVersion, machineInstaller.IsInstalled, machineInstaller.InstalledVersion, WindowsInstall.Declined);
             Diag.Info($"Started from outside the install folder: {choice} (installed {machineInstaller.InstalledVersion?.ToString(3) ?? "no"}).");
-            if (choice == StartChoice.Install || choice == StartChoice.Update)
+            if (choice == StartChoice.OfferInstall || choice == StartChoice.OfferUpdate)
             {
-                using InstallForm form = new(machineInstaller, choice == StartChoice.Update);
+                using InstallForm form = new(machineInstaller, choice == StartChoice.OfferUpdate);
                 // OK means the install went through. This process then starts the installed copy
                 // and returns false, or true if that start fails so this copy opens instead.
                 if (form.ShowDialog() == DialogResult.OK)
@@ -97,7 +97,7 @@ internal static class AppStart
                 WindowsInstall.Declined = InstallDecision.DeclinedValue(WindowsInstall.RunningExe, RunningVersion);
                 // Otherwise carry on running from where this copy is. The person said no for now, not never.
             }
-            else if (choice == StartChoice.RunInstead && !SingleInstance.IsRunning())
+            else if (choice == StartChoice.OpenInstalled && !SingleInstance.IsRunning())
             {
                 // No other copy is up, so there's nothing to hand off to. Start the installed one instead.
                 return !StartInstalled(args);

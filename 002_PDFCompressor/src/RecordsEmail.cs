@@ -31,13 +31,13 @@ internal static class RecordsEmail
             return null;
         var to = local.OldPracticeEmail;
 
-        if (settings.SendBy == "server" && cloud.ServerEmailProblem(includeHealthOrg: true) == null)
+        if (settings.SendBy == "server" && cloud.ServerEmailProblem(request: true) == null)
         {
             progress("ZensaVik is emailing the request...");
             try
             {
                 // RecordsLink was checked for null at the top, which is what the ! leans on.
-                await cloud.EmailRecordsRequestAsync(rid, to, local.RecordsLink!, local.Summary, local.Urgent);
+                await cloud.EmailRecordsRequestAsync(rid, to, local.RecordsLink!, local.Summary, local.Urgent, CancellationToken.None);
                 return $"ZensaVik emailed it to {to}. Records arrive under Received.";
             }
             catch (CloudException ex) when (ex.Code == "server_email_off")
@@ -66,7 +66,7 @@ internal static class RecordsEmail
             progress($"Emailing the request from {account.Address}...");
             try
             {
-                await account.SendAsync(EmailText.ForAccount(settings, to, email));
+                await account.SendAsync(EmailText.ForAccount(settings, to, email), CancellationToken.None);
                 return $"Emailed to {to}. Records arrive under Received.";
             }
             catch (Exception ex) when (ex is MailSendException or HttpRequestException or TaskCanceledException)

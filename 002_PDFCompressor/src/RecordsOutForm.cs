@@ -18,7 +18,7 @@ internal static class RecordsOutForm
         CloudClient.RecordsOutOpenResult opened;
         // Only cloud, HTTP and IO failures become a message that ends the open; other exceptions
         // reach the caller.
-        try { opened = await cloud.OpenRecordsOutAsync(link, RecordsOutFolder); }
+        try { opened = await cloud.OpenRecordsOutAsync(link, RecordsOutFolder, CancellationToken.None); }
         catch (Exception ex) when (ex is CloudException or HttpRequestException or IOException)
         {
             MessageBox.Show(owner, ex.Message, "Transfer out", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -39,7 +39,7 @@ internal static class RecordsOutForm
     {
         if (!Ask.Show(owner, "\uE716", $"{by} started this", "Two people sending the same records is a mistake. Take it over?", "Take over", "Leave it"))
             return false;
-        try { await cloud.ClaimRecordsOutAsync(local, takeOver: true); return true; }
+        try { await cloud.ClaimRecordsOutAsync(local, takeOver: true, CancellationToken.None); return true; }
         catch (CloudException ex) { MessageBox.Show(owner, ex.Message, "Transfer out"); return false; }
     }
 

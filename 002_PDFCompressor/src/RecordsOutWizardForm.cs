@@ -439,7 +439,7 @@ internal sealed class RecordsOutWizardForm : StepForm
         Status("Sending the SMS...");
         try
         {
-            local = await cloud.AskApprovalAsync(local);
+            local = await cloud.AskApprovalAsync(local, CancellationToken.None);
             Show(step);
             Status("SMS sent.");
         }
@@ -697,7 +697,7 @@ internal sealed class RecordsOutWizardForm : StepForm
             var (tile, box, outcome) = PreviewTile(f);
             tiles.Controls.Add(tile);
             pictures.Add((box, f.Path));
-            if (outcome == RecordsFilePeek.Outcome.Different) refused++;
+            if (outcome == RecordsFilePeek.Outcome.Differs) refused++;
         }
         y = tiles.Bottom + 8;
         var kind = local.Scope == "summary" ? "a health summary" : "all the patient's records";
@@ -773,7 +773,7 @@ internal sealed class RecordsOutWizardForm : StepForm
             BackColor = Color.White, Bounds = new Rectangle(86, 54, 136, 20)
         };
         // Who the file is about, read from an XML export rather than from the filename.
-        var check = RecordsFilePeek.Outcome.NoCheck;
+        var check = RecordsFilePeek.Outcome.NotFound;
         string verdict = "Open it to check the patient";
         Color verdictInk = Look.Slate;
         // Only XML exports are read for the patient they name. Other files keep the neutral "open
@@ -793,8 +793,8 @@ internal sealed class RecordsOutWizardForm : StepForm
         }
         var mark = new Label
         {
-            Text = check == RecordsFilePeek.Outcome.Different ? "\uE7BA"
-                : check == RecordsFilePeek.Outcome.Agrees ? "\uE73E" : "\uE946",
+            Text = check == RecordsFilePeek.Outcome.Differs ? "\uE7BA"
+                : check == RecordsFilePeek.Outcome.Matches ? "\uE73E" : "\uE946",
             Font = Look.Icons(10), ForeColor = verdictInk, BackColor = Color.White, AutoSize = true,
             Location = new Point(12, 102)
         };
@@ -1152,7 +1152,7 @@ internal sealed class RecordsOutWizardForm : StepForm
         {
             btnNext.Enabled = false;
             Status("Sending the SMS...");
-            try { local = await cloud.AskApprovalAsync(local); }
+            try { local = await cloud.AskApprovalAsync(local, CancellationToken.None); }
             catch (Exception ex) when (ex is CloudException or HttpRequestException)
             {
                 // Nothing is queued until the patient has been asked; the staff member can try
@@ -1182,7 +1182,7 @@ internal sealed class RecordsOutWizardForm : StepForm
     {
         btnNext.Enabled = btnBack.Enabled = false;
         // The send is started before the redraw, so the Send step draws in its sending state.
-        var done = cloud.SendRecordsOutAsync(local);
+        var done = cloud.SendRecordsOutAsync(local, null, CancellationToken.None);
         Show(4); // shows "Sending..." while the task runs
         try
         {
@@ -1211,7 +1211,7 @@ internal sealed class RecordsOutWizardForm : StepForm
         if (reason == null) return;
         try
         {
-            local = await cloud.DeclineRecordsOutAsync(local, reason);
+            local = await cloud.DeclineRecordsOutAsync(local, reason, CancellationToken.None);
             Result = local.FromPractice + " has been told you can't send these records.";
             // Hidden so the request can't be declined twice from this window.
             btnCant.Visible = false;

@@ -115,7 +115,7 @@ internal sealed class RequestForm : StepForm
             // wait for contacts.
             _ = Task.Run(async () =>
             {
-                var list = await cloud.ContactsOrLastAsync();
+                var list = await cloud.ContactsOrLastAsync(CancellationToken.None);
                 // BeginInvoke moves the UI updates back to the form's thread; the IsDisposed check
                 // skips them once the form has closed.
                 if (!IsDisposed) BeginInvoke(new Action(() =>
@@ -130,7 +130,7 @@ internal sealed class RequestForm : StepForm
             {
                 // UsedUp yields an over flag and a nearly flag; both go to the panel, and only
                 // over blocks SMS.
-                var (over, nearly) = RecipientCheck.UsedUp(await cloud.UsageAsync());
+                var (over, nearly) = RecipientCheck.UsedUp(await cloud.UsageAsync(CancellationToken.None));
                 recipient.SetUsedUp((over, nearly));
                 smsUsedUp = over;
                 ShowSms();
@@ -272,7 +272,7 @@ internal sealed class RequestForm : StepForm
         {
             // On success the loading label is removed and replaced by one tile per type, four per
             // row.
-            var types = (await cloud.DocumentTypesAsync()).ToList();
+            var types = (await cloud.DocumentTypesAsync(CancellationToken.None)).ToList();
             pageWhat.Controls.Remove(lblTypes);
             const int w = 175;
             for (var i = 0; i < types.Count; i++)
@@ -339,7 +339,7 @@ internal sealed class RequestForm : StepForm
             "To: " + (who.Length > 0 ? who + " <" + destination + ">" : destination),
             "Whose " + PracticeWords.For(settings.PracticeType).Items + ": " + subject + " (stays on this PC)",
             "They'll upload: " + ChosenType?.Label,
-            "Identity check: " + RecipientCheck.Summary(recipient.Entry.Check, recipient.MobileText, settings.SignInProviders, asksForPhoto: true, photoIdChosen: recipient.PhotoId),
+            "Identity check: " + RecipientCheck.Summary(recipient.Entry.Check, recipient.MobileText, settings.SignInProviders, request: true, photoId: recipient.PhotoId),
             "Link: open for " + numDays.Value + " days, " + (chkText.Checked ? "sent by SMS" : recipient.Email.Length > 0 ? "sent by email" : "for you to copy"),
         ]);
     }
@@ -435,18 +435,18 @@ internal sealed class RequestForm : StepForm
             var subject = RecordSubject.From(txtSubject.Text, SubjectNumber);
             // ExpectedFor is filled only when a photo ID date of birth was entered.
             var local = new LocalOnly(
-                Who: recipient.RecipientName, Subject: subject, Company: recipient.Company,
-                SubjectKind: sendingTo, ReleasedTo: null,
-                ExpectedFor: recipient.PhotoIdDob is null
+                RecipientName: recipient.RecipientName, Subject: subject, RecipientCompany: recipient.Company,
+                Kind: sendingTo,
+                IdName: recipient.PhotoIdDob is null
                     ? null
                     : PhotoIdExpected.NameFor(sendingTo, subject, recipient.RecipientName),
-                ExpectedDateOfBirth: recipient.PhotoIdDob);
+                IdDob: recipient.PhotoIdDob);
             // The sms flag is true for "sms" and "signin_sms", so "signin_sms" asks for both
             // sign-in and SMS.
             created = await Task.Run(() => cloud.CreateRequestAsync(
                 type.Code, recipient.MobileText,
-                sms: check is "sms" or "signin_sms", texted: chkText.Checked, days: (int)numDays.Value,
-                identityCheck: check, email: recipient.Email, local: local, photoId: recipient.PhotoId));
+                verifyBySms: check is "sms" or "signin_sms", sendSms: chkText.Checked, expiresInDays: (int)numDays.Value,
+                ct: CancellationToken.None, identityCheck: check, email: recipient.Email, local: local, photoId: recipient.PhotoId));
             // The response can name a different identity check than the one asked for, and that
             // difference is only logged.
             if (created.Response.IdentityCheck is string used && used != check)
@@ -500,13 +500,13 @@ internal sealed class RequestForm : StepForm
 
         // Server sending needs an address, SendBy set to "server", and no server email problem
         // from the cloud.
-        if (to.Length > 0 && settings.SendBy == "server" && cloud.ServerEmailProblem(needsConfirmation: true) is null)
+        if (to.Length > 0 && settings.SendBy == "server" && cloud.ServerEmailProblem(request: true) is null)
         {
             btnEmail.Enabled = false;
             Status("ZensaVik is emailing the link...", false);
             try
             {
-                await cloud.EmailRequestAsync(created.Response.RequestId, to);
+                await cloud.EmailRequestAsync(created.Response.RequestId, to, CancellationToken.None);
                 Status("ZensaVik emailed the link to " + to + " (server-sent). Replies go to your practice email. Their files will appear under Received.", false);
                 return;
             }
@@ -530,7 +530,7 @@ internal sealed class RequestForm : StepForm
             Status("Emailing the link from " + account.Address + "...", false);
             try
             {
-                await account.SendAsync(EmailText.ForAccount(settings, to, email));
+                await account.SendAsync(EmailText.ForAccount(settings, to, email), CancellationToken.None);
                 Status("Link emailed to " + to + ". Their files will appear under Received.", false);
                 return;
             }

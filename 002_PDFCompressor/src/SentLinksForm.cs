@@ -192,7 +192,7 @@ internal sealed class SentLinksForm : Form
             // The fetch reaches back Days from now in UTC and runs on the thread pool. The list is
             // cleared only after the fetch succeeds, so a failed fetch leaves the previous cards
             // in place.
-            var list = await Task.Run(() => cloud.TransfersAsync(DateTime.UtcNow.AddDays(-Days)));
+            var list = await Task.Run(() => cloud.TransfersAsync(DateTime.UtcNow.AddDays(-Days), CancellationToken.None));
             lstLinks.BeginUpdate();
             lstLinks.Items.Clear();
             // Newest first, unless the links that still work are wanted first; that order
@@ -391,10 +391,10 @@ internal sealed class SentLinksForm : Form
             // that can't be parsed becomes a CloudException, which ends in the status line.
             var onFile = await Task.Run(async () =>
             {
-                var evidence = await cloud.TransferReceiptAsync(t.TransferId);
+                var evidence = await cloud.TransferReceiptAsync(t.TransferId, CancellationToken.None);
                 var signed = ReceiptVerifier.Parse(evidence.Jws)
                     ?? throw new CloudException("The ZensaVik service sent a receipt this version can't read. Update ZensaVik.");
-                var keys = await cloud.ReceiptKeysAsync();
+                var keys = await cloud.ReceiptKeysAsync(CancellationToken.None);
                 // If the store can't be read, the receipt is still built, just without this PC's
                 // record.
                 SentLinkRecord? local = null;
@@ -473,7 +473,7 @@ internal sealed class SentLinksForm : Form
         btnRevoke.Enabled = false;
         try
         {
-            await Task.Run(() => cloud.RevokeTransferAsync(t.TransferId));
+            await Task.Run(() => cloud.RevokeTransferAsync(t.TransferId, CancellationToken.None));
             Diag.Info("Sent links: transfer " + t.TransferId + " revoked by staff.");
             await LoadAsync();
             // Written after the reload so it replaces the status message the reload set.

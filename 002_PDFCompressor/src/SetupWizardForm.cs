@@ -881,15 +881,15 @@ namespace PDFCompressor
             // it belongs to the chosen provider, else that provider's standard one. For example, a
             // Google service with the toggle set gives Microsoft365.
             var shown = undecided ? MailService.Unknown
-                : GoogleChosen ? (MailDetect.IsGoogle(service) ? service : MailService.Google)
+                : GoogleChosen ? (MailDetect.IsGoogle(service) ? service : MailService.GoogleWorkspace)
                 : (MailDetect.IsMicrosoft(service) ? service : MailService.Microsoft365);
 
-            // An Other service gets its own line. The main button and switch link are hidden for
+            // An InternetProvider service gets its own line. The main button and switch link are hidden for
             // it.
-            lblSignInLine.Text = service == MailService.Other
+            lblSignInLine.Text = service == MailService.InternetProvider
                 ? SetupWizard.SignInLine(service, googleReady)
                 : SetupWizard.SignInLine(shown, googleReady);
-            btnSignInMain.Visible = service != MailService.Other;
+            btnSignInMain.Visible = service != MailService.InternetProvider;
             // With the service still unknown, both providers are offered side by side, each
             // enabled only when that sign-in is ready on this PC.
             if (undecided)
@@ -910,7 +910,7 @@ namespace PDFCompressor
                 btnSignInMain.Enabled = google ? googleReady : microsoftReady;
                 btnSignInOther.Visible = false;
                 lnkSignInOther.Text = google ? "Not Google? Sign in with Microsoft" : "Not Microsoft 365? Sign in with Google";
-                lnkSignInOther.Visible = service != MailService.Other;
+                lnkSignInOther.Visible = service != MailService.InternetProvider;
             }
         }
 
@@ -1060,8 +1060,8 @@ namespace PDFCompressor
                         // Server sending is used only when the cloud reports no server email
                         // problem. Otherwise it falls through to the null return and the email-app
                         // path.
-                        if (way == "server" && cloud.ServerEmailProblem(linkHasFile: false) is null)
-                            return new ServerMailAccount(cloud, link.TransferId, link.Link, "ZensaVik test", allAttempts: false);
+                        if (way == "server" && cloud.ServerEmailProblem(request: false) is null)
+                            return new ServerMailAccount(cloud, link.TransferId, link.Link, "ZensaVik test");
                         if (way == "account") return WindowsMailAccounts.Current(settings);
                         return null;  // your email app opens in the test itself
                     },

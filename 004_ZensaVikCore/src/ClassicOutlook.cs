@@ -1,6 +1,6 @@
 /*
  * Holds the decisions for driving classic Outlook over COM without touching COM itself. It maps
- * HRESULTs to reason codes, reasons to user wording and log lines, and packs them into a NotOpened
+ * HRESULTs to reason codes, reasons to user wording and log lines, and packs them into a NotSent
  * EmailOpenResult through Problem. Callers check Unavailable before trying. After a COM failure
  * they pass the HRESULT through ReasonFor and then Problem. ReasonFor never returns NotStarted, so
  * a caller has to choose that reason itself. WaitFor takes its sleep as a delegate, so it can be
@@ -99,7 +99,7 @@ public static class ClassicOutlook
         $"Classic Outlook couldn't open the email ({reason}{(hresult is { } h ? $", 0x{h:X8}" : "")})";
 
     /// <summary>
-    /// Attached is always false and Way is NotOpened, so Opened is false. For example,
+    /// Attached is always false and Way is NotSent, so Opened is false. For example,
     /// Problem(Busy, RetryLater) logs "(busy, 0x8001010A)", because X8 prints a negative int as its
     /// eight-digit two's-complement hex.
     /// </summary>
@@ -126,5 +126,24 @@ public static class ClassicOutlook
             if (ready()) return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// Runs <paramref name="call"/>, and while it fails with a busy HRESULT (as
+    /// <paramref name="hresult"/> reads it from the exception) sleeps a Poll and tries again,
+    /// until <paramref name="wait"/> runs out. Any other failure, or the last busy one, is thrown.
+    /// </summary>
+    public static T Retry<T>(Func<T> call, Func<Exception, int?> hresult, Action<TimeSpan> sleep, TimeSpan wait)
+    {
+        var elapsed = TimeSpan.Zero;
+        while (true)
+        {
+            try { return call(); }
+            catch (Exception ex) when (elapsed < wait && hresult(ex) is { } hr && IsBusy(hr))
+            {
+                sleep(Poll);
+                elapsed += Poll;
+            }
+        }
     }
 }

@@ -21,9 +21,6 @@ public enum HygieneKind
     Received,
     /// <summary>A sent original the system we sent from still holds.</summary>
     Original,
-    /// <summary>The names the Clean up window uses for Received and Original.</summary>
-    CopyOfServerFile = Received,
-    File = Original,
 }
 
 #if false // Kept out of the build: the fuller HygieneItem, HygieneOutcome and HygieneScan are in DataHygiene.cs.

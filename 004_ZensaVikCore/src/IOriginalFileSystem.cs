@@ -5,7 +5,7 @@ namespace ZensaVik.Core;
 
 public interface IOriginalFileSystem
 {
-    (long, DateTime)? Stat(string path);
+    (long Size, DateTime Modification)? Stat(string path);
     DriveKind Drive(string path);
     FileLock Lock(string path);
 }

@@ -125,6 +125,9 @@ public sealed record PhotoIdExpected(string Name, DateOnly? Dob, string Display)
         => DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
     public static readonly PhotoIdExpected None = new(null, null, null);
+
+    /// <summary>Whether staff recorded both the name and the date of birth, so nothing needs typing.</summary>
+    public bool Known => !string.IsNullOrWhiteSpace(Name) && Dob is not null;
 }
 
 /// <summary>The human line for a photo-ID receipt. <paramref name="clock"/> is the site stamp reader, so a
