@@ -100,7 +100,7 @@ public static class FileTypes
             : new FileCheck(FileKind.Other, "Other file");
     }
 
-    private static string? ImageType(ReadOnlySpan<byte> h)
+    internal static string? ImageType(ReadOnlySpan<byte> h)
     {
         if (h.StartsWith(new byte[] { 0xFF, 0xD8, 0xFF })) return ".jpg";
         if (h.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47 })) return ".png";
