@@ -16,7 +16,9 @@ public sealed class InstallFolders(string localAppData, string roamingAppData, s
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-        Environment.GetFolderPath(Environment.SpecialFolder.Programs));
+        // Where a system names no Start menu, the place Windows keeps it under roaming data.
+        Environment.GetFolderPath(Environment.SpecialFolder.Programs) is { Length: > 0 } programs ? programs
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs"));
 
     public string LocalAppData => localAppData;
     public string Documents => documents;
