@@ -10,7 +10,7 @@ namespace ZensaVik.Core;
 public static class AppAccess
 {
     /// <summary>How long after the first run the reminder to activate stays a plain notice.</summary>
-    public static readonly TimeSpan Settling = TimeSpan.FromDays(7);
+    private static readonly TimeSpan Settling = TimeSpan.FromDays(7);
 
     /// <param name="activated">Whether this PC holds an activation.</param>
     /// <param name="licence">The licence in force, or null when none could be used.</param>

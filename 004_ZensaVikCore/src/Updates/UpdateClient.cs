@@ -15,7 +15,7 @@ namespace ZensaVik.Core.Updates;
 public sealed class UpdateClient(UpdateSource source)
 {
     /// <summary>How long a package download may take in all.</summary>
-    public static readonly TimeSpan DownloadTimeout = TimeSpan.FromMinutes(30);
+    private static readonly TimeSpan DownloadTimeout = TimeSpan.FromMinutes(30);
 
     public UpdateSource Source => source;
 
