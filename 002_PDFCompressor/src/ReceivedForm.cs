@@ -331,8 +331,8 @@ sealed class ReceivedForm : Form
         {
             // Missing records give an empty list; each record becomes a collected summary marked
             // as this PC's own, with nothing waiting or mismatched.
-            return [.. (cloud.ReceivedRecords?.Requests(since) ?? Array.Empty<(Guid RequestId, DateTime CreatedAt, string? Label, int FilesCollected)>())
-                .Select(x => new DocumentRequestSummary(x.RequestId, x.Label ?? "", x.Label ?? "Documents", "collected", "", true, null, x.CreatedAt, x.CreatedAt, 0, x.FilesCollected, 0, 0))];
+            return [.. (cloud.ReceivedRecords?.Requests(since) ?? Array.Empty<(Guid RequestId, DateTime CreatedAt, string? DocumentType, int Files)>())
+                .Select(x => new DocumentRequestSummary(x.RequestId, x.DocumentType ?? "", x.DocumentType ?? "Documents", "collected", "", true, null, x.CreatedAt, x.CreatedAt, 0, x.Files, 0, 0))];
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Diag.Warn("Couldn't read the received records", e); return []; }
     }
