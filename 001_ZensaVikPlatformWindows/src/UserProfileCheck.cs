@@ -35,7 +35,7 @@ public static class UserProfileCheck
     public static string Summary()
     {
         var parts = new List<string>();
-        var sid = WindowsIdentity.GetCurrent().User?.Value ?? "";
+        var sid = SharedHostCheck.Sid() ?? "";
         // Each probe is added in order, so the summary always has one entry per probe, e.g.
         // "(SecurityException)" in place of a probe that threw.
         void Part(Func<string> part)
@@ -118,8 +118,8 @@ public static class UserProfileCheck
         // none.
         var cloud = joinInfo != null && joinInfo.SubKeyCount > 0;
         var domain = IPGlobalProperties.GetIPGlobalProperties().DomainName.Length > 0;
-        // Both checks true gives Both; otherwise cloud wins over domain, then None.
-        return cloud && domain ? JoinType.Both : cloud ? JoinType.Entra : domain ? JoinType.Domain : JoinType.None;
+        // Both checks true gives Hybrid; otherwise cloud wins over domain, then None.
+        return cloud && domain ? JoinType.Hybrid : cloud ? JoinType.Entra : domain ? JoinType.Domain : JoinType.None;
     }
 
     static string FsLogix(string sid)

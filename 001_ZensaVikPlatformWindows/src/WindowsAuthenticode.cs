@@ -160,7 +160,7 @@ public sealed class WindowsAuthenticode : IAuthenticode
         {
             // hr is zero only when the signature and its chain are trusted. Any other value is a
             // failure HRESULT that is sorted out below.
-            int hr = WinVerifyTrust(new nint(-1), ref action, ref data);
+            int hr = WinVerifyTrust((nint)(-1), ref action, ref data);
 
             // A revocation server that can't be reached, or a machine that
             // is offline, doesn't fail an otherwise valid signature; it is
@@ -182,14 +182,14 @@ public sealed class WindowsAuthenticode : IAuthenticode
             bool hasTimestamp = false;
             // Zero when WinVerifyTrust produced no provider state, which leaves signer null and
             // hasTimestamp false.
-            if (data.hWVTStateData != nint.Zero)
+            if (data.hWVTStateData != 0)
             {
                 nint prov = WTHelperProvDataFromStateData(data.hWVTStateData);
-                if (prov != nint.Zero)
+                if (prov != 0)
                 {
                     // Index 0 with counterSigner false selects the primary signer.
                     nint sgnr = WTHelperGetProvSignerFromChain(prov, 0, false, 0);
-                    if (sgnr != nint.Zero)
+                    if (sgnr != 0)
                     {
                         // A counter-signer on the primary signer is taken as the timestamp. Only
                         // this count is read from the copied struct.
@@ -197,12 +197,12 @@ public sealed class WindowsAuthenticode : IAuthenticode
                             .csCounterSigners != 0;
                         // Index 0 is the signing certificate itself, the first entry of the chain.
                         nint certChain = WTHelperGetProvCertFromChain(sgnr, 0);
-                        if (certChain != nint.Zero)
+                        if (certChain != 0)
                         {
                             // CRYPT_PROVIDER_CERT: cbStruct, then pCert,
                             // aligned to one pointer in.
-                            nint certPtr = Marshal.ReadIntPtr(certChain, nint.Size);
-                            if (certPtr != nint.Zero)
+                            nint certPtr = Marshal.ReadIntPtr(certChain, IntPtr.Size);
+                            if (certPtr != 0)
                             {
                                 using X509Certificate2 cert = new(certPtr);
 
@@ -226,7 +226,7 @@ public sealed class WindowsAuthenticode : IAuthenticode
             // is released even when reading the signer throws. The file buffer is freed only
             // afterwards, because data still points to it.
             data.dwStateAction = WTD_STATEACTION_CLOSE;
-            WinVerifyTrust(new nint(-1), ref action, ref data);
+            WinVerifyTrust((nint)(-1), ref action, ref data);
             Marshal.FreeHGlobal(filePtr);
         }
     }

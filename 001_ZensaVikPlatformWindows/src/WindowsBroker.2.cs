@@ -141,7 +141,7 @@ public static class WindowsBroker
         // An Owner of zero means unset, so the window in the foreground at the moment of the call
         // becomes the parent instead.
         var result = await WebAuthenticationCoreManagerInterop
-            .RequestTokenForWindowAsync(Owner != nint.Zero ? Owner : GetForegroundWindow(),
+            .RequestTokenForWindowAsync(Owner != 0 ? Owner : GetForegroundWindow(),
                                         request);
         return Read(result, "interactive");
     }
@@ -205,7 +205,7 @@ public static class WindowsBroker
                     throw new MailSendException(
                         "Your Microsoft 365 administrator needs to approve ZensaVik once for " +
                         "your organisation.",
-                        detail: detail, failureCode: "admin_approval");
+                        detail: detail, code: "admin_approval");
                 // Any other failure shows the broker's message when it is non-empty, and otherwise
                 // the status name.
                 throw new MailSendException(

@@ -8,7 +8,6 @@
  * between runs, and Updater builds the task from TaskXml or deletes it along with that folder.
  */
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -204,7 +203,7 @@ public static class WindowsMachineUpdate
 
         // These outcomes need no download; the state is still saved so the next run can build on
         // this decision.
-        if (plan.Action is MachineUpdateAction.Idle or MachineUpdateAction.Waiting)
+        if (plan.Action is MachineUpdateAction.Off or MachineUpdateAction.UpToDate or MachineUpdateAction.Wait)
         {
             SaveState(MachineUpdate.After(plan, manifest, state, now));
             return 0;
@@ -221,10 +220,10 @@ public static class WindowsMachineUpdate
             return 1;
         }
         var closed = new List<int>();
-        if (plan.Action == MachineUpdateAction.Closing)
+        if (plan.Action == MachineUpdateAction.CloseThenInstall)
         {
             // AfterClosing takes over from the first plan: only when every session closed (sent is
-            // true) can it become Installing.
+            // true) can it become Install.
             var sent = CloseAll(sessions, closed);
             plan = MachineUpdate.AfterClosing(sent, manifest, state, now);
             Diag.Info($"Machine update: {plan.Action}: {plan.Why}.");
@@ -232,7 +231,7 @@ public static class WindowsMachineUpdate
         // Saved before msiexec starts, so the decision is on disk even if the wait below is
         // cancelled by the deadline.
         SaveState(MachineUpdate.After(plan, manifest, state, now));
-        if (plan.Action != MachineUpdateAction.Installing)
+        if (plan.Action != MachineUpdateAction.Install)
         {
             // The install is not going ahead, so any trays that did close are started again.
             Restart(closed);

@@ -101,7 +101,7 @@ public static class WindowsMailAccounts
             // logged, and the browser sign-in below runs instead.
             try
             {
-                var token = await WindowsBroker.InteractiveAsync(s.MicrosoftClientId, MicrosoftScopes);
+                var token = await WindowsBroker.InteractiveAsync(s.MicrosoftClientId, MicrosoftScopes, null);
                 // The access token is wrapped in a callback that ignores both of its arguments,
                 // because AddressAsync takes the same callback shape as the account objects.
                 var found = await GraphMailAccount.AddressAsync(

@@ -1,7 +1,7 @@
 /*
  * Answers the shared code's questions about an original file: its size and UTC modification time,
  * which kind of drive holds it, and whether another handle has it open. Each check turns expected
- * failures into an answer (null, Unknown, Free, InUse or AccessDenied) instead of throwing.
+ * failures into an answer (null, Unknown, Free, InUse or NoAccess) instead of throwing.
  */
 using System;
 using System.IO;
@@ -29,7 +29,7 @@ public sealed class WindowsOriginalFiles : IOriginalFileSystem
         {
             return new DriveInfo(root) switch
             {
-                { DriveType: DriveType.Fixed } => DriveKind.Fixed,
+                { DriveType: DriveType.Fixed } => DriveKind.Local,
                 { DriveType: DriveType.Network } => DriveKind.Network,
                 { DriveType: DriveType.Removable } => DriveKind.Removable,
                 _ => DriveKind.Unknown,
@@ -54,7 +54,7 @@ public sealed class WindowsOriginalFiles : IOriginalFileSystem
         catch (FileNotFoundException) { return FileLock.Free; }
         catch (DirectoryNotFoundException) { return FileLock.Free; }
         catch (IOException) { return FileLock.InUse; }
-        catch (UnauthorizedAccessException) { return FileLock.AccessDenied; }
+        catch (UnauthorizedAccessException) { return FileLock.NoAccess; }
     }
 
     /// <summary>The drive root, with a \\?\ prefix taken off first.</summary>

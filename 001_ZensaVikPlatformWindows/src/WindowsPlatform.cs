@@ -62,10 +62,10 @@ public static class WindowsPlatform
         // The Windows account's hash and display name are stored with the wrapped keys.
         var windowsAccount = new CngStaffKeys();
         staffKeys.Use(new WrappedStaffKeys(local,
-            localFile: Path.Combine(RoamingFolder, "staff-key.k1"),
-            sharedFile: Path.Combine(RoamingFolder, "staff-key-shared.json"),
-            windowsAccountHash: windowsAccount.AccountHash,
-            windowsName: windowsAccount.DisplayName));
+            keyFile: Path.Combine(RoamingFolder, "staff-key.k1"),
+            registrationFile: Path.Combine(RoamingFolder, "staff-key-shared.json"),
+            accountHash: windowsAccount.AccountHash,
+            displayName: windowsAccount.DisplayName));
     }
 
     /// <summary>The per-user local folder.</summary>

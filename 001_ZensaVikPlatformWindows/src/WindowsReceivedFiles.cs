@@ -34,8 +34,9 @@ internal sealed class WindowsReceivedFiles : IReceivedFiles
     public string? Scan(byte[] content, string name)
     {
         // Asks Windows' own scanning machinery (whatever is installed: Defender, or another product) about received
-        // content. When it can't be asked, the check is skipped here.
-        if (AmsiInitialize("ZensaVik", out var context) != 0) return null;
+        // content. When it can't be asked, the check is skipped here, as it is where there is no
+        // AMSI (off Windows).
+        if (!OperatingSystem.IsWindows() || AmsiInitialize("ZensaVik", out var context) != 0) return null;
         // The nested finally blocks close the session, then release the context, and they also run
         // on the early returns.
         try
@@ -62,6 +63,8 @@ internal sealed class WindowsReceivedFiles : IReceivedFiles
     {
         // Attachment Services marks the file as from the internet and has it checked by the installed security
         // components. It runs on its own STA thread; without an answer within 2 minutes it counts as not available.
+        // Off Windows there is neither the service nor the internet zone to mark, so nothing objects.
+        if (!OperatingSystem.IsWindows()) return null;
         var outcome = new AttachmentOutcome(AttachmentResult.Unavailable, 0, null);
         // The lambda overwrites the captured outcome when it finishes; until then the preset
         // Unavailable value stands.

@@ -52,24 +52,24 @@ internal static class WindowsSessions
         if (!WTSQueryUserToken((uint)sessionId, out var user))
             throw new Win32Exception(Marshal.GetLastWin32Error(), "no signed-in user in session " + sessionId);
         // Zero marks a handle not yet obtained, so the outer finally frees only what exists.
-        var token = nint.Zero;
-        var env = nint.Zero;
+        nint token = 0;
+        nint env = 0;
         try
         {
             // The copy is made as a primary token, the kind CreateProcessAsUser starts a process
             // with. The original user token is closed separately at the end.
-            if (!DuplicateTokenEx(user, MAXIMUM_ALLOWED, nint.Zero, SecurityImpersonation, TokenPrimary, out token))
+            if (!DuplicateTokenEx(user, MAXIMUM_ALLOWED, 0, SecurityImpersonation, TokenPrimary, out token))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             // A missing environment block is not an error: env stays zero, and the child then gets
             // the calling process's environment.
-            if (!CreateEnvironmentBlock(out env, token, false)) env = nint.Zero;
+            if (!CreateEnvironmentBlock(out env, token, false)) env = 0;
             // winsta0\default puts the child on the interactive desktop of that session.
             var si = new STARTUPINFO { cb = Marshal.SizeOf<STARTUPINFO>(), lpDesktop = @"winsta0\default" };
             // The user's environment, so what starts sees their own paths. CREATE_NO_WINDOW keeps any console
             // window of the child out of sight.
             var cmd = new StringBuilder("\"" + exe + "\" " + args);
             // The working directory is the program's own folder.
-            if (!CreateProcessAsUser(token, null, cmd, nint.Zero, nint.Zero, false,
+            if (!CreateProcessAsUser(token, null, cmd, 0, 0, false,
                 CREATE_UNICODE_ENVIRONMENT | CREATE_NO_WINDOW, env, Path.GetDirectoryName(exe), ref si, out var pi))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             try
@@ -86,8 +86,8 @@ internal static class WindowsSessions
         }
         finally
         {
-            if (env != nint.Zero) DestroyEnvironmentBlock(env);
-            if (token != nint.Zero) CloseHandle(token);
+            if (env != 0) DestroyEnvironmentBlock(env);
+            if (token != 0) CloseHandle(token);
             CloseHandle(user);
         }
     }

@@ -73,7 +73,7 @@ public static class WindowsToasts
             var documentIo = new Guid("f7f3a506-1e87-42d6-bcfb-b8c809fa5494");
             // The notification is created from a second interface pointer on the same document
             // object. That pointer is asked for by its interface id and released with the others.
-            Check(Marshal.QueryInterface(xmlObject, in documentIo, out xml));
+            Check(Marshal.QueryInterface(xmlObject, ref documentIo, out xml));
             var factory = typeof(IToastNotificationFactory).GUID;
             Check(RoGetActivationFactory(HString.Of("Windows.UI.Notifications.ToastNotification"),
                 ref factory, out produced));
