@@ -226,7 +226,7 @@ public static class WindowsEmail
                     // Refresh drops cached process data so MainWindowHandle reflects a window that
                     // appeared since the Process object was created.
                     p.Refresh();
-                    if (p.MainWindowHandle != 0) return true;
+                    if (p.MainWindowHandle != IntPtr.Zero) return true;
                 }
                 catch (InvalidOperationException) { }           // exited meanwhile
             }
