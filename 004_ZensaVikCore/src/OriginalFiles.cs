@@ -204,8 +204,9 @@ public static class OriginalFiles
         if (p.StartsWith(@"\\?\", StringComparison.Ordinal)) p = p[4..];
         else if (p.StartsWith(@"\\.\", StringComparison.Ordinal)) return DriveKind.Unknown; // a device, not a file at all.
         else if (p.StartsWith(@"\\", StringComparison.Ordinal)) return DriveKind.Network;
-        // Only a plain "C:\…" is left to the drive; one that climbs with "\..\" is not.
-        return p.Length >= 3 && char.IsAsciiLetter(p[0]) && p[1] == ':' && p[2] == '\\' && !p.Contains(@"\..\", StringComparison.Ordinal) ? null : DriveKind.Unknown;
+        // Only a plain "C:\…" is left to the drive (or, where the system's own paths start at "/",
+        // a rooted one); one that climbs with "\..\" is not.
+        return (p.Length >= 3 && char.IsAsciiLetter(p[0]) && p[1] == ':' && p[2] == '\\' || Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal)) && !p.Contains(@"\..\", StringComparison.Ordinal) ? null : DriveKind.Unknown;
     }
 
     /// <summary>
