@@ -255,6 +255,9 @@ public static class WindowsMailAccounts
                 HtmlMessageError =
                     "<p style=\"font-family:Segoe UI,Arial,sans-serif;font-size:16px;margin:40px\">" +
                     "Not signed in: {0} {1}. You can close this window.</p>",
+                // Opened the way this app opens every link, as Google's sign-in is: MSAL's own
+                // fallback runs cmd.exe, which only Windows has.
+                OpenBrowserAsync = uri => { Shell.OpenUrl(uri.AbsoluteUri); return Task.CompletedTask; },
             });
     }
 
@@ -288,9 +291,12 @@ public static class WindowsMailAccounts
             .WithAuthority(Microsoft.Identity.Client.AzureCloudInstance.AzurePublic, "common")
             .WithRedirectUri("http://localhost")
             .Build();
-        (await MsalCacheHelper.CreateAsync(
-            new StorageCreationPropertiesBuilder("microsoft-signin.cache", WindowsPlatform.UserFolder).Build())
-        ).RegisterCache(app.UserTokenCache);
+        // The cache file is kept with Windows' own protection; elsewhere the helper asks for a
+        // keyring this PC doesn't have, so there the sign-in lasts for the run.
+        if (OperatingSystem.IsWindows())
+            (await MsalCacheHelper.CreateAsync(
+                new StorageCreationPropertiesBuilder("microsoft-signin.cache", WindowsPlatform.UserFolder).Build())
+            ).RegisterCache(app.UserTokenCache);
         // The token cache file is registered before the client is stored, so every later caller
         // shares the same cached accounts in the per-user local folder.
         msal = app;

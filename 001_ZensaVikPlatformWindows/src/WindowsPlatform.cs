@@ -149,6 +149,8 @@ public static class WindowsPlatform
     /// are Windows 11, though the registry's product name still says Windows 10.</summary>
     public static string WindowsVersion()
     {
+        // Off Windows there is no such key, and the runtime's string names the system.
+        if (!OperatingSystem.IsWindows()) return Environment.OSVersion.VersionString;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
