@@ -18,14 +18,8 @@ public static class WindowsInstall
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern int SetCurrentProcessExplicitAppUserModelID(string appId);
 
-    /// <summary>This user's install layout. The Start menu is the one Windows keeps under roaming app data.</summary>
-    public static InstallFolders Folders { get; } = new(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-        Environment.GetFolderPath(Environment.SpecialFolder.Programs) is { Length: > 0 } programs ? programs
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs"));
+    /// <summary>This user's install layout.</summary>
+    public static InstallFolders Folders { get; } = InstallFolders.ForThisUser();
 
     /// <summary>IT's machine-wide install.</summary>
     public static MachineInstall Machine { get; } = new(MachineFolder(), new WindowsInstallFiles(), new WindowsUserRegistry());
