@@ -35,7 +35,7 @@ public static class UserProfileCheck
     public static string Summary()
     {
         var parts = new List<string>();
-        var sid = WindowsIdentity.GetCurrent().User?.Value ?? "";
+        var sid = SharedHostCheck.Sid() ?? "";
         // Each probe is added in order, so the summary always has one entry per probe, e.g.
         // "(SecurityException)" in place of a probe that threw.
         void Part(Func<string> part)

@@ -8,7 +8,6 @@
  * between runs, and Updater builds the task from TaskXml or deletes it along with that folder.
  */
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
