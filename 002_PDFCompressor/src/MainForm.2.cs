@@ -380,7 +380,7 @@ internal sealed partial class MainForm : Form
         // Left to right, the footer reads Menu (12), Home (116), Back (534), Next (638).
         footer.Controls.AddRange(new Control[] { btnMenu, btnHome, btnBack, btnNext });
 
-        var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 8) };
+        var content = Builder.content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 8) };
 
         // Quiet activity panel: every open track and receipt in one slim column, with the refresh
         // always in reach.
@@ -538,7 +538,7 @@ internal sealed partial class MainForm : Form
         pFiles.Controls.Add(exportCard);
 
         // Drop target, then the file list, then the attach row.
-        var drop = filesDrop = new Card { Fill = Look.Soft, Dashed = true, Border = System.Drawing.Color.FromArgb(185, 198, 214), Radius = 12 };
+        var drop = filesDrop = Builder.drop = new Card { Fill = Look.Soft, Dashed = true, Border = System.Drawing.Color.FromArgb(185, 198, 214), Radius = 12 };
         drop.SetBounds(0, 58, 720, 50);
         btnAdd.Text = "Add files"; btnAdd.AutoSize = true; btnAdd.MinimumSize = new Size(100, 32);
         btnAdd.Font = new Font("Segoe UI", 9.5f, FontStyle.Bold);
@@ -547,7 +547,7 @@ internal sealed partial class MainForm : Form
         btnAdd.ForeColor = Look.Accent;
         btnAdd.FlatAppearance.BorderColor = Look.Accent;
 
-        var dropParts = new Control[]
+        var dropParts = Builder.dropParts = new Control[]
         {
             new Label { Text = "\uE898", Font = Look.Icons(16f), ForeColor = Look.Slate, AutoSize = true },
             new Label { Text = "Drop files here or", AutoSize = true, Font = new Font("Segoe UI", 10.5f), ForeColor = Look.Ink },
@@ -711,7 +711,7 @@ internal sealed partial class MainForm : Form
         pSend.Controls.Add(sendHost);
 
         // --- Start page column: actions first, then one traffic-lights panel (only what needs a look) --
-        var pStart = makePage(9, "Actions");
+        var pStart = Builder.pStart = makePage(9, "Actions");
 
         // Takes the first Label on the page, which can only be the heading from makePage, because
         // the group labels are added further down. This line has to stay before that loop.
@@ -735,7 +735,7 @@ internal sealed partial class MainForm : Form
         // Does nothing while any other form is open, since OpenForms.Count above 1 means something
         // besides this window. Otherwise it opens the sent links in revoke mode and then forces an
         // activity refresh.
-        revokeTile = tile("Re&voke link", "\uE711", 6, async () => { if (Application.OpenForms.Count > 1) return; OpenSentLinks(revoke: true); await RefreshActivityAsync(true); });
+        revokeTile = tile("Re&voke link", "\uE711", 6, async () => { if (Application.OpenForms.Count > 1) return; OpenSentLinks(openFirst: true); await RefreshActivityAsync(true); });
         // Both transfer tiles start hidden and open the same transfers view.
         recordsTile = tile("Transfer &in", "\uE8A5", 7, async () => await OpenTransfersAsync());
         recordsTile.Visible = false;
@@ -809,7 +809,7 @@ internal sealed partial class MainForm : Form
         replyPanel.Moved += () => { if (page == 8) ShowMode(); };
         pAssistant.Controls.Add(replyPanel);
 
-        var pDone = makePage(7, "Sent ✓");
+        var pDone = Builder.pDone = makePage(7, "Sent ✓");
         lblDoneText.SetBounds(0, 40, 720, 42);
         lblDoneText.Font = new Font("Segoe UI", 10f);
         lblRecord = new Label

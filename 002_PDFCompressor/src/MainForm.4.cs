@@ -342,7 +342,7 @@ sealed partial class MainForm : Form
         await RunRecordsStepsAsync(owner);
     }
 
-    private void OpenSentLinks(Guid? select, bool openFirst = false)
+    private void OpenSentLinks(Guid? select = null, bool openFirst = false)
     {
         using SentLinksForm form = new SentLinksForm(cloud, SentLinks, "ZensaVik " + AppVersion.Replace(" (pre-release)", ""),
             select, id => activityStore.SubjectOf("send", id), settings.Words.Terms.SubjectLabel)

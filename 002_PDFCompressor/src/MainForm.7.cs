@@ -229,7 +229,7 @@ internal sealed partial class MainForm : Form
                 g => g.Any(p => p.Status == "failed") ? "failed"
                     : g.Any(p => p.Status == "name_differs") ? "name_differs" : "verified");
 
-            ActivityMerge? result = null;
+            ActivityJoin.Result? result = null;
             IReadOnlyList<ActivityItem> updated;
             try
             {

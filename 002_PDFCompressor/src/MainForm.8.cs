@@ -31,7 +31,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>Add one way (a recipient, an email app's program, or Cloud) to the Send by picker, keeping
     /// its stored key as the hidden Send by field's value.</summary>
-    private void AddSendWay(string key)
+    private void AddSendBy(string key)
     {
         // The key and its label are added together, so index i of sendByKeys always matches item i
         // of the picker.

@@ -15,6 +15,11 @@ internal sealed partial class MainForm : Form
 {
     private sealed partial class PageBuilder
     {
+        public MainForm atx = null!;
+        public Panel content = null!, pStart = null!, pDone = null!;
+        public Card drop = null!;
+        public Control[] dropParts = null!;
+
         /// <summary>Adds a hidden page with its heading, and an info tip beside it when one is given.</summary>
         internal Panel AddPage(int i, string title, string? tip = null)
         {
@@ -94,9 +99,9 @@ internal sealed partial class MainForm : Form
                 form.StartAgain();
                 return;
             }
-            // Pages 0 to 4 reopen where they were; any other page except 7 goes to page 1. For
-            // example, page 5 leads to GoTo(1).
-            form.GoTo(form.page <= 4 ? form.page : 1);
+            // Pages 0 to 4 reopen where they were; any other page except 7 starts at page 0, as
+            // the Send files tile does.
+            form.GoTo(form.page <= 4 ? form.page : 0);
         }
 
         internal void RequestsClick(object? sender, EventArgs e) => form.FromTray(form.OpenRequest);

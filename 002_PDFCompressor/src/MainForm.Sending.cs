@@ -406,9 +406,9 @@ internal sealed partial class MainForm
         menu.Items.Add("Open ZensaVik", null, (_, _) => FromTray(() => ShowFromTray())).Font =
             new Font("Segoe UI", 9.5f, FontStyle.Bold);
         menu.Items.Add("Send files", null, (_, _) => FromTray(() => OpenFileChooser()));
-        menu.Items.Add("Request files", null, (_, _) => FromTray(() => ShowPage(0)));
+        menu.Items.Add("Request files", null, (_, _) => FromTray(OpenRequest));
         trayReceived = menu.Items.Add("Received files", null, (_, _) => FromTray(async () => await OpenReceivedAsync(null)));
-        menu.Items.Add("Code by phone", null, (_, _) => FromTray(OpenCodeByPhone));
+        menu.Items.Add("Code by phone", null, (_, _) => FromTray(OpenCallerCode));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitFromTray());
 
