@@ -362,7 +362,7 @@ sealed partial class MainForm : Form
             // Only a send has a code to give.
             return;
         }
-        using (GiveCodeForm form = new GiveCodeForm(cloud, item.Id, item.Recipient, MyName(), SentLinks, item.At, offerRevoke: true, callBack: item.CallBack))
+        using (GiveCodeForm form = new GiveCodeForm(cloud, item.Id, item.Recipient, MyName(), SentLinks, item.At, emailCheck: true, callBack: item.CallBack))
         {
             form.ShowDialog(this);
         }

@@ -476,6 +476,48 @@ internal sealed class PatientEntryForm : Form
     /// </summary>
     public string DateOfBirth { get; private set; }
 
+    public PatientEntryForm(RecordsTransferLocal local)
+    {
+        Text = "The patient's details";
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+        Font = new Font("Segoe UI", 9.5f);
+        AutoScaleMode = AutoScaleMode.Dpi;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = MinimizeBox = false;
+        StartPosition = FormStartPosition.CenterParent;
+        ShowInTaskbar = false;
+        BackColor = Color.White;
+        ClientSize = new Size(420, 270);
+        Controls.Add(new Label
+        {
+            Text = "Type them from your practice software, not from the consent " + local.PatientName + " signed.",
+            Bounds = new Rectangle(16, 14, 388, 36), ForeColor = Look.Slate, UseMnemonic = false
+        });
+        int y = 56;
+        // One row per box: the label on the left and the box at x 150, 40 apart.
+        TextBox Row(string label, int width)
+        {
+            Controls.Add(new Label { Text = label, Location = new Point(16, y + 3), AutoSize = true });
+            var box = new TextBox { Location = new Point(150, y), Width = width, AccessibleName = label };
+            Controls.Add(box);
+            y += 40;
+            return box;
+        }
+        txtFirst = Row("First name", 254);
+        txtMiddle = Row("Middle name (optional)", 254);
+        txtSurname = Row("Surname", 254);
+        txtDob = Row("Date of birth", 120);
+        DobBox.Mask(txtDob);
+
+        var ok = new PillButton { Text = "OK", Size = new Size(90, 30), Location = new Point(216, y + 6), Font = new Font(Font, FontStyle.Bold) };
+        var cancel = new PillButton { Text = "Cancel", DialogResult = System.Windows.Forms.DialogResult.Cancel, Size = new Size(90, 30), Location = new Point(314, y + 6) };
+        Controls.AddRange(new Control[] { ok, cancel });
+        AcceptButton = ok;
+        CancelButton = cancel;
+        ok.Click += Ok;
+        Load += ApplyLook;
+    }
+
     private void ApplyLook(object? sender, EventArgs e)
     {
         Modern.Apply(this);

@@ -548,7 +548,7 @@ internal sealed class RequestForm : StepForm
             // Last resort: the copy callback lets the draft flow put text on the clipboard, and an
             // unopened draft leaves the user to copy the link.
             var delivery = await NewEmail.OpenAsync(this, to, email.Subject,
-                email.Text(), copy: s => Clipboard.SetText(s), signOff: email);
+                email.Text(), clipboardCopy: s => Clipboard.SetText(s), signOff: email);
             if (!delivery.Opened)
                 Status("No email was opened. Click Copy link and paste it into an email.", true);
         }
