@@ -107,7 +107,7 @@ internal sealed class ModeBar : Control
 }
 
 /// <summary>One card of a <see cref="CardList"/>: its title, line, status chip and action.</summary>
-internal sealed class CardItem
+internal class CardItem
 {
     /// <summary>
     /// The fields are public and set directly. The list reads them when it paints, hit-tests and

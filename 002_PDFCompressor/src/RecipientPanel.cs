@@ -132,6 +132,95 @@ internal sealed class RecipientPanel : UserControl
     private ZensaVik.Contracts.RecipientKind? kind;
     private IReadOnlyList<ZensaVik.Contracts.ContactInfo> contacts = [];
     private ZensaVik.Contracts.ContactInfo? picked;
+
+    /// <param name="destinationWanted">The request form's use: someone to ask files from, with no mailbox
+    /// lookup and no link by SMS.</param>
+    /// <param name="providers">The sign-in providers the practice offers.</param>
+    /// <param name="pageWide">The panel has its page to itself, so the checks get the taller column.</param>
+    public RecipientPanel(bool destinationWanted = false, IReadOnlyList<string>? providers = null, bool pageWide = true)
+    {
+        request = destinationWanted;
+        this.providers = providers ?? [];
+        checkHeight100 = pageWide ? SendHeight100 : Height100;
+        BackColor = Color.White;
+        Font = new Font("Segoe UI", 9.5f);
+        Size = new Size(Width100, checkHeight100);
+
+        // Bold field names, with a grey hint beside each; Arrange places them.
+        Label Bold() => new() { AutoSize = true, Font = Look.Field, ForeColor = Look.Navy };
+        Label Grey() => new() { AutoSize = true, ForeColor = Look.Slate, Font = new Font("Segoe UI", 8.5f) };
+        TextBox Box(int width) => new() { Width = width, Font = new Font("Segoe UI", 10.5f) };
+        lblName = Bold(); lblNameHint = Grey(); lblCompany = Bold(); lblCompanyHint = Grey();
+        lblEmail = Bold(); lblEmailHint = Grey(); lblMobile = Bold(); lblMobileNeed = Grey();
+        lblDob = Bold(); lblDobHint = Grey();
+        lblDob.Text = "Date of birth";
+        txtName = new NameBoxes { Width = 330, Font = new Font("Segoe UI", 10.5f), MaxLength = 100 };
+        txtCompany = Box(330); txtCompany.MaxLength = 100;
+        txtEmail = Box(330); txtEmail.MaxLength = 254;
+        txtMobile = Box(170); txtMobile.MaxLength = 20;
+        txtDob = Box(140); txtDob.MaxLength = 20; txtDob.AccessibleName = "Date of birth";
+        DobBox.Mask(txtDob);
+        // Suggestions come from LoadSuggestions.
+        txtCompany.AutoCompleteMode = txtEmail.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
+        txtCompany.AutoCompleteSource = txtEmail.AutoCompleteSource = AutoCompleteSource.CustomSource;
+        chkEmail = new BigTick { Text = ZensaVik.Core.EmailConfirmation.Text, Enabled = false };
+        chkEmail.FitToText();
+        lblEmailNote = new Label { AutoSize = false, Size = new Size(330, 36), Visible = false, UseMnemonic = false };
+        lblMobileNote = new Label { AutoSize = false, Size = new Size(330, 40), ForeColor = Look.Slate, UseMnemonic = false };
+        chkLinkSms = new ToggleCard { Text = "Send the link by SMS", Glyph = "\uE8BD", Size = new Size(330, 44), Visible = false };
+        lnkContacts = new LinkLabel { Text = "Choose from contacts", AutoSize = true, LinkColor = Look.Accent, LinkBehavior = LinkBehavior.HoverUnderline, Visible = false };
+        pillVerified = new PillLabel("Verified contact", Tone.Green) { Visible = false };
+        pillMailbox = new PillLabel("ZensaVik mailbox", Tone.Green) { Visible = false };
+        chkSave = new CheckBox { Text = "Save to our contacts", AutoSize = true, Visible = false };
+        lblFooter = new Label { AutoSize = true, ForeColor = Look.Slate, Font = new Font("Segoe UI", 8.5f) };
+        checkHost = new Panel { Location = new Point(Width100 - 350, 0), Size = new Size(350, checkHeight100) };
+        confirmation = new ZensaVik.Core.EmailConfirmation();
+        // A short pause after the last keystroke before asking who the address belongs to.
+        mailboxTimer = new System.Windows.Forms.Timer { Interval = 700 };
+        Controls.AddRange(new Control[]
+        {
+            lblName, lblNameHint, txtName, lblCompany, lblCompanyHint, txtCompany, lnkContacts, pillVerified,
+            lblEmail, lblEmailHint, txtEmail, pillMailbox, chkEmail, lblEmailNote,
+            lblMobile, lblMobileNeed, txtMobile, lblMobileNote, chkLinkSms, lblDob, lblDobHint, txtDob,
+            chkSave, lblFooter, checkHost,
+        });
+
+        choice = DefaultChoice();
+        Arrange();
+        BuildChecks(1f);
+        UpdateContactBits();
+        UpdateEmailNote();
+
+        // Wired last, so building the panel isn't taken for typing.
+        txtName.TextChanged += (_, _) => Typed(ZensaVik.Core.RecipientField.Name);
+        txtCompany.TextChanged += (_, _) => Typed(ZensaVik.Core.RecipientField.Company);
+        txtEmail.TextChanged += (_, _) =>
+        {
+            if (filling) return;
+            EmailChanged();
+            Typed(ZensaVik.Core.RecipientField.Email);
+        };
+        txtMobile.TextChanged += (_, _) =>
+        {
+            if (filling) return;
+            FollowDefault();
+            UpdateMobile();
+            OnChanged();
+        };
+        txtDob.TextChanged += (_, _) => { UpdateDob(); OnChanged(); };
+        chkEmail.CheckedChanged += (_, _) =>
+        {
+            // A tick mirrored by code isn't the sender vouching for the address.
+            if (filling) return;
+            confirmation.Confirmed = chkEmail.Checked;
+            OnChanged();
+        };
+        chkLinkSms.CheckedChanged += (_, _) => { UpdateEmailHint(); UpdateEmailNote(); OnChanged(); };
+        lnkContacts.LinkClicked += (_, _) => ChooseContact();
+        mailboxTimer.Tick += async (_, _) => { mailboxTimer.Stop(); await LookUpMailboxAsync(); };
+        Disposed += (_, _) => { mailboxTimer.Dispose(); mailboxLookup?.Cancel(); };
+    }
+
     public void SetKind(ZensaVik.Contracts.RecipientKind? value)
     {
         // Kinds are equal when code and Person match, so a repeat call with the same kind changes
