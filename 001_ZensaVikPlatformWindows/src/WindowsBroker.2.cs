@@ -141,7 +141,7 @@ public static class WindowsBroker
         // An Owner of zero means unset, so the window in the foreground at the moment of the call
         // becomes the parent instead.
         var result = await WebAuthenticationCoreManagerInterop
-            .RequestTokenForWindowAsync(Owner != nint.Zero ? Owner : GetForegroundWindow(),
+            .RequestTokenForWindowAsync(Owner != 0 ? Owner : GetForegroundWindow(),
                                         request);
         return Read(result, "interactive");
     }

@@ -1,7 +1,7 @@
 /*
  * Answers the shared code's questions about an original file: its size and UTC modification time,
  * which kind of drive holds it, and whether another handle has it open. Each check turns expected
- * failures into an answer (null, Unknown, Free, InUse or AccessDenied) instead of throwing.
+ * failures into an answer (null, Unknown, Free, InUse or NoAccess) instead of throwing.
  */
 using System;
 using System.IO;
