@@ -37,7 +37,7 @@ internal sealed class CleanUpForm : UI.Form
         Visible = false,
     };
     private readonly UI.Label lblStatus = new() { AutoSize = false };
-    private readonly PillButton btnClean = new("&Clean up", primary: true, icon: "\uE74D");
+    private readonly PillButton btnClean = new("&Clean up", primary: true, glyph: "\uE74D");
     private readonly PillButton btnClose = new("Close");
     private readonly UI.ContextMenuStrip more = new() { ShowImageMargin = false };
 

@@ -29,8 +29,8 @@ namespace PDFCompressor
         private readonly TextBox txtLocation = new() { MaxLength = 100 };
         private readonly Label lblNumber = new() { AutoSize = true, BackColor = Look.Soft };
         private readonly Label lblStatus = new() { AutoSize = false };
-        private readonly PillButton btnAdd = new("&Add practitioner", filled: true, glyph: "\uE710");
-        private readonly PillButton btnSave = new("&Save", filled: true);
+        private readonly PillButton btnAdd = new("&Add practitioner", primary: true, glyph: "\uE710");
+        private readonly PillButton btnSave = new("&Save", primary: true);
         private readonly PillButton btnCancelEdit = new("Cancel");
         private readonly PillButton btnRemove = new("&Remove");
         private readonly PillButton btnClose = new("Close");

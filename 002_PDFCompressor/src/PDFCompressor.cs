@@ -510,7 +510,7 @@ internal sealed class CardList : ListBox
 /// screen owner writes the glyph, the line and - when the feature itself is missing on the PC -
 /// the reason the choice cannot turn on. Enabled and Checked stay the whole interface.
 /// </summary>
-internal sealed class ToggleCard : CheckBox
+internal class ToggleCard : CheckBox
 {
     /// <summary>
     /// True while the mouse is inside the control; OnPaint uses it only to pick the fill and border

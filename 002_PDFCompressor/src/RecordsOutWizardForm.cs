@@ -459,7 +459,7 @@ internal sealed class RecordsOutWizardForm : StepForm
         try
         {
             // Only cloud errors are shown in the status line here.
-            local = await cloud.OverrideApprovalAsync(local, choice.Value.Reason, choice.Value.Note, choice.Value.Declined);
+            local = await cloud.OverrideApprovalAsync(local, choice.Value.Reason, choice.Value.Note, choice.Value.DobChecked);
             Show(step);
         }
         catch (CloudException ex) { Status(ex.Message, true); }
