@@ -3,4 +3,8 @@
  */
 namespace ZensaVik.Core;
 
-public sealed record InstallOptions(bool DesktopShortcut, bool StartWithWindows);
+public sealed record InstallOptions(bool DesktopShortcut, bool StartWithWindows)
+{
+    /// <summary>Both, unless the command line says --no-desktop or --no-startup.</summary>
+    public static InstallOptions From(AppCommandLine c) => new(!c.NoDesktop, !c.NoStartup);
+}

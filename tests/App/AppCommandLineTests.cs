@@ -11,6 +11,7 @@ public class AppCommandLineTests
         Assert.Equal(AppCommand.Install, install.Command);
         Assert.True(install.Quiet && install.NoDesktop && install.NoStartup);
         Assert.False(install.Purge || install.Tray);
+        Assert.Equal(new InstallOptions(false, false), InstallOptions.From(install));
 
         var uninstall = AppCommandLine.Parse(["--UNINSTALL", "--purge"]);
         Assert.Equal(AppCommand.Uninstall, uninstall.Command);
@@ -21,6 +22,7 @@ public class AppCommandLineTests
         Assert.Equal(AppCommand.Run, run.Command);
         Assert.Empty(run.Files);
         Assert.Null(run.Link);
+        Assert.Equal(new InstallOptions(true, true), InstallOptions.From(run));
     }
 
     [Fact]
