@@ -114,7 +114,7 @@ internal sealed class ContactsForm : Form
         {
             Bounds = new System.Drawing.Rectangle(20, 86, 660, 28),
             Font = new System.Drawing.Font("Segoe UI", 11f),
-            PlaceholderText = "Search",
+            AccessibleDescription = "Search",
             AccessibleName = "Search contacts",
         };
 
@@ -140,9 +140,9 @@ internal sealed class ContactsForm : Form
         // from one entry to the next.
         txtOrg.AutoCompleteMode = AutoCompleteMode.Suggest;
         txtOrg.AutoCompleteSource = AutoCompleteSource.CustomSource;
-        txtTeam = new TextBox { Bounds = new System.Drawing.Rectangle(484, 62, 160, 26), MaxLength = 100, PlaceholderText = "Optional" };
-        txtEmail = new TextBox { Bounds = new System.Drawing.Rectangle(16, 116, 300, 26), MaxLength = 254, PlaceholderText = "A shared mailbox is fine" };
-        txtPhone = new TextBox { Bounds = new System.Drawing.Rectangle(330, 116, 140, 26), MaxLength = 20, PlaceholderText = "Optional" };
+        txtTeam = new TextBox { Bounds = new System.Drawing.Rectangle(484, 62, 160, 26), MaxLength = 100, AccessibleDescription = "Optional" };
+        txtEmail = new TextBox { Bounds = new System.Drawing.Rectangle(16, 116, 300, 26), MaxLength = 254, AccessibleDescription = "A shared mailbox is fine" };
+        txtPhone = new TextBox { Bounds = new System.Drawing.Rectangle(330, 116, 140, 26), MaxLength = 20, AccessibleDescription = "Optional" };
         chkChecked = new CheckBox { Text = "I've checked these details with them", Location = new System.Drawing.Point(16, 162), AutoSize = true, BackColor = Look.Soft };
         editor.Controls.AddRange(new Control[]
         {

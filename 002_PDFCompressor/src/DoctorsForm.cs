@@ -89,7 +89,7 @@ namespace PDFCompressor
             txtNumber.SetBounds(16, 118, 140, 26);
             lblNumber.Location = new System.Drawing.Point(162, 122);
             txtLocation.SetBounds(330, 118, 310, 26);
-            txtLocation.PlaceholderText = "Optional: the site this number is for";
+            txtLocation.AccessibleDescription = "Optional: the site this number is for";
             btnSave.Location = new System.Drawing.Point(20, 524);
             btnCancelEdit.Location = new System.Drawing.Point(btnSave.Right + 8, 524);
             btnRemove.Location = new System.Drawing.Point(btnCancelEdit.Right + 8, 524);

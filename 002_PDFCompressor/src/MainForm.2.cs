@@ -48,7 +48,7 @@ internal sealed partial class MainForm : Form
     private readonly List<Tile> kindTiles = new();
     private readonly Label lblSendingTo = new Label();
     private readonly Label lblSuggested = new Label();
-    private readonly TextBox txtDob = new TextBox { PlaceholderText = "DD/MM/YYYY" };
+    private readonly TextBox txtDob = new TextBox { AccessibleDescription = "DD/MM/YYYY" };
     private readonly Label lblDob = new Label();
     private readonly Label lblDobText = new Label();
     private readonly BigTick chkSamePatient = new BigTick();
@@ -159,7 +159,7 @@ internal sealed partial class MainForm : Form
     /// A second ActivityPanel built for the start page. It is wired to the same Opened,
     /// RefreshRequested, GiveCode and Revoke handlers as the side column.
     /// </summary>
-    private readonly ActivityPanel statusPanel = new ActivityPanel(startPage: true);
+    private readonly ActivityPanel statusPanel = new ActivityPanel(tabbed: true);
     private readonly Label groupSend = new Label(), groupReceive = new Label();
     private readonly Label groupTransfers = new Label(), groupRecords = new Label(), groupTools = new Label();
     private IReadOnlyList<ActivityItem> lastActivity = Array.Empty<ActivityItem>();
@@ -330,7 +330,7 @@ internal sealed partial class MainForm : Form
         menu.Items.Add("Code by phone...", null, (_, _) => OpenCallerCode());
         menu.Items.Add("Email account...", null, (_, _) =>
         {
-            using var m = new EmailAccountForm(settings, checkOnly: false);
+            using var m = new EmailAccountForm(settings, firstRun: false);
             m.ShowDialog(this);
             FillSendBy();   // connecting or removing an account changes which ways are on offer
             UpdateSummary();
@@ -479,7 +479,7 @@ internal sealed partial class MainForm : Form
 
         pWhoseRecords.Controls.AddRange(new Control[] { lblDob, txtDob, lblDobText, chkSamePatient });
         // The tiles are built in their unsigned form here.
-        BuildKindTiles(signed: false);
+        BuildKindTiles(enlarge: false);
         // --- Page 1: who the records go to ---
         var pRecipient = makePage(1, SendFlow.Titles[1]);
 
@@ -498,7 +498,7 @@ internal sealed partial class MainForm : Form
         pReason = makePage(2, SendFlow.Titles[2], "");
 
         // Reason tiles are built unsigned, like the kind tiles on page 0.
-        BuildReasonTiles(signed: false);
+        BuildReasonTiles(enlarge: false);
 
         // checkCard, lblSuggested and formCard all sit at y 160 and 720 wide. They start hidden,
         // so what shows in that spot is decided by later calls such as ShowForm.

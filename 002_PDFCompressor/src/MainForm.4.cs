@@ -542,7 +542,7 @@ sealed partial class MainForm : Form
         {
             return;
         }
-        using (EmailAccountForm form = new EmailAccountForm(settings, justSignedIn: true))
+        using (EmailAccountForm form = new EmailAccountForm(settings, firstRun: true))
         {
             form.ShowDialog(this);
         }

@@ -106,7 +106,7 @@ internal sealed partial class MainForm : Form
         try
         {
             // Clears the old notice first so a stale message doesn't sit beside the new result.
-            statusPanel.ShowNotice(null);
+            statusPanel.ShowNotice(null, false);
             var said = await run();
             var problem = await RefreshTransfersAsync();
             // The action's own message wins; a refresh problem is shown only when the action said

@@ -784,7 +784,7 @@ internal sealed partial class MainForm : Form
         }
         Diag.Info("Restarting into the update" + (startInTray ? " (in the tray)" : "") + ".");
         // Posted so this method returns true to its caller before the exit runs.
-        BeginInvoke(Application.Exit);
+        BeginInvoke(new Action(Application.Exit));
         return true;
     }
 

@@ -558,7 +558,7 @@ internal sealed partial class MainForm
         {
             // Runs the handler on the form's thread and returns its reply. If the form can't be
             // invoked or is disposed, the reply is "busy".
-            return Invoke(() => HandleInstanceMessage(m));
+            return (string)Invoke(() => HandleInstanceMessage(m));
         }
         catch (Exception e) when (e is InvalidOperationException or ObjectDisposedException)
         {

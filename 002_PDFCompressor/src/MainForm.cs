@@ -42,7 +42,7 @@ internal sealed partial class MainForm : Form
     private RecipientPanel recipientPanel;
     private Panel pWhoseRecords;
     private FlowLayoutPanel lockNoteRow;
-    private RecipientKind sendingTo = RecipientKind.Practice;
+    private RecipientKind sendingTo = RecipientKinds.Find("", RecipientKinds.Practice);
     private DateTime? samePatientAt;
     private InfoCard formCard;
     private InfoCard exportCard;
@@ -75,7 +75,7 @@ internal sealed partial class MainForm : Form
     private IReadOnlyList<DateTime?> lastPreviews = [];
     private string lastRecipientName = "";
     private string lastRecipientCompany = "";
-    private RecipientKind lastKind = RecipientKind.Other;
+    private RecipientKind lastKind = RecipientKinds.Find("", RecipientKinds.Other);
     private TransferCheck lastTransfer;
     private OriginalsPanel originalsPanel;
     private string lastOriginals;

@@ -47,7 +47,7 @@ internal sealed class PhotoIdForm : Form
     /// lblRecordName and lblRecordDob show the prefilled values in the same spots.
     /// </summary>
     private readonly NameBoxes txtName = new();
-    private readonly TextBox txtDob = new() { PlaceholderText = "DD/MM/YYYY" };
+    private readonly TextBox txtDob = new() { AccessibleDescription = "DD/MM/YYYY" };
     private readonly Label lblRecordName = new();
     private readonly Label lblRecordDob = new();
     private readonly Label lblIdName = new();

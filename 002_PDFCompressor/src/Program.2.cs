@@ -44,7 +44,7 @@ internal static class Program
 
         // These settings must be made before any window is created, so they come before
         // AppStart.Run.
-        Application.SetHighDpiMode(HighDpiMode.DpiUnaware);
+        // DPI-unaware (SetHighDpiMode(HighDpiMode.DpiUnaware)) is net48's own default without a DPI manifest.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

@@ -561,9 +561,9 @@ sealed class ReceivedForm : Form
         if (paths.Count == 0) return;
         // The folder's last write time is the point used to find received records around it.
         var saved = Directory.GetLastWriteTime(folder);
-        using var form = new CheckFilesForm(paths, Path.GetFileName(folder), contexts: null, CheckFilesSector!,
-            around: () => cloud.ReceivedRecords?.FilesAround(saved) ?? Array.Empty<ReceivedRecord>(),
-            checkProvenance: cloud.Licence?.Provenance == true ? cloud.ProvenanceCheckAsync : null);
+        using var form = new CheckFilesForm(paths, Path.GetFileName(folder), reference: null, CheckFilesSector!,
+            records: () => cloud.ReceivedRecords?.FilesAround(saved) ?? Array.Empty<ReceivedRecord>(),
+            provenance: cloud.Licence?.Provenance == true ? cloud.ProvenanceCheckAsync : null);
         form.ShowDialog(this);
     }
 

@@ -57,7 +57,7 @@ internal static class RecordsEmail
         // is converted to local before it is shown.
         var email = LinkEmailText.RecordsRequest(settings.PracticeName, settings.PracticePhone,
             local.RecordsLink!, (local.RecordsExpiresAt ?? DateTime.UtcNow.AddDays(30)).ToLocalTime(),
-            Mrn: null, local.Summary, local.Urgent,
+            reference: null, local.Summary, local.Urgent,
             settings.ClinicalSoftware, null, EmailText.IsHealth(settings));
 
         var account = WindowsMailAccounts.Current(settings);

@@ -84,7 +84,7 @@ internal sealed class RecordsOutWizardForm : StepForm
     public string Result { get; private set; } = "";
 
     public RecordsOutWizardForm(AppSettings s, CloudClient c, RecordsOutLocal l, Func<Task> check)
-        : base("Transfer out", "\uE724", width: 760, height: 380)
+        : base("Transfer out", "\uE724", width: 760, bodyHeight: 380)
     {
         settings = s;
         cloud = c;
@@ -459,7 +459,7 @@ internal sealed class RecordsOutWizardForm : StepForm
         try
         {
             // Only cloud errors are shown in the status line here.
-            local = await cloud.OverrideApprovalAsync(local, choice.Value.Reason, choice.Value.Note, choice.Value.DobChecked);
+            local = await cloud.OverrideApprovalAsync(local, choice.Value.Reason, choice.Value.Note, choice.Value.DobChecked, CancellationToken.None);
             Show(step);
         }
         catch (CloudException ex) { Status(ex.Message, true); }

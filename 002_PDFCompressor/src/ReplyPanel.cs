@@ -195,7 +195,7 @@ internal sealed class ReplyPanel : UserControl
         nameRow.Visible = false;
         nameRow.WrapContents = false;
         txtNewName.Width = 300;
-        txtNewName.PlaceholderText = "Name, e.g. Workers compensation claim";
+        txtNewName.AccessibleDescription = "Name, e.g. Workers compensation claim";
         txtNewName.Margin = new Padding(0, 2, 8, 0);
         var confirm = new PillButton { Text = "Save", AutoSize = true, MinimumSize = new Size(70, 30), Margin = new Padding(0) };
         var never = new LinkLabel

@@ -730,7 +730,7 @@ namespace PDFCompressor
                 settings.PracticeEmail, !settings.ServerEmailOff);
             string ticked = SendWays.Preselect(environment, settings);
 
-            picker = new SendWayPicker(settings, ticked, allowSkip: false) { Location = new Point(0, 0) };
+            picker = new SendWayPicker(settings, ticked, signInHere: false) { Location = new Point(0, 0) };
             // A new choice clears any error and refreshes the step list, because choosing or
             // leaving "account" adds or removes the sign-in step.
             picker.Changed += () => { lblError.Text = ""; ShowSteps(); };

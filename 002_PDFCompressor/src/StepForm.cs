@@ -257,7 +257,7 @@ internal abstract class StepForm : Form
     /// problem chooses the warning colour over the good one; an empty text with false is how Show
     /// and ShowDone clear the line.
     /// </summary>
-    protected void Status(string text, bool problem)
+    protected void Status(string text, bool problem = false)
     {
         lblStatus.Text = text;
         lblStatus.ForeColor = problem ? Look.WarnInk : Look.Good;
