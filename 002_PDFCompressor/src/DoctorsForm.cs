@@ -29,8 +29,8 @@ namespace PDFCompressor
         private readonly TextBox txtLocation = new() { MaxLength = 100 };
         private readonly Label lblNumber = new() { AutoSize = true, BackColor = Look.Soft };
         private readonly Label lblStatus = new() { AutoSize = false };
-        private readonly PillButton btnAdd = new("&Add practitioner", filled: true, glyph: "\uE710");
-        private readonly PillButton btnSave = new("&Save", filled: true);
+        private readonly PillButton btnAdd = new("&Add practitioner", primary: true, glyph: "\uE710");
+        private readonly PillButton btnSave = new("&Save", primary: true);
         private readonly PillButton btnCancelEdit = new("Cancel");
         private readonly PillButton btnRemove = new("&Remove");
         private readonly PillButton btnClose = new("Close");
@@ -89,7 +89,7 @@ namespace PDFCompressor
             txtNumber.SetBounds(16, 118, 140, 26);
             lblNumber.Location = new System.Drawing.Point(162, 122);
             txtLocation.SetBounds(330, 118, 310, 26);
-            txtLocation.PlaceholderText = "Optional: the site this number is for";
+            txtLocation.AccessibleDescription = "Optional: the site this number is for";
             btnSave.Location = new System.Drawing.Point(20, 524);
             btnCancelEdit.Location = new System.Drawing.Point(btnSave.Right + 8, 524);
             btnRemove.Location = new System.Drawing.Point(btnCancelEdit.Right + 8, 524);

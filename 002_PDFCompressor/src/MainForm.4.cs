@@ -342,7 +342,7 @@ sealed partial class MainForm : Form
         await RunRecordsStepsAsync(owner);
     }
 
-    private void OpenSentLinks(Guid? select, bool openFirst = false)
+    private void OpenSentLinks(Guid? select = null, bool openFirst = false)
     {
         using SentLinksForm form = new SentLinksForm(cloud, SentLinks, "ZensaVik " + AppVersion.Replace(" (pre-release)", ""),
             select, id => activityStore.SubjectOf("send", id), settings.Words.Terms.SubjectLabel)
@@ -362,7 +362,7 @@ sealed partial class MainForm : Form
             // Only a send has a code to give.
             return;
         }
-        using (GiveCodeForm form = new GiveCodeForm(cloud, item.Id, item.Recipient, MyName(), SentLinks, item.At, offerRevoke: true, callBack: item.CallBack))
+        using (GiveCodeForm form = new GiveCodeForm(cloud, item.Id, item.Recipient, MyName(), SentLinks, item.At, emailCheck: true, callBack: item.CallBack))
         {
             form.ShowDialog(this);
         }
@@ -542,7 +542,7 @@ sealed partial class MainForm : Form
         {
             return;
         }
-        using (EmailAccountForm form = new EmailAccountForm(settings, justSignedIn: true))
+        using (EmailAccountForm form = new EmailAccountForm(settings, firstRun: true))
         {
             form.ShowDialog(this);
         }

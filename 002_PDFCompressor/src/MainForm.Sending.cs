@@ -406,9 +406,9 @@ internal sealed partial class MainForm
         menu.Items.Add("Open ZensaVik", null, (_, _) => FromTray(() => ShowFromTray())).Font =
             new Font("Segoe UI", 9.5f, FontStyle.Bold);
         menu.Items.Add("Send files", null, (_, _) => FromTray(() => OpenFileChooser()));
-        menu.Items.Add("Request files", null, (_, _) => FromTray(() => ShowPage(0)));
+        menu.Items.Add("Request files", null, (_, _) => FromTray(OpenRequest));
         trayReceived = menu.Items.Add("Received files", null, (_, _) => FromTray(async () => await OpenReceivedAsync(null)));
-        menu.Items.Add("Code by phone", null, (_, _) => FromTray(OpenCodeByPhone));
+        menu.Items.Add("Code by phone", null, (_, _) => FromTray(OpenCallerCode));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => ExitFromTray());
 
@@ -558,7 +558,7 @@ internal sealed partial class MainForm
         {
             // Runs the handler on the form's thread and returns its reply. If the form can't be
             // invoked or is disposed, the reply is "busy".
-            return Invoke(() => HandleInstanceMessage(m));
+            return (string)Invoke(() => HandleInstanceMessage(m));
         }
         catch (Exception e) when (e is InvalidOperationException or ObjectDisposedException)
         {

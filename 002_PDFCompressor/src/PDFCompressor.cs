@@ -107,7 +107,7 @@ internal sealed class ModeBar : Control
 }
 
 /// <summary>One card of a <see cref="CardList"/>: its title, line, status chip and action.</summary>
-internal sealed class CardItem
+internal class CardItem
 {
     /// <summary>
     /// The fields are public and set directly. The list reads them when it paints, hit-tests and
@@ -510,7 +510,7 @@ internal sealed class CardList : ListBox
 /// screen owner writes the glyph, the line and - when the feature itself is missing on the PC -
 /// the reason the choice cannot turn on. Enabled and Checked stay the whole interface.
 /// </summary>
-internal sealed class ToggleCard : CheckBox
+internal class ToggleCard : CheckBox
 {
     /// <summary>
     /// True while the mouse is inside the control; OnPaint uses it only to pick the fill and border
