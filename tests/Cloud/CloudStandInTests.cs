@@ -1,0 +1,187 @@
+using System.Buffers.Text;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ZensaVik.CloudStub;
+using ZensaVik.Contracts;
+using ZensaVik.Core;
+using ZensaVik.Crypto;
+
+namespace ZensaVik.Tests.Cloud;
+
+/// <summary>
+/// CloudClient, built as the program builds it, against the stand-in cloud server that each test
+/// starts on a free loopback port. Every PC begins behind the licence check: the test signs its own
+/// licence through Licence.TestKeys and seeds the server's device registry with the device.
+/// </summary>
+public sealed class CloudStandInTests : IDisposable
+{
+    private const string Kid = "cloud-test";
+    private static readonly ECDsa LicenceKey = ECDsa.Create();
+    private readonly CloudServer server = new();
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "zv-cloud-" + Guid.NewGuid().ToString("N"));
+    private readonly string url;
+    private readonly CancellationToken ct = CancellationToken.None;
+
+    public CloudStandInTests()
+    {
+        url = server.Start(0, folder);
+        Licence.TestKeys = new() { [Kid] = LicenceKey.ExportSubjectPublicKeyInfo() };
+        server.SignKeyLogWith(Kid, m => LicenceKey.SignData(m, HashAlgorithmName.SHA256));
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task Token_and_staff_session_open_for_a_seeded_device_and_a_proof_with_another_key_is_refused()
+    {
+        var org = Guid.NewGuid();
+        var cloud = Pc(org);
+        // A device token, a staff key registered, and a challenge signed: a staff session.
+        Assert.Empty(await cloud.PhotoIdChecksAsync(ct));
+        Assert.Equal(org, cloud.StaffKeys.Registration.OrganisationId);
+
+        using var other = ECDsa.Create();
+        var impostor = Pc(org, seedKey: other.ExportSubjectPublicKeyInfo());
+        var refused = await Assert.ThrowsAsync<CloudException>(() => impostor.DoctorsAsync(ct));
+        Assert.Equal(403, refused.Status);
+    }
+
+    [Fact]
+    public async Task Transfer_uploaded_and_read_back_through_its_link()
+    {
+        var cloud = Pc(Guid.NewGuid());
+        var plain = RandomNumberGenerator.GetBytes(3_000_000);
+        var created = await cloud.CreateTransferAsync(new CreateTransfer([new TransferFileSize(0, plain.Length)], "phone", null, 7, false, "phone"), ct);
+        var linkKey = RandomNumberGenerator.GetBytes(32);
+        var master = TransferKeys.Master(linkKey, Base64Url.DecodeFromChars(created.ServerKeyShare), created.PublicId);
+        using var sealedFile = new MemoryStream();
+        await Srf1.EncryptAsync(new MemoryStream(plain), plain.Length, TransferKeys.FileKey(master, 0), sealedFile);
+        var cipher = sealedFile.ToArray();
+        await cloud.UploadFileAsync(created.TransferId, created.Uploads[0] with { BlockBytes = 1 << 20 }, new MemoryStream(cipher), cipher.Length, null, ct);
+        var done = await cloud.CompleteTransferAsync(created.TransferId, new CompleteTransfer(
+            Base64Url.EncodeToString(TransferKeys.EncryptManifest(master, created.PublicId, TransferKeys.ManifestJson(new Manifest([new ManifestFile(0, "scan.pdf", "pdf", plain.Length, "")])))),
+            [new CompletedFile(0, cipher.Length, Base64Url.EncodeToString(SHA256.HashData(cipher)))]), ct);
+
+        // The recipient opens the link with the code read to them, and gets the files back.
+        using var http = new HttpClient();
+        Assert.False((await http.PostAsJsonAsync(done.Link, new { code = "000000" })).IsSuccessStatusCode);
+        var opened = await (await http.PostAsJsonAsync(done.Link, new { code = created.PhoneCode })).Content.ReadFromJsonAsync<JsonElement>();
+        var back = TransferKeys.Master(linkKey, Base64Url.DecodeFromChars(opened.GetProperty("serverKeyShare").GetString()!), created.PublicId);
+        Assert.Equal("scan.pdf", TransferKeys.DecryptManifest(back, created.PublicId, Base64Url.DecodeFromChars(opened.GetProperty("encManifest").GetString()!)).Files[0].Name);
+        using var saved = new MemoryStream();
+        await Srf1.DecryptAsync(new MemoryStream(await http.GetByteArrayAsync(opened.GetProperty("files")[0].GetProperty("url").GetString())),
+            TransferKeys.FileKey(back, 0), plain.Length, saved);
+        Assert.Equal(plain, saved.ToArray());
+        Assert.Equal(1, (await cloud.TransferAsync(created.TransferId, ct)).Opens);
+    }
+
+    [Fact]
+    public async Task Request_created_and_a_file_uploaded_to_it_collected()
+    {
+        var cloud = Pc(Guid.NewGuid());
+        var made = await cloud.CreateRequestAsync("documents", null, false, false, 7, ct);
+        var publicId = made.Link.Split('#')[0].Split('/').Last();
+        var keyHash = made.Link.Split('#')[1];
+
+        // The patient's page opens the link, then uploads a PDF the way RecordsUploader does.
+        using var get = new HttpClient { BaseAddress = new Uri(url + "/") };
+        var page = await (await get.PostAsJsonAsync($"u/{publicId}", new { keyHash })).Content.ReadFromJsonAsync<JsonElement>();
+        var token = page.GetProperty("uploadToken").GetString()!;
+        var pdf = Path.Combine(folder, "scan.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Catalog >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
+        using var patient = ECDsa.Create();
+        await RecordsUploader.UploadAsync(get, publicId, () => token, _ => { }, cloud.StaffKeys.Registration.KeyId, cloud.StaffKeys.Current().EncPublicKey,
+            pdf, "scan.pdf", "pdf", m => patient.SignData(m, HashAlgorithmName.SHA256), null, ct);
+        await RecordsUploader.SubmitAsync(get, publicId, token, ct);
+
+        var inbox = await cloud.InboxAsync(ct);
+        var result = await cloud.CollectAsync(Assert.Single(inbox.Files), inbox, ct);
+        Assert.Null(result.Problem);
+        Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(result.SavedPath!));
+        Assert.Empty((await cloud.InboxAsync(ct)).Files);
+        Assert.Equal(1, Assert.Single(await cloud.RequestsAsync(false, ct)).FilesCollected);
+    }
+
+    [Fact]
+    public async Task Contacts_and_doctors_saved_and_listed_and_a_bad_provider_number_refused()
+    {
+        var cloud = Pc(Guid.NewGuid());
+        var contact = await cloud.SaveContactAsync(null, new ContactChange(RecipientKinds.Insurer, "Acme Insurance", "Claims", "claims@acme.example", "02 9999 9999", null, true), ct);
+        await cloud.SaveContactAsync(contact.Id, new ContactChange(contact.Type, "Acme Insurance Ltd", contact.Team, contact.Email, contact.Phone, null, true), ct);
+        var listed = Assert.Single(await cloud.ContactsAsync(ct));
+        Assert.Equal(("Acme Insurance Ltd", "0299999999", "Sam Staff"), (listed.Organisation, listed.Phone, listed.VerifiedBy));
+
+        var doctor = await cloud.SaveDoctorAsync(null, new DoctorChange("GP", "Dr Ann Lee", "421k", "Sydney"), ct);
+        Assert.Equal("0000421K", Assert.Single(await cloud.DoctorsAsync(ct)).ProviderNumber);
+        await Assert.ThrowsAsync<CloudException>(() => cloud.SaveDoctorAsync(null, new DoctorChange("GP", "Dr Bo", "421X", "Perth"), ct));
+        await cloud.RemoveDoctorAsync(doctor.Id, ct);
+        Assert.Empty(await cloud.DoctorsAsync(ct));
+        Assert.Empty(await Pc(Guid.NewGuid()).ContactsAsync(ct));
+    }
+
+    [Fact]
+    public async Task Activation_is_refused_with_its_message_and_a_refresh_keeps_the_held_licence()
+    {
+        var settings = new AppSettings { ServerUrl = url };
+        var fresh = new CloudClient(settings, new MemoryDeviceKeys(() => new byte[32]), "1.0.0", "test");
+        var refused = await Assert.ThrowsAsync<CloudException>(() => fresh.ActivateAsync("ABCD-EFGH-JKLM", "Front desk", ct));
+        Assert.Equal(403, refused.Status);
+        Assert.Contains("can't issue licences", "Couldn't activate: " + refused.Message);
+        Assert.Null(settings.DeviceId);
+
+        var cloud = Pc(Guid.NewGuid());
+        var held = cloud.Licence;
+        Assert.Same(held, await cloud.RefreshAsync(ct));
+    }
+
+    /// <summary>A PC behind the licence check: a licence this test signed, the device seeded at the server, a staff key store.</summary>
+    private CloudClient Pc(Guid org, byte[]? seedKey = null)
+    {
+        var keys = new MemoryDeviceKeys(() => new byte[32]);
+        var device = keys.Ensure();
+        var deviceId = Guid.NewGuid();
+        var settings = new AppSettings
+        {
+            ServerUrl = url, DeviceId = deviceId, PracticeType = PracticeType.Health, PracticeName = "Test Practice",
+            LicenceJwt = SignLicence(deviceId, org, device.SigPublicKey),
+        };
+        server.SeedDevice(deviceId, seedKey ?? device.SigPublicKey, org, "Test Practice");
+        var staff = Path.Combine(folder, deviceId.ToString("N"));
+        var cloud = new CloudClient(settings, keys, "1.0.0", "test")
+        {
+            StaffKeys = new WrappedStaffKeys(RandomNumberGenerator.GetBytes(32), Path.Combine(staff, "staff.key"), Path.Combine(staff, "staff.json"),
+                () => new byte[32], () => "Sam Staff"),
+            ReceivedFiles = new ReceivedFolder(Path.Combine(staff, "Received")),
+        };
+        Assert.NotNull(cloud.LoadSaved());
+        return cloud;
+    }
+
+    private static string SignLicence(Guid deviceId, Guid org, byte[] devicePublicKey)
+    {
+        static string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var signed = Part(new { alg = "ES256", typ = "zensavik-licence+jwt", kid = Kid }) + "." + Part(new
+        {
+            sub = deviceId, org, orgName = "Test Practice", edition = "health", plan = "test", state = "active",
+            features = new { core = true, sms = true, secureLinks = true, requests = true },
+            limits = new { maxFileBytes = 524288000L }, ev = 1, iat = now, refreshAfter = now + 3600, exp = now + 86400,
+            cnf = new { jkt = Licence.Thumbprint(devicePublicKey) },
+        });
+        return signed + "." + Base64Url.EncodeToString(LicenceKey.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
+    }
+
+    /// <summary>The received files folder, with no virus scanner or internet mark on this machine.</summary>
+    private sealed class ReceivedFolder(string folder) : IReceivedFiles
+    {
+        public string Folder => folder;
+        public string Scan(byte[] content, string name) => null!;
+        public string SaveFromInternet(string path, string source) => null!;
+    }
+}
