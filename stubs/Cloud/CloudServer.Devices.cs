@@ -126,31 +126,27 @@ public sealed partial class CloudServer
     /// <summary>Step one of a staff session: a random challenge for the staff key named.</summary>
     private object StartStaffSession(Call call)
     {
-        var keyId = call.Read<Dictionary<string, System.Text.Json.JsonElement>>()
-            .FirstOrDefault(p => p.Value.ValueKind == System.Text.Json.JsonValueKind.String && p.Value.TryGetGuid(out _)).Value;
-        if (keyId.ValueKind == System.Text.Json.JsonValueKind.Undefined || !staff.TryGetValue(keyId.GetGuid(), out var key) || key.OrgId != call.Device.OrgId)
+        if (!staff.TryGetValue(call.Read<StaffSessionStart>().StaffKeyId, out var key) || key.OrgId != call.Device.OrgId)
             throw new Refusal(404, "ZensaVik doesn't know that staff key.");
         var id = Guid.NewGuid();
         var challenge = RandomNumberGenerator.GetBytes(32);
         sessions[id] = (key.Id, call.Device.Id, challenge);
-        return new { sessionId = id, challengeB64 = Convert.ToBase64String(challenge) };
+        return new StaffSessionChallenge(id, Convert.ToBase64String(challenge));
     }
 
     /// <summary>Step two: the challenge signed by the staff key gives the staff token.</summary>
     private object FinishStaffSession(Call call)
     {
         var id = call.Id();
-        var signature = call.Read<Dictionary<string, System.Text.Json.JsonElement>>()
-            .Select(p => p.Value).FirstOrDefault(v => v.ValueKind == System.Text.Json.JsonValueKind.String);
+        var signature = call.Read<StaffSession>().Signature;
         if (!sessions.TryGetValue(id, out var session) || session.DeviceId != call.Device.Id)
             throw new Refusal(404, "That staff sign-in has ended. Try again.");
         sessions.Remove(id);
-        if (signature.ValueKind != System.Text.Json.JsonValueKind.String
-            || !Verify(Decode(staff[session.StaffId].Reg.SigPublicKey), session.Challenge, Decode(signature.GetString())))
+        if (!Verify(Decode(staff[session.StaffId].Reg.SigPublicKey), session.Challenge, Decode(signature)))
             throw new Refusal(403, "The staff key's signature didn't check out.");
         var token = NewSecret();
         staffTokens[token] = (session.StaffId, session.DeviceId);
-        return new { token };
+        return new StaffSessionToken(token);
     }
 
     /// <summary>The practice key vouches for a staff key; kept only when it verifies against that key's version.</summary>
