@@ -20,7 +20,7 @@ public sealed partial class CloudServer
 
     private void MapKeys()
     {
-        Map("GET", "v1/practice-key", Access.Staff, c => orgs[c.Staff.OrgId] is var org ? new PracticeKeyStatus(org.Current, (org.Current?.Version ?? 0) + 1) : null);
+        Map("GET", "v1/practice-key", Access.Staff, c => new PracticeKeyStatus(orgs[c.Staff.OrgId].Current, (orgs[c.Staff.OrgId].Current?.Version ?? 0) + 1));
         Map("POST", "v1/practice-key", Access.Staff, CreatePracticeKey);
         Map("POST", "v1/practice-key/rotate", Access.Staff, RotatePracticeKey);
         Map("GET", "v1/key-log", Access.Staff, KeyLogPage);
