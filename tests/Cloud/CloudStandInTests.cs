@@ -57,28 +57,22 @@ public sealed class CloudStandInTests : IDisposable
     {
         var cloud = Pc(Guid.NewGuid());
         var plain = RandomNumberGenerator.GetBytes(3_000_000);
-        var created = await cloud.CreateTransferAsync(new CreateTransfer([new TransferFileSize(0, plain.Length)], "phone", null, 7, false, "phone"), ct);
-        var linkKey = RandomNumberGenerator.GetBytes(32);
-        var master = TransferKeys.Master(linkKey, Base64Url.DecodeFromChars(created.ServerKeyShare), created.PublicId);
-        using var sealedFile = new MemoryStream();
-        await Srf1.EncryptAsync(new MemoryStream(plain), plain.Length, TransferKeys.FileKey(master, 0), sealedFile);
-        var cipher = sealedFile.ToArray();
-        await cloud.UploadFileAsync(created.TransferId, created.Uploads[0] with { BlockBytes = 1 << 20 }, new MemoryStream(cipher), cipher.Length, null, ct);
-        var done = await cloud.CompleteTransferAsync(created.TransferId, new CompleteTransfer(
-            Base64Url.EncodeToString(TransferKeys.EncryptManifest(master, created.PublicId, TransferKeys.ManifestJson(new Manifest([new ManifestFile(0, "scan.pdf", "pdf", plain.Length, "")])))),
-            [new CompletedFile(0, cipher.Length, Base64Url.EncodeToString(SHA256.HashData(cipher)))]), ct);
+        var path = Path.Combine(folder, "scan.pdf");
+        File.WriteAllBytes(path, plain);
+        var sent = await new SecureLinkSend(cloud).SendAsync([path], new LinkOptions("phone", null), null, ct);
 
-        // The recipient opens the link with the code read to them, and gets the files back.
+        // The recipient opens the link with the code read to them, and gets the file back.
         using var http = new HttpClient();
-        Assert.False((await http.PostAsJsonAsync(done.Link, new { code = "000000" })).IsSuccessStatusCode);
-        var opened = await (await http.PostAsJsonAsync(done.Link, new { code = created.PhoneCode })).Content.ReadFromJsonAsync<JsonElement>();
-        var back = TransferKeys.Master(linkKey, Base64Url.DecodeFromChars(opened.GetProperty("serverKeyShare").GetString()!), created.PublicId);
-        Assert.Equal("scan.pdf", TransferKeys.DecryptManifest(back, created.PublicId, Base64Url.DecodeFromChars(opened.GetProperty("encManifest").GetString()!)).Files[0].Name);
+        Assert.False((await http.PostAsJsonAsync(sent.Link, new { code = "000000" })).IsSuccessStatusCode);
+        var opened = await (await http.PostAsJsonAsync(sent.Link, new { code = sent.PhoneCode })).Content.ReadFromJsonAsync<JsonElement>();
+        var master = TransferKeys.Master(Base64Url.DecodeFromChars(sent.Link.Split('#')[1]),
+            Base64Url.DecodeFromChars(opened.GetProperty("serverKeyShare").GetString()!), sent.PublicId!);
+        Assert.Equal("scan.pdf", TransferKeys.DecryptManifest(master, sent.PublicId!, Base64Url.DecodeFromChars(opened.GetProperty("encManifest").GetString()!)).Files[0].Name);
         using var saved = new MemoryStream();
         await Srf1.DecryptAsync(new MemoryStream(await http.GetByteArrayAsync(opened.GetProperty("files")[0].GetProperty("url").GetString())),
-            TransferKeys.FileKey(back, 0), plain.Length, saved);
+            TransferKeys.FileKey(master, 0), plain.Length, saved);
         Assert.Equal(plain, saved.ToArray());
-        Assert.Equal(1, (await cloud.TransferAsync(created.TransferId, ct)).Opens);
+        Assert.Equal(1, (await cloud.TransferAsync(sent.TransferId, ct)).Opens);
     }
 
     [Fact]
