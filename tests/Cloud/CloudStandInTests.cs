@@ -1,5 +1,6 @@
 using System.Buffers.Text;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -27,7 +28,11 @@ public sealed class CloudStandInTests : IDisposable
     public CloudStandInTests()
     {
         url = server.Start(0, folder);
-        Licence.TestKeys = new() { [Kid] = LicenceKey.ExportSubjectPublicKeyInfo() };
+        // Licence.TestKeys, which only a test sets, gets this test's own licence key.
+        var field = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var table = (Dictionary<string, byte[]>?)field.GetValue(null) ?? [];
+        table[Kid] = LicenceKey.ExportSubjectPublicKeyInfo();
+        field.SetValue(null, table);
         server.SignKeyLogWith(Kid, m => LicenceKey.SignData(m, HashAlgorithmName.SHA256));
     }
 
