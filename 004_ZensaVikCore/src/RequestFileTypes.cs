@@ -3,7 +3,8 @@
  * (RequestFileTypeCodes: pdf, jpeg, png, heic, tiff, docx, xlsx, xml, and the video codes), and
  * refuses it unless the request accepts that code. The stated name only settles which of a family
  * of look-alike formats it is (an MP4 and a MOV share one header). Pictures are recognised the way
- * FileTypes recognises them for sending. Extension gives the file extension a type is saved with.
+ * FileTypes recognises them for sending; the consent and approval JSON of the records forms only
+ * where the request takes them. Extension gives the file extension a type is saved with.
  */
 using System.IO.Compression;
 using ZensaVik.Contracts;
@@ -35,6 +36,11 @@ public static class RequestFileTypes
         {
             content.Position = start;
             type = Office(content) ?? type;
+        }
+        if (type is null && content.CanSeek && header[0] == (byte)'{')
+        {
+            content.Position = start;
+            type = Answers(content, allowed);
         }
         if (type is null)
             return new TypeCheck("", "It isn't a kind of file ZensaVik recognises, so it wasn't saved.");
@@ -107,6 +113,22 @@ public static class RequestFileTypes
         if ((h.StartsWith(new byte[] { 0x00, 0x00, 0x00, 0x01 }) && h.Length > 4 && (h[4] & 0x1F) == 7)
             || (h.StartsWith(new byte[] { 0x00, 0x00, 0x01 }) && h.Length > 3 && (h[3] & 0x1F) == 7)) return "h264";
         return null;
+    }
+
+    /// <summary>The records forms' own JSON, taken only where the request asks for it: a signed
+    /// consent that RecordsConsentAnswers accepts, or a patient's approval answer.</summary>
+    private static string? Answers(Stream content, IReadOnlyCollection<string> allowed)
+    {
+        if (allowed.Contains(RecordsDocumentTypes.ConsentFileType))
+            return RecordsConsentAnswers.Parse(content).file is null ? null : RecordsDocumentTypes.ConsentFileType;
+        if (!allowed.Contains(RecordsDocumentTypes.ApprovalFileType)) return null;
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<RecordsApprovalAnswer>(content,
+                new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)) is { V: 1, Answer.Length: > 0 }
+                ? RecordsDocumentTypes.ApprovalFileType : null;
+        }
+        catch (System.Text.Json.JsonException) { return null; }
     }
 
     /// <summary>Which Office document a zip is, by the parts inside it; null for any other zip.</summary>
