@@ -103,6 +103,12 @@ public sealed partial class CloudServer : IDisposable
         lock (gate) keyLogSigner = (kid, sign);
     }
 
+    /// <summary>The key log problems a practice's PCs have reported, as the vendor's support would see them.</summary>
+    public IReadOnlyList<ZensaVik.Contracts.KeyLogProblemReport> KeyLogProblemsOf(Guid organisationId)
+    {
+        lock (gate) return orgs.TryGetValue(organisationId, out var org) ? org.LogProblems.ToList() : [];
+    }
+
     // ----- Listening and routing -----
 
     private async Task AcceptAsync()

@@ -54,6 +54,12 @@ public sealed class TransferInTests : IDisposable
         var made = await newPractice.RequestRecordsAsync(local, "Old Street Clinic", "records@oldstreet.example",
             [(Path.GetFileName(local.ConsentPdfPath!), "pdf", File.ReadAllBytes(local.ConsentPdfPath!))], ct, "New Town Medical", "02 9555 0100");
         Assert.Equal("Old Street Clinic", made.DeliveredTo);
+        // The practice key screen lists it, trusted from the registry; its code read out by phone checks it.
+        var (pin, code) = Assert.Single(newPractice.TrustedPractices());
+        Assert.Equal(("Old Street Clinic", oldPractice.OwnPracticeCode), (pin.Name, code));
+        Assert.Throws<CloudException>(() => newPractice.ConfirmTrustedByPhone(pin.OrganisationId, newPractice.OwnPracticeCode!));
+        newPractice.ConfirmTrustedByPhone(pin.OrganisationId, code!.ToLowerInvariant());
+        Assert.True(newPractice.PracticePins!.Find(pin.OrganisationId)!.CheckedByPhone);
 
         // The previous practice finds it in its own ZensaVik, checks the patient and sends the records.
         var request = Assert.Single(await oldPractice.RecordsOutListAsync(ct));
