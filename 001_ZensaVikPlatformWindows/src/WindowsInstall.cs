@@ -87,6 +87,7 @@ public static class WindowsInstall
             if (key?.GetValue(MachineInstall.FolderValue) is string { Length: > 0 } folder) return folder;
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ZensaVik");
+        // Where a system names no Program Files (Mono), the folder it keeps programs for everyone in.
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) is { Length: > 0 } programs ? programs : "/usr/lib", "ZensaVik");
     }
 }
