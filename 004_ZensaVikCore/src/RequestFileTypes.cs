@@ -55,6 +55,7 @@ public static class RequestFileTypes
     {
         "jpeg" => ".jpg",
         "tiff" => ".tif",
+        RecordsDocumentTypes.ConsentFileType or RecordsDocumentTypes.ApprovalFileType => ".json",
         var t when t.Length is > 0 and <= 10 && t.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9') => "." + t,
         _ => ".bin",
     };

@@ -1,9 +1,10 @@
 /*
  * The stand-in for the vendor's cloud server: document requests and what arrives for them, the
- * staff inbox and collection, request receipts, contacts, doctors, records transfers, records
- * out (a practice releasing records it was asked for, uploading through upload tokens on the get
- * host), and photo ID checks. A request's key hash is checked against its creator's staff key, so
- * a request can only be opened by whoever holds its link.
+ * staff inbox and collection, request receipts, contacts (a mailbox confirmed from the link it is
+ * emailed), doctors, records transfers, records out (a practice releasing records it was asked
+ * for, uploading through upload tokens on the get host), and photo ID checks. A request's key
+ * hash is checked against its creator's staff key, so a request can only be opened by whoever
+ * holds its link.
  */
 using System.Buffers.Text;
 using System.Security.Cryptography;
@@ -67,6 +68,7 @@ public sealed partial class CloudServer
     private readonly Dictionary<Guid, RecordsTransfer> recordsTransfers = [];
     private readonly Dictionary<string, (Guid RequestId, Guid? StaffId, DateTime Until)> uploadTokens = [];
     private readonly Dictionary<Guid, PhotoCheck> photoChecks = [];
+    private readonly Dictionary<string, (Guid OrgId, Guid ContactId)> mailboxConfirms = [];
 
     private const int MaxFiles = 20, UploadTokenMinutes = 30;
 
@@ -97,6 +99,7 @@ public sealed partial class CloudServer
         Map("POST", "v1/contacts", Access.Staff, c => SaveContact(c, null));
         Map("PUT", "v1/contacts/{id}", Access.Staff, c => SaveContact(c, c.Id()));
         Map("POST", "v1/contacts/{id}/confirm-mailbox", Access.Staff, ConfirmMailbox);
+        Map("POST", "m/{token}", Access.None, MailboxConfirmed);
         Map("GET", "v1/doctors", Access.Device, c => orgs[c.Device.OrgId].Doctors.ToList());
         Map("POST", "v1/doctors", Access.Staff, c => SaveDoctor(c, null));
         Map("PUT", "v1/doctors/{id}", Access.Staff, c => SaveDoctor(c, c.Id()));
@@ -295,12 +298,29 @@ public sealed partial class CloudServer
         return saved;
     }
 
+    /// <summary>Emails the contact a link that confirms the mailbox when they open it.</summary>
     private object? ConfirmMailbox(Call call)
     {
-        var list = orgs[call.Staff.OrgId].Contacts;
-        var i = list.FindIndex(c => c.Id == call.Id());
+        var org = orgs[call.Staff.OrgId];
+        var i = org.Contacts.FindIndex(c => c.Id == call.Id());
         if (i < 0) throw NotFound("contact");
-        list[i] = list[i] with { MailboxConfirmedAt = Now };
+        if (!LinkEmailText.IsAddress(org.Contacts[i].Email)) throw new Refusal(400, "This contact has no email address to confirm.");
+        var token = NewSecret();
+        mailboxConfirms[token] = (org.Id, org.Contacts[i].Id);
+        org.Contacts[i] = org.Contacts[i] with { ConfirmSentAt = Now };
+        Send(org.Id, "email", org.Contacts[i].Email!, $"Confirm your email address for {org.Name}",
+            $"{org.Name} sends you files through ZensaVik. Confirm this is your team's mailbox: {BaseUrl}/m/{token}");
+        return null;
+    }
+
+    /// <summary>The contact opened the link in the confirmation email.</summary>
+    private object? MailboxConfirmed(Call call)
+    {
+        if (!mailboxConfirms.TryGetValue(call.Arg("token"), out var at)) throw NotFound("confirmation link");
+        mailboxConfirms.Remove(call.Arg("token"));
+        var list = orgs[at.OrgId].Contacts;
+        var i = list.FindIndex(c => c.Id == at.ContactId);
+        if (i >= 0) list[i] = list[i] with { MailboxConfirmedAt = Now };
         return null;
     }
 
