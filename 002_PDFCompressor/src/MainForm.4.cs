@@ -119,6 +119,7 @@ sealed partial class MainForm : Form
             }
             // An empty group, such as transfers with neither records tile, is dropped so that its
             // heading is not drawn.
+            foreach (var group in layoutGroups) group.Heading.Visible = group.Tiles.Count > 0;
             layoutGroups.RemoveAll(group => group.Tiles.Count == 0);
             int outerPad = Scaled(6);
             int gap = Scaled(4);

@@ -552,6 +552,8 @@ sealed partial class MainForm : Form
 
     void UpdateSummary()
     {
+        // The kind tiles restore the first kind before page 1's recipient panel is built.
+        if (recipientPanel == null) { return; }
         // Adds up the bytes of every file, for the size shown in both summary lines.
         var total = Files.Sum(f => f.Bytes);
         int n = fileRows.Count;

@@ -252,8 +252,9 @@ internal sealed partial class MainForm : Form
         noticeBox.BringToFront();
         footer.Resize += (_, _) => PlaceNotice();
         noticeBox.FontChanged += (_, _) => PlaceNotice();
-        // Posted so the placement runs after the current DPI-change handling has finished.
-        DpiChanged += (_, _) => BeginInvoke(PlaceNotice);
+        // Posted so the placement runs after the current DPI-change handling has finished. Mono's
+        // WinForms has no DpiChanged, so the subscription sits in a lambda compiled only on Windows.
+        if (OperatingSystem.IsWindows()) new Action(() => DpiChanged += (_, _) => BeginInvoke(PlaceNotice))();
         Shown += (_, _) => PlaceNotice();
 
         // The hosted minimum version can change while the app runs.

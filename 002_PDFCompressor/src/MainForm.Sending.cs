@@ -585,7 +585,8 @@ internal sealed partial class MainForm
             case "tray":
                 return "ok";
             case "received":
-                OpenFromNotification("received");
+                // Posted like records-out, so the reply goes before Received opens as a dialog.
+                BeginInvoke(new Action(() => OpenFromNotification("received")));
                 return "ok";
             case "records-out":
                 if (m.Files.Count > 0)
