@@ -441,8 +441,12 @@ internal sealed partial class MainForm
         // notification never opens it by itself: the next click on ours does.
         tray.BalloonTipClicked += (_, _) => OpenFromNotification(balloonVerb);
         FormClosing += OnClosing;
-        // Hides the tray icon once the form has closed.
-        FormClosed += (_, _) => tray.Visible = false;
+        // Hides and lets go of the tray icon once the form has closed, with the print watcher and
+        // the sent prints.
+        FormClosed += Handlers.Closed;
+        // Mono's Application.Exit closes the form without FormClosed, and a tray icon left
+        // undisposed crashes in its finalizer once the display is gone.
+        Disposed += (_, _) => tray.Dispose();
 
         var listening = false;
         // StartTray runs now if the handle exists, or else once the handle is created.
