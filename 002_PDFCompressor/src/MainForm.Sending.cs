@@ -458,9 +458,13 @@ internal sealed partial class MainForm
         // Links from the command line are acted on only once the window has been shown.
         if (args.Link == "received") Shown += async (_, _) => await OpenReceivedAsync(null);
 
+        // A records-out link waits for the start checks, as the licence refresh brings the offer.
         var recordsLink = args.RecordsOutLink;
         if (recordsLink != null)
-            Shown += async (_, _) => await OpenRecordsOutLinkAsync(recordsLink);
+        {
+            Handlers.recordsLink = recordsLink;
+            Shown += Handlers.OpenRecordsOut;
+        }
 
         StartPrintFolder();
         ShowPinTip();
