@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 port=${ZENSAVIK_CLOUD_PORT:-5080}
 data=${ZENSAVIK_CLOUD_DATA:-/tmp/zensavik-cloud}
 
-dotnet build ZensaVik.slnx -v q -nologo
+dotnet build ZensaVik.slnx -v q -nologo -clp:ErrorsOnly
 mono stubs/Cloud/bin/Debug/net48/ZensaVik.CloudStub.exe --port "$port" --data "$data" &
 cloud=$!
 trap 'kill $cloud 2>/dev/null' EXIT
