@@ -252,8 +252,10 @@ internal sealed partial class MainForm : Form
         noticeBox.BringToFront();
         footer.Resize += (_, _) => PlaceNotice();
         noticeBox.FontChanged += (_, _) => PlaceNotice();
-        // Posted so the placement runs after the current DPI-change handling has finished.
-        DpiChanged += (_, _) => BeginInvoke(PlaceNotice);
+        // Posted so the placement runs after the current DPI-change handling has finished. Mono's
+        // WinForms has no DpiChanged, and there the notice keeps its place without it.
+        try { WatchDpi(); } catch (TypeLoadException) { }
+        void WatchDpi() => DpiChanged += (_, _) => BeginInvoke(PlaceNotice);
         Shown += (_, _) => PlaceNotice();
 
         // The hosted minimum version can change while the app runs.

@@ -42,7 +42,7 @@ internal sealed partial class MainForm : Form
     private RecipientPanel recipientPanel;
     private Panel pWhoseRecords;
     private FlowLayoutPanel lockNoteRow;
-    private RecipientKind sendingTo = RecipientKinds.Find("", RecipientKinds.Practice);
+    private RecipientKind sendingTo = null;   // no kind until a tile is chosen: BuildKindTiles restores a set one before the recipient page exists
     private DateTime? samePatientAt;
     private InfoCard formCard;
     private InfoCard exportCard;
