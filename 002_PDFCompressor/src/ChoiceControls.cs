@@ -51,7 +51,15 @@ sealed class OptionTile : RadioButton
     /// </summary>
     protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
-    protected override void OnCheckedChanged(EventArgs e) { Invalidate(); base.OnCheckedChanged(e); }
+    protected override void OnCheckedChanged(EventArgs e)
+    {
+        // Mono's RadioButton flips itself on a click even with AutoCheck off; that is undone here,
+        // before the click is handled, as on Windows.
+        if (clicking) { clicking = false; Checked = !Checked; return; }
+        Invalidate(); base.OnCheckedChanged(e);
+    }
+    private bool clicking;
+    protected override void OnClick(EventArgs e) { clicking = !AutoCheck && !OperatingSystem.IsWindows(); base.OnClick(e); clicking = false; }
     protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -55,7 +55,8 @@ internal sealed class GuideForm : Form
         MinimumSize = new Size(640, 480);
         StartPosition = FormStartPosition.CenterScreen;
 
-        Panel bar = new Panel { Dock = DockStyle.Bottom, Height = 52 };
+        // As wide as the client area, so the right-anchored Close keeps its place when the bar docks.
+        Panel bar = new Panel { Dock = DockStyle.Bottom, Height = 52, Width = 860 };
         PillButton print = new() { Text = "Print...", Size = new Size(100, 32), Location = new Point(12, 10), Anchor = AnchorStyles.Top | AnchorStyles.Left };
         PillButton save  = new() { Text = "Save a copy...", Size = new Size(120, 32), Location = new Point(120, 10), Anchor = AnchorStyles.Top | AnchorStyles.Left };
         PillButton close = new() { Text = "Close", Size = new Size(100, 32), Anchor = AnchorStyles.Top | AnchorStyles.Right, DialogResult = DialogResult.Cancel };
@@ -93,7 +94,8 @@ internal sealed class GuideForm : Form
 
         Load += (_, _) => FitToScreen(this);
 
-        print.Click += (_, _) => browser.ShowPrintDialog();
+        // Mono's WebBrowser can't print; there the saved copy is printed instead.
+        print.Click += (_, _) => { try { browser.ShowPrintDialog(); } catch (NotImplementedException) { MessageBox.Show(this, "Printing isn't available here. Save a copy and print that.", Text); } };
 
         save.Click += (_, _) =>
         {
