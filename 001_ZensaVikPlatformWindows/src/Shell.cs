@@ -2,7 +2,8 @@
  * Hands links, files and folders to the shell, which opens each with the app chosen for it.
  * ShowInFolder opens Explorer with the file selected. A machine with no desktop (neither the
  * Windows shell nor xdg-open) has nothing to open them with, so there each call only logs what it
- * would have opened. A handler that fails to start throws, for the caller to show.
+ * would have opened, and a mail link throws as it does where no email app is set. A handler that
+ * fails to start throws, for the caller to show.
  */
 using System.Diagnostics;
 using ZensaVik.Core;
@@ -32,6 +33,9 @@ public static class Shell
     {
         if (!HasDesktop)
         {
+            // No email app takes a mail link here, as on a Windows PC that has none: the caller says so.
+            if (file.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
+                throw new System.ComponentModel.Win32Exception(1155, "No application is associated with the specified file for this operation");
             Diag.Info("No desktop here to open it with: " + what);
             return;
         }

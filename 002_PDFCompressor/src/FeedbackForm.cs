@@ -274,7 +274,8 @@ sealed class FeedbackForm : Form
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill,
             Font = new Font("Consolas", 9f), Text = text, BackColor = SystemColors.Window,
         };
-        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 48 };
+        // As wide as the client area, so the right-anchored Close keeps its place when the panel docks.
+        var bottom = new Panel { Dock = DockStyle.Bottom, Height = 48, Width = 760 };
         bottom.Controls.Add(new Label
         {
             Text = "This is everything that will be sent. Names, file names, email addresses and phone numbers are never written to it.",

@@ -81,7 +81,8 @@ internal sealed class LicencesForm : Form
             Text = text
         };
 
-        var strip = new Panel { Dock = DockStyle.Bottom, Height = 52 };
+        // As wide as the client area, so the right-anchored Close keeps its place when the strip docks.
+        var strip = new Panel { Dock = DockStyle.Bottom, Height = 52, Width = 760 };
         var btnSave = new PillButton { Text = "&Save a copy...", Size = new Size(120, 32), Location = new Point(12, 10), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
         var btnClose = new PillButton { Text = "Close", Size = new Size(100, 32), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, DialogResult = DialogResult.Cancel };
         // Placed from the initial 760-wide client area (760 - 112 = 648, leaving a 12-pixel right
