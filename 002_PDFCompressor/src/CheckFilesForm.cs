@@ -44,7 +44,8 @@ sealed partial class CheckFilesForm : Form {
   /// error reply.
   /// </summary>
   readonly Func<string, CancellationToken, Task<ProvenanceCheckResponse>>? provenance;
-  readonly WebView2 web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
+  // It paints through Windows' user32, so elsewhere it stays hidden and the checks end at their message.
+  readonly WebView2 web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White, Visible = OperatingSystem.IsWindows() };
   readonly PillButton btnSave = new("Save report", true) { Enabled = false };
   readonly Label lblStatus = new() { AutoSize = false, ForeColor = Look.Slate,
     TextAlign = ContentAlignment.MiddleLeft };
