@@ -122,7 +122,7 @@ internal sealed class RecipientPanel : UserControl
     /// <summary>
     /// Which fields autofill wrote, handed back to RecipientAutofill.Apply on the next match.
     /// </summary>
-    private ZensaVik.Core.RecipientAutofill.Fields filled;
+    private ZensaVik.Core.RecipientAutofill.Fields filled = new("", "", "", "");
     private IReadOnlyList<ZensaVik.Core.SavedRecipient> saved = [];
     /// <summary>
     /// allSaved is the full list and saved is its slice for the current kind; both are recomputed
