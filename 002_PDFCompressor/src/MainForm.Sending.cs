@@ -441,8 +441,12 @@ internal sealed partial class MainForm
         // notification never opens it by itself: the next click on ours does.
         tray.BalloonTipClicked += (_, _) => OpenFromNotification(balloonVerb);
         FormClosing += OnClosing;
-        // Hides the tray icon once the form has closed.
-        FormClosed += (_, _) => tray.Visible = false;
+        // Hides and lets go of the tray icon once the form has closed, with the print watcher and
+        // the sent prints.
+        FormClosed += Handlers.Closed;
+        // Mono's Application.Exit closes the form without FormClosed, and a tray icon left
+        // undisposed crashes in its finalizer once the display is gone.
+        Disposed += (_, _) => tray.Dispose();
 
         var listening = false;
         // StartTray runs now if the handle exists, or else once the handle is created.
@@ -454,9 +458,13 @@ internal sealed partial class MainForm
         // Links from the command line are acted on only once the window has been shown.
         if (args.Link == "received") Shown += async (_, _) => await OpenReceivedAsync(null);
 
+        // A records-out link waits for the start checks, as the licence refresh brings the offer.
         var recordsLink = args.RecordsOutLink;
         if (recordsLink != null)
-            Shown += async (_, _) => await OpenRecordsOutLinkAsync(recordsLink);
+        {
+            Handlers.recordsLink = recordsLink;
+            Shown += Handlers.OpenRecordsOut;
+        }
 
         StartPrintFolder();
         ShowPinTip();
@@ -585,7 +593,8 @@ internal sealed partial class MainForm
             case "tray":
                 return "ok";
             case "received":
-                OpenFromNotification("received");
+                // Posted like records-out, so the reply goes before Received opens as a dialog.
+                BeginInvoke(new Action(() => OpenFromNotification("received")));
                 return "ok";
             case "records-out":
                 if (m.Files.Count > 0)
