@@ -34,6 +34,8 @@ public sealed class TransferInTests : IDisposable
 
         // The patient signs on the consent page, which uploads the signed answers.
         var token = await on.OpenAsPatientAsync(publicId, keyHash, "c", "+61412345678");
+        // Usage counts the two texts this month: the consent link and the patient's code.
+        Assert.Equal(2, (await newPractice.UsageAsync(ct)).Sms.Used);
         var wording = RecordsConsent.Current;
         var answers = new RecordsConsentAnswers(1, wording.Version, wording.Sha256Hex,
             new ConsentPatient("Jo", "", "Citizen", "1980-02-03", new ConsentAddress("1 High St", "Sydney", "NSW", "2000"), "jo@example.com", "0412345678"),
