@@ -86,7 +86,7 @@ public sealed partial class CloudServer
         Map("GET", "v1/document-types", Access.Device, _ => DocumentTypes);
         Map("POST", "v1/requests", Access.Staff, CreateRequest);
         Map("GET", "v1/requests", Access.Device, ListRequests);
-        Map("DELETE", "v1/requests/{id}", Access.Device, c => { var r = RequestOf(c); r.ClosedAt ??= Now; r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Ended)); return null; });
+        Map("DELETE", "v1/requests/{id}", Access.Device, c => { var r = RequestOf(c); r.ClosedAt ??= Now; r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Ended, Reason: "closed")); return null; });
         Map("GET", "v1/requests/{id}/receipt", Access.Device, RequestReceipt);
         Map("POST", "v1/requests/{id}/email-ticket", Access.Device, RequestTicket);
         Map("POST", "v1/requests/{id}/email", Access.Device, EmailRequest);
@@ -156,7 +156,7 @@ public sealed partial class CloudServer
             Id = Guid.NewGuid(), OrgId = me.OrgId, DeviceId = call.Device.Id, StaffId = me.Id, Ask = ask,
             CreatedAt = Now, ExpiresAt = Now.AddDays(ask.ExpiresInDays ?? 14),
         };
-        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Created));
+        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Created, Device: call.Device.Name, Staff: StaffName(me)));
         // A records request goes to the practice whose address it names, and is sealed to its staff.
         if (r.Kind == RequestKinds.RecordsRequest)
             r.HolderOrg = orgs.Values.FirstOrDefault(o => o.Email.Length > 0 && string.Equals(o.Email, ask.RecipientEmail, StringComparison.OrdinalIgnoreCase))?.Id;
@@ -237,14 +237,16 @@ public sealed partial class CloudServer
         var r = RequestOf(call);
         var org = orgs[r.OrgId];
         var label = DocumentTypes.FirstOrDefault(t => t.Code == r.Ask.DocumentType)?.Label ?? "Documents";
-        var files = r.Files.Where(f => f.UploadedAt is not null).Select((f, i) => new ReceiptRequestFile(i, f.Id, 0, f.CiphertextBytes,
-            f.Sha ?? "", f.PlainSha ?? "", f.Signed, f.CollectedAt is null ? "waiting" : "collected", Receipts.Time(f.UploadedAt!.Value),
-            f.CollectedAt is { } c ? Receipts.Time(c) : "", f.Result ?? "", f.CollectedSha ?? "", "")).ToList();
+        // The receipt carries every SHA-256 as lower-case hex, the form the file-set hash is made of.
+        var files = r.Files.Where(f => f.UploadedAt is not null).Select(f => new ReceiptRequestFile(r.Files.IndexOf(f), f.Id, 0, f.CiphertextBytes,
+            Hex(f.Sha)!, Hex(f.PlainSha)!, f.Signed, "received", Receipts.Time(f.UploadedAt!.Value),
+            f.CollectedAt is { } c ? Receipts.Time(c) : null!, f.Result!, Hex(f.CollectedSha)!, null!)).ToList();
+        var set = files.Count > 0 && files.All(f => f.Sha256 is not null) ? FileSet.Hash(files.Select(f => f.Sha256)) : null;
         var payload = new RequestReceiptPayload(Receipts.RequestType, Receipts.Version, Receipts.Time(Now),
-            new ReceiptRequest(r.Id, org.Id, org.Name, "", r.DeviceId, devices[r.DeviceId].Name, r.StaffId, StaffName(staff[r.StaffId]),
+            new ReceiptRequest(r.Id, org.Id, org.Name, null!, r.DeviceId, devices[r.DeviceId].Name, r.StaffId, StaffName(staff[r.StaffId]),
                 Receipts.Time(r.CreatedAt), Receipts.Time(r.ExpiresAt), r.Ask.ExpiresInDays ?? 14, r.Ask.DocumentType, label,
-                r.Ask.IdentityCheck ?? "", Last3(r.Ask.RecipientMobile), r.Ask.RecipientEmail is not null, files.Count, "",
-                Open(r) ? "open" : "closed", r.ClosedAt is { } closed ? Receipts.Time(closed) : ""),
+                r.Ask.IdentityCheck ?? "", Last3(r.Ask.RecipientMobile), r.Ask.RecipientEmail is not null, files.Count, set!,
+                Open(r) ? "open" : "closed", r.ClosedAt is { } closed ? Receipts.Time(closed) : null!),
             files, r.Events.ToList());
         return new RequestEvidence(Sign(Receipts.Canonical(payload)), BaseUrl + Receipts.KeysPath);
     }
@@ -274,7 +276,8 @@ public sealed partial class CloudServer
         if (body.Ts is not { } ts || !Verify(me.Reg.SigPublicKey, CollectedMessage.For(r.Id, file.Id, body.PlaintextSha256, body.Result ?? "", ts, body.Nonce ?? ""), body.Sig))
             throw new Refusal(400, "The collection's signature didn't check out.");
         (file.CollectedAt, file.Result, file.CollectedSha) = (Now, body.Result, body.PlaintextSha256);
-        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Collected, File: r.Files.IndexOf(file), Staff: me.Id.ToString("D")));
+        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Collected, File: r.Files.IndexOf(file), Result: body.Result,
+            Sha256: Hex(body.PlaintextSha256), Device: call.Device.Name, Staff: StaffName(me), StaffSigned: true));
         return null;
     }
 
@@ -503,7 +506,8 @@ public sealed partial class CloudServer
         if (staffId is not null && !signed) throw new Refusal(400, "The upload's signature didn't check out.");
         (file.Sha, file.EncMeta, file.Wrap, file.PlainSha, file.Signed, file.UploadedAt) =
             (body.CiphertextSha256, body.EncMeta, body.Wrap, body.PlaintextSha256, staffId is null ? null : signed, Now);
-        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Upload, File: r.Files.IndexOf(file), Bytes: file.CiphertextBytes));
+        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Upload, File: r.Files.IndexOf(file), Release: Releases(r.Events), Sha256: Hex(file.PlainSha),
+            DeviceSigned: file.Signed, Bytes: file.CiphertextBytes));
         return null;
     }
 
@@ -539,7 +543,8 @@ public sealed partial class CloudServer
             if (!r.Codes.Any(c => c.Until > Now && SameText(c.Code, ask.Code))) throw new Refusal(403, "That code isn't right.");
         }
         if (r.Ask.PhotoId) PhotoIdCleared("request", r.Id, r.OrgId, ask.PhotoId);
-        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Method: r.Ask.IdentityCheck ?? (byText ? "sms" : "none")));
+        r.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Release: Releases(r.Events) + 1,
+            Method: r.Ask.IdentityCheck ?? (byText ? "sms" : "none")));
         return new { uploadToken = IssueUploadToken(r, null), uploadTokenMinutes = UploadTokenMinutes, limits = Limits(r), practice = orgs[r.OrgId].Name };
     }
 

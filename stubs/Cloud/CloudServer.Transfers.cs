@@ -188,6 +188,8 @@ public sealed partial class CloudServer
             t.State = "revoked";
             t.EndedBy = "sender";
             t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Ended, Reason: "revoked"));
+            // Its files go with it: their addresses serve nothing from now on.
+            foreach (var blob in t.Blobs.Values) blobs[blob].Data = null;
         }
         return null;
     }
@@ -201,10 +203,10 @@ public sealed partial class CloudServer
     {
         var org = orgs[t.OrgId];
         var payload = new ReceiptPayload(Receipts.Type, Receipts.Version, Receipts.Time(Now),
-            new ReceiptLink(t.PublicId, t.Id, org.Id, org.Name, "", t.DeviceId, devices[t.DeviceId].Name, Receipts.Time(t.CreatedAt),
+            new ReceiptLink(t.PublicId, t.Id, org.Id, org.Name, null!, t.DeviceId, devices[t.DeviceId].Name, Receipts.Time(t.CreatedAt),
                 t.ReadyAt is { } ready ? Receipts.Time(ready) : "", Receipts.Time(t.ExpiresAt), t.Ask.ExpiresInDays, t.Ask.IdentityCheck ?? "",
                 t.Ask.CodeChannel, Last3(t.Ask.RecipientMobile), t.Ask.RecipientEmail is not null, t.Blobs.Count,
-                t.Ask.Files.Sum(f => f.PlaintextBytes), t.Done?.FileSetSha256 ?? "", StatusOf(t), t.Ask.ReceiptEmail),
+                t.Ask.Files.Sum(f => f.PlaintextBytes), t.Done?.FileSetSha256!, StatusOf(t), t.Ask.ReceiptEmail),
             t.Done?.Files.Select(f => new ReceiptFile(f.Index, f.CiphertextBytes, f.CiphertextSha256,
                 t.Receipts.Count(r => r.FilesSaved.Contains(f.Index)), null)).ToList() ?? [],
             t.Events.ToList());
@@ -243,7 +245,7 @@ public sealed partial class CloudServer
     {
         var typed = CallerReferences.Normalise(call.Read<CallerLookupRequest>().Reference);
         var t = transfers.Values.FirstOrDefault(x => x.OrgId == call.Device.OrgId && x.CallerRef == typed)
-            ?? throw new Refusal(404, "No secure link from your practice has that reference.");
+            ?? throw new Refusal(404, "No secure link from your practice has that reference.", "reference_not_found");
         return new CallerLookup(t.Id, CallerReferences.Format(t.CallerRef), StatusOf(t), t.CreatedAt, t.ExpiresAt,
             devices[t.DeviceId].Name, t.Ask.StaffName ?? "", Last3(t.Ask.RecipientMobile), t.Ask.IdentityCheck ?? "",
             t.Ask.RecipientEmail is not null, t.Opens, t.Codes.Count(c => c.By is not null), CodeLimit,
@@ -351,7 +353,7 @@ public sealed partial class CloudServer
         var code = t.Codes.LastOrDefault(c => SameText(c.Code, ask.Code)).By;
         t.Receipts.Add(new TransferReceipt(Now, "local", t.Blobs.Keys.ToList(), t.Ask.IdentityCheck, null,
             code?.StaffName, code?.CalledBack, code?.RecordsChecked, code?.EmailMatched));
-        t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Method: t.Ask.IdentityCheck));
+        t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Release: Releases(t.Events) + 1, Method: t.Ask.IdentityCheck));
         return new
         {
             serverKeyShare = t.Share,

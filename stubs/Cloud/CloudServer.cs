@@ -278,7 +278,14 @@ public sealed partial class CloudServer : IDisposable
     private static bool SameText(string? a, string? b) =>
         a is not null && b is not null && CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
 
-    private static string Last3(string? mobile) => mobile is { Length: >= 3 } m ? m[^3..] : "";
+    /// <summary>A mobile's last three digits; null when there is no mobile.</summary>
+    private static string Last3(string? mobile) => mobile is { Length: >= 3 } m ? m[^3..] : null!;
+
+    /// <summary>How many times a link or request has been released (opened by its recipient) so far.</summary>
+    private static int Releases(IEnumerable<ZensaVik.Contracts.ReceiptEvent> events) => events.Count(e => e.Type == ZensaVik.Contracts.Receipts.Release);
+
+    /// <summary>A base64url SHA-256 as the lower-case hex receipts carry; null stays null.</summary>
+    private static string? Hex(string? base64Url) => base64Url is null ? null : Convert.ToHexStringLower(Decode(base64Url));
 
     /// <summary>A signed JWS over the canonical payload bytes, as the receipts carry.</summary>
     private string Sign(byte[] payload)
