@@ -80,7 +80,8 @@ internal sealed class GiveCodeForm : Form
             y += 92;
         }
 
-        lblCode.SetBounds(18, y, 300, 44);
+        // 46 high: Mono draws no line taller than the label, and its mono font is 44 high at 24 points.
+        lblCode.SetBounds(18, y, 300, 46);
         lblCountdown.SetBounds(18, y + 46, 484, 22);
         lblStatus.SetBounds(18, y, 484, 44);
         btnIssue.Location = new Point(18, y + 76);

@@ -311,7 +311,7 @@ sealed class ReceivedForm : Form
         Tone = r.FilesMismatched > 0 ? Tone.Red : r.Status switch { "open" => Tone.Blue, "submitted" => Tone.Amber, "collected" => Tone.Green, _ => Tone.Grey },
         Muted = r.Status is "closed" or "expired" && r.FilesWaiting == 0,
         // a collected request is resolved: the note is what's left to do, so it is the one default
-        Action = r.FilesCollected > 0 ? "Copy note" : r.Status == "open" ? "Close request" : null,
+        Action = r.FilesCollected > 0 ? "Copy note" : r.Status == "open" ? "Close request" : "",
         ActionPrimary = r.FilesCollected > 0
     };
 

@@ -337,7 +337,7 @@ internal sealed class RequestForm : StepForm
         return string.Join(Environment.NewLine + Environment.NewLine,
         [
             "To: " + (who.Length > 0 ? who + " <" + destination + ">" : destination),
-            "Whose " + PracticeWords.For(settings.PracticeType).Items + ": " + subject + " (stays on this PC)",
+            "Whose " + PracticeWords.For(settings.PracticeType).Items + ": " + subject?.Display + " (stays on this PC)",
             "They'll upload: " + ChosenType?.Label,
             "Identity check: " + RecipientCheck.Summary(recipient.Entry.Check, recipient.MobileText, settings.SignInProviders, request: true, photoId: recipient.PhotoId),
             "Link: open for " + numDays.Value + " days, " + (chkText.Checked ? "sent by SMS" : recipient.Email.Length > 0 ? "sent by email" : "for you to copy"),

@@ -176,7 +176,7 @@ public sealed partial class CloudServer
                 }) + $": {RequestLink(r)}");
         }
         requests[r.Id] = r;
-        return new CreateDocumentResponse(r.Id, r.ExpiresAt, smsId ?? "", problem, ask.IdentityCheck, ask.PhotoId, r.Deliveries.Count);
+        return new CreateDocumentResponse(r.Id, r.ExpiresAt, smsId!, problem, ask.IdentityCheck, ask.PhotoId, r.Deliveries.Count);
     }
 
     /// <summary>The link a patient opens: the public id, and the key hash after the '#'.</summary>
@@ -191,7 +191,8 @@ public sealed partial class CloudServer
             .Where(r => r.OrgId == call.Device.OrgId && r.CreatedAt >= since && (call.Query("status") != "open" || Open(r)))
             .OrderBy(r => r.CreatedAt)
             .Select(r => new DocumentRequestSummary(r.Id, r.Ask.DocumentType, DocumentTypes.FirstOrDefault(t => t.Code == r.Ask.DocumentType)?.Label ?? "Documents",
-                r.ClosedAt is not null ? "closed" : r.ExpiresAt <= Now ? "expired" : r.Files.Any(f => f.UploadedAt is not null && f.CollectedAt is null) ? "files-waiting" : "open",
+                r.ClosedAt is not null ? "closed" : r.ExpiresAt <= Now ? "expired" : r.SentAt is null ? "open"
+                    : r.Files.Any(f => f.UploadedAt is not null && f.CollectedAt is null) ? "submitted" : "collected",
                 StaffName(staff[r.StaffId]), me?.Id == r.StaffId, Last3(r.Ask.RecipientMobile), r.CreatedAt, r.ExpiresAt,
                 r.Files.Count(f => f.UploadedAt is not null && f.CollectedAt is null), r.Files.Count(f => f.CollectedAt is not null),
                 r.Files.Count(f => f.Result == "match"), r.Files.Count(f => f.Result == "mismatch")))

@@ -50,12 +50,14 @@ public sealed class ReceivedFilesTests : IDisposable
         var type = (await cloud.DocumentTypesAsync(ct)).First(t => t.Code == "referral");
         var made = await cloud.CreateRequestAsync(type.Code, "", verifyBySms: false, sendSms: false, expiresInDays: 7, ct: ct,
             identityCheck: "none", email: "pat@example.com", local: new LocalOnly("Pat Lee", RecordSubject.From("Pat Lee", "")));
+        Assert.Null(made.Response.SmsId); // not texted, so RequestForm emails it
         await cloud.EmailRequestAsync(made.Response.RequestId, "pat@example.com", ct);
         Assert.Contains(made.Link, File.ReadAllText(Assert.Single(Directory.GetFiles(server.Outbox))));
         var sent = await UploadAsync(cloud, made.Link, "letter.pdf");
 
         // ReceivedForm: open requests, the inbox, every file collected into the received folder.
-        Assert.Equal(1, Assert.Single(await cloud.RequestsAsync(true, ct)).FilesWaiting);
+        var submitted = Assert.Single(await cloud.RequestsAsync(true, ct));
+        Assert.Equal(("submitted", 1), (submitted.Status, submitted.FilesWaiting));
         var inbox = await cloud.InboxAsync(ct);
         var result = await cloud.CollectAsync(Assert.Single(inbox.Files), inbox, ct);
         Assert.Null(result.Problem);
