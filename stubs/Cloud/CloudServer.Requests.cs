@@ -229,8 +229,8 @@ public sealed partial class CloudServer
         if (!Open(r)) throw new Refusal(409, "This request has ended, so it has no code to give.");
         if (r.Codes.Count >= CodeLimit) throw new Refusal(429, "This request has had as many codes as it can.");
         var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
-        r.Codes.Add((code, Now.AddMinutes(15), new PhoneCodeRequest(ask.StaffName ?? "", ask.CalledBack)));
-        return new RequestPhoneCodeResponse(code, Now.AddMinutes(15), r.Codes.Count, CodeLimit);
+        r.Codes.Add((code, Now.AddMinutes(PhoneCodes.Minutes), new PhoneCodeRequest(ask.StaffName ?? "", ask.CalledBack)));
+        return new RequestPhoneCodeResponse(code, Now.AddMinutes(PhoneCodes.Minutes), r.Codes.Count, CodeLimit);
     }
 
     private object RequestReceipt(Call call)

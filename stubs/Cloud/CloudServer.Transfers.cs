@@ -226,8 +226,8 @@ public sealed partial class CloudServer
         if (StatusOf(t) != "active") throw new Refusal(409, "This secure link has ended, so it has no code to give.");
         if (t.Codes.Count(c => c.By is not null) >= CodeLimit) throw new Refusal(429, "This secure link has had as many codes as it can.");
         var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
-        t.Codes.Add((code, Now.AddMinutes(15), ask));
-        return new PhoneCodeResponse(code, Now.AddMinutes(15), t.Codes.Count(c => c.By is not null), CodeLimit);
+        t.Codes.Add((code, Now.AddMinutes(PhoneCodes.Minutes), ask));
+        return new PhoneCodeResponse(code, Now.AddMinutes(PhoneCodes.Minutes), t.Codes.Count(c => c.By is not null), CodeLimit);
     }
 
     private object CheckEmail(Call call)
