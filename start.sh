@@ -23,5 +23,5 @@ export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then
   mono 002_PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
 else
-  xvfb-run -a mono 002_PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
+  xvfb-run -a -s "-screen 0 1440x1080x24" mono 002_PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
 fi
