@@ -109,7 +109,7 @@ public static class WindowsMailAccounts
                 // The earlier sign-in is forgotten only after the new token and address were
                 // obtained, so a failed attempt leaves the previous account recorded.
                 await ForgetAsync(s);
-                // The broker path always records Microsoft, never PersonalMicrosoft.
+                // The broker path always records Microsoft365, never OutlookCom.
                 // MicrosoftTokenAsync sends only this value to the broker.
                 s.MailAccountProvider = MailProvider.Microsoft365;
                 // If Graph returns an empty address, the broker's account name is stored instead.
@@ -148,7 +148,7 @@ public static class WindowsMailAccounts
         // The Microsoft personal-account tenant.
         const string personal = "9188040d-6c67-4c5b-b112-36a304b66dad";
         // The tenant ID on the result picks the provider, and any tenant other than this one is
-        // recorded as Microsoft.
+        // recorded as Microsoft365.
         s.MailAccountProvider = result.TenantId == personal ? MailProvider.OutlookCom : MailProvider.Microsoft365;
         s.MailAccountAddress = address.Length > 0 ? address : result.Account.Username;
         s.SendBy = "account";

@@ -298,7 +298,7 @@ internal sealed class CleanUpForm : UI.Form
             UseWaitCursor = false;
         }
 
-        // Only File items that were actually removed have their original path dropped from the
+        // Only Original items that were actually removed have their original path dropped from the
         // kept store.
         kept.Remove(gone.Where(o => o.Removed && o.Item.Kind == HygieneKind.Original).Select(o => o.Item.Original!.Path));
         Diag.Info(DataHygiene.LogLine(gone));

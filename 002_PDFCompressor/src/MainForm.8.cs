@@ -640,7 +640,7 @@ internal sealed partial class MainForm : Form
                     RestartIntoUpdate(userAsked: true);
                     return;
                 }
-                // No manifest, Current or Failed all mean there is nothing to download. Failed
+                // No manifest, UpToDate or Failed all mean there is nothing to download. Failed
                 // gets its own wording.
                 if (fresh.Manifest == null || fresh.Outcome is CheckOutcome.UpToDate or CheckOutcome.Failed)
                 {

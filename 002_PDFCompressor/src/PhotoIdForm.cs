@@ -333,7 +333,7 @@ internal sealed class PhotoIdForm : Form
         outcomeCard.Invalidate();
 
         // Hiding the panel keeps the chosen reason and the tick, but UpdateButtons ignores them
-        // unless the outcome is ApprovePhone.
+        // unless the outcome is CheckByPhone.
         phonePanel.Visible = outcome == PhotoIdOutcome.CheckByPhone;
         UpdateButtons();
     }
@@ -377,9 +377,9 @@ internal sealed class PhotoIdForm : Form
             PhotoIdMatch.DobMatches(RecordDob, verified.DobDay, verified.DobMonth, verified.DobYear) == true;
         // How the record was matched: by a call, automatically from the details given, or from what staff typed.
         var phone = approve && outcome == PhotoIdOutcome.CheckByPhone;
-        // Examples: approving an ApprovePhone outcome gives "phone". A Required or Loading outcome
+        // Examples: approving a CheckByPhone outcome gives "phone". A NeedRecord or NotRead outcome
         // gives null. Known details with nothing typed give "auto". Anything else gives "entered".
-        // A reject of an ApprovePhone outcome falls through to "auto" or "entered".
+        // A reject of a CheckByPhone outcome falls through to "auto" or "entered".
         var matched = phone ? "phone"
             : outcome is PhotoIdOutcome.NeedRecord or PhotoIdOutcome.NotRead ? null
             : expected.Known && !typed ? "auto"

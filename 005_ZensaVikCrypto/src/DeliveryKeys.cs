@@ -109,7 +109,7 @@ public static class DeliveryKeys
             }
             catch (AuthenticationTagMismatchException)
             { throw new Srf1Exception("The delivery isn't for this staff key, request or requester."); }
-            // Range slicing of an array makes new arrays, so the returned keys survive the finally
+            // ToArray makes new arrays, so the returned keys survive the finally
             // block zeroing the buffer.
             return (secret.AsSpan()[..KeySize].ToArray(), secret.AsSpan()[KeySize..].ToArray());
         }
