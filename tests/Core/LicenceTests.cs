@@ -21,10 +21,7 @@ public class LicenceTests
     private static ECDsa TrustTestKey()
     {
         var signer = ECDsa.Create();
-        var field = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var table = (Dictionary<string, byte[]>?)field.GetValue(null) ?? new Dictionary<string, byte[]>();
-        table[Kid] = signer.ExportSubjectPublicKeyInfo();
-        field.SetValue(null, table);
+        TestLicences.Trust(Kid, signer);
         return signer;
     }
 

@@ -15,10 +15,7 @@ public class AppAccessTests
     {
         using var signer = ECDsa.Create();
         using var device = ECDsa.Create();
-        var keys = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var table = (Dictionary<string, byte[]>?)keys.GetValue(null) ?? new Dictionary<string, byte[]>();
-        table[Kid] = signer.ExportSubjectPublicKeyInfo();
-        keys.SetValue(null, table);
+        TestLicences.Trust(Kid, signer);
         var now = DateTimeOffset.UtcNow;
 
         Licence Signed(bool secureLinks)

@@ -29,10 +29,7 @@ public sealed class ReceivedFilesTests : IDisposable
     public ReceivedFilesTests()
     {
         url = server.Start(0, folder);
-        var field = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var table = (Dictionary<string, byte[]>?)field.GetValue(null) ?? [];
-        table[Kid] = LicenceKey.ExportSubjectPublicKeyInfo();
-        field.SetValue(null, table);
+        TestLicences.Trust(Kid, LicenceKey);
     }
 
     public void Dispose()
@@ -211,17 +208,6 @@ public sealed class ReceivedFilesTests : IDisposable
         return cloud;
     }
 
-    private static string SignLicence(Guid deviceId, Guid org, byte[] devicePublicKey)
-    {
-        static string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var signed = Part(new { alg = "ES256", typ = "zensavik-licence+jwt", kid = Kid }) + "." + Part(new
-        {
-            sub = deviceId, org, orgName = "Test Practice", edition = "health", plan = "test", state = "active",
-            features = new { core = true, sms = true, secureLinks = true, requests = true },
-            limits = new { maxFileBytes = 524288000L }, ev = 1, iat = now, refreshAfter = now + 3600, exp = now + 86400,
-            cnf = new { jkt = Licence.Thumbprint(devicePublicKey) },
-        });
-        return signed + "." + Base64Url.EncodeToString(LicenceKey.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
-    }
+    private static string SignLicence(Guid deviceId, Guid org, byte[] devicePublicKey) =>
+        TestLicences.Sign(LicenceKey, Kid, deviceId, org, devicePublicKey);
 }

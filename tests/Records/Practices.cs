@@ -28,10 +28,7 @@ public sealed class Practices : IDisposable
     {
         Url = Server.Start(0, Folder);
         Get = new HttpClient { BaseAddress = new Uri(Url + "/") };
-        var field = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var table = (Dictionary<string, byte[]>?)field.GetValue(null) ?? [];
-        table[Kid] = LicenceKey.ExportSubjectPublicKeyInfo();
-        field.SetValue(null, table);
+        TestLicences.Trust(Kid, LicenceKey);
         Server.SignKeyLogWith(Kid, m => LicenceKey.SignData(m, HashAlgorithmName.SHA256));
     }
 
@@ -115,19 +112,8 @@ public sealed class Practices : IDisposable
     public string Pdf(string name, string text) =>
         Write(name, $"%PDF-1.4\n1 0 obj << /Type /Catalog >> endobj\n% {text}\ntrailer << /Root 1 0 R >>\n%%EOF\n");
 
-    private static string SignLicence(Guid deviceId, Guid org, string practice, byte[] devicePublicKey)
-    {
-        static string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var signed = Part(new { alg = "ES256", typ = "zensavik-licence+jwt", kid = Kid }) + "." + Part(new
-        {
-            sub = deviceId, org, orgName = practice, edition = "health", plan = "test", state = "active",
-            features = new { core = true, sms = true, secureLinks = true, requests = true },
-            limits = new { maxFileBytes = 524288000L }, ev = 1, iat = now, refreshAfter = now + 3600, exp = now + 86400,
-            cnf = new { jkt = Licence.Thumbprint(devicePublicKey) },
-        });
-        return signed + "." + Base64Url.EncodeToString(LicenceKey.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
-    }
+    private static string SignLicence(Guid deviceId, Guid org, string practice, byte[] devicePublicKey) =>
+        TestLicences.Sign(LicenceKey, Kid, deviceId, org, devicePublicKey, practice);
 
     private sealed class PlainSecrets : ISecretStore
     {

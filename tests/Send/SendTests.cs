@@ -31,10 +31,7 @@ public sealed class SendTests : IDisposable
     public SendTests()
     {
         server.Start(0, folder);
-        var field = typeof(Licence).GetField("TestKeys", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var table = (Dictionary<string, byte[]>?)field.GetValue(null) ?? [];
-        table[Kid] = LicenceKey.ExportSubjectPublicKeyInfo();
-        field.SetValue(null, table);
+        TestLicences.Trust(Kid, LicenceKey);
     }
 
     public void Dispose()
@@ -151,17 +148,6 @@ public sealed class SendTests : IDisposable
         return (cloud, settings);
     }
 
-    private static string SignLicence(Guid deviceId, Guid org, byte[] devicePublicKey, long maxFileBytes)
-    {
-        static string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var signed = Part(new { alg = "ES256", typ = "zensavik-licence+jwt", kid = Kid }) + "." + Part(new
-        {
-            sub = deviceId, org, orgName = "Hill Street Medical", edition = "health", plan = "test", state = "active",
-            features = new { core = true, sms = true, secureLinks = true, requests = true },
-            limits = new { maxFileBytes }, ev = 1, iat = now, refreshAfter = now + 3600, exp = now + 86400,
-            cnf = new { jkt = Licence.Thumbprint(devicePublicKey) },
-        });
-        return signed + "." + Base64Url.EncodeToString(LicenceKey.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
-    }
+    private static string SignLicence(Guid deviceId, Guid org, byte[] devicePublicKey, long maxFileBytes) =>
+        TestLicences.Sign(LicenceKey, Kid, deviceId, org, devicePublicKey, "Hill Street Medical", maxFileBytes: maxFileBytes);
 }
