@@ -103,6 +103,8 @@ internal sealed class NewRecordsTransferForm : StepForm
                 body.Controls.Add(list);
                 break;
             case 2:
+                // An emailed consent always asks for photo ID, which this PC checks only where photo ID is offered.
+                byEmail &= cloud.PhotoIdOffered;
                 var sms = new RadioButton { Text = "By SMS", AutoSize = true, Location = new Point(0, 0), Checked = !byEmail, Font = Look.Field };
                 body.Controls.Add(sms);
                 var phone = Field("Mobile", mobile, 26, 200, 20);
@@ -115,8 +117,12 @@ internal sealed class NewRecordsTransferForm : StepForm
                 photo.CheckedChanged += (_, _) => photoId = photo.Checked;
                 body.Controls.Add(photo);
                 var mail = new RadioButton { Text = "By email, with a photo ID check", AutoSize = true, Location = new Point(0, 130), Checked = byEmail, Font = Look.Field };
-                body.Controls.Add(mail);
-                var address = Field("Email", email, 156, 320, 100);
+                var address = new TextBox { Text = email };
+                if (cloud.PhotoIdOffered)
+                {
+                    body.Controls.Add(mail);
+                    address = Field("Email", email, 156, 320, 100);
+                }
                 address.TextChanged += (_, _) => email = address.Text;
                 void Way()
                 {

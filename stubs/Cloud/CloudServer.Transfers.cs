@@ -347,10 +347,13 @@ public sealed partial class CloudServer
             Send(t.OrgId, "sms", mobile, "SMS", $"Your ZensaVik code is {sms}");
             throw new Refusal(403, "We've texted you a code.", "code_sent");
         }
-        if (!t.Codes.Any(c => c.Until > Now && SameText(c.Code, ask.Code))) throw new Refusal(403, "That code isn't right.");
+        var used = t.Codes.FindLastIndex(c => c.Until > Now && SameText(c.Code, ask.Code));
+        if (used < 0) throw new Refusal(403, "That code isn't right.");
         if (t.Ask.PhotoId) PhotoIdCleared("transfer", t.Id, t.OrgId, ask.PhotoId);
         t.Opens++;
-        var code = t.Codes.LastOrDefault(c => SameText(c.Code, ask.Code)).By;
+        var code = t.Codes[used].By;
+        // A code given by phone works once (GiveCode.ReadOut): it is used up here, and still counts towards CodeLimit.
+        if (code is not null) t.Codes[used] = (t.Codes[used].Code, DateTime.MinValue, code);
         t.Receipts.Add(new TransferReceipt(Now, "local", t.Blobs.Keys.ToList(), t.Ask.IdentityCheck, null,
             code?.StaffName, code?.CalledBack, code?.RecordsChecked, code?.EmailMatched));
         t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Release: Releases(t.Events) + 1, Method: t.Ask.IdentityCheck));

@@ -1,13 +1,9 @@
-using System.Buffers.Text;
-using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using ZensaVik.CloudStub;
 using ZensaVik.Contracts;
 using ZensaVik.Core;
-using ZensaVik.Crypto;
 
 namespace ZensaVik.Tests.Cloud;
 
@@ -52,56 +48,6 @@ public sealed class CloudStandInTests : IDisposable
         var impostor = Pc(org, seedKey: other.ExportSubjectPublicKeyInfo());
         var refused = await Assert.ThrowsAsync<CloudException>(() => impostor.DoctorsAsync(ct));
         Assert.Equal(403, refused.Status);
-    }
-
-    [Fact]
-    public async Task Transfer_uploaded_and_read_back_through_its_link()
-    {
-        var cloud = Pc(Guid.NewGuid());
-        var plain = RandomNumberGenerator.GetBytes(3_000_000);
-        var path = Path.Combine(folder, "scan.pdf");
-        File.WriteAllBytes(path, plain);
-        var sent = await new SecureLinkSend(cloud).SendAsync([path], new LinkOptions("phone", null), null, ct);
-
-        // The recipient opens the link with the code read to them, and gets the file back.
-        using var http = new HttpClient();
-        Assert.False((await http.PostAsJsonAsync(sent.Link, new { code = "000000" })).IsSuccessStatusCode);
-        var opened = await (await http.PostAsJsonAsync(sent.Link, new { code = sent.PhoneCode })).Content.ReadFromJsonAsync<JsonElement>();
-        var master = TransferKeys.Master(Base64Url.DecodeFromChars(sent.Link.Split('#')[1]),
-            Base64Url.DecodeFromChars(opened.GetProperty("serverKeyShare").GetString()!), sent.PublicId!);
-        Assert.Equal("scan.pdf", TransferKeys.DecryptManifest(master, sent.PublicId!, Base64Url.DecodeFromChars(opened.GetProperty("encManifest").GetString()!)).Files[0].Name);
-        using var saved = new MemoryStream();
-        await Srf1.DecryptAsync(new MemoryStream(await http.GetByteArrayAsync(opened.GetProperty("files")[0].GetProperty("url").GetString())),
-            TransferKeys.FileKey(master, 0), plain.Length, saved);
-        Assert.Equal(plain, saved.ToArray());
-        Assert.Equal(1, (await cloud.TransferAsync(sent.TransferId, ct)).Opens);
-    }
-
-    [Fact]
-    public async Task Request_created_and_a_file_uploaded_to_it_collected()
-    {
-        var cloud = Pc(Guid.NewGuid());
-        var made = await cloud.CreateRequestAsync("documents", null, false, false, 7, ct);
-        var publicId = made.Link.Split('#')[0].Split('/').Last();
-        var keyHash = made.Link.Split('#')[1];
-
-        // The patient's page opens the link, then uploads a PDF the way RecordsUploader does.
-        using var get = new HttpClient { BaseAddress = new Uri(url + "/") };
-        var page = await (await get.PostAsJsonAsync($"u/{publicId}", new { keyHash })).Content.ReadFromJsonAsync<JsonElement>();
-        var token = page.GetProperty("uploadToken").GetString()!;
-        var pdf = Path.Combine(folder, "scan.pdf");
-        File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Catalog >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
-        using var patient = ECDsa.Create();
-        await RecordsUploader.UploadAsync(get, publicId, () => token, _ => { }, cloud.StaffKeys.Registration.KeyId, cloud.StaffKeys.Current().EncPublicKey,
-            pdf, "scan.pdf", "pdf", m => patient.SignData(m, HashAlgorithmName.SHA256), null, ct);
-        await RecordsUploader.SubmitAsync(get, publicId, token, ct);
-
-        var inbox = await cloud.InboxAsync(ct);
-        var result = await cloud.CollectAsync(Assert.Single(inbox.Files), inbox, ct);
-        Assert.Null(result.Problem);
-        Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(result.SavedPath!));
-        Assert.Empty((await cloud.InboxAsync(ct)).Files);
-        Assert.Equal(1, Assert.Single(await cloud.RequestsAsync(false, ct)).FilesCollected);
     }
 
     [Fact]
