@@ -351,12 +351,16 @@ public sealed partial class CloudServer
         if (used < 0) throw new Refusal(403, "That code isn't right.");
         if (t.Ask.PhotoId) PhotoIdCleared("transfer", t.Id, t.OrgId, ask.PhotoId);
         t.Opens++;
-        var code = t.Codes[used].By;
+        var (_, until, code) = t.Codes[used];
         // A code given by phone works once (GiveCode.ReadOut): it is used up here, and still counts towards CodeLimit.
         if (code is not null) t.Codes[used] = (t.Codes[used].Code, DateTime.MinValue, code);
-        t.Receipts.Add(new TransferReceipt(Now, "local", t.Blobs.Keys.ToList(), t.Ask.IdentityCheck, null,
+        // An opening with a code given by phone is recorded that way, with who gave it, when and what they checked.
+        var method = code is null ? t.Ask.IdentityCheck : "phone";
+        t.Receipts.Add(new TransferReceipt(Now, "local", t.Blobs.Keys.ToList(), method, null,
             code?.StaffName, code?.CalledBack, code?.RecordsChecked, code?.EmailMatched));
-        t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Release: Releases(t.Events) + 1, Method: t.Ask.IdentityCheck));
+        t.Events.Add(new ReceiptEvent(Receipts.Time(Now), Receipts.Release, Release: Releases(t.Events) + 1, Method: method,
+            CodeGivenAt: code is null ? null : Receipts.Time(until.AddMinutes(-PhoneCodes.Minutes)), Staff: code?.StaffName,
+            CalledBack: code?.CalledBack, RecordsChecked: code?.RecordsChecked, EmailMatched: code?.EmailMatched));
         return new
         {
             serverKeyShare = t.Share,
