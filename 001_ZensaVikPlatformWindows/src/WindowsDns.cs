@@ -15,6 +15,7 @@ public static class WindowsDns
 {
     private const ushort DNS_TYPE_MX = 15;
     private const uint DNS_QUERY_STANDARD = 0x0000_0000;
+    private const int DNS_INFO_NO_RECORDS = 9501;
 
     [DllImport("dnsapi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     private static extern int DnsQuery_W(string name, ushort type, uint options,
@@ -55,10 +56,15 @@ public static class WindowsDns
     {
         try
         {
-            // A non-zero status and a null list both count as failure, so null means no usable
-            // answer.
-            if (DnsQuery_W(domain, DNS_TYPE_MX, DNS_QUERY_STANDARD, 0, out var results, 0) != 0
-                || results == 0) return null;
+            // The no-records status gives an empty list; any other non-zero status and a null
+            // list both count as failure, so null means no usable answer.
+            var status = DnsQuery_W(domain, DNS_TYPE_MX, DNS_QUERY_STANDARD, 0, out var results, 0);
+            if (status == DNS_INFO_NO_RECORDS)
+            {
+                if (results != 0) DnsRecordListFree(results, 1); /* DnsFreeRecordListDeep */
+                return Array.Empty<string>();
+            }
+            if (status != 0 || results == 0) return null;
             try
             {
                 var hosts = new List<string>();
