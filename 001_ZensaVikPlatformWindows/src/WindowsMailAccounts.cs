@@ -144,7 +144,7 @@ public static class WindowsMailAccounts
             throw MicrosoftError(ex, s);
         }
         var address = await GraphMailAccount.AddressAsync(Http, token: (_, _) => Task.FromResult(result.AccessToken), ct);
-        await ForgetAsync(s);
+        await ForgetAsync(s, result.Account);
         // The Microsoft personal-account tenant.
         const string personal = "9188040d-6c67-4c5b-b112-36a304b66dad";
         // The tenant ID on the result picks the provider, and any tenant other than this one is
@@ -346,8 +346,8 @@ public static class WindowsMailAccounts
         s.Save();
     }
 
-    /// <summary>Let the sign-in go.</summary>
-    private static async Task ForgetAsync(AppSettings s)
+    /// <summary>Let the sign-in go, keeping the given MSAL account if one is passed.</summary>
+    private static async Task ForgetAsync(AppSettings s, IAccount? keep = null)
     {
         // The stored Google refresh token is revoked, and then the token and the cached token
         // source are cleared.
@@ -359,15 +359,16 @@ public static class WindowsMailAccounts
             google = null;
             googleFor = null;
         }
-        // Every cached MSAL account is removed, not just the recorded one. Any failure here is
-        // swallowed.
+        // Every cached MSAL account other than the kept one is removed, not just the recorded one.
+        // Any failure here is swallowed.
         if (MicrosoftReady(s))
         {
             try
             {
                 var app = await MsalAsync(s);
                 foreach (var account in await app.GetAccountsAsync())
-                    await app.RemoveAsync(account);
+                    if (keep == null || account.HomeAccountId?.Identifier != keep.HomeAccountId?.Identifier)
+                        await app.RemoveAsync(account);
             }
             catch { /* already signed out */ }
         }
