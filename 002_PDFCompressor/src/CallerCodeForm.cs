@@ -143,6 +143,7 @@ internal sealed class CallerCodeForm : Form
             // The lookup runs on the thread pool with no cancellation. The await resumes on the UI
             // thread, so the controls below are updated from there.
             var lookup = await Task.Run(() => cloud.LookupCallerAsync(reference, CancellationToken.None));
+            if (CallerCode.Parse(txtReference.Text) != reference) return;
             found = lookup;
 
             // Local details are read only for transfers this PC sent. For any other transfer,
