@@ -45,6 +45,7 @@ partial class CheckFilesForm {
         };
       }).ToList();
     });
+    if (web.IsDisposed) return;
     web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "files", files }));
     Diag.Info($"Check files: {paths.Count} file(s) handed to the checks (engine {EngineVersion}).");
   }
