@@ -491,7 +491,7 @@ internal sealed partial class MainForm : Form
             waiting = inbox;
 
         }
-        catch (Exception ex) when (ex is CloudException or System.Security.Cryptography.CryptographicException)
+        catch (Exception ex) when (ex is CloudException or HttpRequestException or System.Security.Cryptography.CryptographicException)
         {
             // Received files is an optional tile - it stays blank if the cloud's not set up yet.
             return;
