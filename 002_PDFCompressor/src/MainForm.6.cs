@@ -774,6 +774,11 @@ internal sealed partial class MainForm : Form
             sendView = emailView;
         }
 
+        if (sendView == null)
+        {
+            return;
+        }
+
         sendPanel.Changed += UpdateNav;
         Ui.Enlarge(sendView);
         sendHost.Controls.Add(sendView);
