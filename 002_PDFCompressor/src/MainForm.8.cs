@@ -149,7 +149,7 @@ internal sealed partial class MainForm : Form
         if (dialog.InstallRequested)
         {
             // Hand over to the installer: exiting is set first.
-            exiting = true;
+            exiting = closingForInstaller = true;
             // Setting exiting first makes the VisibleChanged handler skip its install attempt
             // while the window hides during exit.
             Application.Exit();
