@@ -426,13 +426,13 @@ internal sealed partial class MainForm
         tray.MouseClick += (_, e) =>
         {
             // When KeepInTray is true the window is brought forward. Otherwise it is hidden, and
-            // shown again only if it is still visible after Hide.
+            // shown again once it is no longer visible after Hide.
             if (e.Button == MouseButtons.Left)
                 FromTray(() =>
                 {
                     if (KeepInTray) { ShowFromTray(); return; }
                     Hide();
-                    if (Visible) ShowFromTray();
+                    if (!Visible) ShowFromTray();
                 });
         };
 
