@@ -576,7 +576,7 @@ sealed class ReceivedForm : Form
         // The parent folder is removed once it has no entries left, so empty folders don't pile
         // up.
         try { File.Delete(path); var folder = Path.GetDirectoryName(path); if (folder is not null && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder); }
-        catch (IOException e) { Status($"Couldn't delete {card.Title}: {e.Message}", true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Status($"Couldn't delete {card.Title}: {e.Message}", true); }
         // Reloads even after a failure so the list matches what is on disk.
         ShowSaved();
     }
