@@ -753,7 +753,7 @@ internal sealed class RecordsFinishForm : StepForm
             {
                 await cloud.SetRecordsTransferStatusAsync(local.TransferId, "done", CancellationToken.None);
             }
-            catch (CloudException ex)
+            catch (Exception ex) when (ex is CloudException or HttpRequestException)
             {
                 Diag.Warn("Couldn't mark the transfer done", ex);
             }
