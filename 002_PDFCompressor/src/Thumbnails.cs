@@ -67,15 +67,17 @@ internal static class Thumbnails
         if (Image.GetPixelFormatSize(gdi.PixelFormat) < 32) return new Bitmap(gdi);   // no alpha to fix
         var rect = new Rectangle(0, 0, gdi.Width, gdi.Height);
         var bd = gdi.LockBits(rect, ImageLockMode.ReadOnly, gdi.PixelFormat);
+        Bitmap copy;
         try
         {
             // Wraps the locked bits without copying, reading the same memory as premultiplied
             // ARGB.
             using var pre = new Bitmap(bd.Width, bd.Height, bd.Stride, PixelFormat.Format32bppPArgb, bd.Scan0);
-            var copy = new Bitmap(pre);   // a copy: the gdi bitmap this wraps is about to be freed
-            return HasAlpha(copy) ? copy : Swap(copy, new Bitmap(gdi));   // no alpha: the untouched original
+            copy = new Bitmap(pre);   // a copy: the gdi bitmap this wraps is about to be freed
+            if (HasAlpha(copy)) return copy;
         }
         finally { gdi.UnlockBits(bd); }
+        return Swap(copy, new Bitmap(gdi));   // no alpha: the untouched original
     }
 
     private static Bitmap Swap(Bitmap drop, Bitmap keep) { drop.Dispose(); return keep; }
