@@ -365,13 +365,20 @@ internal sealed class TransferTable : ListBox
             {
                 var button = More(GetItemRectangle(i));
                 // Anchoring at the control's lower-left corner puts a menu opened there just below
-                // it.
-                MoreClicked?.Invoke(item, new Point(button.Left, button.Bottom));
+                // it. The second press of a double-click does not open it again.
+                if (e.Clicks == 1)
+                {
+                    MoreClicked?.Invoke(item, new Point(button.Left, button.Bottom));
+                }
                 return;
             }
             if (ActionArea(i).Contains(e.Location))
             {
-                ActionClicked?.Invoke(item);
+                // The second press of a double-click does not run the action again.
+                if (e.Clicks == 1)
+                {
+                    ActionClicked?.Invoke(item);
+                }
                 return;
             }
         }
