@@ -101,7 +101,7 @@ public static class EmailBrand
     /// <summary>Turns web and mail addresses in a line into links — a bare mail address gets its mailto: scheme.</summary>
     public static string Linked(string line, string colour = BlueText)
         => System.Text.RegularExpressions.Regex.Replace(E(line),
-            @"https?://[^\s<]+|[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}",
+            @"https?://(?:(?!&quot;|&gt;|&lt;|&#39;)[^\s<])+|[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}",
             m => { var url = m.Value.TrimEnd('.', ',', ';', ':', '!', '?', ')');
                    // After the trim, a match that has no :// can only have come from the mail half
                    // of the pattern, so it gets mailto: in front.

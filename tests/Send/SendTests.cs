@@ -58,9 +58,13 @@ public sealed class SendTests : IDisposable
         var link = await new SecureLinkSend(cloud).SendAsync(paths, choice, bar, ct, new LocalOnly("Ann Lee", subject));
         Assert.Equal(bar.Total, bar.Done);
 
-        // BuildEmailView with the server's mail, then the link by SMS as well.
+        // BuildEmailView with the server's mail, then the link by SMS as well. A web address in
+        // angle brackets in the signature links without the closing mark.
+        settings.EmailSignature = "Hill Street Medical\nBook online: <https://hill.example/book>";
         var email = EmailText.BuildLink(settings, link.Link, link.FileCount, link.ExpiresAt, link.Check, null, link.Channel);
-        var send = new DirectSend(new ServerMailAccount(cloud, link.TransferId, link.Link, null!), EmailText.ForAccount(settings, "ann@mail.example", email), "Secure link");
+        var outgoing = EmailText.ForAccount(settings, "ann@mail.example", email);
+        Assert.Contains("href=\"https://hill.example/book\"", outgoing.HtmlBody);
+        var send = new DirectSend(new ServerMailAccount(cloud, link.TransferId, link.Link, null!), outgoing, "Secure link");
         await send.SendAsync(ct);
         var sms = new LinkSmsSend(cloud, link.TransferId, link.Link, "0412 345 678");
         await sms.SendAsync(ct);
