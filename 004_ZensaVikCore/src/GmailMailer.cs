@@ -215,7 +215,10 @@ public sealed class GoogleSignIn(HttpClient http, string clientId, string client
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         while (read < buffer.Length)
         {
-            var n = await stream.ReadAsync(buffer.AsMemory(read), timeout.Token);
+            int n;
+            // A silent client that outlasts the timeout is treated like any other stray request.
+            try { n = await stream.ReadAsync(buffer.AsMemory(read), timeout.Token); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return null; }
             if (n == 0) break;
             read += n;
             // Only the request line is needed, so reading stops at the first CRLF, when the peer
