@@ -54,7 +54,8 @@ public static class MailApps
         (m.Contains("AADSTS65001") || m.Contains("AADSTS90094")
          || m.Contains("AADSTS90095") || m.Contains("admin approval",
              StringComparison.OrdinalIgnoreCase)
-         || m.Contains("consent_required", StringComparison.OrdinalIgnoreCase));
+         || m.Contains("consent_required", StringComparison.OrdinalIgnoreCase)
+         || m.Contains(AdminApprovalCode, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The app's own API scope for the given client.</summary>
     public static string ZensaVikApiScope(string clientId) =>
