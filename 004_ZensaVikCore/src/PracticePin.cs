@@ -50,10 +50,7 @@ public sealed class PracticePinStore
     {
         try
         {
-            // A missing file, or one that decrypts to nothing, means no pins yet.
-            if (!File.Exists(_path)) return [];
-            var json = SecretFile.Read(_path, _secrets);
-            return json.Length == 0 ? [] : JsonSerializer.Deserialize<List<PracticePin>>(json, Json) ?? [];
+            return ReadOrThrow();
         }
         // A pin that can't be read is no pin — the practice gets pinned afresh on next contact.
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
@@ -63,6 +60,15 @@ public sealed class PracticePinStore
             Diag.Warn("Couldn't read the trusted practice keys", e);
             return [];
         }
+    }
+
+    /// <summary>Reads the pin list, letting any read or parse failure propagate.</summary>
+    private List<PracticePin> ReadOrThrow()
+    {
+        // A missing file, or one that decrypts to nothing, means no pins yet.
+        if (!File.Exists(_path)) return [];
+        var json = SecretFile.Read(_path, _secrets);
+        return json.Length == 0 ? [] : JsonSerializer.Deserialize<List<PracticePin>>(json, Json) ?? [];
     }
 
     /// <summary>Remembers a practice, replacing whatever was pinned for that organisation before.</summary>
@@ -76,8 +82,12 @@ public sealed class PracticePinStore
         lock (_gate)
         {
             // The organisation's old entry is dropped and the new one appended, so a re-saved pin
-            // moves to the end; if Read returned an empty list, the rewrite keeps only this pin.
-            var all = Read().Where(p => p.OrganisationId != pin.OrganisationId).Append(pin).ToList();
+            // moves to the end. If the existing file can't be read, Save throws and leaves it
+            // untouched; only pins that don't parse are dropped, as Read drops them.
+            List<PracticePin> pins;
+            try { pins = ReadOrThrow(); }
+            catch (JsonException e) { Diag.Warn("Couldn't read the trusted practice keys", e); pins = []; }
+            var all = pins.Where(p => p.OrganisationId != pin.OrganisationId).Append(pin).ToList();
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             var tmp = _path + ".tmp";
             // The list is written to a sibling temporary file and then moved over the real one, so
