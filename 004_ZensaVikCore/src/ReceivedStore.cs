@@ -120,6 +120,7 @@ public sealed class ReceivedStore
         return [.. Directory.GetFiles(folder, "????-??.dat").Where(f => string.CompareOrdinal(Path.GetFileNameWithoutExtension(f), cut) >= 0)
             .SelectMany(Read)
             .GroupBy(r => r.RequestId)
+            .Where(g => g.Any(r => r.Kind == ReceivedRecord.RequestKind))
             .Select(g => (RequestId: g.Key, CreatedAt: g.Min(r => r.At), DocumentType: g.FirstOrDefault(r => r.Kind == ReceivedRecord.RequestKind)?.DocumentType,
                 Files: g.Where(r => r.Kind == ReceivedRecord.FileKind).Select(r => r.FileId).Distinct().Count()))
             .Where(x => x.CreatedAt >= sinceUtc.ToUniversalTime())

@@ -71,6 +71,13 @@ public sealed class ReceivedFilesTests : IDisposable
         Assert.Empty(await cloud.RequestsAsync(true, ct));
         Assert.Equal("closed", Assert.Single(await cloud.RequestsAsync(false, ct)).Status);
 
+        // Retired, the list comes from this PC's records: a request made before the 30 days whose
+        // file came in today is not listed as a new request.
+        var older = Guid.NewGuid();
+        cloud.ReceivedRecords.Add(ReceivedRecord.Request(older, DateTime.UtcNow.AddDays(-70), "referral", "pat@example.com", "Sam Staff"));
+        cloud.ReceivedRecords.Add(ReceivedRecord.File(older, Guid.NewGuid(), DateTime.UtcNow, "late.pdf", "application/pdf", 3, "00", "valid"));
+        Assert.Equal([r.RequestId], cloud.ReceivedRecords.Requests(DateTime.UtcNow.AddDays(-30)).Select(x => x.RequestId));
+
         // Activity: the request is on this PC's list, and the server's list turns it "received".
         var item = Assert.Single(cloud.Activity.Load());
         Assert.Equal((false, r.RequestId), (item.IsSend, item.Id));
