@@ -122,21 +122,30 @@ public sealed class RecordsOutStore
     {
         try
         {
-            if (!File.Exists(path)) return new();
-            var raw = SecretFile.Read(path, secrets);
-            // An empty decrypted file and a null JSON result both give an empty list; unreadable
-            // or malformed data is logged and also gives an empty list, so a following Save starts
-            // from nothing.
-            return raw.Length == 0 ? new() : JsonSerializer.Deserialize<List<RecordsOutLocal>>(raw, Json) ?? new();
+            return ReadStored();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { Diag.Warn("Couldn't read the records being sent", e); return new(); }
+    }
+
+    private List<RecordsOutLocal> ReadStored()
+    {
+        if (!File.Exists(path)) return new();
+        var raw = SecretFile.Read(path, secrets);
+        // An empty decrypted file and a null JSON result both give an empty list; unreadable
+        // or malformed data is logged by Read and gives an empty list there, while Save lets a
+        // read failure through rather than start from nothing.
+        return raw.Length == 0 ? new() : JsonSerializer.Deserialize<List<RecordsOutLocal>>(raw, Json) ?? new();
     }
 
     /// <summary>Adds or replaces one request, newest kept.</summary>
     public RecordsOutLocal Save(RecordsOutLocal item) { lock (gate)
     {
         // Reading again inside the lock makes each save merge into the list as it is on disk now.
-        var all = Read();
+        List<RecordsOutLocal> all;
+        // Malformed data is dropped here as Read drops it; only a file that can't be read stops
+        // the save.
+        try { all = ReadStored(); }
+        catch (JsonException e) { Diag.Warn("Couldn't read the records being sent", e); all = new(); }
         // The stored entry with the same RequestId is passed to KeepingFrom, or null for a new
         // request.
         item = item.KeepingFrom(all.FirstOrDefault(i => i.RequestId == item.RequestId));
