@@ -94,6 +94,9 @@ public static class SafeOpen {
             || !System.IO.Path.IsPathFullyQualified(path!))
             return "it isn't a full path to a file.";
 
+        // A path that begins with two separators names a share or device, not a file on this computer.
+        if (path!.Length > 1 && path[0] is '\\' or '/' && path[1] is '\\' or '/') return "the file isn't on this computer.";
+
         // The drive colon sits at index 1, so searching from index 2 finds any further colon; for
         // example, a path ending in a.txt:x is refused.
         if (path!.IndexOf(':', 2) >= 0) return "it isn't a full path to a file.";
