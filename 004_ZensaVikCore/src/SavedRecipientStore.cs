@@ -49,18 +49,24 @@ public sealed class SavedRecipientStore {
         lock (gate) return Read();
     }
 
+    /// <summary>As <see cref="Read"/>, but I/O, access and JSON errors propagate.
+    /// MUST hold <see cref="gate"/>.</summary>
+    List<SavedRecipient> ReadOrThrow() {
+        // A missing file is the normal first-run case and is not logged.
+        if (!System.IO.File.Exists(Path)) return new();
+        // When decryption fails, SecretFile.Read moves the file aside and returns empty, so
+        // the list starts again and the next Remember writes a new file.
+        var t = SecretFile.Read(Path, secrets);
+        return t.Length == 0
+            ? new()
+            : (JsonSerializer.Deserialize<List<SavedRecipient>>(t, Json) ?? new())
+                .OrderByDescending(r => r.LastUsed).ToList();
+    }
+
     /// <summary>MUST hold <see cref="gate"/>.</summary>
     List<SavedRecipient> Read() {
         try {
-            // A missing file is the normal first-run case and is not logged.
-            if (!System.IO.File.Exists(Path)) return new();
-            // When decryption fails, SecretFile.Read moves the file aside and returns empty, so
-            // the list starts again and the next Remember writes a new file.
-            var t = SecretFile.Read(Path, secrets);
-            return t.Length == 0
-                ? new()
-                : (JsonSerializer.Deserialize<List<SavedRecipient>>(t, Json) ?? new())
-                    .OrderByDescending(r => r.LastUsed).ToList();
+            return ReadOrThrow();
         } catch (Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException or JsonException) {
             // Only I/O, access and JSON errors are swallowed; any other exception still
             // propagates.
@@ -71,7 +77,14 @@ public sealed class SavedRecipientStore {
 
     public void Remember(SavedRecipient r) {
         lock (gate) {
-            var all = Read();
+            // An I/O or access error propagates rather than rewriting the file with only this
+            // entry; only invalid JSON starts the list again.
+            List<SavedRecipient> all;
+            try { all = ReadOrThrow(); }
+            catch (JsonException e) {
+                Diag.Warn("Couldn't read the saved recipients", e);
+                all = new();
+            }
             // Matching is by Key, so an email differing only in case or surrounding spaces updates
             // the same entry.
             var old = all.FirstOrDefault(x => x.Key == r.Key);
