@@ -227,13 +227,16 @@ public sealed class AppSettings
         var settings = new AppSettings { paths = paths, secrets = secrets };
         var user = ReadFile(paths.UserSettingsFile);
         var practice = ReadFile(paths.PracticeFile);
+        // A shared file that has content but gave no lines, for example while it is locked, is
+        // left alone.
+        bool practiceUnread = practice.Count == 0 && File.Exists(paths.PracticeFile) && new FileInfo(paths.PracticeFile).Length > 0;
         bool migrated = false;
         // Older practice files are tried in order only while nothing has been found. The first one
         // with any lines is used and marks the load as migrated, and none is read when the shared
         // file already has lines.
         foreach (var oldFile in paths.OldPracticeFiles)
         {
-            if (practice.Count > 0) break;
+            if (practice.Count > 0 || practiceUnread) break;
             migrated = (practice = ReadFile(oldFile)).Count > 0;
         }
 
@@ -266,7 +269,7 @@ public sealed class AppSettings
         // Writes the shared file when it had no lines or its details came from an older file, but
         // only for a practice that is set up, so a PC with nothing entered gets no blank shared
         // file. A failure is only logged, so loading still completes.
-        if ((practice.Count == 0 || migrated) && settings.IsSetUp)
+        if ((practice.Count == 0 || migrated) && settings.IsSetUp && !practiceUnread)
         {
             try
             {
