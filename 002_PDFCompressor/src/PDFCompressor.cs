@@ -436,15 +436,17 @@ internal sealed class CardList : ListBox
             {
                 Rectangle more = More(GetItemRectangle(index));
                 // The menu point is the button's lower-left corner, the same point the keyboard
-                // path uses, so the menu opens in one place however it is requested.
-                MoreClicked?.Invoke(item, new Point(more.Left, more.Bottom));
+                // path uses, so the menu opens in one place however it is requested. The second
+                // press of a double-click does not open it again.
+                if (e.Clicks == 1) MoreClicked?.Invoke(item, new Point(more.Left, more.Bottom));
                 return;
             }
             if (ActionArea(index).Contains(e.Location))
             {
                 // Returning here skips base.OnMouseDown for button clicks. Other left clicks on
-                // the card fall through to the list's normal selection handling.
-                ActionClicked?.Invoke(item);
+                // the card fall through to the list's normal selection handling. The second press
+                // of a double-click does not run the action again.
+                if (e.Clicks == 1) ActionClicked?.Invoke(item);
                 return;
             }
         }
