@@ -1,6 +1,6 @@
 namespace ZensaVik.Core;
 
-/// <summary>Which addresses are free mail (issue #149), and which of those ZensaVik
+/// <summary>Which addresses are free mail, and which of those ZensaVik
 /// can sign in with.</summary>
 public static class MailDomains
 {

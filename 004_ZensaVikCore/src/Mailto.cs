@@ -7,7 +7,7 @@ namespace ZensaVik.Core;
 
 /// <summary>The mailto: URL for opening a ready email in the default mail app
 /// (classic Outlook, the new Outlook, Mail, ...). Pure so tests can pin the length
-/// edge: the ~2048-character practical URL cap (issue #74).</summary>
+/// edge: the ~2048-character practical URL cap.</summary>
 public static class Mailto
 {
     /// <summary>Kept under the ~2,000-character practical cap, with room to spare.</summary>

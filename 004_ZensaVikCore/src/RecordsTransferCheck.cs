@@ -13,7 +13,7 @@ namespace ZensaVik.Core;
 
 /// <summary>
 /// The outcome-screen COMPARISON for a records transfer, shared by the Main app's transfer
-/// detail and the consent tab (#144): which identity particulars on the completed form differ
+/// detail and the consent tab: which identity particulars on the completed form differ
 /// (accent-, space-, case- and punctuation-insensitive) from the record we transmitted, and what
 /// we checked their ID against.
 /// </summary>

@@ -10,7 +10,7 @@ using System.Text.Json;
 namespace ZensaVik.Core;
 
 /// <summary>
-/// The encrypted on-disk record of medical-records transfers WE sent (#136/#137). Sits beside
+/// The encrypted on-disk record of medical-records transfers WE sent. Sits beside
 /// the other local data files, held with the DPAPI-key scheme every other file uses (SecretFile):
 /// the hub register is authoritative — this only drives notifications and the history screen,
 /// with the store capped at the 200 most recent. A corrupt or absent file reads as an empty
@@ -91,7 +91,7 @@ public sealed class RecordsTransferStore
     public RecordsTransferLocal? Find(Guid transferId) => Load().FirstOrDefault(i => i.TransferId == transferId);
 
     /// <summary>The transfer this replacement consent was requested for, if we know it — which is
-    /// how a "please resend" hand-back names the transfer (#140). Null for a consent we
+    /// how a "please resend" hand-back names the transfer. Null for a consent we
     /// didn't request.</summary>
     public RecordsTransferLocal? ForConsent(Guid requestId) => Load().FirstOrDefault(i => i.ConsentRequestId == requestId);
 }

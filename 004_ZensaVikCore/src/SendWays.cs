@@ -12,7 +12,7 @@ using System.Globalization;
 
 namespace ZensaVik.Core;
 
-/// <summary>How a link email gets made (issue #74): by ZensaVik's mail service, from
+/// <summary>How a link email gets made: by ZensaVik's mail service, from
 /// the sender's own account, in classic Outlook, or in the default mail app.</summary>
 public static class SendWays
 {
@@ -41,7 +41,7 @@ public static class SendWays
     public const string ServerRequestNote =
         "For request emails it doesn't reduce security: the link carries no file key.";
 
-    /// <summary>Asked before the server way is chosen (#87).</summary>
+    /// <summary>Asked before the server way is chosen.</summary>
     public const string ServerConfirm =
         "Use \"Let ZensaVik send it\" only if your practice has no email ZensaVik can sign in to and no Outlook or email app on this PC (for example, Bigpond email with no mail app).\n\n" +
         "Sent by ZensaVik's separate mail service, which never has your files.\n\n" +
@@ -151,7 +151,7 @@ public static class SendWays
         => hasAccount ? Account : (env.Outlook == "classic" ? Outlook : Mailto);
 
     /// <summary>The way this picture suits best: the account's option if there is one,
-    /// or a business that can sign in (#163), else classic Outlook, else the mail app.</summary>
+    /// or a business that can sign in, else classic Outlook, else the mail app.</summary>
     public static string BestFit(Environment env, bool hasAccount, string accountAddress = null)
     {
         // A signed-in account always wins, with its domain deciding between the free and business
@@ -191,7 +191,7 @@ public static class SendWays
         _ => Mailto,
     };
 
-    /// <summary>A business mailbox (#149): a practice address whose domain is not
+    /// <summary>A business mailbox: a practice address whose domain is not
     /// free mail.</summary>
     public static bool SuggestBusiness(Environment env)
     {
@@ -228,7 +228,7 @@ public static class SendWays
     }
 
     /// <summary>How the sender choice shows up in the status line, for resend and the
-    /// receipt (#153).</summary>
+    /// receipt.</summary>
     public static string Label(string sendBy, string accountAddress)
         => sendBy switch
         {

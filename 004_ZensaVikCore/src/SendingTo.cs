@@ -8,8 +8,8 @@ using ZensaVik.Contracts;
 
 namespace ZensaVik.Core;
 
-/// <summary>The "Sending to" heading and the kind of recipient that goes under it
-/// (issue #81). Pure: no UI and no network, so it's unit-tested.</summary>
+/// <summary>The "Sending to" heading and the kind of recipient that goes under it.
+/// Pure: no UI and no network, so it's unit-tested.</summary>
 public static class SendingTo
 {
     public const string Heading = "Sending to";

@@ -4,7 +4,7 @@
  */
 namespace ZensaVik.Core;
 
-/// <summary>Shared mailboxes (issue #96). An inbox like claims@ or admin@ is shared by
+/// <summary>Shared mailboxes. An inbox like claims@ or admin@ is shared by
 /// everyone in it, and a shared mailbox can't sign in.</summary>
 public static class SharedMailbox
 {

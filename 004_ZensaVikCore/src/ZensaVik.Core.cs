@@ -56,7 +56,7 @@ public sealed record ConsentReceiving (
 );
 
 /// <summary>What is being asked for (ยง2.5).</summary>
-/// <param name="Send">What the gaining practice should be sent: "full" or "summary" (issue #103).</param>
+/// <param name="Send">What the gaining practice should be sent: "full" or "summary".</param>
 /// <param name="Urgent">Whether the request is urgent (the header flag, ยง8.10).</param>
 /// <param name="Reason">Optional; a one-line reason.</param>
 public sealed record ConsentRequestScope (
@@ -64,7 +64,7 @@ public sealed record ConsentRequestScope (
     bool Urgent = false,
     string Reason = ""
 ) {
-    /// <summary>Whether this is an abridged record, the issue-#103 case.</summary>
+    /// <summary>Whether this is an abridged record.</summary>
     public bool Summary => Send == "summary";
 
     /// <summary>What the letter and the portal's proof both say about <see cref="Send"/>.</summary>
