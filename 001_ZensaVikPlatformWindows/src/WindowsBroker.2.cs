@@ -205,7 +205,7 @@ public static class WindowsBroker
                     throw new MailSendException(
                         "Your Microsoft 365 administrator needs to approve ZensaVik once for " +
                         "your organisation.",
-                        detail: detail, code: "admin_approval");
+                        detail: detail, code: ZensaVik.Core.MailApps.AdminApprovalCode);
                 // Any other failure shows the broker's message when it is non-empty, and otherwise
                 // the status name.
                 throw new MailSendException(

@@ -145,11 +145,9 @@ public static class WindowsMailAccounts
         }
         var address = await GraphMailAccount.AddressAsync(Http, token: (_, _) => Task.FromResult(result.AccessToken), ct);
         await ForgetAsync(s, result.Account);
-        // The Microsoft personal-account tenant.
-        const string personal = "9188040d-6c67-4c5b-b112-36a304b66dad";
-        // The tenant ID on the result picks the provider, and any tenant other than this one is
-        // recorded as Microsoft365.
-        s.MailAccountProvider = result.TenantId == personal ? MailProvider.OutlookCom : MailProvider.Microsoft365;
+        // The tenant ID on the result picks the provider, and any tenant other than the Microsoft
+        // personal-account tenant is recorded as Microsoft365.
+        s.MailAccountProvider = result.TenantId == MailApps.MicrosoftPersonalTenant ? MailProvider.OutlookCom : MailProvider.Microsoft365;
         s.MailAccountAddress = address.Length > 0 ? address : result.Account.Username;
         s.SendBy = "account";
         s.Save();
@@ -195,7 +193,7 @@ public static class WindowsMailAccounts
                 {
                     throw new MailSendException(ex.Message, ex);
                 }
-                catch (MailSendException ex) when (ex.Code == "admin_approval")
+                catch (MailSendException ex) when (ex.Code == MailApps.AdminApprovalCode)
                 {
                     throw;
                 }
@@ -266,7 +264,7 @@ public static class WindowsMailAccounts
     /// </summary>
     private static MailSendException MicrosoftError(MsalException ex, AppSettings s) =>
         new(MicrosoftProblem(ex, s), ex,
-            code: MailApps.AsksForAdminApproval(ex.Message) ? "admin_approval" : null);
+            code: MailApps.AsksForAdminApproval(ex.Message) ? MailApps.AdminApprovalCode : null);
 
     /// <summary>Microsoft's words, turned into something a person can act on.</summary>
     private static string MicrosoftProblem(MsalException ex, AppSettings s)

@@ -554,7 +554,7 @@ namespace PDFCompressor
                 lblActivate.ForeColor = Ui.Bad;
                 // The text depends on whether the error is the admin_approval code. Either way,
                 // the approval card below is shown so its Try again can retry activation.
-                lblActivate.Text = ex is MailSendException consent && consent.Code == "admin_approval"
+                lblActivate.Text = ex is MailSendException consent && consent.Code == MailApps.AdminApprovalCode
                     ? "Couldn't activate: Your Microsoft 365 administrator needs to approve ZensaVik once for your organisation."
                     : "Couldn't activate: the Microsoft sign-in didn't finish. If Microsoft asked for an administrator's approval, see below.";
                 approvalActivate.Visible = true;
@@ -951,7 +951,7 @@ namespace PDFCompressor
                     lblSignInState.ForeColor = Ui.Bad;
                     lblSignInState.Text = "Sign-in stopped. Try again.";
                 }
-                catch (MailSendException ex) when (ex.Code == "admin_approval")
+                catch (MailSendException ex) when (ex.Code == MailApps.AdminApprovalCode)
                 {
                     // The administrator has not approved ZensaVik for this domain: say so, and
                     // show the step that gets there.

@@ -73,7 +73,7 @@ public sealed class AppSettings
     /// </summary>
     public bool ServerAddsSignature { get; set; }
     // The Microsoft sign-in client travels with the practice so every account is signed in the same way.
-    public string MicrosoftClientId { get; set; } = "YOUR_MICROSOFT_CLIENT_ID";
+    public string MicrosoftClientId { get; set; } = MailApps.MicrosoftClientId;
     // The Google sign-in client is stored once for the practice.
     public string GoogleClientId { get; set; } = "";
     /// <summary>
@@ -422,7 +422,7 @@ public sealed class AppSettings
             // signature.
             if (EmailSignature != null) lines.Add("EmailSignature=" + Escape(EmailSignature));
             lines.Add("ServerAddsSignature=" + (ServerAddsSignature ? "1" : "0"));
-            if (MicrosoftClientId != "YOUR_MICROSOFT_CLIENT_ID") lines.Add("MicrosoftClientId=" + OneLine(MicrosoftClientId));
+            if (MicrosoftClientId != MailApps.MicrosoftClientId) lines.Add("MicrosoftClientId=" + OneLine(MicrosoftClientId));
             if (GoogleClientId != "") lines.Add("GoogleClientId=" + OneLine(GoogleClientId));
             if (GoogleClientSecret != "") lines.Add("GoogleClientSecret=" + OneLine(GoogleClientSecret));
             WritePracticeFile(practicePaths.PracticeFile, lines.ToArray());
