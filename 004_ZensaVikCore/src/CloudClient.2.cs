@@ -36,7 +36,7 @@ public sealed partial class CloudClient
     private HttpClient Client()
     {
         var http = Http.Create(TestHandler);
-        http.BaseAddress = new Uri(sj.ServerUrl.TrimEnd('/') + "/");
+        http.BaseAddress = new Uri(settings.ServerUrl.TrimEnd('/') + "/");
         http.DefaultRequestHeaders.Add("ZensaVik-Licence-Keys", string.Join(' ', Licence.CarriedKids));
         return http;
     }
@@ -342,8 +342,8 @@ public sealed partial class CloudClient
         var key = LinkKeyOf(link);
         // Every address, name and phone is trimmed, and the reference passes through
         // LinkEmailText.CleanReference before it is sent.
-        var request = new MailTicketRequest(to.Trim(), sj.PracticeEmail.Trim(), sj.PracticeName.Trim(),
-            sj.PracticePhone.Trim(), LinkEmailText.CleanReference(reference), false, false);
+        var request = new MailTicketRequest(to.Trim(), settings.PracticeEmail.Trim(), settings.PracticeName.Trim(),
+            settings.PracticePhone.Trim(), LinkEmailText.CleanReference(reference), false, false);
         return await ThroughMailerAsync($"v1/transfers/{transferId}/email-ticket", request, key, ct);
     }
 
@@ -369,7 +369,7 @@ public sealed partial class CloudClient
         // any request is made.
         var to = Mobile.Normalise(mobile)
             ?? throw new CloudException("That isn't an Australian mobile number.", 0, "mobile_invalid");
-        var request = new SmsTicketRequest(to, sj.PracticeName.Trim(), sj.PracticePhone.Trim());
+        var request = new SmsTicketRequest(to, settings.PracticeName.Trim(), settings.PracticePhone.Trim());
         var ticket = Read<MailTicketResponse>((await Authorized(
             http => http.PostAsJsonAsync($"v1/transfers/{transferId}/sms-ticket", request, JsonOptions, ct), ct)).Body);
 
@@ -428,8 +428,8 @@ public sealed partial class CloudClient
     {
         // The service sends this itself and its answer is returned as the result; no link key is
         // involved.
-        var request = new SendRequestEmail(to.Trim(), sj.PracticeEmail.Trim(), sj.PracticeName.Trim(),
-            sj.PracticePhone.Trim(), null, false, false);
+        var request = new SendRequestEmail(to.Trim(), settings.PracticeEmail.Trim(), settings.PracticeName.Trim(),
+            settings.PracticePhone.Trim(), null, false, false);
 
         return Read<LinkEmailResult>((await Authorized(
             http => http.PostAsJsonAsync($"v1/requests/{requestId}/email", request, JsonOptions, ct), ct)).Body);
@@ -441,11 +441,11 @@ public sealed partial class CloudClient
         // Checked in order: switched off, then activation (the request flag picks the Requests
         // licence or SecureLinksAvailable), then a valid practice email. The first check that
         // fails supplies the message.
-        if (sj.ServerEmailOff)
+        if (settings.ServerEmailOff)
             return "Your practice has switched off \"Let ZensaVik send it\". Send links from your own email.";
         if (request ? Licence is not { Requests: true } : !SecureLinksAvailable)
             return "Activate ZensaVik first.";
-        if (!LinkEmailText.IsAddress(sj.PracticeEmail))
+        if (!LinkEmailText.IsAddress(settings.PracticeEmail))
             return "Add your practice email in Practice setup, so replies come to you.";
         return null;
     }
@@ -456,9 +456,9 @@ public sealed partial class CloudClient
     {
         // Calling this again does nothing. When saving fails, the flag stays set in memory for
         // this session.
-        if (sj.ServerEmailOff) return;
-        sj.ServerEmailOff = true;
-        try { sj.Save(); } catch (Exception ex) { Diag.Warn("Couldn't save this user's settings", ex); }
+        if (settings.ServerEmailOff) return;
+        settings.ServerEmailOff = true;
+        try { settings.Save(); } catch (Exception ex) { Diag.Warn("Couldn't save this user's settings", ex); }
         Diag.Info("Let ZensaVik send it: switched off for this practice (server_email_off).");
     }
 

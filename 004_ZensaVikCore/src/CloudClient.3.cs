@@ -49,7 +49,7 @@ public sealed partial class CloudClient
     {
         // If any of these is missing, the result is Unavailable with version 1 and the server is
         // never asked.
-        if (PracticePins is null || sj.PracticeType != PracticeType.Health || Licence is null)
+        if (PracticePins is null || settings.PracticeType != PracticeType.Health || Licence is null)
             return new KeyState(PracticeKeySetup.Unavailable, null, 1);
 
         // The server says where the practice's keys stand. 200 with no key means
@@ -194,7 +194,7 @@ public sealed partial class CloudClient
             new VouchBody(version, ts, Base64Url.EncodeToString(vouch)), JsonOptions, ct), ct);
         // The same ts is posted and pinned, so KeyStateAsync's VouchCurrent check ages from the
         // moment of the vouch. The pin is saved only after the post has succeeded.
-        PracticePins!.Save(new PracticePin(orgId, sj.PracticeName, PracticeKeys.Fingerprint(publicKey), version,
+        PracticePins!.Save(new PracticePin(orgId, settings.PracticeName, PracticeKeys.Fingerprint(publicKey), version,
             Clock().UtcDateTime, true, true, me, Base64Url.EncodeToString(publicKey), ts));
     }
 

@@ -94,7 +94,7 @@ public sealed partial class CloudClient
     {
         // Needs a local transfer store, a licence that allows requests and a general practice.
         // Only then is the doctors endpoint probed, as a live check of access.
-        if (RecordsTransfers is null || Licence is null || !Licence.Requests || sj.PracticeType != PracticeType.Health) return false;
+        if (RecordsTransfers is null || Licence is null || !Licence.Requests || settings.PracticeType != PracticeType.Health) return false;
         try
         {
             await DoctorsAsync(ct);
@@ -180,7 +180,7 @@ public sealed partial class CloudClient
         var hashAt = link.IndexOf('#');
         var keyAt = hashAt < 0 ? -1 : link.IndexOf('.', hashAt);
         if (keyAt < 0 || !MailTicket.IsKey(link.Substring(keyAt + 1))) throw new CloudException("The link isn't complete.", 0, null, null);
-        var ticket = new MailTicketRequest(to.Trim(), sj.PracticeEmail.Trim(), sj.PracticeName.Trim(), sj.PracticePhone.Trim(), null, false, false);
+        var ticket = new MailTicketRequest(to.Trim(), settings.PracticeEmail.Trim(), settings.PracticeName.Trim(), settings.PracticePhone.Trim(), null, false, false);
         // The key goes to the mailer path as a separate argument from the ticket, which only holds
         // the recipient and the practice's contact details.
         return await ThroughMailerAsync($"v1/requests/{requestId}/email-ticket", ticket, link.Substring(keyAt + 1), ct);
@@ -276,7 +276,7 @@ public sealed partial class CloudClient
             local.Summary ? "summary" : "all",
             local.Urgent,
             local.PaperConsent,
-            Blank(sj.ClinicalSoftware),
+            Blank(settings.ClinicalSoftware),
             new RecordsPackagePatient(local.PatientFirstName.Trim(), local.PatientSurname.Trim(), local.DateOfBirth));
         return new RecordsPackageData(consent, receipt, request);
     }

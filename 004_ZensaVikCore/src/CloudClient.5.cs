@@ -92,7 +92,7 @@ public sealed partial class CloudClient
             RecordsConsentPdf.FileName(local.PatientName, answers.SignedAt));
         // The audit gets the caller's SHA-256 of the consent JSON, and no review yet, because
         // review happens later in MarkConsentReviewed.
-        var pdf = RecordsConsentPdf.Build(answers, Audit(local, consentSha256Hex, null, null), software: sj.ClinicalSoftware);
+        var pdf = RecordsConsentPdf.Build(answers, Audit(local, consentSha256Hex, null, null), software: settings.ClinicalSoftware);
         File.WriteAllBytes(pdfPath, pdf);
 
         local = local with
@@ -209,9 +209,9 @@ public sealed partial class CloudClient
         // it goes to ThroughMailerAsync as a separate argument.
         var ticket = new MailTicketRequest(
             to.Trim(),
-            sj.PracticeEmail.Trim(),
-            sj.PracticeName.Trim(),
-            sj.PracticePhone.Trim(),
+            settings.PracticeEmail.Trim(),
+            settings.PracticeName.Trim(),
+            settings.PracticePhone.Trim(),
             null,
             summary,
             urgent);
@@ -495,7 +495,7 @@ public sealed partial class CloudClient
                 // transfer stays valid.
                 File.WriteAllBytes(pdfPath, RecordsConsentPdf.Build(answers,
                     Audit(reviewed, Convert.ToHexStringLower(SHA256.HashData(json)), at, by),
-                    null, null, sj.ClinicalSoftware));
+                    null, null, settings.ClinicalSoftware));
             }
         }
         // The review is saved even when the PDF couldn't be rebuilt.
@@ -548,7 +548,7 @@ public sealed partial class CloudClient
     /// <summary>Whether records-out is offered here: somewhere to keep the
     /// work, the offer itself, and a health practice.</summary>
     public bool RecordsOutAvailable => RecordsOut is not null && RecordsOutOffered
-        && sj.PracticeType == PracticeType.Health;
+        && settings.PracticeType == PracticeType.Health;
 
     /// <summary>Read a records-release link addressed to this service's host.</summary>
     public RecordsOutLink? ParseRecordsOutLink(string text) => RecordsOutLink.Parse(text, GetHost());

@@ -348,7 +348,7 @@ public sealed partial class CloudClient
     }
 
     private string StaffWho()
-        => sj.StaffName.Trim() is { Length: > 0 } name ? name : StaffKeys?.DisplayName() ?? System.Environment.UserName;
+        => settings.StaffName.Trim() is { Length: > 0 } name ? name : StaffKeys?.DisplayName() ?? System.Environment.UserName;
 
     public IStaffKeys StaffKeys { get; set; }
 
@@ -411,7 +411,7 @@ public sealed partial class CloudClient
 
     private string GetUrl()
     {
-        var server = new System.Uri(sj.ServerUrl);
+        var server = new System.Uri(settings.ServerUrl);
         var host = server.Host.StartsWith("api.", System.StringComparison.OrdinalIgnoreCase) ?
             "get." + server.Host[4..] : server.Host;
         var b = new System.UriBuilder(server.Scheme, host, server.IsDefaultPort ? -1 : server.Port);

@@ -201,14 +201,14 @@ public sealed partial class CloudClient
         if (StaffKeys is null) throw new InvalidOperationException("Staff key storage isn't available on this computer.");
         // Loads the account's key setup; a setup-less state falls back to an empty key list and
         // the legacy current key.
-        var state = await AccountClipboard.LoadAsync(sj.PracticeId, sj.ClipboardSalt, ct);
+        var state = await AccountClipboard.LoadAsync(settings.PracticeId, settings.ClipboardSalt, ct);
         var setup = state.Setup ?? new PracticeKeyServiceSetup([], null, null, null);
         var current = setup.Current
             ?? state.LegacyCurrent
             ?? throw new CloudException("Your account needs repairing. Sign out and sign back in.", 428, "key_confirmation_required", null);
         // Reserves a version above both the server's current key and any version already reserved
         // here, e.g. current 3 with NextStaffKeyVersion 5 gives 6.
-        var reservedVersion = Math.Max(current.KeyVersion, sj.NextStaffKeyVersion) + 1;
+        var reservedVersion = Math.Max(current.KeyVersion, settings.NextStaffKeyVersion) + 1;
         var all = setup.Keys;
         // A legacy current key missing from the list is appended so the key store sees it as a
         // server-known key.
@@ -217,8 +217,8 @@ public sealed partial class CloudClient
             all.Select(k => new ZensaVik.Contracts.PracticeStaffKey(k.KeyId, k.KeyVersion, k.PublicKey)).ToList());
         // The reservation is saved before Ensure runs, so a failed or interrupted creation never
         // reuses the same version number.
-        sj.NextStaffKeyVersion = reservedVersion;
-        await Settings.SaveAsync(sj, ct);
+        settings.NextStaffKeyVersion = reservedVersion;
+        await Settings.SaveAsync(settings, ct);
         var result = StaffKeys.Ensure(serverKeys, reservedVersion);
         // No registration means an existing key was accepted and there is nothing to publish.
         if (result.Registration is null) return result.KeyId;
@@ -232,7 +232,7 @@ public sealed partial class CloudClient
         catch
         {
             // Publication failed: cancel the pending key creation.
-            await AccountClipboard.CancelCreationAsync(sj.PracticeId, result.KeyId, ct);
+            await AccountClipboard.CancelCreationAsync(settings.PracticeId, result.KeyId, ct);
             // Rethrows the original failure after the pending creation is cancelled.
             throw;
         }
@@ -314,7 +314,7 @@ public sealed partial class CloudClient
     /// and instant: nothing contacts the cloud.
     /// </summary>
     public LinkBlock SendBlock()
-        => SecureLinks.Block(Licence, Clock(), sj.IsActivated, Retired);
+        => SecureLinks.Block(Licence, Clock(), settings.IsActivated, Retired);
 
 
     /// <summary>

@@ -34,7 +34,6 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
     /// </summary>
     public const string NotYet = "Contacts aren't available yet. Try again after ZensaVik's next update.";
     private AppSettings settings = settings;
-    private AppSettings sj => settings;
     private IDeviceKeys keys = keys;
     private string appVersion = appVersion;
     private string osVersion = osVersion;
