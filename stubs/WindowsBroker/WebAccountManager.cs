@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows Runtime's Web Account Manager types (Windows.Security.Credentials and
  * Windows.Security.Authentication.Web.Core, and the WebAuthenticationCoreManagerInterop helper)
- * that WindowsBroker.2.cs signs in through. No package serves them for net48, and there is no
+ * that WindowsBroker.cs signs in through. No package serves them for net48, and there is no
  * sign-in broker here: this PC answers as a Windows without one does. FindAccountProviderAsync
  * finds no provider, so the broker's caller falls back to the browser sign-in; the other requests
  * answer that the broker is not available on this PC.

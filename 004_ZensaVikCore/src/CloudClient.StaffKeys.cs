@@ -19,7 +19,7 @@ namespace ZensaVik.Core;
 
 public sealed partial class CloudClient
 {
-#if false // Kept out of the build: RecordsAutoSendResult in CloudClient.7.cs is the copy built.
+#if false // Kept out of the build: RecordsAutoSendResult in CloudClient.ServiceCalls.cs is the copy built.
     public sealed record RecordsAutoSendResult(Guid RequestId, string FromPractice, string State, string Problem, bool Notify);
 #endif
 

@@ -191,7 +191,7 @@ public sealed partial class CloudClient
         }
     }
 
-#if false // Kept out of the build: the public EnsureStaffKeyAsync in CloudClient.8.cs is the one built.
+#if false // Kept out of the build: the public EnsureStaffKeyAsync in CloudClient.StaffKeys.cs is the one built.
     /// <summary>
     /// Makes sure this computer holds a staff key known to the service and returns its key id,
     /// publishing a newly created key first.

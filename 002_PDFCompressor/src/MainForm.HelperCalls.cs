@@ -1,6 +1,6 @@
 /*
  * The main window's members that its other parts call by these names, served by the helper objects
- * of MainForm.9: pages, start tiles, the drop card's layout and the done page's reset through one
+ * of MainForm.Helpers: pages, start tiles, the drop card's layout and the done page's reset through one
  * PageBuilder, and the tray's hand-off listening, close and Send files through one TrayHandlers.
  * Both are made on first use and hold this form. Also the two layout numbers of the check card.
  */
