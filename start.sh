@@ -21,7 +21,7 @@ echo "SmsGateway=http://127.0.0.1:$port" >> "$practice"
 
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then
-  mono 002_PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
+  mono PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
 else
-  xvfb-run -a -s "-screen 0 1440x1080x24" mono 002_PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
+  xvfb-run -a -s "-screen 0 1440x1080x24" mono PDFCompressor/bin/Debug/net48/PDFCompressor.exe "$@"
 fi
