@@ -32,7 +32,7 @@ public sealed record InboxFile(
     string EncMeta,                          // base64
     FileKeyWrapDto Wrap,
     string Url,                              // GET /v1/inbox/files/{fileId}
-    string? UploaderSha256 = null);          // Phase 10 envelope audit (hardening pass)
+    string? UploaderSha256 = null);          // the uploader's own hash, checked on collection
 
 /// <summary>Per-file envelope-encrypt metadata mirroring core/envelope.mjs:wrapKeyForRecipient.</summary>
 public sealed record FileKeyWrapDto(
