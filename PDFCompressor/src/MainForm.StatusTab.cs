@@ -38,7 +38,7 @@ internal sealed partial class MainForm : Form
         if (recordsAvailable)
         {
             // An absent records store gives an empty list, so each card just gets a null Local.
-            var ins = cloud.RecordsTransfers?.Load() ?? (IReadOnlyList<RecordsTransferLocal>)[];
+            var ins = cloud.RecordsTransfers?.Load() ?? [];
             foreach (var transfer in recordsIn.Where(t => t.IsMine))
             {
                 // Pairs each server transfer with its local record by TransferId; Local stays null
@@ -49,7 +49,7 @@ internal sealed partial class MainForm : Form
         }
         if (cloud.RecordsOutAvailable)
         {
-            var outs = cloud.RecordsOut?.Load() ?? (IReadOnlyList<RecordsOutLocal>)[];
+            var outs = cloud.RecordsOut?.Load() ?? [];
             foreach (var request in recordsOut)
             {
                 // Pairs by RequestId, and the card is told whether this request is the one

@@ -199,7 +199,7 @@ internal sealed class SentLinksForm : Form
             // is the shared rule, not a local copy of it.
             var ordered = !OpenFirst
                 ? list.OrderByDescending(t => t.CreatedAt)
-                : (IEnumerable<C.TransferSummary>)RevokeLink.OpenFirst(list);
+                : RevokeLink.OpenFirst(list);
             foreach (var t in ordered)
                 lstLinks.Items.Add(Card(t));
             lstLinks.EndUpdate();

@@ -34,7 +34,7 @@ public static class RequestFileTypeCodes
     /// </summary>
     public static string[] Expand(IEnumerable<string> types) =>
         types
-            .SelectMany(t => t == Video ? VideoTypes : (IReadOnlyList<string>)[t])
+            .SelectMany(t => t == Video ? VideoTypes : [t])
             .Distinct()
             .ToArray();
 }

@@ -53,8 +53,7 @@ public static class EmailText
         var sig = Signature(s);
         // A blank result becomes null, which covers the case where the server adds its own
         // signature and an empty signature has been set.
-        var copy = email with { Signature = string.IsNullOrWhiteSpace(sig) ? null : sig };
-        return copy;
+        return email with { Signature = string.IsNullOrWhiteSpace(sig) ? null : sig };
     }
 
     /// <summary>The email to send from the working account, with the configured signature.</summary>
