@@ -322,12 +322,11 @@ internal sealed class ActivityPanel : Panel
         // Local times are converted to UTC before the test; UTC and Unspecified times are passed
         // unchanged.
         bool recent(DateTime when) => ActivityStatuses.Recent(when.Kind == DateTimeKind.Local ? when.ToUniversalTime() : when, now);
-        var lt = transfers.Where(t => t.Row.Open).ToList();
-        var lh = transfers.Where(t => !t.Row.Open).ToList();
-        // li and lx split the links by ActivityStatuses.Closed, just as lt and lh split transfers
-        // by Row.Open.
-        var li = allItems.Where(i => !ActivityStatuses.Closed(i.Status)).ToList();
-        var lx = allItems.Where(i => ActivityStatuses.Closed(i.Status)).ToList();
+        var openTransfers = transfers.Where(t => t.Row.Open).ToList();
+        var closedTransfers = transfers.Where(t => !t.Row.Open).ToList();
+        // The links split by ActivityStatuses.Closed, just as the transfers split by Row.Open.
+        var openLinks = allItems.Where(i => !ActivityStatuses.Closed(i.Status)).ToList();
+        var closedLinks = allItems.Where(i => ActivityStatuses.Closed(i.Status)).ToList();
         // each pill counts what is current under it
         foreach (var tab in tabs)
         {
@@ -335,7 +334,7 @@ internal sealed class ActivityPanel : Panel
             // A pill counts only what shows without either link: open transfers plus recent
             // unclosed links in its direction. "In" means not outgoing, so for a link it means a
             // request rather than a send.
-            int n = lt.Count(c => InTab(key, !c.Row.Out)) + li.Count(i => recent(i.At) && InTab(key, !i.IsSend));
+            int n = openTransfers.Count(c => InTab(key, !c.Row.Out)) + openLinks.Count(i => recent(i.At) && InTab(key, !i.IsSend));
             string basename = key == "all" ? "All" : key == "in" ? "In" : "Out";
             tab.Text = n > 0 ? $"{basename} ({n})" : basename;
             tab.AccessibleName = tab.Text + " status" + (key == this.tab ? ", shown" : "");
@@ -347,31 +346,31 @@ internal sealed class ActivityPanel : Panel
         table.Items.Clear();
         // Row order is open transfers, recent unclosed links, then closed-today rows, then
         // history.
-        foreach (var t in lt.Where(c => InTab(!c.Row.Out))) table.Items.Add(ItemOf(t));
-        foreach (var i in li.Where(i => recent(i.At) && InTab(!i.IsSend))) table.Items.Add(ItemOf(i, words));
-        var ct = lh.Where(t => recent(t.Row.When) && InTab(!t.Row.Out)).ToList();
-        var ci = lx.Where(i => recent(i.At) && InTab(!i.IsSend)).ToList();
+        foreach (var t in openTransfers.Where(c => InTab(!c.Row.Out))) table.Items.Add(ItemOf(t));
+        foreach (var i in openLinks.Where(i => recent(i.At) && InTab(!i.IsSend))) table.Items.Add(ItemOf(i, words));
+        var closedTodayTransfers = closedTransfers.Where(t => recent(t.Row.When) && InTab(!t.Row.Out)).ToList();
+        var closedTodayLinks = closedLinks.Where(i => recent(i.At) && InTab(!i.IsSend)).ToList();
         if (showOld)
         {
-            foreach (var t in ct) table.Items.Add(ItemOf(t));
-            foreach (var i in ci) table.Items.Add(ItemOf(i, words));
+            foreach (var t in closedTodayTransfers) table.Items.Add(ItemOf(t));
+            foreach (var i in closedTodayLinks) table.Items.Add(ItemOf(i, words));
         }
         // This takes every older link, closed or not, so an unclosed link drops out of the main
         // rows and into history once Recent is false.
-        var ht = allItems.Where(i => !recent(i.At) && InTab(!i.IsSend)).ToList();   // the Link tasks older than a day — in for a caller, out for a client
-        var hc = lh.Where(t => !recent(t.Row.When) && InTab(!t.Row.Out)).ToList();   // the delivered ones past the working day
-        if (showHistory) { foreach (var t in hc) table.Items.Add(ItemOf(t)); foreach (var i in ht) table.Items.Add(ItemOf(i, words)); }
+        var olderLinks = allItems.Where(i => !recent(i.At) && InTab(!i.IsSend)).ToList();   // the Link tasks older than a day — in for a caller, out for a client
+        var olderTransfers = closedTransfers.Where(t => !recent(t.Row.When) && InTab(!t.Row.Out)).ToList();   // the delivered ones past the working day
+        if (showHistory) { foreach (var t in olderTransfers) table.Items.Add(ItemOf(t)); foreach (var i in olderLinks) table.Items.Add(ItemOf(i, words)); }
         table.EndUpdate();
         // Reselects whichever new row has the same key; when none matches, no index is set.
         if (selKey is not null)
             for (int i = 0; i < table.Items.Count; i++)
                 if (Equals(KeyOf((TransferItem)table.Items[i]), selKey)) table.SelectedIndex = i;
         // For example, two closed transfers and one closed link from today give "Show closed (3)".
-        int oldn = ct.Count + ci.Count, hiddenn = ht.Count + hc.Count;
-        lnkOld.Visible = oldn > 0;
-        lnkOld.Text = showOld ? "Hide closed" : $"Show closed ({oldn})";
-        lnkHistory.Visible = hiddenn > 0;
-        lnkHistory.Text = showHistory ? "Hide history" : $"Show history ({hiddenn})";
+        int closedCount = closedTodayTransfers.Count + closedTodayLinks.Count, historyCount = olderLinks.Count + olderTransfers.Count;
+        lnkOld.Visible = closedCount > 0;
+        lnkOld.Text = showOld ? "Hide closed" : $"Show closed ({closedCount})";
+        lnkHistory.Visible = historyCount > 0;
+        lnkHistory.Text = showHistory ? "Hide history" : $"Show history ({historyCount})";
         // The header is shown and hidden with the table.
         table.Visible = header.Visible = table.Items.Count > 0;
         empty.Visible = table.Items.Count == 0 && cards.Controls.Count == 0;

@@ -24,7 +24,7 @@ internal sealed partial class MainForm
 
     /// <summary>The constructor hands it the content panel, the drop card and the start and done pages as
     /// it builds them.</summary>
-    private PageBuilder Builder => pageBuilder ??= new PageBuilder { atx = this };
+    private PageBuilder Builder => pageBuilder ??= new PageBuilder { form = this };
 
     private TrayHandlers Handlers => trayHandlers ??= new TrayHandlers { form = this };
 

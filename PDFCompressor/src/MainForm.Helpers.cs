@@ -15,7 +15,7 @@ internal sealed partial class MainForm : Form
 {
     private sealed partial class PageBuilder
     {
-        public MainForm atx = null!;
+        public MainForm form = null!;
         public Panel content = null!, pStart = null!, pDone = null!;
         public Card drop = null!;
         public Control[] dropParts = null!;
@@ -29,8 +29,8 @@ internal sealed partial class MainForm : Form
             if (tip != null)
                 page.Controls.Add(new InfoTip(tip, "About this step") { Location = new Point(heading.PreferredWidth + 6, 7) });
             content.Controls.Add(page);
-            // Stores the page at slot i of atx.pages, replacing any page already in that slot.
-            atx.pages[i] = page;
+            // Stores the page at slot i of form.pages, replacing any page already in that slot.
+            form.pages[i] = page;
             return page;
         }
 
@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
         internal void ResetCopyRecord(object? sender, EventArgs e)
         {
             // The button label is reset only while the done page is showing.
-            if (pDone.Visible) atx.btnCopyRecord.Text = "Copy record";
+            if (pDone.Visible) form.btnCopyRecord.Text = "Copy record";
         }
     }
 
