@@ -78,16 +78,6 @@ public static class InstallDecision
 public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files, IUserRegistry registry,
     IShortcuts shortcuts, IRunningApp running) : IStartWithWindows
 {
-    /// <summary>
-    /// Private aliases for the constructor parameters. Members below only read them, and nothing
-    /// reassigns them.
-    /// </summary>
-    private InstallFolders f { get; } = folders;
-    private IInstallFiles fs { get; } = files;
-    private IUserRegistry reg { get; } = registry;
-    private IShortcuts links { get; } = shortcuts;
-    private IRunningApp app { get; } = running;
-
     /// <summary>The notification identity every toast and shortcut carries.</summary>
     public const string AppUserModelId = "RENDABEX.ZensaVik";
     /// <summary>How the installer names the maker everywhere it has to: the button, the entry, the summary.</summary>
@@ -115,19 +105,19 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     public const string AppKey = @"Software\" + "ZensaVik";
     public const string DeclinedName = "InstallDeclined";
 
-    public InstallFolders Folders => f;
+    public InstallFolders Folders => folders;
 
     /// <summary>
     /// Installed means only that the exe file exists at the install path. The registry entries are
     /// not consulted.
     /// </summary>
-    public bool IsInstalled => fs.Exists(f.InstalledExe);
+    public bool IsInstalled => files.Exists(folders.InstalledExe);
     /// <summary>The floor of their access here: the copy living where this account expects it.</summary>
     public bool Available => IsInstalled;
 
     /// <summary>The version Settings with Apps shows for the installed copy.</summary>
     public Version? InstalledVersion =>
-        IsInstalled ? InstallDecision.Parse(reg.Get(UninstallKey, "DisplayVersion") as string) : null;
+        IsInstalled ? InstallDecision.Parse(registry.Get(UninstallKey, "DisplayVersion") as string) : null;
 
     /// <summary>Arguments with spaces inside them are one argument with quotes round them; an exe path is
     /// someone's user name away from having one, and "C:\" from having none.</summary>
@@ -137,7 +127,7 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     /// The startup command is the quoted installed exe plus --tray. It is written every time
     /// startup is switched on.
     /// </summary>
-    public string RunCommand => Quote(f.InstalledExe) + " --tray";
+    public string RunCommand => Quote(folders.InstalledExe) + " --tray";
 
     /// <summary>This account's startup entry, pointing at the installed copy. Writing it on adopts an entry a
     /// copy already made: the value under this name was always the same one.</summary>
@@ -145,10 +135,10 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     {
         // Any non-empty string counts as on, even one pointing somewhere other than the installed
         // exe. An empty or non-string value counts as off.
-        get { string? v = reg.Get(RunKey, RunValue) as string; return v is { Length: > 0 }; }
+        get { string? v = registry.Get(RunKey, RunValue) as string; return v is { Length: > 0 }; }
         // Switching on always overwrites the value with RunCommand, which is how an entry made by
         // another copy gets adopted.
-        set { if (value) reg.SetString(RunKey, RunValue, RunCommand); else reg.DeleteValue(RunKey, RunValue); }
+        set { if (value) registry.SetString(RunKey, RunValue, RunCommand); else registry.DeleteValue(RunKey, RunValue); }
     }
 
     /// <summary>Everything Settings with Apps reads for this app, value name to value. EstimatedSize is in
@@ -170,13 +160,13 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     /// notification identity.
     /// </summary>
     public Shortcut StartMenuShortcut => new Shortcut(
-        f.StartMenuShortcut, f.InstalledExe, "", f.InstallFolder,
+        folders.StartMenuShortcut, folders.InstalledExe, "", folders.InstallFolder,
         "Send and request files securely", AppUserModelId);
     /// <summary>
     /// Same target, folder and identity as the Start menu shortcut, with only the file path
     /// changed.
     /// </summary>
-    public Shortcut DesktopShortcut => StartMenuShortcut with { Path = f.DesktopShortcut };
+    public Shortcut DesktopShortcut => StartMenuShortcut with { Path = folders.DesktopShortcut };
 
     /// <summary>
     /// The exe is placed first, and a failure there returns at once. Later failures report the copy
@@ -188,17 +178,17 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
         if (!put.Ok) return put;
         try
         {
-            links.Create(StartMenuShortcut);
+            shortcuts.Create(StartMenuShortcut);
             // The option works both ways: leaving it off removes a desktop shortcut left from
             // earlier.
-            if (options.DesktopShortcut) links.Create(DesktopShortcut);
-            else links.Delete(f.DesktopShortcut);
+            if (options.DesktopShortcut) shortcuts.Create(DesktopShortcut);
+            else shortcuts.Delete(folders.DesktopShortcut);
             StartsWithWindows = options.StartWithWindows;
             // Entries are written after the exe is in place because EstimatedSize comes from the
             // installed file's size.
             WriteEntries(version);
             // The folder their first Print to ZensaVik asks them to put files in
-            fs.CreateDirectory(f.DefaultPrintFolder);
+            files.CreateDirectory(folders.DefaultPrintFolder);
             return InstallResult.Done;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
@@ -214,14 +204,14 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     {
         // The desktop shortcut and startup state are read before the exe is replaced, so the
         // update re-creates what the user already had.
-        bool desktop = links.Exists(f.DesktopShortcut);
+        bool desktop = shortcuts.Exists(folders.DesktopShortcut);
         bool startup = StartsWithWindows;
         InstallResult put = PutExe(sourceExe);
         if (!put.Ok) return put;
         try
         {
-            links.Create(StartMenuShortcut);
-            if (desktop) links.Create(DesktopShortcut);
+            shortcuts.Create(StartMenuShortcut);
+            if (desktop) shortcuts.Create(DesktopShortcut);
             // Startup is rewritten only when it was already on, which refreshes the command. An
             // update never switches it on or off.
             if (startup) StartsWithWindows = true;
@@ -238,7 +228,7 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     /// <summary>Every folder ZensaVik keeps under them that a purge deletes: the per-profile data, the
     /// Print to ZensaVik folder, the received folder, and the support folder.</summary>
     public IReadOnlyList<string> PurgedFolders => [
-        f.UserData, f.RoamingData, f.ReceivedFolder, f.DefaultPrintFolder, f.User.Support];
+        folders.UserData, folders.RoamingData, folders.ReceivedFolder, folders.DefaultPrintFolder, folders.User.Support];
 
     /// <summary>The removal door. The running copy is asked to close first.</summary>
     public InstallResult Uninstall(string runningExe, bool purge, Action? purgeKeys = null)
@@ -248,38 +238,38 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
         if (refusal != null) return InstallResult.Failed(refusal);
         try
         {
-            links.Delete(f.StartMenuShortcut);
-            links.Delete(f.DesktopShortcut);
-            reg.DeleteValue(RunKey, RunValue);
-            reg.DeleteKey(ProtocolKey);
-            reg.DeleteKey(UninstallKey);
+            shortcuts.Delete(folders.StartMenuShortcut);
+            shortcuts.Delete(folders.DesktopShortcut);
+            registry.DeleteValue(RunKey, RunValue);
+            registry.DeleteKey(ProtocolKey);
+            registry.DeleteKey(UninstallKey);
             // Backup and incoming copies from an earlier update go along with the main exe.
-            fs.Delete(f.BackupExe);
-            fs.Delete(f.IncomingExe);
+            files.Delete(folders.BackupExe);
+            files.Delete(folders.IncomingExe);
             // When uninstall runs from the installed copy, the exe and folder are handed to
             // DeleteAfterExit. Otherwise a direct delete is tried first, and an IO or access error
             // falls back to DeleteAfterExit.
-            if (f.IsInstalledExe(runningExe))
-                fs.DeleteAfterExit(f.InstalledExe, f.InstallFolder);
+            if (folders.IsInstalledExe(runningExe))
+                files.DeleteAfterExit(folders.InstalledExe, folders.InstallFolder);
             else
             {
-                try { fs.Delete(f.InstalledExe); fs.DeleteFolderIfEmpty(f.InstallFolder); }
+                try { files.Delete(folders.InstalledExe); files.DeleteFolderIfEmpty(folders.InstallFolder); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { fs.DeleteAfterExit(f.InstalledExe, f.InstallFolder); }
+                { files.DeleteAfterExit(folders.InstalledExe, folders.InstallFolder); }
             }
             // A purge removes the settings keys and then each data folder. A folder that fails is
             // noted and the remaining folders are still tried.
             if (purge)
             {
                 purgeKeys?.Invoke(); // the account's settings and secret, through the same safe deletion as the rest
-                reg.DeleteKey(AppKey);
+                registry.DeleteKey(AppKey);
                 var left = new List<string>();
                 foreach (string folder in PurgedFolders)
-                    try { fs.DeleteFolder(folder); }
+                    try { files.DeleteFolder(folder); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { left.Add(folder); }
                 // The ZensaVik folder itself goes too if nothing else wanted it, so a clean uninstall leaves
                 // no empty folder behind.
-                try { fs.DeleteFolderIfEmpty(f.User.Root); }
+                try { files.DeleteFolderIfEmpty(folders.User.Root); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 // Leftover folders turn the result into a failure that names them, even though the
                 // app itself is already removed.
@@ -300,7 +290,7 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     /// <summary>The backup exe an update kept as its fallback, removed once it is no longer needed.</summary>
     public void DeleteLeftovers()
     {
-        try { fs.Delete(f.BackupExe); }
+        try { files.Delete(folders.BackupExe); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { /* a leftover costs nothing until the next update */ }
     }
@@ -310,24 +300,24 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
         // int values (NoModify, NoRepair, EstimatedSize) are written as DWORDs and all others as
         // strings. EstimatedSize rounds up: 1,025 bytes gives (1025+1023)/1024 = 2 KB, and an
         // empty file still gives 1.
-        foreach ((string name, object value) in UninstallValues(f, version, fs.Size(f.InstalledExe)))
+        foreach ((string name, object value) in UninstallValues(folders, version, files.Size(folders.InstalledExe)))
         {
-            if (value is int n) reg.SetDword(UninstallKey, name, n);
-            else reg.SetString(UninstallKey, name, (string)value);
+            if (value is int n) registry.SetDword(UninstallKey, name, n);
+            else registry.SetString(UninstallKey, name, (string)value);
         }
         // An empty value name sets the key's default value. The empty "URL Protocol" value marks
         // the key as a URL scheme for Windows.
-        reg.SetString(ProtocolKey, "", "URL:ZensaVik");
-        reg.SetString(ProtocolKey, "URL Protocol", "");
-        reg.SetString(ProtocolKey + @"\DefaultIcon", "", f.InstalledExe + ",0");
+        registry.SetString(ProtocolKey, "", "URL:ZensaVik");
+        registry.SetString(ProtocolKey, "URL Protocol", "");
+        registry.SetString(ProtocolKey + @"\DefaultIcon", "", folders.InstalledExe + ",0");
         // %1 is replaced by the opened link. It is quoted so a link containing spaces arrives as
         // one argument.
-        reg.SetString(ProtocolKey + @"\shell\open\command", "", Quote(f.InstalledExe) + " \"%1\"");
+        registry.SetString(ProtocolKey + @"\shell\open\command", "", Quote(folders.InstalledExe) + " \"%1\"");
     }
 
     /// <summary>The answer to "may we close what is open", as a sentence to never go past: busy, silent, or
     /// nothing in the way.</summary>
-    private string? CloseRunning() => app.AskToClose() switch
+    private string? CloseRunning() => running.AskToClose() switch
     {
         CloseAnswer.Busy => "ZensaVik is busy. Finish what it's doing, then try again.",
         CloseAnswer.NoAnswer => "ZensaVik is open and didn't close. Close it, then try again.",
@@ -337,42 +327,42 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
     /// <summary>The new exe in, the old one kept as the fallback a failed update falls back to.</summary>
     private InstallResult PutExe(string sourceExe)
     {
-        if (f.IsInstalledExe(sourceExe)) return InstallResult.Done; // running where it is: nothing to pull out
+        if (folders.IsInstalledExe(sourceExe)) return InstallResult.Done; // running where it is: nothing to pull out
         // Captured before anything moves. It decides whether a backup is made and which failure
         // message is returned.
-        bool wasThere = fs.Exists(f.InstalledExe);
+        bool wasThere = files.Exists(folders.InstalledExe);
         string? refusal = CloseRunning();
         if (refusal != null) return InstallResult.Failed(refusal);
         bool backedUp = false;
         try
         {
-            fs.CreateDirectory(f.InstallFolder);
-            fs.Delete(f.IncomingExe); // a half-written one from the time before
-            fs.Copy(sourceExe, f.IncomingExe);
+            files.CreateDirectory(folders.InstallFolder);
+            files.Delete(folders.IncomingExe); // a half-written one from the time before
+            files.Copy(sourceExe, folders.IncomingExe);
             // verifying the copy is part of the update: half a file that opens is the reason to keep
             // the old one to fall back to
-            if (fs.Size(f.IncomingExe) != fs.Size(sourceExe))
+            if (files.Size(folders.IncomingExe) != files.Size(sourceExe))
                 throw new IOException("the copy is incomplete");
             // A first install has nothing to back up. An update replaces any older backup with the
             // current exe.
             if (wasThere)
             {
-                fs.Delete(f.BackupExe);
-                fs.Move(f.InstalledExe, f.BackupExe);
+                files.Delete(folders.BackupExe);
+                files.Move(folders.InstalledExe, folders.BackupExe);
                 backedUp = true;
             }
             // The size-checked incoming copy becomes the installed exe only after the old one has
             // been moved aside.
-            fs.Move(f.IncomingExe, f.InstalledExe);
+            files.Move(folders.IncomingExe, folders.InstalledExe);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             try
             {
-                fs.Delete(f.IncomingExe);
+                files.Delete(folders.IncomingExe);
                 // The backup is restored only when it was made and nothing took its place, which
                 // means the final move failed.
-                if (backedUp && !fs.Exists(f.InstalledExe)) fs.Move(f.BackupExe, f.InstalledExe);
+                if (backedUp && !files.Exists(folders.InstalledExe)) files.Move(folders.BackupExe, folders.InstalledExe);
             }
             catch (Exception back) when (back is IOException or UnauthorizedAccessException)
             { Diag.Warn("Putting the previous ZensaVik.exe back failed", back); }
