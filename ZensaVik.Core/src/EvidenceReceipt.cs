@@ -1,7 +1,7 @@
 /*
  * Builds a readable evidence receipt from a signed payload and, optionally, this PC's own record
  * of the same link, and renders it as a PDF or as indented JSON. The signed payload (Signed, read
- * through P) supplies the link details, the file entries and the event list. The local record only
+ * through Payload) supplies the link details, the file entries and the event list. The local record only
  * adds names, full hashes, recipient and staff details, and the constructor drops it unless its
  * transfer id matches. The derived views are the file-list status, the confirmed and mismatched
  * sets, the summary, the timeline rows and the file rows. They are worked out again on every
@@ -21,9 +21,9 @@ public sealed class EvidenceReceipt
 {
     public SignedReceipt Signed { get; }
     /// <summary>
-    /// P is shorthand for the signed payload; every signed fact below is read through it.
+    /// The signed payload; every signed fact below is read through it.
     /// </summary>
-    public ReceiptPayload P => Signed.Payload;
+    public ReceiptPayload Payload => Signed.Payload;
 
     /// <summary>This PC's own record of the link. Null if this PC didn't send it, or if its transfer
     /// id doesn't match the signed one.</summary>
@@ -74,8 +74,8 @@ public sealed class EvidenceReceipt
             // No local list gives NotOnThisPc, and a local list with no signed hash gives
             // ThisPcOnly; otherwise the two strings must be equal character for character for
             // Bound, and anything else is Mismatch.
-            return P.Link.FileSetSha256 == null ? FileListStatus.ThisPcOnly
-                 : P.Link.FileSetSha256 == local ? FileListStatus.Bound : FileListStatus.Mismatch;
+            return Payload.Link.FileSetSha256 == null ? FileListStatus.ThisPcOnly
+                 : Payload.Link.FileSetSha256 == local ? FileListStatus.Bound : FileListStatus.Mismatch;
         }
     }
 
@@ -128,7 +128,7 @@ public sealed class EvidenceReceipt
             // The offset is taken at the link's creation time, so a zone with daylight saving
             // shows the offset in force then; with no readable creation time the current time is
             // used.
-            var offset = Zone.GetUtcOffset(ParseTime(P.Link.CreatedAt) ?? DateTime.UtcNow);
+            var offset = Zone.GetUtcOffset(ParseTime(Payload.Link.CreatedAt) ?? DateTime.UtcNow);
             // Custom TimeSpan formats drop the sign, so it is written separately: an offset of
             // minus three and a half hours shows as "UTC-03:30".
             return $"{Zone.StandardName} " +
@@ -168,7 +168,7 @@ public sealed class EvidenceReceipt
     /// <summary>
     /// Used inside sentences, so the fallback reads correctly after "sent to".
     /// </summary>
-    private string Mobile => P.Link.MobileLast3 == null ? "their mobile" : "the mobile ending " + P.Link.MobileLast3;
+    private string Mobile => Payload.Link.MobileLast3 == null ? "their mobile" : "the mobile ending " + Payload.Link.MobileLast3;
 
     /// <summary>
     /// The method is a '+'-joined list, each part becomes a phrase, and the phrases are joined with
@@ -191,7 +191,7 @@ public sealed class EvidenceReceipt
             }));
 
     /// <summary>Why a code was given by phone, for the release line of the timeline.</summary>
-    private string CodeGivenWhy() => P.Link.IdentityCheck switch
+    private string CodeGivenWhy() => Payload.Link.IdentityCheck switch
     {
         "signin" or "signin_sms" => "Microsoft or Google sign-in did not complete",
         "phone" => "the code read out by phone didn't work",
@@ -199,10 +199,10 @@ public sealed class EvidenceReceipt
     };
 
     /// <summary>What the practice asked for.</summary>
-    public string CheckRequired => P.Link.IdentityCheck switch
+    public string CheckRequired => Payload.Link.IdentityCheck switch
     {
         "signin" => "Microsoft or Google sign-in with the address it was sent to" +
-            (P.Link.CodeChannel == "sms"
+            (Payload.Link.CodeChannel == "sms"
                 ? ", or an SMS code sent to " + Mobile + " if they couldn't sign in"
                 : ", or a code read out by phone if they couldn't sign in"),
         "signin_sms" => "Microsoft or Google sign-in with the address it was sent to, and an SMS code sent to " + Mobile,
@@ -222,7 +222,7 @@ public sealed class EvidenceReceipt
     // ---- What this receipt proves, in order -------------------------------------------------
 
     /// <summary>Counts of the signed records; they back the summary paragraph.</summary>
-    public int Downloaded => P.Files.Count(f => f.Downloads > 0 || P.Events.Any(e => e.Type == "download" && e.File == f.Index));
+    public int Downloaded => Payload.Files.Count(f => f.Downloads > 0 || Payload.Events.Any(e => e.Type == "download" && e.File == f.Index));
     
     /// <summary>
     /// With no local entry for the event's file (no local record at all included), the signed
@@ -238,7 +238,7 @@ public sealed class EvidenceReceipt
     /// <summary>
     /// Events with no file index are collected as -1, which matches no file entry.
     /// </summary>
-    public ISet<int> Confirmed => P.Events
+    public ISet<int> Confirmed => Payload.Events
         .Where(e => e.Type == "integrity" && e.Result == "match" && MatchesList(e))
         .Select(e => e.File ?? -1).ToHashSet();
 
@@ -246,7 +246,7 @@ public sealed class EvidenceReceipt
     /// A file that also has a confirming event is left out, so one good report outweighs a bad one
     /// for the same file.
     /// </summary>
-    public ISet<int> Mismatched => P.Events
+    public ISet<int> Mismatched => Payload.Events
         .Where(e => e.Type == "integrity" && (e.Result != "match" || !MatchesList(e)))
         .Select(e => e.File ?? -1).Where(i => !Confirmed.Contains(i)).ToHashSet();
 
@@ -254,13 +254,13 @@ public sealed class EvidenceReceipt
     /// An empty file list is never all confirmed, and a mismatch for any index, -1 included, blocks
     /// it.
     /// </summary>
-    public bool AllConfirmed => P.Files.Count > 0 && P.Files.All(f => Confirmed.Contains(f.Index)) && Mismatched.Count == 0;
+    public bool AllConfirmed => Payload.Files.Count > 0 && Payload.Files.All(f => Confirmed.Contains(f.Index)) && Mismatched.Count == 0;
 
     /// <summary>One paragraph to read first. The detail still shows underneath, so nothing here
     /// contradicts it.</summary>
     public string Summary()
     {
-        var link = P.Link;
+        var link = Payload.Link;
         // The count comes from the signed link summary, not from the number of file entries, and
         // both the opening clause and the totals use it.
         var n = link.FileCount;
@@ -270,7 +270,7 @@ public sealed class EvidenceReceipt
 
         // Only the first release says how the recipient got in; later ones appear only in the
         // timeline.
-        var released = P.Events.FirstOrDefault(e => e.Type == "release");
+        var released = Payload.Events.FirstOrDefault(e => e.Type == "release");
         // "not opened yet" is used while the link is active, and "never opened" for any other
         // status.
         if (released == null) s.Append(link.Status == "active" ? "; not opened yet" : "; never opened");
@@ -283,7 +283,7 @@ public sealed class EvidenceReceipt
         }
 
         var downloaded = Downloaded;
-        var confirmed = P.Files.Count(f => Confirmed.Contains(f.Index));
+        var confirmed = Payload.Files.Count(f => Confirmed.Contains(f.Index));
         // Download and confirmation counts are stated only once the link has been opened.
         if (released != null)
         {
@@ -300,7 +300,7 @@ public sealed class EvidenceReceipt
 
         // The last deletion event wins; with none, an active link says when it expires and other
         // statuses add nothing.
-        var deleted = P.Events.LastOrDefault(e => e.Type == "deleted");
+        var deleted = Payload.Events.LastOrDefault(e => e.Type == "deleted");
         if (deleted != null) s.Append($"; files deleted {Day(deleted.At)} at {Clock(deleted.At)} {Why(deleted.Reason)}");
         else if (link.Status == "active") s.Append($"; the link stays open until {Day(link.ExpiresAt)} at {Clock(link.ExpiresAt)}");
 
@@ -324,7 +324,7 @@ public sealed class EvidenceReceipt
 
     /// <summary>The signed events as a timeline, in the zone Zone gives, plus what each of them was.</summary>
     public IReadOnlyList<TimelineRow> Timeline() =>
-        P.Events.Select(e => new TimelineRow(Stamp(e.At), Describe(e))).ToList();
+        Payload.Events.Select(e => new TimelineRow(Stamp(e.At), Describe(e))).ToList();
 
     public sealed record TimelineRow(string When, string What);
 
@@ -338,7 +338,7 @@ public sealed class EvidenceReceipt
     {
         "created" => $"Link made on {(string.IsNullOrEmpty(e.Device) ? "a practice PC" : e.Device)}" +
                         (Local?.StaffName is { } who ? " by " + who : "") +
-                        $"; it expires after {Plural(P.Link.ExpiryDays, "day")}.",
+                        $"; it expires after {Plural(Payload.Link.ExpiryDays, "day")}.",
         "ready" => "Files encrypted on the sending PC and uploaded; ZensaVik checked each was properly encrypted, and the link was ready to send.",
         "release" => e.CodeGivenAt != null
             ? $"Release {e.Release}: {CodeGivenWhy()}; code given by phone by {e.Staff ?? "staff"}{(e.CalledBack == true ? " " + PhoneCodes.ChecksWords(true, e.RecordsChecked == true, e.EmailMatched) : "")}, {Clock(e.CodeGivenAt)}. The recipient entered it, from {Country(e.Country)}{(e.IpPrefix is { Length: > 0 } pr ? " (network " + pr + ")" : "")}{(e.Browser is { } b ? ", " + b : "")}."
@@ -385,7 +385,7 @@ public sealed class EvidenceReceipt
     private static string Short(string? hex) => hex is { Length: 64 } ? hex[..16] + "…" : hex ?? "";
 
     /// <summary>One row per file, name and full hash from this PC's own record of what it sent.</summary>
-    public IReadOnlyList<FileRow> Files() => P.Files.Select(f =>
+    public IReadOnlyList<FileRow> Files() => Payload.Files.Select(f =>
     {
         var local = Local?.Files.FirstOrDefault(x => x.Index == f.Index);
         // A mismatch report wins over a confirmation, which wins over the signed download counter;
@@ -402,7 +402,7 @@ public sealed class EvidenceReceipt
 
     public byte[] ToPdf(string generatedBy, DateTime generatedAt)
     {
-        var link = P.Link;
+        var link = Payload.Link;
         // The writer lays content out in call order, so the sequence of calls below is the order
         // on the page.
         var w = new PdfWriter();
@@ -411,7 +411,7 @@ public sealed class EvidenceReceipt
 
         w.Field("Practice", link.Practice + (link.PracticeAbn is { } abn ? " (ABN " + abn + ")" : ""));
         w.Field("Link ID", link.PublicId);
-        w.Field("Receipt signed", Stamp(P.IssuedAt) + " by ZensaVik (Harbourline Pty Ltd)");
+        w.Field("Receipt signed", Stamp(Payload.IssuedAt) + " by ZensaVik (Harbourline Pty Ltd)");
 
         w.Heading("Summary");
         w.Paragraph(Summary());
@@ -511,7 +511,7 @@ public sealed class EvidenceReceipt
     /// <summary>Base name for the saved files: "ZensaVik evidence receipt {public-id first 8}
     /// {yyyy-MM-dd of when the link was made}".</summary>
     public string FileBaseName =>
-        $"ZensaVik evidence receipt {P.Link.PublicId[..Math.Min(8, P.Link.PublicId.Length)]} {ToLocal(P.Link.CreatedAt):yyyy-MM-dd}";
+        $"ZensaVik evidence receipt {Payload.Link.PublicId[..Math.Min(8, Payload.Link.PublicId.Length)]} {ToLocal(Payload.Link.CreatedAt):yyyy-MM-dd}";
 
     /// <summary>The saved JSON receipt: the signed record, this PC's file list, and how the two
     /// relate.</summary>

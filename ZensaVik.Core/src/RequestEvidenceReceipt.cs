@@ -23,9 +23,9 @@ public sealed class RequestEvidenceReceipt
     public SignedRequestReceipt Signed { get; }
 
     /// <summary>
-    /// Shorthand for the signed payload, used by nearly every member below.
+    /// The signed payload, read by nearly every member below.
     /// </summary>
-    public RequestReceiptPayload P => Signed.Payload;
+    public RequestReceiptPayload Payload => Signed.Payload;
 
     /// <summary>
     /// Holds only records whose request ID matches the signed request, and is never null: an empty
@@ -74,7 +74,7 @@ public sealed class RequestEvidenceReceipt
     /// Only files with status "received" count toward the summary and the file-set hash; refused,
     /// abandoned and unfinished uploads are left out.
     /// </summary>
-    private IEnumerable<ReceiptRequestFile> ReceivedFiles => P.Files.Where(f => f.Status == "received");
+    private IEnumerable<ReceiptRequestFile> ReceivedFiles => Payload.Files.Where(f => f.Status == "received");
 
     /// <summary>
     /// The file-set hash of every received file's SHA-256 as this PC holds it,
@@ -102,7 +102,7 @@ public sealed class RequestEvidenceReceipt
         {
             // Pairs each signed file with this PC's record, keeping only the pairs it holds. Files
             // collected elsewhere don't affect the status.
-            var have = P.Files.Select(f => (f, m: Mine(f.FileId))).Where(x => x.m != null).ToList();
+            var have = Payload.Files.Select(f => (f, m: Mine(f.FileId))).Where(x => x.m != null).ToList();
             if (have.Count == 0) return RequestFileListStatus.NotOnThisPc;
             // Mismatch is tested first, so one disagreeing file overrides every other outcome. The
             // local hash is compared with the collecting PC's hash and with the uploader's hash,
@@ -112,7 +112,7 @@ public sealed class RequestEvidenceReceipt
                 return RequestFileListStatus.Mismatch;
             // Without a signed file-set hash there is nothing to bind the local list to, so only
             // per-file agreement can be claimed.
-            if (P.Request.FileSetSha256 is not string set) return RequestFileListStatus.CollectingPcOnly;
+            if (Payload.Request.FileSetSha256 is not string set) return RequestFileListStatus.CollectingPcOnly;
             // Partial covers any inequality, including LocalFileSet being null because some
             // received file was collected elsewhere.
             return LocalFileSet == set ? RequestFileListStatus.Bound : RequestFileListStatus.Partial;
@@ -155,7 +155,7 @@ public sealed class RequestEvidenceReceipt
             // Takes the offset at the request's creation time rather than now, so daylight saving
             // matches the times the receipt shows. It falls back to the current time only when the
             // creation time can't be parsed.
-            var offset = Zone.GetUtcOffset(Receipts.ParseTime(P.Request.CreatedAt) ?? DateTime.UtcNow);
+            var offset = Zone.GetUtcOffset(Receipts.ParseTime(Payload.Request.CreatedAt) ?? DateTime.UtcNow);
             // The sign is written separately because the hh\:mm format prints only the magnitude;
             // an offset of minus five hours gives "UTC-05:00".
             return $"{Zone.StandardName} (UTC{(offset < TimeSpan.Zero ? "-" : "+")}{offset:hh\\:mm})";
@@ -168,11 +168,11 @@ public sealed class RequestEvidenceReceipt
     /// </summary>
     private static string Plural(int n, string one) => n == 1 ? $"1 {one}" : $"{n} {one}s";
     // By its last three digits only.
-    private string Mobile => P.Request.MobileLast3 is string t ? $"the mobile ending {t}" : "their mobile";
+    private string Mobile => Payload.Request.MobileLast3 is string t ? $"the mobile ending {t}" : "their mobile";
     // The address this PC's log kept for the request (masked), else the
     // mobile, else a plain description.
     private string From => Made?.Recipient is string t ? EvidenceReceipt.Mask(t)
-        : P.Request.MobileLast3 is string s ? "the mobile ending " + s : "the person asked";
+        : Payload.Request.MobileLast3 is string s ? "the mobile ending " + s : "the person asked";
 
     /// <summary>
     /// The method string joins methods with '+'. photo_id is dropped, and both null and unknown
@@ -211,7 +211,7 @@ public sealed class RequestEvidenceReceipt
     /// fallback is mentioned only when those digits were signed. Any other value, including null,
     /// reads as no check.
     /// </summary>
-    public string CheckRequired => (P.Request.IdentityCheck, P.Request.MobileLast3) switch
+    public string CheckRequired => (Payload.Request.IdentityCheck, Payload.Request.MobileLast3) switch
     {
         ("signin", var m) => "Microsoft or Google sign-in with the address it was sent to" + (m != null ? ", or an SMS code sent to " + Mobile + " if they couldn't sign in" : ""),
         ("signin_sms", _) => "Microsoft or Google sign-in with the address it was sent to, and an SMS code sent to " + Mobile,
@@ -226,7 +226,7 @@ public sealed class RequestEvidenceReceipt
     {
         // Looks a file up by its Index rather than its list position. The shown number is Index +
         // 1, so index 0 reads "file 1", with a name only when this PC holds a record.
-        var inSheet = P.Files.FirstOrDefault(x => x.Index == index);
+        var inSheet = Payload.Files.FirstOrDefault(x => x.Index == index);
         var at = inSheet == null ? null : Mine(inSheet.FileId);
         return at == null ? $"file {index + 1}" : $"file {index + 1} ({Shown(at.Name)})";
     }
@@ -261,12 +261,12 @@ public sealed class RequestEvidenceReceipt
     public string Summary()
     {
         // Builds one sentence, clause by clause, ending with a full stop on both return paths.
-        var r = P.Request;
+        var r = Payload.Request;
         var received = ReceivedFiles.ToList();
         var n = received.Count;
         var text = new System.Text.StringBuilder();
         // Upload events stay in signed order, so "first" below means the earliest one listed.
-        var uploads = P.Events.Where(e => e.Type == "upload").ToList();
+        var uploads = Payload.Events.Where(e => e.Type == "upload").ToList();
         // With nothing received, the sentence gives the request's own creation time and notes an
         // open or submitted request as still open.
         if (n == 0)
@@ -281,8 +281,8 @@ public sealed class RequestEvidenceReceipt
         text.Append($"{Plural(n, "file")} received from {From} for '{r.DocumentTypeLabel}' on {Day(first.At)} at {Clock(first.At)}");
         // The release with the same release number as that upload explains how that uploader was
         // checked; otherwise the first release listed is used.
-        var rel = P.Events.FirstOrDefault(e => e.Type == "release" && e.Release == first.Release)
-            ?? P.Events.FirstOrDefault(e => e.Type == "release");
+        var rel = Payload.Events.FirstOrDefault(e => e.Type == "release" && e.Release == first.Release)
+            ?? Payload.Events.FirstOrDefault(e => e.Type == "release");
         if (rel != null)
         {
             // The day is repeated only when the check fell on a different day from the upload,
@@ -297,7 +297,7 @@ public sealed class RequestEvidenceReceipt
             var lastAt = taken.Max(f => f.CollectedAt!);
             // The staff name comes from the last collected event when it is non-empty, else from
             // the staff member who requested it.
-            var by = P.Events.LastOrDefault(e => e.Type == "collected")?.Staff is {Length: > 0} s ? s : r.RequestedBy;
+            var by = Payload.Events.LastOrDefault(e => e.Type == "collected")?.Staff is {Length: > 0} s ? s : r.RequestedBy;
             // The year is dropped when collection fell in the same year as the first upload.
             var onDay = ToLocal(lastAt).Year == ToLocal(first.At).Year ? ShortDay(lastAt) : Day(lastAt);
             // Three received files with two collected give "2 of 3 collected". When all are
@@ -326,7 +326,7 @@ public sealed class RequestEvidenceReceipt
     /// Gives one row per signed event, in signed order, with the full date and time from Stamp.
     /// </summary>
     public IReadOnlyList<TimelineRow> Timeline()
-        => P.Events.Select(e => new TimelineRow(Stamp(e.At), Describe(e))).ToList();
+        => Payload.Events.Select(e => new TimelineRow(Stamp(e.At), Describe(e))).ToList();
 
     // A SHA-256 cut to its first 16 hex digits for the timeline; the files
     // table shows it whole.
@@ -340,7 +340,7 @@ public sealed class RequestEvidenceReceipt
     /// </summary>
     private string Describe(ReceiptEvent e) => e.Type switch
     {
-        "created" => "Request made on " + (string.IsNullOrEmpty(e.Device) ? "a practice PC" : e.Device) + (e.Staff is {Length: >0} staff ? " by " + staff : "") + $" for '{P.Request.DocumentTypeLabel}'; the link stays open {Plural(P.Request.ExpiryDays, "day")}.",
+        "created" => "Request made on " + (string.IsNullOrEmpty(e.Device) ? "a practice PC" : e.Device) + (e.Staff is {Length: >0} staff ? " by " + staff : "") + $" for '{Payload.Request.DocumentTypeLabel}'; the link stays open {Plural(Payload.Request.ExpiryDays, "day")}.",
         "release" => $"Release {e.Release}: the uploader {HowChecked(e.Method)}, from {EvidenceReceipt.Country(e.Country)}" + (e.IpPrefix is { Length: > 0 } p ? " (network " + p + ")" : "") + (e.Browser is string browser ? ", " + browser : "") + (e.Account is string a ? ". Account reference " + a : "") + ".",
         "upload" => Cap(FileName(e.File.GetValueOrDefault())) + " uploaded (" + Sizes.MB(e.Bytes.GetValueOrDefault()) + " encrypted)"
             + (e.Release is int release ? $" after release {release}" : "")
@@ -387,7 +387,7 @@ public sealed class RequestEvidenceReceipt
     /// <summary>
     /// Gives one row per signed file, including refused and unfinished ones, numbered from 1.
     /// </summary>
-    public IReadOnlyList<FileRow> Files() => P.Files.Select(f =>
+    public IReadOnlyList<FileRow> Files() => Payload.Files.Select(f =>
     {
         var at = Mine(f.FileId);
             // Upload states that ended early come first. Mismatch is tested before Confirmed, so a
@@ -416,13 +416,13 @@ public sealed class RequestEvidenceReceipt
     /// </summary>
     public byte[] ToPdf(string generatedBy, DateTime generatedAt)
     {
-        var r = P.Request;
+        var r = Payload.Request;
         var pdf = new PdfWriter();
         pdf.Title("ZensaVik evidence receipt");
         pdf.Space(4);
         pdf.Field("Practice", r.Practice + (r.PracticeAbn is { } abn ? " (ABN " + abn + ")" : ""));
         pdf.Field("Request ID", r.RequestId.ToString("D"));
-        pdf.Field("Receipt signed", Stamp(P.IssuedAt) + " by ZensaVik (Example Software Pty Ltd)");
+        pdf.Field("Receipt signed", Stamp(Payload.IssuedAt) + " by ZensaVik (Example Software Pty Ltd)");
         pdf.Heading("Summary", 13);
         pdf.Paragraph(Summary(), size: 10.5, space: 4);
         // The file-list sentence is bold only for a mismatch, so the warning stands out under the
@@ -510,7 +510,7 @@ public sealed class RequestEvidenceReceipt
         };
         // Lists only the files this PC holds, in signed order, with null name, type or hash
         // written as empty strings.
-        var files = P.Files
+        var files = Payload.Files
             .Select(f => (f, at: Mine(f.FileId)))
             .Where(x => x.at != null)
             .Select(x => new EvidenceReceipt.ReceiptFileEntry(x.f.Index, x.at!.Name ?? "", x.at.Type ?? "", x.at.Bytes, x.at.Sha256 ?? ""))
@@ -526,5 +526,5 @@ public sealed class RequestEvidenceReceipt
 
     // The name shared by the PDF and its .json file.
     public string FileBaseName
-        => $"ZensaVik evidence receipt request {P.Request.RequestId.ToString("N")[..8]} {ToLocal(P.Request.CreatedAt):yyyy-MM-dd}";
+        => $"ZensaVik evidence receipt request {Payload.Request.RequestId.ToString("N")[..8]} {ToLocal(Payload.Request.CreatedAt):yyyy-MM-dd}";
 }
