@@ -306,12 +306,12 @@ public static class EmailBrand
         // A pill appears here only as a "Status:" line, with no tone.
         if (m.Pill is not null) sb.Append($"Status: {m.Pill.Text}\r\n");
         if (m.Code is not null) sb.Append($"\r\n{m.Code}\r\n");
-        var fc = m.Facts.Count > 0 ? $"\r\n{string.Concat(m.Facts.Select(f => $"{f.Label}: {f.Value}\r\n"))}" : "";
+        var facts = m.Facts.Count > 0 ? $"\r\n{string.Concat(m.Facts.Select(f => $"{f.Label}: {f.Value}\r\n"))}" : "";
         // Unlike Html, this needs only the URL. A missing label reads as "Open", so a URL with no
         // label gets a link in the text but no button on the page.
-        var fb = m.ButtonUrl is { Length: > 0 } ? $"\r\n{m.ButtonLabel ?? "Open"}:\r\n{m.ButtonUrl}\r\n" : "";
-        var fs = m.Steps.Count > 0 ? $"\r\n{(m.StepsHeading is not null ? m.StepsHeading + "\r\n" : "")}{string.Concat(m.Steps.Select((s, i) => $"{i + 1}. {s}{"\r\n"}"))}{(m.StepsNote is not null ? m.StepsNote + "\r\n" : "")}" : "";
-        sb.Append(hero && m.Code is null ? fs + fb + fc : fc + fb + fs);
+        var button = m.ButtonUrl is { Length: > 0 } ? $"\r\n{m.ButtonLabel ?? "Open"}:\r\n{m.ButtonUrl}\r\n" : "";
+        var steps = m.Steps.Count > 0 ? $"\r\n{(m.StepsHeading is not null ? m.StepsHeading + "\r\n" : "")}{string.Concat(m.Steps.Select((s, i) => $"{i + 1}. {s}{"\r\n"}"))}{(m.StepsNote is not null ? m.StepsNote + "\r\n" : "")}" : "";
+        sb.Append(hero && m.Code is null ? steps + button + facts : facts + button + steps);
         // Each tip is written on one line, the question followed by its answer.
         if (m.Tips.Count > 0) sb.Append($"\r\nNeed help?\r\n{string.Concat(m.Tips.Select(t => $"{t.Question} {t.Answer}\r\n"))}");
         if (m.Notes.Count > 0) sb.Append($"\r\n{string.Concat(m.Notes.Select(n => $"{n}\r\n"))}");
