@@ -363,14 +363,14 @@ internal sealed partial class MainForm : Form
             // On the templates page, Back first steps back inside the reply panel. Only when
             // replyPanel.Back() returns false, with nothing left to step back to there, does it
             // return to the page in replyReturn.
-            if (page == 8)
+            if (page == ReplyPage)
             {
                 if (!replyPanel.Back()) GoTo(replyReturn);
                 return;
             }
             // From page 0, Back goes to the start page (9). From any other page it goes to the
             // page one lower, so from the files page (3) to the reasons page (2).
-            if (page == 0) GoTo(9); else GoTo(page - 1);
+            if (page == SubjectPage) GoTo(StartPage); else GoTo(page - 1);
         };
         // Next is awaited inside an async event handler, so the UI stays responsive while it runs.
         btnNext.Click += async (_, _) => await Next();
@@ -402,7 +402,7 @@ internal sealed partial class MainForm : Form
         Controls.Add(header);
 
         // --- Page 0: whose records ---
-        pWhoseRecords = makePage(0, SendFlow.Titles[0]);
+        pWhoseRecords = makePage(SubjectPage, SendFlow.Titles[0]);
 
         // The section heading sits at y 134 above the name label at 166, the name boxes at 188,
         // the reference at 232 and 254, and the lock note at 300.
@@ -481,7 +481,7 @@ internal sealed partial class MainForm : Form
         // The tiles are built in their unsigned form here.
         BuildKindTiles(enlarge: false);
         // --- Page 1: who the records go to ---
-        var pRecipient = makePage(1, SendFlow.Titles[1]);
+        var pRecipient = makePage(RecipientPage, SendFlow.Titles[1]);
 
         // ONE way in: the PRACTICE (search by name, work email, or staff ID), a saved recipient,
         // or typing one.
@@ -495,7 +495,7 @@ internal sealed partial class MainForm : Form
         pRecipient.Controls.Add(recipientPanel);
 
         // --- Page 2: reasons, one friendly group at a time ---
-        pReason = makePage(2, SendFlow.Titles[2], "");
+        pReason = makePage(ReasonPage, SendFlow.Titles[2], "");
 
         // Reason tiles are built unsigned, like the kind tiles on page 0.
         BuildReasonTiles(enlarge: false);
@@ -521,7 +521,7 @@ internal sealed partial class MainForm : Form
         pReason.Controls.AddRange(new Control[] { checkCard, formCard, lblSuggested });
 
         // --- Page 3: files ---
-        var pFiles = makePage(3, SendFlow.Titles[3], "");
+        var pFiles = makePage(FilesPage, SendFlow.Titles[3], "");
 
         // UseMnemonic is off so an ampersand in the patient's name shows as written rather than
         // underlining the next letter. AutoEllipsis cuts a long line at 720 pixels.
@@ -607,7 +607,7 @@ internal sealed partial class MainForm : Form
         pFiles.Resize += (_, _) => LayoutFiles();
 
         // --- Page 4: final check (what's on offer to the recipient) ---
-        var pReady = makePage(4, SendFlow.Titles[4]);
+        var pReady = makePage(OptionsPage, SendFlow.Titles[4]);
 
         // UseMnemonic is off so an ampersand in a name shows literally, and AutoEllipsis trims the
         // line at 720 pixels.
@@ -682,7 +682,7 @@ internal sealed partial class MainForm : Form
         };
 
         // --- Page 5: progress ---
-        var pRun = makePage(5, "");
+        var pRun = makePage(RunPage, "");
 
         // Empties whatever makePage placed on the page, so the progress page holds only the run
         // title, progress bar, cancel button, log and done row.
@@ -705,13 +705,13 @@ internal sealed partial class MainForm : Form
         btnAgain.Click += (_, _) => StartAgain();
 
         // --- Page 6: Send ---
-        var pSend = makePage(6, "Send");
+        var pSend = makePage(SendPage, "Send");
 
         sendHost.SetBounds(0, 40, 720, 348);
         pSend.Controls.Add(sendHost);
 
         // --- Start page column: actions first, then one traffic-lights panel (only what needs a look) --
-        var pStart = Builder.pStart = makePage(9, "Actions");
+        var pStart = Builder.pStart = makePage(StartPage, "Actions");
 
         // Takes the first Label on the page, which can only be the heading from makePage, because
         // the group labels are added further down. This line has to stay before that loop.
@@ -726,7 +726,7 @@ internal sealed partial class MainForm : Form
         pStart.HorizontalScroll.Maximum = 0; pStart.HorizontalScroll.Visible = false;
         // The && short-circuits, so CheckLinks runs only when CheckAccess passes, and the wizard
         // opens only when both pass.
-        sendTile = tile("&Send files", "\uE724", 0, () => { if (CheckAccess() && CheckLinks()) GoTo(0); });
+        sendTile = tile("&Send files", "\uE724", 0, () => { if (CheckAccess() && CheckLinks()) GoTo(SubjectPage); });
         requestTile = tile("&Request files", "\uE898", 1, () => OpenRequest());
         receivedTile = tile("R&eceived files", "\uE896", 2, async () => await OpenReceivedAsync());
         guideTile = tile("&Privacy guide", "\uEA18", 3, () => ShowGuide());
@@ -797,7 +797,7 @@ internal sealed partial class MainForm : Form
         // the scroll bar appears.
         pStart.ClientSizeChanged += (_, _) => LayoutStart();
 
-        var pAssistant = makePage(8, "Email templates", "Ready-made replies with your practice's details filled in. Adapt them to your policy: they're suggestions, not legal advice.");
+        var pAssistant = makePage(ReplyPage, "Email templates", "Ready-made replies with your practice's details filled in. Adapt them to your policy: they're suggestions, not legal advice.");
         // The templates file sits in the same folder as the practice file. Known values are passed
         // as a lambda, so they are read each time they are needed and reflect the current settings
         // and name.
@@ -806,10 +806,10 @@ internal sealed partial class MainForm : Form
         replyPanel.SetBounds(0, 40, 720, 348);
         // Moves inside the reply panel update the mode bar only while the templates page is
         // showing.
-        replyPanel.Moved += () => { if (page == 8) ShowMode(); };
+        replyPanel.Moved += () => { if (page == ReplyPage) ShowMode(); };
         pAssistant.Controls.Add(replyPanel);
 
-        var pDone = Builder.pDone = makePage(7, "Sent ✓");
+        var pDone = Builder.pDone = makePage(DonePage, "Sent ✓");
         lblDoneText.SetBounds(0, 40, 720, 42);
         lblDoneText.Font = new Font("Segoe UI", 10f);
         lblRecord = new Label
@@ -933,7 +933,7 @@ internal sealed partial class MainForm : Form
             // A drop is allowed only when no send is running, the page is 0 to 3 or the start
             // page, and the data holds files. Otherwise Effect stays None and WinForms never
             // raises DragDrop.
-            target.DragEnter += (_, e) => { if (!running && (page <= 3 || page == 9) && e.Data!.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
+            target.DragEnter += (_, e) => { if (!running && (page <= FilesPage || page == StartPage) && e.Data!.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
             // Dropped paths go to AddFiles first, then FilesArrived runs.
             target.DragDrop += (_, e) => { AddFiles((string[])e.Data!.GetData(DataFormats.FileDrop)!); FilesArrived(); };
         }

@@ -94,14 +94,14 @@ internal sealed partial class MainForm : Form
             // The checks short-circuit: CheckLinks runs only if CheckAccess passes, and nothing
             // runs while a send is busy.
             if (form.SendBusy || !form.CheckAccess() || !form.CheckLinks()) return;
-            if (form.page == 7)
+            if (form.page == DonePage)
             {
                 form.StartAgain();
                 return;
             }
             // Pages 0 to 4 reopen where they were; any other page except 7 starts at page 0, as
             // the Send files tile does.
-            form.GoTo(form.page <= 4 ? form.page : 0);
+            form.GoTo(form.page <= OptionsPage ? form.page : SubjectPage);
         }
 
         internal void RequestsClick(object? sender, EventArgs e) => form.FromTray(form.OpenRequest);

@@ -30,7 +30,7 @@ sealed partial class MainForm : Form
     // the status panel in a column beside them.
     private void LayoutStart()
     {
-        Panel panel = pages[9];
+        Panel panel = pages[StartPage];
         // Nothing is laid out before the start page is ready, or when it is narrower than 460
         // pixels. The depth counter lets one nested call through, for example one caused by
         // resizing during layout, but stops deeper nesting.
@@ -568,24 +568,24 @@ sealed partial class MainForm : Form
             pages[p].Visible = p == page;
         }
         // The activity list hides on the start page.
-        activityPanel.Visible = page != 9;
+        activityPanel.Visible = page != StartPage;
         // Page 9 is the start page and page 8 is the email templates. While the templates are
         // open, the stepper shows the step the user came from, replyReturn. On the start page the
         // stepper shows no step.
-        int stepPage = page == 8 ? replyReturn : page;
+        int stepPage = page == ReplyPage ? replyReturn : page;
         stepBar.Current = stepPage == 9 ? -1 : StepOf(stepPage);
         ShowMode();
-        if (page == 9)
+        if (page == StartPage)
         {
             sendTile.Select();
         }
         ShowError(null);
 
-        if (page == 0)
+        if (page == SubjectPage)
         {
             txtSubjectName.Select();
         }
-        if (page == 1)
+        if (page == RecipientPage)
         {
             // Contacts can only be picked with a licence, and only when contacts are not switched
             // off. ContactsOn being null still allows them.
@@ -600,11 +600,11 @@ sealed partial class MainForm : Form
             RefreshUsedUpAsync();
             RefreshContactsAsync();
         }
-        if (page == 2)
+        if (page == ReasonPage)
         {
             PickSuggestedReason();
         }
-        if (page == 3)
+        if (page == FilesPage)
         {
             // Files are tied to the current subject, and layout runs after the hints because they
             // change what is shown.
@@ -613,12 +613,12 @@ sealed partial class MainForm : Form
             UpdateTickHint();
             LayoutFiles();
         }
-        if (page == 4)
+        if (page == OptionsPage)
         {
             FillSendBy();
             UpdateSummary();
         }
-        if (page == 6)
+        if (page == SendPage)
         {
             sendPanel?.Start();
         }
@@ -637,8 +637,8 @@ sealed partial class MainForm : Form
     // home from anywhere. Hidden on the start page, where there is nothing to leave.
     private void ShowMode()
     {
-        modeBar.Visible = page != 9;
-        if (page == 8)
+        modeBar.Visible = page != StartPage;
+        if (page == ReplyPage)
         {
             modeBar.Text = "Email templates";
             modeBar.Glyph = "\uE8CA";
@@ -662,7 +662,7 @@ sealed partial class MainForm : Form
     {
         // Pages 0–3 keep their own number. Page 10 maps to slot 6 and page 4 to slot 4. Any page
         // above 7 maps to slot 7, but 10 is matched first. Pages 5, 6 and 7 map to slot 5.
-        return page <= 3 ? page : page switch
+        return page <= FilesPage ? page : page switch
         {
             10 => 6,
             4 => 4,
@@ -673,29 +673,29 @@ sealed partial class MainForm : Form
 
     private void UpdateNav()
     {
-        btnBack.Visible = page < 5 || page == 8;
-        btnNext.Visible = page < 5 || page == 6 || page == 7;
-        if (page == 9)
+        btnBack.Visible = page < RunPage || page == ReplyPage;
+        btnNext.Visible = page < RunPage || page == SendPage || page == DonePage;
+        if (page == StartPage)
         {
             btnBack.Visible = btnNext.Visible = false;
         }
         // Home is disabled while anything is running, so the user can't leave partway through a
         // send.
-        btnHome.Visible = page != 9 && (page < 5 || page == 7 || page == 8);
+        btnHome.Visible = page != StartPage && (page < RunPage || page == DonePage || page == ReplyPage);
         btnHome.Enabled = !running;
-        btnNext.Text = page == 4 ? "Encrypt and upload"
-            : page == 6 ? sendPanel?.NextText ?? "Next" : "Next";
+        btnNext.Text = page == OptionsPage ? "Encrypt and upload"
+            : page == SendPage ? sendPanel?.NextText ?? "Next" : "Next";
         int right = 13;
         // The Next button is at least 126 pixels wide, or its text width plus 32. It is
         // right-aligned 13 pixels in from the footer's edge, and Back sits 9 pixels to its left.
         btnNext.Width = Math.Max(126, TextRenderer.MeasureText(btnNext.Text, btnNext.Font).Width + 32);
         btnNext.Left = footer.ClientSize.Width - right - btnNext.Width;
         btnBack.Left = btnNext.Left - 9 - btnBack.Width;
-        bool sending = page == 6 && sendPanel is not null && sendPanel.Busy;
+        bool sending = page == SendPage && sendPanel is not null && sendPanel.Busy;
         // On the reason page, Next stays off while any check question is answered no.
-        bool stillNeeded = page == 2 && checkAnswers.Any(a => a.Value == false);
+        bool stillNeeded = page == ReasonPage && checkAnswers.Any(a => a.Value == false);
         // The files page waits until every file is checked.
-        bool stillChecking = page == 3 && !fileRows.AllChecked;
+        bool stillChecking = page == FilesPage && !fileRows.AllChecked;
         // Next is only enabled when nothing is running or sending and the page has nothing
         // outstanding. When disabled it is drawn grey.
         btnNext.Enabled = !running && !sending && !stillNeeded && !stillChecking;
@@ -726,7 +726,7 @@ sealed partial class MainForm : Form
     {
         ShowError(null);
         // The first page checks access and links before anything else.
-        if (page == 0)
+        if (page == SubjectPage)
         {
             // The first page also checks access and links, before it is validated.
             if (!CheckAccess() || !CheckLinks())
@@ -734,18 +734,18 @@ sealed partial class MainForm : Form
                 return;
             }
         }
-        if (page < 5 && !ValidatePage(page))
+        if (page < RunPage && !ValidatePage(page))
         {
             return;
         }
         // Pages 0–3 only validate and move forward one page.
-        if (page < 4)
+        if (page < OptionsPage)
         {
             GoTo(page + 1);
             return;
         }
         // The last step checks access again, then sends.
-        if (page == 4)
+        if (page == OptionsPage)
         {
             // Access is checked again at the last step, because it may have changed while the user
             // filled in the flow. The sending page is shown before the upload is awaited.
@@ -753,12 +753,12 @@ sealed partial class MainForm : Form
             {
                 return;
             }
-            GoTo(5);
+            GoTo(RunPage);
             await SendLinkAsync();
             return;
         }
         // The sending page advances its panel until it is done, then finishes the link.
-        if (page == 6)
+        if (page == SendPage)
         {
             if (sendPanel is not null && sendPanel.InProgress)
             {
@@ -780,7 +780,7 @@ sealed partial class MainForm : Form
             }
             return;
         }
-        if (page == 7)
+        if (page == DonePage)
         {
             // After the done page comes the clean-up page.
             GoTo(CleanPage);

@@ -26,7 +26,7 @@ internal sealed partial class MainForm : Form
     internal bool OpenSend(SendStart start)
     {
         // A send that is already under way is not interrupted.
-        if (running || page == 5 || page == 6)
+        if (running || page == RunPage || page == SendPage)
         {
             // Refusing here leaves the staff member's current send, and its files, exactly as they
             // were.
@@ -64,7 +64,7 @@ internal sealed partial class MainForm : Form
         reason.Checked = true;
 
         Diag.Info("Send: opened with a reason chosen (" + start.Reason.Short + ").");
-        GoTo(0);
+        GoTo(SubjectPage);
         // Brings the window forward, because the request came from another program while another
         // window may have been in front.
         Activate();
@@ -131,7 +131,7 @@ internal sealed partial class MainForm : Form
         Log("---- Ready for the next files.");
         // Only once the form is back on the first step are any waiting prints added, so they land
         // in the fresh send.
-        GoTo(0);
+        GoTo(SubjectPage);
         AddWaitingPrints();
     }
 
@@ -222,7 +222,7 @@ internal sealed partial class MainForm : Form
         // exist after the tiles are rebuilt; pages 5 and later are left alone.
         if (page is > 2 and < 5)
         {
-            GoTo(2);
+            GoTo(ReasonPage);
         }
     }
 
@@ -334,7 +334,7 @@ internal sealed partial class MainForm : Form
         var existing = (paths ?? Array.Empty<string>()).Where(File.Exists).ToList();
         // Files dropped onto a finished send (page 7 or the clean-up page) begin a new send, so
         // they are never added to the one already sent.
-        if (existing.Count > 0 && (page == 7 || page == CleanPage))
+        if (existing.Count > 0 && (page == DonePage || page == CleanPage))
         {
             StartAgain();
         }
@@ -389,19 +389,19 @@ internal sealed partial class MainForm : Form
 
         // Page 9 goes back to the start and page 4 goes back to the files step (page 3); before
         // step 3 the files only wait, and a log line says so.
-        if (page == 9)
+        if (page == StartPage)
         {
-            GoTo(0);
+            GoTo(SubjectPage);
             return;
         }
 
-        if (page == 4)
+        if (page == OptionsPage)
         {
-            GoTo(3);
+            GoTo(FilesPage);
             return;
         }
 
-        if (page < 3)
+        if (page < FilesPage)
         {
             Log($"{fileRows.Count} file{(fileRows.Count == 1 ? "" : "s")} ready for step 4 (Files).");
         }
@@ -427,13 +427,13 @@ internal sealed partial class MainForm : Form
         fileRows.Top = filesDrop.Bottom + z(6);
         // room is never less than one row; with 3 rows of 30 pixels the list wants 3*30+2 = 92,
         // which is capped at room and never goes below 23.
-        var room = Math.Max(fileRows.RowHeight, pages[3].ClientSize.Height - fileRows.Top - z(70));
+        var room = Math.Max(fileRows.RowHeight, pages[FilesPage].ClientSize.Height - fileRows.Top - z(70));
         fileRows.Visible = fileRows.Count > 0;
         fileRows.Height = Math.Max(z(20), Math.Min(room, fileRows.Count * fileRows.RowHeight + z(2)));
         // When the list is hidden, the area below starts where the list would begin, so no empty
         // gap is left.
         filesFlow.Top = (fileRows.Visible ? fileRows.Bottom : fileRows.Top) + z(6);
-        filesFlow.Height = Math.Max(z(40), pages[3].ClientSize.Height - filesFlow.Top);
+        filesFlow.Height = Math.Max(z(40), pages[FilesPage].ClientSize.Height - filesFlow.Top);
     }
 
     private void SetBusy(bool busy)
@@ -719,7 +719,7 @@ internal sealed partial class MainForm : Form
         }
         else if (sendPanel != null && lastLink != null)
         {
-            GoTo(6);
+            GoTo(SendPage);
         }
         else
         {

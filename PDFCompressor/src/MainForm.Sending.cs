@@ -22,7 +22,7 @@ internal sealed partial class MainForm
     {
         // Only acts while a link exists and the form is on page 6; in any other state it returns
         // without touching the send.
-        if (lastLink == null || page != 6) return;
+        if (lastLink == null || page != SendPage) return;
 
         // Runs first, so any change it makes to settings.SendBy is already in place when the
         // link-send step is rebuilt below.
@@ -127,7 +127,7 @@ internal sealed partial class MainForm
         // Layout comes after the done text is set, because the label height is measured from that
         // text. Page 7 is then shown and Copy record gets focus.
         LayoutDone();
-        GoTo(7);
+        GoTo(DonePage);
         btnCopyRecord.Select();
     }
 
@@ -507,7 +507,7 @@ internal sealed partial class MainForm
     }
 
     /// <summary>Part-way through a send.</summary>
-    private bool SendBusy => running || page >= 5 && page <= 6;
+    private bool SendBusy => running || page >= RunPage && page <= SendPage;
 
     /// <summary>A send, or another window such as a dialog, is open.</summary>
     private bool BusyForClose => SendBusy || Application.OpenForms.Count > 1;

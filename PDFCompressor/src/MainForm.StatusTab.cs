@@ -24,7 +24,7 @@ internal sealed partial class MainForm : Form
     {
         // Only repaints while the window is visible with page at 9 and there is at least one
         // request out to follow; otherwise the timer tick does nothing.
-        if (!Visible || page != 9 || recordsOut.Count == 0 || cloud.RecordsOut == null) return;
+        if (!Visible || page != StartPage || recordsOut.Count == 0 || cloud.RecordsOut == null) return;
         // Compares against the snapshot saved by the last repaint, so an unchanged upload state
         // costs one store load and no repaint.
         if (SendStates() != sendStates) ShowStatusTransfers();

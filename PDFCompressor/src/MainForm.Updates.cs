@@ -167,7 +167,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         // Page 9 is the last page, the same one IdleScreen treats as safe to leave.
-        Panel parent = pages[9];
+        Panel parent = pages[StartPage];
         // The tip runs at the app's own scale.
         const float u = 1.15f;
         // The padding multiplies by u and truncates, so 8 becomes 9 and 4 becomes 4.
@@ -339,8 +339,8 @@ internal sealed partial class MainForm : Form
 
     /// <summary>Is the app on a screen that's safe to leave: the last page, or the originals page once
     /// it's answered.</summary>
-    private bool IdleScreen => page == 9
-        || (page == 7 && (originalsPanel == null || originalsPanel.Answered));
+    private bool IdleScreen => page == StartPage
+        || (page == DonePage && (originalsPanel == null || originalsPanel.Answered));
 
     private async Task CheckForUpdatesAsync(UpdateTrigger trigger)
     {

@@ -25,7 +25,7 @@ sealed partial class MainForm : Form
     {
         switch (p)
         {
-            case 0:
+            case SubjectPage:
                 // Until the practice is set up, the setup dialog opens first; if ShowSetup(true)
                 // returns false the page stays put.
                 if (!settings.IsSetUp && !ShowSetup(true)) { return false; }
@@ -50,7 +50,7 @@ sealed partial class MainForm : Form
                     break;
                 }
 
-            case 1:
+            case RecipientPage:
                 // Cleared before validating, so a failed page never leaves a stale confirmed
                 // address; UpdatePreview then falls back to the panel's live address.
                 confirmedRecipient = null;
@@ -68,7 +68,7 @@ sealed partial class MainForm : Form
                 confirmedRecipient = recipientPanel.Email;
                 break;
 
-            case 2:
+            case ReasonPage:
                 // Authority is null while no reason tile is checked.
                 if (Authority == null) { ShowError("Choose a reason. Not sure? Ask " + settings.Words.Approver + "."); return false; }
                 // A YesNo whose Value is still null has not been answered; a No is caught by
@@ -83,11 +83,11 @@ sealed partial class MainForm : Form
                     // at all, may only be chosen on this page after page 0 has passed; the person
                     // is taken back to page 0 to fix it.
                     var tp = TransferPatientProblem();
-                    if (tp != null) { GoTo(0); ShowError(tp); if (tp.StartsWith("Enter")) { txtDob.Focus(); } else { chkSamePatient.Focus(); } return false; }
+                    if (tp != null) { GoTo(SubjectPage); ShowError(tp); if (tp.StartsWith("Enter")) { txtDob.Focus(); } else { chkSamePatient.Focus(); } return false; }
                     break;
                 }
 
-            case 3:
+            case FilesPage:
                 {
                     // Files can change after they were checked, so be sure the list
                     // still matches what was inspected before going on.
@@ -107,11 +107,11 @@ sealed partial class MainForm : Form
 
             // When the files are not all ticked, the message comes from the same check entries
             // that page 3 validates.
-            case 4:
+            case OptionsPage:
                 // An unticked file sends them back to the step where the file is
                 // inspected, so the list on this screen is always the one that
                 // gets attached.
-                if (!fileRows.AllChecked) { GoTo(3); ShowError(fileRows.Checks.Problem()); return false; }
+                if (!fileRows.AllChecked) { GoTo(FilesPage); ShowError(fileRows.Checks.Problem()); return false; }
                 {
                     var linkProblem = LinkProblem();
                     if (linkProblem != null) { ShowError(linkProblem); return false; }
@@ -661,9 +661,9 @@ sealed partial class MainForm : Form
     {
         // The return page is kept only when coming from elsewhere, so reopening from the reply
         // page keeps the earlier way back.
-        if (page != 8) { replyReturn = page; }
+        if (page != ReplyPage) { replyReturn = page; }
         replyPanel.ShowPicker();
-        GoTo(8);
+        GoTo(ReplyPage);
     }
 
     /// <summary>Back to the start screen, <b>and end a send the person
@@ -674,8 +674,8 @@ sealed partial class MainForm : Form
         if (running) { return; }
         // Leaving page 7 or the clean page resets the send with StartAgain before the start screen
         // on page 9 is shown.
-        if (page == 7 || page == CleanPage) { StartAgain(); }
-        GoTo(9);
+        if (page == DonePage || page == CleanPage) { StartAgain(); }
+        GoTo(StartPage);
     }
     #endregion
 

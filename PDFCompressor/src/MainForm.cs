@@ -37,7 +37,7 @@ internal sealed partial class MainForm : Form
     /// FirstPage has the same value as SubjectPage, so starting from the first page opens the
     /// subject step.
     /// </summary>
-    private const int FirstPage = 0;
+    private const int FirstPage = SubjectPage;
 
     private RecipientPanel recipientPanel;
     private Panel pWhoseRecords;
