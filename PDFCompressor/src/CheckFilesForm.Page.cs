@@ -31,8 +31,8 @@ partial class CheckFilesForm {
   /// The version and fingerprint go into the page as well as being compared in CheckEngine, so they
   /// must change together with the engine folder that CheckEngine reads.
   /// </summary>
-  const string EngineVersion = "1.2.0";
-  const string EngineFingerprint = "2990014690f0915f50a2fd4bf0b73961f9d06889170f9d27c9d7eeddf058d3ba";
+  const string EngineVersion = CheckFiles.EngineVersion;
+  const string EngineFingerprint = CheckFiles.EngineFingerprint;
 
   /// <summary>
   /// The policy on every response from this app: nothing is fetched, everything the page

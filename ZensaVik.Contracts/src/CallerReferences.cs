@@ -59,11 +59,11 @@ public static class CallerReferences
         var value = new string(typed.Where(c => !char.IsWhiteSpace(c) && c is not ('-' or '.' or '_' or '–' or '—')).ToArray()).ToUpperInvariant();
         // The prefix is removed only when exactly eight characters remain, so a bare reference
         // such as "SR2345" keeps its leading S and R.
-        if (value.Length == Prefix.Length + 6 && value.StartsWith(Prefix, StringComparison.Ordinal)) value = value[Prefix.Length..];
+        if (value.Length == Prefix.Length + Length && value.StartsWith(Prefix, StringComparison.Ordinal)) value = value[Prefix.Length..];
 
         // Any leftover symbol outside the alphabet fails the match; for example "ABCD10" is
         // rejected because 1 and 0 are absent.
-        if (value.Length != 6 || !value.All(c => Alphabet.Contains(c))) return null;
+        if (value.Length != Length || !value.All(c => Alphabet.Contains(c))) return null;
         return value;
     }
 }

@@ -62,7 +62,7 @@ public sealed record RecordsConsentAnswers(
         // For a birth date of 2010-06-15, a signing on 2024-06-14 gives 14 - 1 = 13, a minor,
         // while a signing on 2024-06-15 gives 14, not a minor.
         var age = s.Year - d.Year - (s < d.AddYears(s.Year - d.Year) ? 1 : 0);
-        return age < 14;
+        return age < RecordsConsent.ChildAgeLimit;
     }
 
     public bool SignsForOthers => ForOthers == true;
@@ -127,7 +127,7 @@ public sealed record RecordsConsentAnswers(
             || !ok(addr.Postcode, 4) || !ok(p.Email, 254) || !ok(p.Phone, 20, true)) return false;
 
         var kids = a.Children ?? [];
-        var childrenOk = kids.Count <= 4 && kids.All(c => ok(c.Name, 100, true) && ok_date(c.DateOfBirth));
+        var childrenOk = kids.Count <= RecordsConsent.MaxChildren && kids.All(c => ok(c.Name, 100, true) && ok_date(c.DateOfBirth));
         // This must run before the minor check, whose ParseExact would throw on a bad child date.
         if (!childrenOk) return false;
 

@@ -37,10 +37,9 @@ public static class RecordsOutReminders
         if (reminded > 0) return reminded == 1
             ? "A practice has reminded you about a records request."
             : $"{reminded} practices have reminded you about records requests.";
-        // The text hard-codes 3, so it must change with ClosingDays.
         if (closing > 0) return closing == 1
-            ? "A records request closes in 3 days."
-            : $"{closing} records requests close in 3 days.";
+            ? $"A records request closes in {ClosingDays} days."
+            : $"{closing} records requests close in {ClosingDays} days.";
         if (waiting > 0) return waiting == 1
             ? "A records request has been waiting a while."
             : $"{waiting} records requests have been waiting a while.";
