@@ -45,12 +45,12 @@ public static class WindowsMachineUpdate
     /// Registered in a ZensaVik folder of the Task Scheduler library; RegisterTask, RemoveTask and
     /// the task's own URI all use this one name.
     /// </summary>
-    private const string TaskName = @"\ZensaVik\Update";
+    private const string TaskName = MachineUpdate.TaskPath;
     /// <summary>
     /// Only this argument is in the task's action, never "--from-copy", so every scheduled start
     /// goes through StartCopy first.
     /// </summary>
-    private const string UpdateArg = "--machine-update";
+    private const string UpdateArg = MachineUpdate.UpdateSwitch;
 
     /// <summary>
     /// Reads what the verifier needs straight off the MSI's <c>Property</c> table, opened read-only.
@@ -95,9 +95,9 @@ public static class WindowsMachineUpdate
     /// Holds the updater copy, the state file, downloads, msiexec logs and the diagnostic log;
     /// RemoveTask deletes the whole folder.
     /// </summary>
-    private static string Folder => Path.Combine(WindowsInstall.Machine.Folder, "Updates");
+    private static string Folder => Path.Combine(WindowsInstall.Machine.Folder, MachineUpdate.FolderName);
 
-    private static string StatePath => Path.Combine(Folder, "update-state.json");
+    private static string StatePath => Path.Combine(Folder, MachineUpdate.StateFile);
 
     public static int Run(string[] args)
     {
@@ -115,7 +115,7 @@ public static class WindowsMachineUpdate
         {
             // §5.2 reruns THIS copy of the exe, from Updates. The running one can't overwrite
             // itself, so the SYSTEM run starts the copy and ends.
-            if (!args.Contains("--from-copy", StringComparer.OrdinalIgnoreCase))
+            if (!args.Contains(MachineUpdate.CopySwitch, StringComparer.OrdinalIgnoreCase))
             {
                 // The exit code here only reports whether the copy was started; the update's own
                 // result is the copy's exit code.
@@ -148,7 +148,7 @@ public static class WindowsMachineUpdate
             Diag.Warn("Machine update: not started from IT's install, so nothing to do.");
             return 1;
         }
-        var copy = Path.Combine(Folder, "ZensaVik-updater.exe");
+        var copy = Path.Combine(Folder, MachineUpdate.CopyName);
         try
         {
             // Overwriting fails with IOException while the previous copy is still running, which
@@ -166,7 +166,7 @@ public static class WindowsMachineUpdate
         {
             UseShellExecute = false,
             WorkingDirectory = Folder,
-            ArgumentList = { "--machine-update", "--from-copy" }
+            ArgumentList = { UpdateArg, MachineUpdate.CopySwitch }
         });
         return 0;
     }
@@ -288,7 +288,7 @@ public static class WindowsMachineUpdate
         {
             // Only UpdateDownloadException is handled here; any other exception goes up to Run and
             // ends the run with 1.
-            path = await client.DownloadAsync(msi, Path.Combine(Folder, "Download"), ct);
+            path = await client.DownloadAsync(msi, Path.Combine(Folder, MachineUpdate.DownloadFolderName), ct);
         }
         catch (UpdateDownloadException e)
         {
@@ -313,10 +313,10 @@ public static class WindowsMachineUpdate
     /// </summary>
     private static bool CloseAll(IReadOnlyCollection<int> sessions, List<int> closed)
     {
-        const string verb = "--close-for-update";
+        const string verb = MachineUpdate.CloseSwitch;
         // Each session runs the same copy in Updates that this process runs from, not the
         // installed exe.
-        var updater = Path.Combine(Folder, "ZensaVik-updater.exe");
+        var updater = Path.Combine(Folder, MachineUpdate.CopyName);
         var all = true;
         foreach (var session in sessions)
         {
@@ -337,15 +337,15 @@ public static class WindowsMachineUpdate
             // else is logged as a raw exit code.
             var answered = answer switch
             {
-                0 => "closed",
-                2 => "busy",
-                3 => "didn't answer",
+                MachineUpdate.ClosedExit => "closed",
+                MachineUpdate.BusyExit => "busy",
+                MachineUpdate.NoAnswerExit => "didn't answer",
                 _ => "exit " + answer
             };
             Diag.Info($"Machine update: session {session}: ZensaVik {answered}.");
             // Any answer but 0, and any Win32Exception, clears all, so a single busy session is
             // enough to make the result false.
-            if (answer == 0) closed.Add(session);
+            if (answer == MachineUpdate.ClosedExit) closed.Add(session);
             else all = false;
         }
         return all;
@@ -380,9 +380,9 @@ public static class WindowsMachineUpdate
         // to closed and gets a tray started by Restart.
         return new RunningZensaVik().AskToClose() switch
         {
-            CloseAnswer.Closed or CloseAnswer.NotRunning => 0,
-            CloseAnswer.Busy => 2,
-            _ => 3
+            CloseAnswer.Closed or CloseAnswer.NotRunning => MachineUpdate.ClosedExit,
+            CloseAnswer.Busy => MachineUpdate.BusyExit,
+            _ => MachineUpdate.NoAnswerExit
         };
     }
 
@@ -419,8 +419,8 @@ public static class WindowsMachineUpdate
         // The 64-bit registry view is opened explicitly, so the key is read from the same place
         // whatever the bitness of this process.
         using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var key = machine.OpenSubKey(@"Software\ZensaVik");
-        if (key?.GetValue("Version") is string version)
+        using var key = machine.OpenSubKey(MachineInstall.MachineKey);
+        if (key?.GetValue(MachineInstall.VersionValue) is string version)
         {
             // A value that is missing, not a string or not parseable falls through to the exe's
             // own version.
@@ -440,9 +440,9 @@ public static class WindowsMachineUpdate
         try
         {
             using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var policy = machine.OpenSubKey(@"Software\Policies\ZensaVik");
+            using var policy = machine.OpenSubKey(UpdatePolicy.PolicyKey);
             // Only an integer (DWORD) value counts; a value of any other type reads as no policy.
-            return policy?.GetValue("AutoUpdate") is int machinePolicy ? machinePolicy : null;
+            return policy?.GetValue(UpdatePolicy.AutoUpdateValue) is int machinePolicy ? machinePolicy : null;
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {

@@ -38,8 +38,8 @@ public static class WindowsUpdates
         string? policy = null;
         try
         {
-            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"Software\Policies\ZensaVik");
-            policy = key?.GetValue("UpdateManifestUrlForTesting") as string;
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(UpdatePolicy.PolicyKey);
+            policy = key?.GetValue(UpdatePolicy.TestManifestValue) as string;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
@@ -87,11 +87,11 @@ public static class WindowsUpdates
     /// policy keys.
     /// </summary>
     public static UpdatePolicy Policy(bool userTick) => UpdatePolicy.Resolve(
-        Dword(Registry.LocalMachine, "AutoUpdate"),
-        Dword(Registry.CurrentUser, "AutoUpdate"),
+        Dword(Registry.LocalMachine, UpdatePolicy.AutoUpdateValue),
+        Dword(Registry.CurrentUser, UpdatePolicy.AutoUpdateValue),
         userTick,
-        Dword(Registry.LocalMachine, "AllowPrerelease"),
-        Dword(Registry.CurrentUser, "AllowPrerelease"));
+        Dword(Registry.LocalMachine, UpdatePolicy.AllowPreReleaseValue),
+        Dword(Registry.CurrentUser, UpdatePolicy.AllowPreReleaseValue));
 
     /// <summary>
     /// The policy with the auto-install tick taken from the stored state.
@@ -150,7 +150,7 @@ public static class WindowsUpdates
     {
         try
         {
-            using RegistryKey? key = hive.OpenSubKey(@"Software\Policies\ZensaVik");
+            using RegistryKey? key = hive.OpenSubKey(UpdatePolicy.PolicyKey);
             return key?.GetValue(name) is int value ? value : null;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
