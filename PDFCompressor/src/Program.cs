@@ -8,6 +8,7 @@
  */
 using System.Windows.Forms;
 using ZensaVik.Core;
+using ZensaVik.Core.Updates;
 using ZensaVik.Platform.Windows;
 
 namespace PDFCompressor;
@@ -25,10 +26,10 @@ internal static class Program
         {
             // Each update mode sets the exit code from its result and returns without a log,
             // tidying or a window. Any other first argument falls through to a normal start.
-            if (args[0] == "--machine-update")       { Environment.ExitCode = WindowsMachineUpdate.Run(args); return; }
+            if (args[0] == MachineUpdate.UpdateSwitch)   { Environment.ExitCode = WindowsMachineUpdate.Run(args); return; }
             // The second argument is optional and is passed as an empty string when absent.
-            if (args[0] == "--machine-updater")      { Environment.ExitCode = WindowsMachineUpdate.Updater(args.Length > 1 ? args[1] : ""); return; }
-            if (args[0] == "--close-for-update")     { Environment.ExitCode = WindowsMachineUpdate.CloseForUpdate(); return; }
+            if (args[0] == MachineUpdate.UpdaterSwitch) { Environment.ExitCode = WindowsMachineUpdate.Updater(args.Length > 1 ? args[1] : ""); return; }
+            if (args[0] == MachineUpdate.CloseSwitch)   { Environment.ExitCode = WindowsMachineUpdate.CloseForUpdate(); return; }
         }
 
         // The folder is moved before the log starts. Its result is kept and written once the log

@@ -59,7 +59,7 @@ public static class WindowsToasts
             // The runtime wrapper takes its own reference, and the raw pointer is still released
             // in the finally.
             var managerStatics = (IToastNotificationManagerStatics)Marshal.GetObjectForIUnknown(manager);
-            using (var appId = new HString("RENDABEX.ZensaVik"))
+            using (var appId = new HString(PerUserInstaller.AppUserModelId))
                 managerStatics.CreateToastNotifierWithId(appId.Handle, out notifier);
             var toastNotifier = (IToastNotifier)Marshal.GetObjectForIUnknown(notifier);
             // Not shown while Windows has notifications turned off for this app.
