@@ -37,7 +37,7 @@ public sealed partial class CloudClient
     {
         var http = Http.Create(TestHandler);
         http.BaseAddress = new Uri(settings.ServerUrl.TrimEnd('/') + "/");
-        http.DefaultRequestHeaders.Add("ZensaVik-Licence-Keys", string.Join(' ', Licence.CarriedKids));
+        http.DefaultRequestHeaders.Add(AppHeaders.LicenceKeys, string.Join(' ', Licence.CarriedKids));
         return http;
     }
 
@@ -356,7 +356,7 @@ public sealed partial class CloudClient
         var ticket = Read<MailTicketResponse>((await Authorized(
             http => http.PostAsJsonAsync(ticketPath, request, JsonOptions, ct), ct)).Body);
 
-        return await ToMailerAsync("/mail/send", new MailerSend(ticket.Ticket, request.To, key),
+        return await ToMailerAsync(MailTicket.SendPath, new MailerSend(ticket.Ticket, request.To, key),
             ticket.EmailId, ct);
     }
 
@@ -373,7 +373,7 @@ public sealed partial class CloudClient
         var ticket = Read<MailTicketResponse>((await Authorized(
             http => http.PostAsJsonAsync($"v1/transfers/{transferId}/sms-ticket", request, JsonOptions, ct), ct)).Body);
 
-        return await ToMailerAsync("/mail/sms", new MailerSms(ticket.Ticket, to, key), ticket.EmailId, ct);
+        return await ToMailerAsync(MailTicket.SmsPath, new MailerSms(ticket.Ticket, to, key), ticket.EmailId, ct);
     }
 
     /// <summary>Post a ticket to the mailer and record the outcome. Shared by the email and SMS

@@ -288,8 +288,8 @@ public sealed partial class CloudClient
                 {
                     // Remove before Add keeps exactly one staff token header on the client, even
                     // if a header from an earlier attempt is present.
-                    http.DefaultRequestHeaders.Remove("ZensaVik-Staff-Token");
-                    http.DefaultRequestHeaders.Add("ZensaVik-Staff-Token", token);
+                    http.DefaultRequestHeaders.Remove(StaffHeaders.StaffToken);
+                    http.DefaultRequestHeaders.Add(StaffHeaders.StaffToken, token);
                     return call(http);
                 }, ct);
             }
@@ -469,7 +469,7 @@ public sealed partial class CloudClient
         using var http = Client();
         try
         {
-            using var resp = await Send(() => http.GetAsync("/.well-known/zensavik-receipt-keys".TrimStart('/'), ct));
+            using var resp = await Send(() => http.GetAsync(Receipts.KeysPath.TrimStart('/'), ct));
             // Any unsuccessful status, or a CloudException from sending, gives null instead of an
             // error, so callers must handle a missing key set.
             if (!resp.IsSuccessStatusCode) return null;

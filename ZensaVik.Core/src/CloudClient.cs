@@ -332,8 +332,8 @@ public sealed partial class CloudClient(AppSettings settings, IDeviceKeys keys, 
             {
                 // Safe to add on each call, because Authorized makes a new HttpClient for every
                 // attempt, so the headers are never doubled on a retry.
-                http.DefaultRequestHeaders.Add("ZensaVik-App-Version", appVersion);
-                http.DefaultRequestHeaders.Add("ZensaVik-OS-Version", osVersion);
+                http.DefaultRequestHeaders.Add(AppHeaders.AppVersion, appVersion);
+                http.DefaultRequestHeaders.Add(AppHeaders.OsVersion, osVersion);
 
                 return http.GetAsync("v1/licence", ct);
             }, ct)).Body;

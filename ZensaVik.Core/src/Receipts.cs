@@ -48,8 +48,8 @@ public static partial class ReceiptVerifier
         var p = Split(jws);
         return p is null ? null : Contracts.Receipts.TypeOf(p.PayloadBytes) switch
         {
-            "link" or "zensavik-delivery-receipt" => "link",
-            "request" => "request",
+            Contracts.Receipts.Type or Contracts.Receipts.LegacyLinkType => Contracts.Receipts.Type,
+            Contracts.Receipts.RequestType => Contracts.Receipts.RequestType,
             _ => null,
         };
     }
@@ -63,7 +63,7 @@ public static partial class ReceiptVerifier
         var p = Split(jws);
         if (p is null) return null;
         var payload = Contracts.Receipts.Read(p.PayloadBytes);
-        return payload is { Type: "link" or "zensavik-delivery-receipt", Link: not null }
+        return payload is { Type: Contracts.Receipts.Type or Contracts.Receipts.LegacyLinkType, Link: not null }
             ? new SignedReceipt(p.Jws, p.Alg, p.Typ, p.Kid, p.SignedBytes, p.PayloadBytes, payload, p.Signature)
             : null;
     }
@@ -76,7 +76,7 @@ public static partial class ReceiptVerifier
         var p = Split(jws);
         if (p is null) return null;
         var payload = Contracts.Receipts.ReadRequest(p.PayloadBytes);
-        return payload is { Type: "request", Request: not null }
+        return payload is { Type: Contracts.Receipts.RequestType, Request: not null }
             ? new SignedRequestReceipt(p.Jws, p.Alg, p.Typ, p.Kid, p.SignedBytes, p.PayloadBytes, payload, p.Signature)
             : null;
     }
