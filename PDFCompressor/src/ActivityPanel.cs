@@ -402,7 +402,7 @@ internal sealed class ActivityPanel : Panel
         Line = (i.IsSend ? "Sent " : "Asked ") + Local(i.At).ToString("d MMM h:mm tt"),
         Direction = i.IsSend ? "Sent" : "Request", Other = (i.IsSend ? "to " : "from ") + i.Recipient,
         Out = i.IsSend, Status = ActivityStatuses.Label(i.Status), Tone = ToneOf(i.Status),
-        Action = RevokeLink.Offered(i, DateTime.UtcNow) ? "Revoke" : "",   // the button says what it does
+        Action = RevokeLink.Offered(i, DateTime.UtcNow) ? RevokeLink.RowLink : "",   // the button says what it does
         Tag = i,
     };
 
@@ -422,7 +422,7 @@ internal sealed class ActivityPanel : Panel
         if (item.Tag is TransferCard tc) { TransferAction?.Invoke(tc.Row, tc.Source); return; }
         // A link row acts only on "Revoke", the one label ItemOf gives it, and only when
         // RevokeLink.Offered was true while the rows were built.
-        if (item.Tag is ActivityItem ai && item.Action == "Revoke") Revoke?.Invoke(ai);
+        if (item.Tag is ActivityItem ai && item.Action == RevokeLink.RowLink) Revoke?.Invoke(ai);
     }
 
     private void RowOpen(TransferItem item)

@@ -520,7 +520,7 @@ internal sealed partial class MainForm : Form
         Notice offer = ZensaVik.Core.Updates.UpdateNotices.Available(
             m.Version.ToString(), updates!.Installed, required, ManagedByIT);
         // A "Download" action sends the user to the download page instead of installing in place.
-        if (offer.Action == "Download")
+        if (offer.Action == UpdateNotices.DownloadAction)
         {
             ShowNotice(offer, () =>
             {

@@ -875,7 +875,7 @@ internal sealed class RecipientPanel : UserControl
     {
         // Only that exact message, with a blank email, is shown here; false leaves the caller to
         // show it elsewhere.
-        if (!string.Equals(problem, "Enter the recipient's email address.", StringComparison.Ordinal) || Email.Length > 0) return false;
+        if (!string.Equals(problem, ZensaVik.Core.SendFlow.EmailNeeded, StringComparison.Ordinal) || Email.Length > 0) return false;
         inlineProblem = ZensaVik.Core.RecipientCheck.EmailProblem(problem, NoEmailHint);
         UpdateEmailNote();
         txtEmail.Focus();

@@ -269,7 +269,7 @@ internal sealed class SentLinksForm : Form
             Muted = t.Status is "expired" or "revoked",
             Action = t.Receipts.Count > 0 ? "Copy note"
                    : GiveCode.Offered(t, DateTime.UtcNow) ? "Give them a code"
-                   : RevokeLink.Allowed(t) ? "Revoke" : "",
+                   : RevokeLink.Allowed(t) ? RevokeLink.RowLink : "",
             ActionPrimary = t.Receipts.Count > 0,
         };
     }

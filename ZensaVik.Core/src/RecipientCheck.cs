@@ -217,7 +217,7 @@ public static class RecipientCheck
 
     /// <summary>The missing-email problem reworded to match the hint shown beside it.</summary>
     public static string? EmailProblem(string? problem, string? hint)
-        => problem != "Enter the recipient's email address." ? problem
+        => problem != SendFlow.EmailNeeded ? problem
             : hint == NoEmailAddPhotoId ? "Enter their email address, or add a photo ID check to send the link by SMS."
             : hint == NoEmailTurnOnSms ? "Enter their email address, or turn on Send the link by SMS."
             : problem;

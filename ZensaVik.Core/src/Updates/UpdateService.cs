@@ -262,7 +262,7 @@ public sealed class UpdateService
     {
         // The match is on the exact message text. Any other wording, even with the same meaning,
         // is recorded as a failure that blocks retries.
-        if (reason == "the download is missing")
+        if (reason == UpdateVerifier.Missing)
         {
             Diag.Warn($"Update {version}: the download is missing. It's downloaded again at the next check.");
             store.Update(s =>
