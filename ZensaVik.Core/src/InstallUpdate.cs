@@ -359,7 +359,9 @@ public sealed class PerUserInstaller(InstallFolders folders, IInstallFiles files
         {
             try
             {
-                files.Delete(folders.IncomingExe);
+                // A copy held open can't be deleted; a later update deletes it before its own copy.
+                try { files.Delete(folders.IncomingExe); }
+                catch (Exception held) when (held is IOException or UnauthorizedAccessException) { }
                 // The backup is restored only when it was made and nothing took its place, which
                 // means the final move failed.
                 if (backedUp && !files.Exists(folders.InstalledExe)) files.Move(folders.BackupExe, folders.InstalledExe);

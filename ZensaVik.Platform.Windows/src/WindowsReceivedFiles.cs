@@ -133,7 +133,7 @@ internal sealed class WindowsReceivedFiles : IReceivedFiles
         }
         // Any of these means Attachment Services can't be used here; the caller marks the file itself.
         catch (Exception error) when (error is COMException or InvalidCastException or TypeLoadException
-            or NotSupportedException or ArgumentException)
+            or NotSupportedException or ArgumentException or UnauthorizedAccessException or IOException)
         {
             return new(AttachmentResult.Unavailable, error.HResult, error);
         }
